@@ -10,7 +10,7 @@ public static class HintAssist
             "Hint",
             typeof(object),
             typeof(HintAssist),
-            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.Inherits));
+            new PropertyMetadata(null));
 
     public static void SetHint(DependencyObject element, object? value) => element.SetValue(HintProperty, value);
 }

@@ -1,0 +1,4 @@
+namespace PigeonChat.Tests;
+
+[Xunit.CollectionDefinition("LocalServers", DisableParallelization = true)]
+public class LocalServersCollection { }
