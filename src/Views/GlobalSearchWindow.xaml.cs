@@ -15,14 +15,6 @@ using Color = System.Windows.Media.Color;
 
 namespace PigeonChat.Views;
 
-public enum GlobalSearchKind
-{
-    Friend,
-    Group,
-    ChatHistory,
-    Header
-}
-
 public sealed class GlobalSearchItem
 {
     public GlobalSearchKind Kind { get; init; }

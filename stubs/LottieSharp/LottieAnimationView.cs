@@ -13,6 +13,8 @@ namespace LottieSharp.WPF;
 /// </summary>
 public class LottieAnimationView : Control
 {
+    private const double MaxSeconds = 60;
+
     private DispatcherTimer? _playTimer;
 
     public event EventHandler? OnStop;
@@ -59,7 +61,8 @@ public class LottieAnimationView : Control
             var inPoint = root.TryGetProperty("ip", out var ip) && ip.TryGetDouble(out var i) ? i : 0;
             var outPoint = root.TryGetProperty("op", out var op) && op.TryGetDouble(out var o) ? o : inPoint;
             var seconds = (outPoint - inPoint) / frameRate;
-            return seconds > 0 && double.IsFinite(seconds) ? TimeSpan.FromSeconds(seconds) : TimeSpan.Zero;
+            // A broken header could give any number; a sticker plays for a minute at most.
+            return seconds > 0 ? TimeSpan.FromSeconds(Math.Min(seconds, MaxSeconds)) : TimeSpan.Zero;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
