@@ -60,3 +60,21 @@ public sealed class PreparedOutgoingImage
     public int Width { get; init; }
     public int Height { get; init; }
 }
+
+/// <summary>
+/// A short video ready to send: the sealed copy in the video cache, named
+/// "&lt;fingerprint&gt;_&lt;durationMs&gt;_&lt;md5&gt;.mp4", and its cached thumb. ThumbLocalPath is null when
+/// no thumb could be made.
+/// </summary>
+public sealed class PreparedOutgoingShortVideo
+{
+    public string LocalVideoPath { get; init; } = string.Empty;
+    public string DurationMd5FileName { get; init; } = string.Empty;
+    public string FileMd5 { get; init; } = string.Empty;
+    public long FileLength { get; init; }
+    public long DurationMs { get; init; }
+    public int VideoWidth { get; init; }
+    public int VideoHeight { get; init; }
+    public string? ThumbLocalPath { get; init; }
+    public string ThumbLocalName { get; init; } = string.Empty;
+}
