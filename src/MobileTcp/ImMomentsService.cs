@@ -538,7 +538,7 @@ namespace PigeonChat.MobileTcp
         /// Updates the local like state in place to match the server result without reloading. Own
         /// likes are matched by nickname, not uid.
         /// </summary>
-        public static void ApplyLikedState(MomentItem item, bool liked, string myNickname, string myUid, string? myAvatar)
+        public static void ApplyLikedState(MomentItem item, bool liked, string myNickname, string myUid, string? myAvatar = null)
         {
             item.Liked = liked;
             item.LikeNames ??= new List<string>();

@@ -144,6 +144,50 @@ public sealed partial class MomentsTimelineViewModel : ObservableObject
         await RefreshUnreadAsync();
     }
 
+    /// <summary>
+    /// 朋友圈打开时的准备：绑定宿主窗口与当前账号昵称；列表仍为空时先铺上本地缓存的首屏，
+    /// 再应用其他页面暂存的增量修改。A blank owner id means no one is logged in, and nothing is
+    /// prepared.
+    /// </summary>
+    public Task PrepareMomentsOnOpenAsync(System.Windows.Window? owner, string ownerId, string? myNickname)
+    {
+        if (owner != null)
+        {
+            AttachOwner(owner);
+        }
+
+        if (string.IsNullOrWhiteSpace(ownerId))
+        {
+            return Task.CompletedTask;
+        }
+
+        if (string.IsNullOrWhiteSpace(MyNickname) && !string.IsNullOrWhiteSpace(myNickname))
+        {
+            MyNickname = myNickname;
+        }
+
+        if (Items.Count == 0)
+        {
+            ApplyCachedFirstPage();
+        }
+
+        ConsumeSyncBridge();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// 打开朋友圈时拉取最新一页与未读数；首屏加载仍在进行时不再重复请求。
+    /// </summary>
+    public async Task FetchLatestOnOpenAsync()
+    {
+        if (IsLoading)
+        {
+            return;
+        }
+
+        await ReloadAsync();
+    }
+
     public void ConsumeSyncBridge()
     {
         var sync = MomentsTimelineSyncBridge.Consume();
@@ -789,7 +833,7 @@ public sealed partial class MomentsTimelineViewModel : ObservableObject
         {
             var result = await ImMomentsService.LoadNotificationsAsync(
                 AccountUid,
-                timelineSinceMs: null,
+                cursorNotificationId: null,
                 token: Token,
                 limit: 1);
             if (!result.Success)
@@ -836,7 +880,7 @@ public sealed partial class MomentsTimelineViewModel : ObservableObject
         {
             var cursor = firstPage ? null : _nextCursor;
             var page = await ImMomentsService.LoadTimelineAsync(
-                AccountUid, cursor, Token, limit: 20, ct: ct);
+                AccountUid, cursor, Token, limit: 20, cancellationToken: ct);
 
             // Cancellation may not surface as an exception, so a superseded load still returns
             // here before it touches Items or the cursor.

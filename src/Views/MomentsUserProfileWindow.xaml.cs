@@ -212,7 +212,7 @@ namespace PigeonChat.Views
                 var page = await ImMomentsService.LoadUserWallAsync(
                     MobileTcpDebugLoginSettings.LoginUserId,
                     authorUid: _authorUid,
-                    cursor: firstPage ? null : _nextCursor,
+                    cursorPostId: firstPage ? null : _nextCursor,
                     token: MobileTcpDebugLoginSettings.LoginToken);
 
                 // A failure on a later page is silent and leaves the loaded rows and cursor

@@ -135,3 +135,34 @@ public sealed class MomentInteractionNotification
     /// <summary>原动态是否带媒体（与 Android has_post_media 一致）。</summary>
     public bool HasPostMedia { get; set; }
 }
+
+/// <summary>
+/// One page of the timeline or of an author's wall. Success stays false on every failure, with
+/// Message giving the reason; NextCursorPostId is null when there is no further page.
+/// </summary>
+public sealed class MomentsTimelinePage
+{
+    public bool Success { get; set; }
+
+    public string? Message { get; set; }
+
+    public List<MomentItem> Posts { get; set; } = new();
+
+    public long? NextCursorPostId { get; set; }
+}
+
+/// <summary>
+/// One page of interaction notifications with the unread count of the whole center.
+/// </summary>
+public sealed class MomentsNotificationPage
+{
+    public bool Success { get; set; }
+
+    public string? Message { get; set; }
+
+    public int UnreadCount { get; set; }
+
+    public long? NextCursorNotificationId { get; set; }
+
+    public List<MomentInteractionNotification> Notifications { get; set; } = new();
+}
