@@ -66,7 +66,7 @@ public static class ChatMessageMenuBuilder
         {
             actions.Add(new ChatMessageMenuItem
             {
-                ActionId = ChatMessageMenuActionIds.Quote,
+                ActionId = ChatMessageActionId.Quote,
                 Title = L10n.S("ChatMessageMenu_Quote")
             });
         }
@@ -75,7 +75,7 @@ public static class ChatMessageMenuBuilder
         {
             actions.Add(new ChatMessageMenuItem
             {
-                ActionId = ChatMessageMenuActionIds.Copy,
+                ActionId = ChatMessageActionId.Copy,
                 Title = L10n.S("ChatMessageMenu_Copy")
             });
         }
@@ -84,14 +84,14 @@ public static class ChatMessageMenuBuilder
         {
             actions.Add(new ChatMessageMenuItem
             {
-                ActionId = ChatMessageMenuActionIds.Forward,
+                ActionId = ChatMessageActionId.Forward,
                 Title = L10n.S("ChatMessageMenu_Forward")
             });
             // Multi-select is offered only together with forward, because both need the same
             // forward eligibility.
             actions.Add(new ChatMessageMenuItem
             {
-                ActionId = ChatMessageMenuActionIds.MultiSelect,
+                ActionId = ChatMessageActionId.MultiSelect,
                 Title = L10n.S("ChatMessageMenu_MultiSelect")
             });
         }
@@ -100,7 +100,7 @@ public static class ChatMessageMenuBuilder
         {
             actions.Add(new ChatMessageMenuItem
             {
-                ActionId = ChatMessageMenuActionIds.Edit,
+                ActionId = ChatMessageActionId.Edit,
                 Title = L10n.S("ChatMessageMenu_Edit")
             });
         }
@@ -109,7 +109,7 @@ public static class ChatMessageMenuBuilder
         {
             actions.Add(new ChatMessageMenuItem
             {
-                ActionId = ChatMessageMenuActionIds.OpenFileFolder,
+                ActionId = ChatMessageActionId.OpenFileFolder,
                 Title = L10n.S("ChatMessageMenu_OpenFileFolder")
             });
         }
@@ -118,7 +118,7 @@ public static class ChatMessageMenuBuilder
         {
             actions.Add(new ChatMessageMenuItem
             {
-                ActionId = ChatMessageMenuActionIds.SaveFileAs,
+                ActionId = ChatMessageActionId.SaveFileAs,
                 Title = L10n.S("ChatMessageMenu_SaveFileAs")
             });
         }
