@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using PigeonChat.Config;
 using PigeonChat.Models;
 using PigeonChat.MobileTcp;
 
