@@ -801,7 +801,7 @@ public static class HistoryMessageBatchProcessor
             plainText = ImAutoClearService.ResolveGroupSystemDisplayText(
                 groupId,
                 plainText,
-                isGroupSession: true);
+                applyLocalSetting: true);
         }
 
         var displayName = string.IsNullOrWhiteSpace(senderName) ? senderId : senderName;

@@ -150,7 +150,7 @@ namespace PigeonChat.LocalDb
                 {
                     // Removing the entry in finally lets the path be scheduled again later, even
                     // when sealing threw.
-                    PendingSealPaths.TryRemove(full, out _);
+                    PendingSealPaths.TryRemove(full, out byte _);
                 }
             });
         }

@@ -293,11 +293,11 @@ public static class ImAutoClearService
     /// <summary>
     /// 收到「占位未来时间」不当作过期线，按消息日期 + 时间范围重算。
     /// </summary>
-    public static long ResolveExpireTime(long? validTime, string conversationUid, long messageDateMs, bool isGroupChat = false)
+    public static long ResolveExpireTime(long? validTime, string conversationUid, long messageDateMs, bool isGroup = false)
     {
         // Ineligible conversations (non-friends, self, system admin, failed lookups) never expire,
         // whatever ValidTime says.
-        var policy = ResolveExpirePolicy(conversationUid, isGroupChat);
+        var policy = ResolveExpirePolicy(conversationUid, isGroup);
         if (!policy.Eligible)
             return 0;
 

@@ -258,7 +258,7 @@ public static class ChatMessagePageApplier
         // resolved plain text.
         if (msgType == (int)GroupChatMsgType.SystemEvent)
         {
-            return ImAutoClearService.ResolveGroupSystemDisplayText(groupId, plain, isPreview: false);
+            return ImAutoClearService.ResolveGroupSystemDisplayText(groupId, plain, applyLocalSetting: false);
         }
 
         return plain;
