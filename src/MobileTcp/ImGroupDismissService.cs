@@ -81,7 +81,7 @@ public static class ImGroupDismissService
         if (string.IsNullOrWhiteSpace(accountUid) || string.IsNullOrWhiteSpace(groupId))
             return;
 
-        LocalDbService.DeleteConversationLocal(accountUid, ImTalkType.Group, groupId);
+        LocalDbService.DeleteConversationLocal(accountUid, MobileTcpConst.AlarmTypeGroupChat, groupId);
 
         if (!DatabaseKeyManager.IsInitialized)
             return;

@@ -188,6 +188,64 @@ public static class MobileTcpConst
     public const int MsgTypeMultiDeletions = 100;
     /// <summary>群语音通话结束通知。</summary>
     public const int MsgTypeGroupVoipRecord = 101;
+
+    // --- 会话预览用名称（与上面的 MsgType* 同值）---
+    public const int MsgTypeVideo = MsgTypeShortVideo;
+    public const int MsgTypeRtcRecord = MsgTypeVoipRecord;
+    public const int MsgTypeEmotion = MsgTypeLottie;
+    public const int MsgTypeAutoClear = MsgTypeAutoClearMessage;
+    public const int MsgTypePromptSystem = MsgTypeSystemInfo;
+    public const int MsgTypeRevokePlaceholder = MsgTypeRevoke;
+    public const int MsgTypeEditPlaceholder = MsgTypeEdit;
+    public const int MsgTypeReadReceiptControl = MsgTypeRead;
+    /// <summary>
+    /// 通话信令（MobileMessageType.VideoCall）；no preview. The code shows no number for it, so it
+    /// takes one free of the known types.
+    /// </summary>
+    public const int MsgTypeVoipControl = (int)MobileMessageType.VideoCall;
+
+    // --- 聊天记录 msgType（ChatMsgType*，与 MsgType* 同值；位置 = 8 见 MessageContentKind）---
+    public const int ChatMsgTypeText = MsgTypeText;
+    public const int ChatMsgTypeImage = MsgTypeImage;
+    public const int ChatMsgTypeVoice = MsgTypeVoice;
+    public const int ChatMsgTypeFile = MsgTypeFile;
+    public const int ChatMsgTypeVideo = MsgTypeShortVideo;
+    public const int ChatMsgTypeContact = MsgTypeContact;
+    public const int ChatMsgTypeLocation = MsgTypeLocation;
+    public const int ChatMsgTypeVoip = MsgTypeVoipRecord;
+    public const int ChatMsgTypeRichText = MsgTypeRichText;
+    public const int ChatMsgTypeLottie = MsgTypeLottie;
+    public const int ChatMsgTypeSend = MsgTypeSend;
+    public const int ChatMsgTypeRedEnvelope = MsgTypeRedEnvelope;
+    public const int ChatMsgTypeGroupVoip = MsgTypeGroupVoipRecord;
+    /// <summary>已读回执（ty 94）。</summary>
+    public const int ChatMsgTypeReadReceipt = MsgTypeRead;
+
+    /// <summary>群聊会话的 chatType（与 ChatTypeGroupInt 同值）。</summary>
+    public const int NormalChatTypeRoom = ChatTypeGroupInt;
+
+    /// <summary>历史消息行的 chatType（列 6）。</summary>
+    public enum HistoryChatType
+    {
+        Friend = ChatTypeFriendInt,
+        Guest = ChatTypeGuestInt,
+        Group = ChatTypeGroupInt,
+    }
+
+    /// <summary>历史消息行的 msgType（列 7）中按类型处理的几种。</summary>
+    public enum ChatMessageType
+    {
+        Text = MsgTypeText,
+        SystemTips = MsgTypeSystemInfo,
+        AutoClear = MsgTypeAutoClearMessage,
+        /// <summary>多端同步：清零未读（MobileMessageType.UnreadCount）。</summary>
+        ClearUnread = (int)MobileMessageType.UnreadCount,
+        /// <summary>
+        /// 阅后即焚：stored as sent, never decrypted. The code shows no number for it, so it takes
+        /// one free of the known types.
+        /// </summary>
+        BurnAfterRead = 15,
+    }
     public const int AlarmTypeAddFriendRequest = 1;
     public const string AddFriendRequestAlarmDataId = "__add_friend_request__";
     public const int AlarmTypeFriendChat = 4;

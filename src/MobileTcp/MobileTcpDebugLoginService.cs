@@ -417,8 +417,8 @@ namespace PigeonChat.MobileTcp
         private static LoginInfo CreateLoginInfo()
         {
             return new LoginInfo(
-                uid: MobileTcpDebugLoginSettings.LoginUserId,
-                token: MobileTcpDebugLoginSettings.LoginToken,
+                loginUserId: MobileTcpDebugLoginSettings.LoginUserId,
+                loginToken: MobileTcpDebugLoginSettings.LoginToken,
                 extra: MobileTcpDebugLoginSettings.Extra)
             {
                 LoginDeviceName = MobileTcpDebugLoginSettings.LoginDeviceName,

@@ -60,3 +60,10 @@ public enum MessageContentKind
     /// <summary>位置消息（ChatMsgType=8，对齐 LocationMetaData / LocationMessageRecord）。</summary>
     Location = 8,
 }
+
+/// <summary>会话提醒（alarm）类型中的发送目标：好友 4，群 9（与 MobileTcpConst.AlarmType* 同值）。</summary>
+public enum NoticeReceiverType
+{
+    User = 4,
+    Group = 9,
+}

@@ -41,7 +41,7 @@ public sealed class SessionLifecycleCoordinator
 
         var detail = e.Detail ?? string.Empty;
         string message;
-        if (e.Reason == MobileTcpSessionEndReason.Kicked)
+        if (e.Reason == MobileTcpSessionEndReason.Kickout)
         {
             message = L10n.S("Main_SessionKicked");
         }
