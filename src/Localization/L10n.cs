@@ -84,7 +84,7 @@ public static class L10n
         return string.Format(Culture, S(key), args);
     }
 
-    /// <summary>One line for an error dialog: the exception type and its message.</summary>
+    /// <summary>The exception type and its message, as the error dialogs show it.</summary>
     public static string FormatException(Exception ex)
     {
         return ex.GetType().Name + ": " + ex.Message;
