@@ -1,3 +1,4 @@
+using System.IO;
 using PigeonChat.LocalDb;
 using PigeonChat.Models;
 using PigeonChat.MobileTcp.Models;

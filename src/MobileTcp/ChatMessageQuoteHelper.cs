@@ -127,7 +127,7 @@ public static class ChatMessageQuoteHelper
         {
             // Widened to long before multiplying, e.g. 60 s gives 60000 ms.
             var durationMs = (long)message.VoiceDurationSec * 1000;
-            return VoiceMeta.Create(message.VoiceFileName!, durationMs).ToJson();
+            return VoiceMeta.Create(message.VoiceFileName!, durationMs, 0).ToJson();
         }
 
         return message.Content ?? string.Empty;

@@ -11,6 +11,9 @@ namespace PigeonChat.MobileTcp
 {
     public static class ImGroupChatService
     {
+        /// <summary>群系统提示（ty 90），如建群提示。</summary>
+        public const int MessageTypeSystemHint = MobileTcpConst.MsgTypeSystemInfo;
+
         private static readonly Dictionary<string, (string PublicKey, string PrivateKey)> GroupKeyCache =
             new Dictionary<string, (string PublicKey, string PrivateKey)>();
 
