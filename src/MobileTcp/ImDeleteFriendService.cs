@@ -140,7 +140,7 @@ public static class ImDeleteFriendService
             LocalDb.ChatMessageRepository.DeleteFriendMessages(ctx.Connection, accountUid, peerUid);
             LocalDb.ConversationRepository.ClearEditDraft(ctx.Connection, accountUid, 4, peerUid);
             LocalDb.ConversationRepository.ClearEditDraft(ctx.Connection, accountUid, 8, peerUid);
-            LocalDb.FriendRepository.RemoveFriend(ctx.Connection, accountUid, peerUid, hasDel: true);
+            LocalDb.FriendRepository.RemoveFriend(ctx.Connection, accountUid, peerUid, keepAsStranger: true);
         }
         catch (Exception ex)
         {

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using PigeonChat.Infrastructure;
 using PigeonChat.LocalDb;
-using PigeonChat.LocalDb.Models;
 using PigeonChat.MobileTcp.Models;
 using PigeonChat.Services;
 
