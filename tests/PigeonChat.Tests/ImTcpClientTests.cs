@@ -1,10 +1,7 @@
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using PigeonChat.MobileTcp;
-using PigeonChat.MobileTcp.Models;
 using Xunit;
 
 namespace PigeonChat.Tests;
@@ -16,8 +13,6 @@ namespace PigeonChat.Tests;
 [Collection("LocalServers")]
 public class ImTcpClientTests
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
-
     // Plain TCP: the played server has no certificate the client would trust.
     private static ImTcpClient NewClient() => new(new MobileTcpOptions { UseSsl = false });
 
@@ -188,62 +183,5 @@ public class ImTcpClientTests
         await Assert.ThrowsAsync<SocketException>(() => client.ConnectAsync());
         Assert.IsType<SocketException>(failures.Take());
         Assert.False(client.IsConnected);
-    }
-
-    /// <summary>Collects event arguments from other threads; Take waits up to 5 s.</summary>
-    private sealed class BlockingQueue<T>
-    {
-        private readonly System.Collections.Concurrent.BlockingCollection<T> _items = new();
-        public int Count => _items.Count;
-        public void Add(T item) => _items.Add(item);
-        public T Take() => _items.TryTake(out var item, Wait) ? item : throw new TimeoutException("no event");
-    }
-
-    private sealed class FakeChatServer : IDisposable
-    {
-        private readonly TcpListener _listener = new(IPAddress.Parse(MobileTcpConst.ImServerHost), MobileTcpConst.ImServerPort);
-        private readonly MobileTcpFrameCodec _codec = new();
-        private readonly List<byte> _pending = new();
-        private TcpClient? _connection;
-
-        public FakeChatServer() => _listener.Start();
-
-        public async Task AcceptAsync()
-        {
-            _connection?.Dispose();
-            _pending.Clear();
-            _connection = await _listener.AcceptTcpClientAsync().WaitAsync(Wait);
-        }
-
-        public async Task<Protocal> ReadAsync()
-        {
-            var buffer = new byte[4096];
-            while (true)
-            {
-                if (_codec.TryDecode(_pending.ToArray(), out var body, out var consumed))
-                {
-                    _pending.RemoveRange(0, consumed);
-                    return Protocal.FromBytes(body);
-                }
-
-                var read = await _connection!.GetStream().ReadAsync(buffer).AsTask().WaitAsync(Wait);
-                _pending.AddRange(buffer.AsSpan(0, read).ToArray());
-            }
-        }
-
-        /// <summary>True when a whole frame has arrived or is waiting on the socket.</summary>
-        public bool HasFrame() => _pending.Count > 0 || _connection!.Available > 0;
-
-        public Task SendAsync(Protocal protocal) => WriteRawAsync(_codec.Encode(protocal));
-
-        public async Task WriteRawAsync(byte[] bytes) => await _connection!.GetStream().WriteAsync(bytes);
-
-        public void DropConnection() => _connection!.Dispose();
-
-        public void Dispose()
-        {
-            _connection?.Dispose();
-            _listener.Stop();
-        }
     }
 }
