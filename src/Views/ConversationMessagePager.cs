@@ -186,7 +186,7 @@ public sealed class ConversationMessagePager
             return;
 
         message.ExpireTime = ImAutoClearService.ResolveExpireTime(
-            readTimeMs: null,
+            validTime: null,
             SessionId,
             message.DateMs,
             isGroup: !IsSingleChat);
