@@ -1,8 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -11,30 +8,21 @@ using PigeonChat.MobileTcp;
 namespace PigeonChat.Tests;
 
 /// <summary>
-/// Plays the chat server on the address app-config.json names (127.0.0.1:19919) over TLS, as the
-/// login service always connects with TLS: accepts login and keep-alive, acks QoS data and records
-/// every CommonData frame the client sends.
+/// Keeps a <see cref="FakeChatServer"/> (TLS, trusted test certificate) answering on its own:
+/// login succeeds, keep-alives and QoS data are answered, and every CommonData frame the client
+/// sends is recorded. A dropped link is accepted again.
 /// </summary>
 internal sealed class LocalImServer : IDisposable
 {
-    /// <summary>
-    /// A throwaway certificate for 127.0.0.1, trusted through the current user's root store. HOME
-    /// is pointed into the test folder first, so that store is a temporary one.
-    /// </summary>
-    private static readonly X509Certificate2 Certificate = CreateTrustedCertificate();
+    private static readonly X509Certificate2 Certificate = FakeChatServer.CreateTrustedCertificate();
 
-    private readonly TcpListener _listener = new(IPAddress.Parse(MobileTcpConst.ImServerHost), MobileTcpConst.ImServerPort);
-    private readonly MobileTcpFrameCodec _codec = new();
+    private readonly FakeChatServer _server = new(Certificate);
     private readonly SemaphoreSlim _writeLock = new(1, 1);
-    private SslStream? _stream;
+    private volatile bool _stopped;
 
     public ConcurrentQueue<Protocal> Received { get; } = new();
 
-    public LocalImServer()
-    {
-        _listener.Start();
-        _ = AcceptAsync();
-    }
+    public LocalImServer() => _ = ServeAsync();
 
     /// <summary>Sends a frame to the connected client as the server would relay it.</summary>
     public Task PushAsync(Protocal protocal) => WriteAsync(protocal);
@@ -52,47 +40,20 @@ internal sealed class LocalImServer : IDisposable
         throw new TimeoutException("the client sent no matching frame");
     }
 
-    private async Task AcceptAsync()
+    private async Task ServeAsync()
     {
-        try
+        while (!_stopped)
         {
-            while (true)
+            try
             {
-                var client = await _listener.AcceptTcpClientAsync();
-                var stream = new SslStream(client.GetStream());
-                await stream.AuthenticateAsServerAsync(Certificate);
-                _stream = stream;
-                _ = ReadAsync(stream);
+                await _server.AcceptAsync();
+                while (!_stopped)
+                    await AnswerAsync(await _server.ReadAsync(TimeSpan.FromMinutes(5)));
             }
-        }
-        catch (ObjectDisposedException)
-        {
-        }
-        catch (SocketException)
-        {
-        }
-    }
-
-    private async Task ReadAsync(SslStream stream)
-    {
-        var pending = new List<byte>();
-        var buffer = new byte[64 * 1024];
-        try
-        {
-            int read;
-            while ((read = await stream.ReadAsync(buffer)) > 0)
+            catch (Exception)
             {
-                pending.AddRange(buffer.AsSpan(0, read).ToArray());
-                while (_codec.TryDecode(pending.ToArray(), out var body, out var consumed))
-                {
-                    pending.RemoveRange(0, consumed);
-                    await AnswerAsync(Protocal.FromBytes(body));
-                }
+                // No client yet, or the link dropped: wait for the next connection.
             }
-        }
-        catch (Exception)
-        {
-            // The client went away.
         }
     }
 
@@ -102,13 +63,13 @@ internal sealed class LocalImServer : IDisposable
         switch (protocal.Type)
         {
             case ProtocalType.Client.Login:
-                return WriteAsync(new Protocal { Type = 50, DataContent = "{\"code\":0,\"currLoginTime\":" + now + "}", Sm = now });
+                return WriteAsync(new Protocal { Type = ProtocalType.Server.LoginResponse, DataContent = "{\"code\":0,\"currLoginTime\":" + now + "}", Sm = now });
             case ProtocalType.Client.KeepAlive:
-                return WriteAsync(new Protocal { Type = 51, Sm = now });
+                return WriteAsync(new Protocal { Type = ProtocalType.Server.KeepAliveResponse, Sm = now });
             case ProtocalType.Client.CommonData:
                 Received.Enqueue(protocal);
                 return protocal.QoS
-                    ? WriteAsync(new Protocal { Type = 4, From = "0", To = protocal.From, DataContent = protocal.FingerPrint, FingerPrint = protocal.FingerPrint, Sm = now })
+                    ? WriteAsync(new Protocal { Type = ProtocalType.Client.Received, From = "0", To = protocal.From, DataContent = protocal.FingerPrint, FingerPrint = protocal.FingerPrint, Sm = now })
                     : Task.CompletedTask;
             default:
                 return Task.CompletedTask;
@@ -117,11 +78,10 @@ internal sealed class LocalImServer : IDisposable
 
     private async Task WriteAsync(Protocal protocal)
     {
-        var stream = _stream ?? throw new InvalidOperationException("no client connected");
         await _writeLock.WaitAsync();
         try
         {
-            await stream.WriteAsync(_codec.Encode(protocal));
+            await _server.SendAsync(protocal);
         }
         finally
         {
@@ -131,28 +91,8 @@ internal sealed class LocalImServer : IDisposable
 
     public void Dispose()
     {
-        _listener.Stop();
-        _stream?.Dispose();
-    }
-
-    private static X509Certificate2 CreateTrustedCertificate()
-    {
-        var home = Path.Combine(TestEnvironment.Root, "home");
-        Directory.CreateDirectory(home);
-        Environment.SetEnvironmentVariable("HOME", home);
-
-        using var key = RSA.Create(2048);
-        var request = new CertificateRequest("CN=" + MobileTcpConst.ImServerHost, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        var names = new SubjectAlternativeNameBuilder();
-        names.AddIpAddress(IPAddress.Parse(MobileTcpConst.ImServerHost));
-        request.CertificateExtensions.Add(names.Build());
-        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-
-        using var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-        root.Open(OpenFlags.ReadWrite);
-        root.Add(X509CertificateLoader.LoadCertificate(created.RawData));
-        return X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null);
+        _stopped = true;
+        _server.Dispose();
     }
 }
 
