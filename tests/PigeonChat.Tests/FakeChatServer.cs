@@ -98,11 +98,17 @@ internal sealed class FakeChatServer : IDisposable
     }
 
     /// <summary>
+    /// The one certificate every TLS test uses: .NET reads the CurrentUser root store once per
+    /// process, so a certificate added after the first handshake would not be trusted.
+    /// </summary>
+    public static X509Certificate2 TrustedCertificate { get; } = CreateTrustedCertificate();
+
+    /// <summary>
     /// A self-signed certificate for the server address, trusted for this process through the
     /// CurrentUser root store (on Linux a folder under HOME, which TestEnvironment points at a
     /// temporary folder).
     /// </summary>
-    public static X509Certificate2 CreateTrustedCertificate()
+    private static X509Certificate2 CreateTrustedCertificate()
     {
         using var key = RSA.Create(2048);
         var request = new CertificateRequest("CN=" + MobileTcpConst.ImServerHost, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json.Nodes;
 using PigeonChat.MobileTcp;
@@ -14,9 +13,7 @@ namespace PigeonChat.Tests;
 /// </summary>
 internal sealed class LocalImServer : IDisposable
 {
-    private static readonly X509Certificate2 Certificate = FakeChatServer.CreateTrustedCertificate();
-
-    private readonly FakeChatServer _server = new(Certificate);
+    private readonly FakeChatServer _server = new(FakeChatServer.TrustedCertificate);
     private readonly SemaphoreSlim _writeLock = new(1, 1);
     private volatile bool _stopped;
 

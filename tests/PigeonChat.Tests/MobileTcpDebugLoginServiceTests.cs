@@ -16,7 +16,7 @@ public class MobileTcpDebugLoginServiceTests
     [Fact]
     public async Task StartAsync_LogsIn_KeepsAlive_ResendsQosUntilReceived_DeliversMessages_AndEndsOnKickout()
     {
-        using var certificate = FakeChatServer.CreateTrustedCertificate();
+        var certificate = FakeChatServer.TrustedCertificate;
         using var server = new FakeChatServer(certificate) { AnswerKeepAlives = true };
         const string uid = "1001";
         MobileTcpDebugLoginSettings.ApplyAuthenticatedSession("tok-1001", new JsonObject { ["user_uid"] = uid, ["public_key"] = "pk-1001" });
