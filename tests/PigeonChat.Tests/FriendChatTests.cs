@@ -135,6 +135,29 @@ public sealed class FriendChatTests : IDisposable
         }
     }
 
+    [Fact]
+    public void ParseIncoming_ReadsOwnCopiesFromS_AndLeavesOtherFramesToTheOtherParsers()
+    {
+        Protocal Frame(MsgBody4Friend body, int typeu = UserProtocalsType.Mt03OfChattingMessage) =>
+            new() { Type = 2, Typeu = typeu, FingerPrint = Protocal.GenFingerPrint(), DataContent = body.ToJson() };
+
+        // A copy of our own message from another device: "m" is for the friend, "s" for us.
+        var own = MsgBody4Friend.CreateText(_uid, _friend, RsaEncryptionHelper.EncryptMessage("sent elsewhere", FriendKeys.Public)!);
+        own.SyncMessage = RsaEncryptionHelper.EncryptMessage("sent elsewhere", SelfKeys.Public);
+        var parsedOwn = ImFriendChatService.ParseIncoming(Frame(own))!;
+        Assert.Equal(("sent elsewhere", true, _friend), (parsedOwn.PlainText, parsedOwn.IsSelfMultiDeviceSync, parsedOwn.ToUserId));
+
+        // Typing carries no text worth reading and still arrives.
+        Assert.Equal(MobileTcpConst.MsgTypeTyping,
+            ImFriendChatService.ParseIncoming(Frame(MsgBody4Friend.CreatePayload(_friend, _uid, "", MobileTcpConst.MsgTypeTyping)))!.MessageType);
+
+        var text = MsgBody4Friend.CreateText(_friend, _uid, "plain");
+        Assert.Null(ImFriendChatService.ParseIncoming(Frame(text, UserProtocalsType.Mt43OfTempChatMsgServerToB)));
+        Assert.Null(ImFriendChatService.ParseIncoming(Frame(MsgBody4Friend.CreatePayload(_friend, _uid, "gift", MobileTcpConst.MsgTypeGiftSend))));
+        text.ChatType = MobileTcpConst.ChatTypeGroupInt;
+        Assert.Null(ImFriendChatService.ParseIncoming(Frame(text)));
+    }
+
     /// <summary>Connects, logs in and waits until the post-login sync has stored the history row.</summary>
     private async Task LogInAsync()
     {
