@@ -158,18 +158,16 @@ public sealed class FriendChatTests : IDisposable
         Assert.Null(ImFriendChatService.ParseIncoming(Frame(text)));
     }
 
-    /// <summary>Connects, logs in and waits until the post-login sync has stored the history row.</summary>
+    /// <summary>Connects, logs in and waits until the post-login sync has finished.</summary>
     private async Task LogInAsync()
     {
         MobileTcpDebugLoginService.Instance.ResetForAuthenticatedSession();
         await MobileTcpDebugLoginService.Instance.StartAsync();
-        for (var i = 0; i < 200; i++)
+        // A new account runs the first bootstrap, whose last step marks the checkpoint completed.
+        for (var i = 0; i < 400; i++)
         {
-            if (MobileTcpDebugLoginService.Instance.IsLoggedIn && _api.Requests.Any(r => r.Body.Contains("rowcount")))
-            {
-                await Task.Delay(200);
+            if (MobileTcpDebugLoginService.Instance.IsLoggedIn && LoginInitCheckpoint.HasCompletedInit(_uid))
                 return;
-            }
 
             await Task.Delay(25);
         }
