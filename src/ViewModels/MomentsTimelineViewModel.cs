@@ -653,7 +653,7 @@ public sealed partial class MomentsTimelineViewModel : ObservableObject
                 StatusText = result.Message ?? L10n.S("Moments_PublishFailed");
                 if (_owner != null)
                 {
-                    _ = new AlertWindow(AlertWindow.IconType.Error) { Owner = _owner }
+                    new AlertWindow(0) { Owner = _owner }
                         .ShowDialog(StatusText, L10n.S("Moments_Title"));
                 }
 
@@ -685,7 +685,7 @@ public sealed partial class MomentsTimelineViewModel : ObservableObject
             MobileTcpDebugLoginService.LogStatic("moments publish error: " + ex);
             if (_owner != null)
             {
-                _ = new AlertWindow(AlertWindow.IconType.Error) { Owner = _owner }
+                new AlertWindow(0) { Owner = _owner }
                     .ShowDialog(StatusText, L10n.S("Moments_Title"));
             }
         }

@@ -345,10 +345,9 @@ public partial class MomentsPublishWindow : BaseWindow
             rows,
             null,
             title: L10n.S("Moments_RemindWho"),
-            emptyText: L10n.S("Moments_NoFriends"),
-            confirmHint: L10n.S("Moments_PickRemindHint"),
-            requireAtLeastOne: false,
-            allowSelectAll: true)
+            emptyHint: L10n.S("Moments_NoFriends"),
+            confirmEmptyMessage: L10n.S("Moments_PickRemindHint"),
+            allowEmptySelection: true)
         {
             Owner = this
         };
@@ -389,10 +388,9 @@ public partial class MomentsPublishWindow : BaseWindow
             rows,
             null,
             title: title,
-            emptyText: L10n.S("Moments_NoFriends"),
-            confirmHint: L10n.S("Moments_PickAtLeastOne"),
-            requireAtLeastOne: false,
-            allowSelectAll: false)
+            emptyHint: L10n.S("Moments_NoFriends"),
+            confirmEmptyMessage: L10n.S("Moments_PickAtLeastOne"),
+            allowEmptySelection: true)
         {
             Owner = this
         };
