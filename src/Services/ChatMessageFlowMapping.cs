@@ -62,9 +62,8 @@ public static class ChatMessagePageApplier
 
         if (applyBubbleGrouping)
         {
-            // Friend chats group bubbles with followTextMessages false, while group chats pass
-            // true.
-            ChatBubbleLayoutHelper.ApplyGrouping(pager.Messages, followTextMessages: false);
+            // Friend chats group bubbles with isGroupChat false, while group chats pass true.
+            ChatBubbleLayoutHelper.ApplyGrouping(pager.Messages, isGroupChat: false);
             pager.MarkBubbleGroupingApplied(pager.Messages.Count);
         }
     }
@@ -98,7 +97,7 @@ public static class ChatMessagePageApplier
 
         if (applyBubbleGrouping)
         {
-            ChatBubbleLayoutHelper.ApplyGrouping(pager.Messages, followTextMessages: true);
+            ChatBubbleLayoutHelper.ApplyGrouping(pager.Messages, isGroupChat: true);
             pager.MarkBubbleGroupingApplied(pager.Messages.Count);
         }
     }

@@ -5,6 +5,11 @@ using PigeonChat.Services;
 
 namespace PigeonChat.ViewModels;
 
+/// <summary>Leaves edit or voice-recording mode, as the composer names its argument.</summary>
+public delegate void ExitComposerModeCallback(bool restoreTextMode);
+
+public delegate void FinishVoiceRecordingCallback(bool showCancelHint);
+
 /// <summary>
 /// An image queued in the composer before it is sent, with a preview to display.
 /// </summary>
@@ -43,7 +48,7 @@ public sealed class ChatComposerCallbacks
     public System.Func<string> GetSenderDisplayName { get; init; } = default!;
     public System.Func<string> GetAccountUid { get; init; } = default!;
     public System.Func<IList<Message>> GetActiveUiMessages { get; init; } = default!;
-    public System.Action<bool> ExitEditMode { get; init; } = default!;
+    public ExitComposerModeCallback ExitEditMode { get; init; } = default!;
     public System.Action<ChatEditApplyArgs> OnEditApplied { get; init; } = default!;
     public System.Action<ChatEditRestoreArgs> OnEditSendFailed { get; init; } = default!;
     public System.Func<bool> ValidateChatTarget { get; init; } = default!;
@@ -54,8 +59,8 @@ public sealed class ChatComposerCallbacks
     public System.Func<PendingComposeImage, System.Threading.Tasks.Task> SendPendingComposeItemAsync { get; init; } =
         _ => System.Threading.Tasks.Task.CompletedTask;
     public System.Action StartVoiceRecording { get; init; } = default!;
-    public System.Action<bool> ExitVoiceRecordingMode { get; init; } = default!;
-    public System.Action<bool> FinishVoiceRecording { get; init; } = default!;
+    public ExitComposerModeCallback ExitVoiceRecordingMode { get; init; } = default!;
+    public FinishVoiceRecordingCallback FinishVoiceRecording { get; init; } = default!;
     public System.Action FocusComposeInput { get; init; } = default!;
     public System.Action OnComposeDraftSourcesChanged { get; init; } = default!;
     /// <summary>
