@@ -561,7 +561,7 @@ public static class ImImageService
         }
     }
 
-    private static async Task UploadWithPresignedUrlAsync(
+    internal static async Task UploadWithPresignedUrlAsync(
         string presignedUrl,
         string localFilePath,
         string contentType,
@@ -647,7 +647,7 @@ public static class ImImageService
         };
     }
 
-    private static async Task UploadWithLegacyHttpAsync(string localFilePath, string pathSegment, CancellationToken cancellationToken)
+    internal static async Task UploadWithLegacyHttpAsync(string localFilePath, string pathSegment, CancellationToken cancellationToken)
     {
         var userId = MobileTcpDebugLoginSettings.LoginUserId;
         var token = MobileTcpDebugLoginSettings.LoginToken;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -63,7 +62,7 @@ public static class ImMomentsMediaService
             var md5 = LocalMediaCrypto.ComputeMd5Hex(path);
             var ext = NormalizeExtension(Path.GetExtension(path), ".jpg");
             var objectKey = $"{ImMomentsConst.S3PrefixPicture}/{uid}/{md5}{ext}";
-            await UploadImageObjectAsync(uid, path, objectKey, GuessContentType(ext), cancellationToken);
+            await UploadImageObjectAsync(path, objectKey, GuessContentType(ext), cancellationToken);
 
             var (width, height) = TryGetImageSize(path);
             result.Add(new MomentsPublishMediaItem
@@ -212,7 +211,6 @@ public static class ImMomentsMediaService
     }
 
     private static async Task UploadImageObjectAsync(
-        string uid,
         string localPath,
         string objectKey,
         string contentType,
@@ -226,30 +224,7 @@ public static class ImMomentsMediaService
 
         // Without S3 the picture goes to the file server's image uploader, as chat images do,
         // with the object key as its file name.
-        var token = MobileTcpDebugLoginSettings.LoginToken;
-        if (string.IsNullOrWhiteSpace(uid) || string.IsNullOrWhiteSpace(token))
-        {
-            throw new InvalidOperationException(L10n.S("TcpErr_NotLoggedInUploadImage"));
-        }
-
-        await using var fileStream = LocalMediaCrypto.OpenRead(localPath);
-        using var form = new MultipartFormDataContent();
-        var fileContent = new StreamContent(fileStream);
-        fileContent.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
-        form.Add(fileContent, "image1", Path.GetFileName(objectKey));
-        form.Add(new StringContent(uid), "user_uid");
-        form.Add(new StringContent(objectKey), "file_name");
-
-        using var request = new HttpRequestMessage(HttpMethod.Post, MobileTcpConst.MessageImageUploadControllerUrlRoot);
-        request.Headers.TryAddWithoutValidation("Authorization", token);
-        request.Content = form;
-        using var response = await HttpClient.SendAsync(request, cancellationToken);
-        if (!response.IsSuccessStatusCode)
-        {
-            var body = await response.Content.ReadAsStringAsync(cancellationToken);
-            throw new InvalidOperationException(L10n.F("TcpErr_ImageHttpUploadFailed", (int)response.StatusCode, body));
-        }
-
+        await ImImageService.UploadWithLegacyHttpAsync(localPath, objectKey, cancellationToken);
         MobileTcpDebugLoginService.LogStatic($"moments image uploaded via MsgImageUploader key={objectKey}");
     }
 
@@ -271,24 +246,7 @@ public static class ImMomentsMediaService
             throw new InvalidOperationException(L10n.S("TcpErr_PresignFailed"));
         }
 
-        await using var fileStream = LocalMediaCrypto.OpenRead(localPath);
-        using var content = new StreamContent(fileStream);
-        content.Headers.ContentType = new MediaTypeHeaderValue(contentType);
-        using var request = new HttpRequestMessage(HttpMethod.Put, presignedUrl) { Content = content };
-        // The ACL header goes out only when the presigned URL signed it, or the signature check
-        // fails.
-        if (presignedUrl.Contains("x-amz-acl", StringComparison.OrdinalIgnoreCase))
-        {
-            request.Headers.TryAddWithoutValidation("x-amz-acl", "public-read");
-        }
-
-        using var response = await HttpClient.SendAsync(request, cancellationToken);
-        if (!response.IsSuccessStatusCode)
-        {
-            var body = await response.Content.ReadAsStringAsync(cancellationToken);
-            throw new InvalidOperationException(L10n.F("TcpErr_S3UploadFailed", (int)response.StatusCode, body));
-        }
-
+        await ImImageService.UploadWithPresignedUrlAsync(presignedUrl, localPath, contentType, cancellationToken);
         MobileTcpDebugLoginService.LogStatic($"moments media uploaded to s3 key={objectKey}");
     }
 
