@@ -1,0 +1,371 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+using PigeonChat.LocalDb;
+using PigeonChat.Localization;
+using PigeonChat.MobileTcp;
+using PigeonChat.Models;
+using PigeonChat.UserControls;
+using PigeonChat.Utils;
+using PigeonChat.ViewModels;
+
+namespace PigeonChat.Views;
+
+/// <summary>
+/// The contacts part of the main window: the roster in the list column, the friend and group
+/// profiles, the peer profile card opened from a message, contact cards and calls.
+/// </summary>
+public partial class MainWindow
+{
+    /// <summary>The peer whose profile (pane or popup card) raised the last action.</summary>
+    private string _profilePeerUid = string.Empty;
+    private string _profilePeerName = string.Empty;
+    private string? _profilePeerRemark;
+    private string? _profilePeerNickname;
+
+    partial void InitializeContacts()
+    {
+        ContactProfile.SendMessageRequested += (_, _) => OpenConversation(_profilePeerUid, true);
+        ContactProfile.VoiceCallRequested += (_, _) => StartCall(_profilePeerUid, _profilePeerName, "audio");
+        ContactProfile.VideoCallRequested += (_, _) => StartCall(_profilePeerUid, _profilePeerName, "video");
+        ContactProfile.AddFriendRequested += async (_, _) => await AddFriendAsync(_profilePeerUid);
+        ContactProfile.DeleteFriendRequested += async (_, _) => await DeleteFriendAsync(_profilePeerUid);
+        ContactProfile.EditRemarkRequested += (_, _) => EditRemark(_profilePeerUid);
+        ContactProfile.ClearHistoryRequested += (_, _) => ClearPeerHistory(_profilePeerUid);
+        ContactProfile.MuteRequested += async (_, _) => await ToggleMuteAsync(_profilePeerUid);
+        ContactProfile.BlockRequested += async (_, _) => await ToggleBlockAsync(_profilePeerUid);
+        ContactProfile.MomentsEntryRequested += (_, _) => OpenPeerMoments(_profilePeerUid, _profilePeerName);
+        ContactProfile.AutoDeleteDaysRequested += async (_, days) => await SetAutoDeleteDaysAsync(_profilePeerUid, days);
+        ContactProfile.MoreMenuRequested += (_, _) =>
+        {
+            ContactProfile.RefreshMuteMenuHeader(_profilePeerUid);
+            ContactProfile.RefreshBlockMenuHeader(BlockListHelper.IsBlocked(_profilePeerUid));
+            ContactProfile.RefreshAutoDeleteMenuChecks(_profilePeerUid);
+        };
+        GroupProfile.SendMessageRequested += (_, _) =>
+        {
+            if (ContactList.SelectedItem is Group group)
+                OpenConversation(group.GroupUid, false);
+        };
+
+        PeerProfileCard.ChatRequested += (_, _) => { PeerProfilePopup.IsOpen = false; OpenConversation(PeerProfileCard.BoundUserId, true); };
+        PeerProfileCard.AddFriendRequested += async (_, _) => await AddFriendAsync(PeerProfileCard.BoundUserId);
+        PeerProfileCard.DeleteFriendRequested += async (_, _) => await DeleteFriendAsync(PeerProfileCard.BoundUserId);
+        PeerProfileCard.EditRemarkRequested += (_, _) => EditRemark(PeerProfileCard.BoundUserId);
+        PeerProfileCard.ClearHistoryRequested += (_, _) => ClearPeerHistory(PeerProfileCard.BoundUserId);
+        PeerProfileCard.MuteRequested += async (_, _) => await ToggleMuteAsync(PeerProfileCard.BoundUserId);
+        PeerProfileCard.BlockRequested += async (_, _) => await ToggleBlockAsync(PeerProfileCard.BoundUserId);
+        PeerProfileCard.MomentsEntryRequested += (_, _) => OpenPeerMoments(PeerProfileCard.BoundUserId, PeerProfileCard.BoundDisplayName);
+        PeerProfileCard.AutoDeleteDaysRequested += async (_, days) => await SetAutoDeleteDaysAsync(PeerProfileCard.BoundUserId, days);
+        PeerProfileCard.VoiceCallRequested += (_, _) => StartCall(PeerProfileCard.BoundUserId, PeerProfileCard.BoundDisplayName, "audio");
+        PeerProfileCard.VideoCallRequested += (_, _) => StartCall(PeerProfileCard.BoundUserId, PeerProfileCard.BoundDisplayName, "video");
+
+        _shell.ContactsNavActivated += ReloadRoster;
+        MobileTcpDebugLoginService.Instance.LoginSucceeded += OnRosterChanged;
+        ImFriendRequestService.RequestsChanged += OnRosterChanged;
+        ImCreateGroupService.GroupCreated += OnGroupCreated;
+        _detachOnClose.Add(() =>
+        {
+            MobileTcpDebugLoginService.Instance.LoginSucceeded -= OnRosterChanged;
+            ImFriendRequestService.RequestsChanged -= OnRosterChanged;
+            ImCreateGroupService.GroupCreated -= OnGroupCreated;
+        });
+        Loaded += (_, _) => ReloadRoster();
+    }
+
+    private void OnRosterChanged() => Dispatcher.BeginInvoke(ReloadRoster);
+
+    private void OnGroupCreated(ImGroupInfo group) => OnRosterChanged();
+
+    /// <summary>
+    /// Reads friends and groups from the local store into the shell's lists, sorted by pinyin
+    /// initial, and refreshes the category counts. Does nothing before the database key is set.
+    /// </summary>
+    private void ReloadRoster()
+    {
+        if (!DatabaseKeyManager.IsInitialized)
+            return;
+
+        ImPostLoginSyncResult roster;
+        try
+        {
+            roster = LocalDbService.LoadPostLoginSync(MobileTcpDebugLoginSettings.LoginUserId);
+        }
+        catch (Exception ex)
+        {
+            MobileTcpDebugLoginService.LogStatic("main roster load failed: " + ex.Message);
+            return;
+        }
+
+        _shell.Friends.Clear();
+        _shell.FriendMap.Clear();
+        foreach (var row in roster.Friends
+                     .Where(f => f.IsFriend == 1 && !string.IsNullOrWhiteSpace(f.UserId))
+                     .OrderBy(f => ContactPinyinSortHelper.BuildSortKey(FriendDisplayName(f)), StringComparer.Ordinal))
+        {
+            var name = FriendDisplayName(row);
+            var friend = new Friend
+            {
+                Id = ChatSessionViewModel.ResolveMessageCacheKey(row.UserId),
+                UserUid = row.UserId,
+                Name = name,
+                Sign = row.WhatsUp ?? string.Empty,
+                CategoryLetter = ContactPinyinSortHelper.GetCategory(name)
+            };
+            ImAvatarUiHelper.AssignUserAvatar(friend, row.UserId, row.AvatarFileName ?? string.Empty, name, Dispatcher);
+            if (!string.IsNullOrWhiteSpace(row.AvatarFileName))
+                _shell.FriendAvatarFileNames[row.UserId] = row.AvatarFileName!;
+            _shell.Friends.Add(friend);
+            _shell.FriendMap[friend.Id] = friend;
+        }
+
+        _shell.Groups.Clear();
+        foreach (var row in roster.Groups.Where(g => !string.IsNullOrWhiteSpace(g.GroupId)))
+        {
+            var name = string.IsNullOrWhiteSpace(row.GroupName) ? row.GroupId : row.GroupName!;
+            var group = new Group { GroupUid = row.GroupId, Name = name, Describe = row.Notice ?? string.Empty };
+            ImAvatarUiHelper.AssignGroupAvatar(group, row.GroupId, row.AvatarFileName ?? string.Empty, name, Dispatcher);
+            if (!string.IsNullOrWhiteSpace(row.AvatarFileName))
+                _shell.GroupAvatarFileNames[row.GroupId] = row.AvatarFileName!;
+            _shell.Groups.Add(group);
+        }
+
+        _shell.PendingRequestCount = _shell.GetPendingFriendRequestCount(useImFriendRequests: true);
+        _shell.RefreshContactCategoryCounts();
+    }
+
+    private static string FriendDisplayName(ImRosterFriend row) =>
+        !string.IsNullOrWhiteSpace(row.FriendRemark) ? row.FriendRemark!
+        : !string.IsNullOrWhiteSpace(row.Nickname) ? row.Nickname!
+        : row.UserId;
+
+    /// <summary>New friends opens the request list; groups and friends fill the list below.</summary>
+    private void ContactCategory_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is not ContactCategoryItem category)
+            return;
+
+        if (category.Kind == ContactCategoryKind.NewFriends)
+        {
+            var requests = new FriendRequest(_user.Id, useImFriendRequests: true) { Owner = this };
+            requests.RequestActionCompleted += (_, _) => ReloadRoster();
+            requests.ShowDialog();
+            return;
+        }
+
+        _shell.ExpandedContactCategory = category.Kind;
+        _shell.Contacts.SetExpanded(category.Kind);
+        ContactList.ItemsSource = category.Kind == ContactCategoryKind.Groups
+            ? _shell.Groups
+            : _shell.Friends;
+    }
+
+    private void ContactList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        switch (ContactList.SelectedItem)
+        {
+            case Friend friend:
+                ShowContactProfile(friend.UserUid, friend.Name, friend.Avatar);
+                break;
+            case Group group:
+                ContactProfile.Visibility = Visibility.Collapsed;
+                GroupProfile.Bind(GroupProfileLoader.TryLoadFromImDb(group.GroupUid)
+                                  ?? GroupProfileLoader.Load(group.GroupUid, group.Name, group.Avatar));
+                GroupProfile.Visibility = Visibility.Visible;
+                break;
+        }
+    }
+
+    private void ShowContactProfile(string peerUid, string? displayName, ImageSource? avatar)
+    {
+        var profile = ContactProfileLoader.TryLoadFriendFromImDb(peerUid)
+                      ?? ContactProfileLoader.LoadByPeerUid(peerUid, displayName);
+        profile.Avatar ??= avatar;
+        _profilePeerUid = peerUid;
+        _profilePeerName = profile.DisplayName;
+        _profilePeerRemark = profile.Remark;
+        _profilePeerNickname = profile.Nickname;
+        GroupProfile.Visibility = Visibility.Collapsed;
+        ContactProfile.Bind(profile);
+        ContactProfile.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>A personal contact card in a chat: shows the profile in the contacts pane.</summary>
+    public void OpenProfileFromContactCard(string uid, string? nickname, ImageSource? avatar)
+    {
+        _shell.SetNav(MainNavMode.Contacts);
+        ShowContactProfile(uid, nickname, avatar);
+    }
+
+    /// <summary>A group card in a chat: the join page, then the group's chat if the user entered.</summary>
+    public void OpenJoinGroupFromContactCard(
+        string groupId,
+        string? sharedByUid,
+        string? cardName,
+        string? cardAvatarFileName,
+        ImageSource? cardAvatar)
+    {
+        var join = new JoinGroupWindow(
+            groupId,
+            sharedByUid ?? string.Empty,
+            string.Empty,
+            MobileTcpDebugLoginSettings.LoginUserId,
+            _user.Name ?? string.Empty,
+            cardName,
+            cardAvatarFileName,
+            cardAvatar)
+        { Owner = this };
+        join.ShowDialog();
+        if (join.ShouldEnterChat)
+        {
+            ReloadRoster();
+            OpenConversation(join.ResultGroup?.GroupId ?? groupId, false);
+        }
+    }
+
+    /// <summary>Left click on a sender avatar in a group: the peer's profile card beside it.</summary>
+    public void ShowPeerProfilePopup(Message message, UIElement? placementTarget)
+    {
+        PeerProfileCard.BindFromMessage(message);
+        PeerProfilePopup.PlacementTarget = placementTarget;
+        PeerProfilePopup.IsOpen = true;
+    }
+
+    /// <summary>Right click on a sender avatar: view the profile, or add a stranger as friend.</summary>
+    public void ShowAvatarAtContextMenu(Message message, UIElement placementTarget)
+    {
+        var menu = new ContextMenu { PlacementTarget = placementTarget, Placement = PlacementMode.MousePoint };
+        var view = new MenuItem { Header = L10n.S("Main_ViewFriendProfile") };
+        view.Click += (_, _) => ShowPeerProfilePopup(message, placementTarget);
+        menu.Items.Add(view);
+        if (!PeerRelationHelper.IsFriend(message.SenderId) && !PeerRelationHelper.IsLocalUser(message.SenderId))
+        {
+            var add = new MenuItem { Header = L10n.S("Main_AddAsFriend") };
+            add.Click += async (_, _) => await AddFriendAsync(message.SenderId);
+            menu.Items.Add(add);
+        }
+
+        menu.IsOpen = true;
+    }
+
+    private void CallButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (!_session.ActiveIsSingleChat || string.IsNullOrWhiteSpace(_session.ActiveDataId))
+            return;
+
+        var peerUid = _session.ActiveDataId!;
+        StartCall(peerUid, ChatTitleText.Text, sender == VoiceCallButton ? "audio" : "video");
+    }
+
+    /// <summary>Calls are only between friends, as on the phone.</summary>
+    private void StartCall(string peerUid, string displayName, string mediaType)
+    {
+        PeerProfilePopup.IsOpen = false;
+        if (!PeerRelationHelper.IsFriend(peerUid))
+        {
+            new AlertWindow(0) { Owner = this }.ShowDialog(L10n.S("Main_GuestVoipBlocked"));
+            return;
+        }
+
+        new TrtcCallWindow(
+            MobileTcpDebugLoginSettings.LoginUserId,
+            peerUid,
+            displayName,
+            mediaType,
+            ImChatMuteService.IsMuted(peerUid) ? 1 : 0,
+            _user.Name)
+        { Owner = this }.Show();
+    }
+
+    private async Task AddFriendAsync(string peerUid)
+    {
+        PeerProfilePopup.IsOpen = false;
+        if (string.IsNullOrWhiteSpace(peerUid))
+            return;
+
+        if (!await ImFriendRequestService.SendRequestAsync(peerUid))
+            AlertWindow.ShowLocalized("FindFriend_NetworkRetry");
+    }
+
+    private async Task DeleteFriendAsync(string peerUid)
+    {
+        PeerProfilePopup.IsOpen = false;
+        if (string.IsNullOrWhiteSpace(peerUid) || !await ImDeleteFriendService.DeleteAsync(peerUid))
+            return;
+
+        ContactProfile.Visibility = Visibility.Collapsed;
+        ReloadRoster();
+        RefreshMessageConversationList(_session.ActiveDataId ?? string.Empty);
+    }
+
+    private void EditRemark(string peerUid)
+    {
+        PeerProfilePopup.IsOpen = false;
+        var remark = peerUid == _profilePeerUid ? _profilePeerRemark : PeerProfileCard.BoundRemark;
+        var nickname = peerUid == _profilePeerUid ? _profilePeerNickname : PeerProfileCard.BoundNickname;
+        var edit = new FriendRemarkEditWindow(peerUid, remark, nickname) { Owner = this };
+        if (edit.ShowDialog() != true)
+            return;
+
+        ReloadRoster();
+        if (ContactProfile.Visibility == Visibility.Visible && peerUid == _profilePeerUid)
+            ShowContactProfile(peerUid, edit.SavedDisplayName, ContactProfile.BoundProfile?.Avatar);
+        RefreshMessageConversationList(_session.ActiveDataId ?? string.Empty);
+    }
+
+    /// <summary>Clears the chat for this device only, or for both sides.</summary>
+    private async void ClearPeerHistory(string peerUid)
+    {
+        PeerProfilePopup.IsOpen = false;
+        var dialog = new DeleteMessageOptionsDialog(false, true, L10n.S("Profile_ClearHistory")) { Owner = this };
+        dialog.ShowDialog();
+        if (dialog.Choice == DeleteMessageChoice.DeleteForEveryone)
+        {
+            var (ok, error) = await ImClearChatHistoryService.ClearForBothAsync(peerUid);
+            if (!ok)
+            {
+                new AlertWindow(0) { Owner = this }.ShowDialog(error ?? L10n.S("Profile_ClearHistory"));
+                return;
+            }
+        }
+        else if (dialog.Choice == DeleteMessageChoice.DeleteForMe)
+        {
+            ImClearChatHistoryService.ClearLocal(peerUid);
+        }
+        else
+        {
+            return;
+        }
+
+        _session.RemoveSessionCache(ChatSessionViewModel.ResolveMessageCacheKey(peerUid));
+        RefreshMessageConversationList(_session.ActiveDataId ?? string.Empty);
+    }
+
+    private async Task ToggleMuteAsync(string peerUid)
+    {
+        await ImChatMuteService.ToggleAsync(peerUid, isGroup: false);
+        ContactProfile.RefreshMuteMenuHeader(peerUid);
+        RefreshMessageConversationList(_session.ActiveDataId ?? string.Empty);
+    }
+
+    private async Task ToggleBlockAsync(string peerUid)
+    {
+        var blocked = !BlockListHelper.IsBlocked(peerUid);
+        if (await ImBlockUserService.SetBlockedAsync(peerUid, blocked) && peerUid == _profilePeerUid)
+            ShowContactProfile(peerUid, _profilePeerName, ContactProfile.BoundProfile?.Avatar);
+    }
+
+    private async Task SetAutoDeleteDaysAsync(string peerUid, int days)
+    {
+        await ImAutoClearService.SetFriendAutoClearDaysAsync(peerUid, days);
+        ContactProfile.RefreshAutoDeleteMenuChecks(peerUid);
+    }
+
+    private void OpenPeerMoments(string peerUid, string displayName)
+    {
+        PeerProfilePopup.IsOpen = false;
+        _shell.FriendAvatarFileNames.TryGetValue(peerUid, out var avatarFileName);
+        new MomentsUserProfileWindow(peerUid, displayName, avatarFileName) { Owner = this }.Show();
+    }
+}
