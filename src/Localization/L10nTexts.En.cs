@@ -48,6 +48,8 @@ internal static partial class L10nTexts
         ["Bubble_TapVideo"] = "Click to play the video",
         ["Bubble_TapVoice"] = "Click to play",
         ["Bubble_ViewProfile"] = "View profile",
+        ["Chat_Typing"] = "The other side is typing…",
+        ["Chat_TypingNamed"] = "{0} is typing…",
         ["ChatInfo_Add"] = "Add",
         ["ChatInfo_DismissGroup"] = "Disband group",
         ["ChatInfo_GroupMemberCountFormat"] = "{0} members",

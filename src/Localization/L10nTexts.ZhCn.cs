@@ -48,6 +48,8 @@ internal static partial class L10nTexts
         ["Bubble_TapVideo"] = "点击播放视频",
         ["Bubble_TapVoice"] = "点击播放",
         ["Bubble_ViewProfile"] = "查看资料",
+        ["Chat_Typing"] = "对方正在输入…",
+        ["Chat_TypingNamed"] = "{0} 正在输入…",
         ["ChatInfo_Add"] = "添加",
         ["ChatInfo_DismissGroup"] = "解散群聊",
         ["ChatInfo_GroupMemberCountFormat"] = "{0} 名成员",
