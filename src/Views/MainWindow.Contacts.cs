@@ -72,6 +72,7 @@ public partial class MainWindow
             ImCreateGroupService.GroupCreated -= OnGroupCreated;
         });
         Loaded += (_, _) => ReloadRoster();
+        InitializeChatInfo();
     }
 
     private void OnRosterChanged() => Dispatcher.BeginInvoke(ReloadRoster);
