@@ -5,6 +5,7 @@ using System.Windows.Media;
 using PigeonChat.LocalDb;
 using PigeonChat.Localization;
 using PigeonChat.MobileTcp;
+using PigeonChat.MobileTcp.Models;
 using PigeonChat.Models;
 using PigeonChat.UserControls;
 using PigeonChat.Utils;
