@@ -18,6 +18,9 @@ public static class HistoryMessageBatchProcessor
 {
     public static event Action<string, IReadOnlyList<HistoryClearedSession>>? SessionsClearedDuringBatch;
 
+    /// <summary>Raised on the pool thread with each batch's stats once ProcessAsync has stored it, for the UI refresh.</summary>
+    public static event Action<HistoryMessageBatchStats>? BatchProcessed;
+
     public static HistoryMessageBatchStats Process(
         string accountUid,
         IReadOnlyList<IReadOnlyList<string>> rows)
@@ -901,7 +904,12 @@ public static class HistoryMessageBatchProcessor
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        return Task.Run(() => Process(accountUid, rows), cancellationToken);
+        return Task.Run(() =>
+        {
+            var stats = Process(accountUid, rows);
+            BatchProcessed?.Invoke(stats);
+            return stats;
+        }, cancellationToken);
     }
 
     /// <summary>
