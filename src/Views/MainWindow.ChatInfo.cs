@@ -138,41 +138,8 @@ public partial class MainWindow
         : !string.IsNullOrWhiteSpace(member.Nickname) ? member.Nickname!
         : member.UserId;
 
-    private void ClearOpenChatHistory()
-    {
-        if (!ChatInfoIsGroup)
-        {
-            ClearPeerHistory(ChatInfoSessionId);
-            return;
-        }
-
-        ClearGroupHistory(ChatInfoSessionId);
-    }
-
-    private async void ClearGroupHistory(string groupId)
-    {
-        var dialog = new DeleteMessageOptionsDialog(true, _chatInfoIsOwner, L10n.S("Profile_ClearHistory")) { Owner = this };
-        dialog.ShowDialog();
-        if (dialog.Choice == DeleteMessageChoice.DeleteForEveryone)
-        {
-            var (ok, error) = await ImClearChatHistoryService.ClearGroupForEveryoneAsync(groupId, SelfDisplayName);
-            if (!ok)
-            {
-                new AlertWindow(0) { Owner = this }.ShowDialog(error ?? L10n.S("Profile_ClearHistory"));
-                return;
-            }
-        }
-        else if (dialog.Choice == DeleteMessageChoice.DeleteForMe)
-        {
-            ImClearChatHistoryService.ClearLocalGroup(groupId);
-        }
-        else
-        {
-            return;
-        }
-
-        ReloadAfterClear(groupId, isGroup: true);
-    }
+    private void ClearOpenChatHistory() =>
+        ClearChatHistory(ChatInfoSessionId, ChatInfoIsGroup, canClearForEveryone: !ChatInfoIsGroup || _chatInfoIsOwner);
 
     /// <summary>
     /// The member picker over the friends; preselectedUid (the peer of a one-to-one chat) stays

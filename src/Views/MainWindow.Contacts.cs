@@ -316,15 +316,25 @@ public partial class MainWindow
         RefreshMessageConversationList(_session.ActiveDataId ?? string.Empty);
     }
 
-    /// <summary>Clears the chat for this device only, or for both sides.</summary>
-    private async void ClearPeerHistory(string peerUid)
+    private void ClearPeerHistory(string peerUid)
     {
         PeerProfilePopup.IsOpen = false;
-        var dialog = new DeleteMessageOptionsDialog(false, true, L10n.S("Profile_ClearHistory")) { Owner = this };
+        ClearChatHistory(peerUid, isGroup: false, canClearForEveryone: true);
+    }
+
+    /// <summary>
+    /// Clears a chat on this device only, or for both sides (for everyone in a group, which only
+    /// its owner may); an open chat is read again.
+    /// </summary>
+    private async void ClearChatHistory(string sessionId, bool isGroup, bool canClearForEveryone)
+    {
+        var dialog = new DeleteMessageOptionsDialog(isGroup, canClearForEveryone, L10n.S("Profile_ClearHistory")) { Owner = this };
         dialog.ShowDialog();
         if (dialog.Choice == DeleteMessageChoice.DeleteForEveryone)
         {
-            var (ok, error) = await ImClearChatHistoryService.ClearForBothAsync(peerUid);
+            var (ok, error) = isGroup
+                ? await ImClearChatHistoryService.ClearGroupForEveryoneAsync(sessionId, SelfDisplayName)
+                : await ImClearChatHistoryService.ClearForBothAsync(sessionId);
             if (!ok)
             {
                 new AlertWindow(0) { Owner = this }.ShowDialog(error ?? L10n.S("Profile_ClearHistory"));
@@ -333,15 +343,17 @@ public partial class MainWindow
         }
         else if (dialog.Choice == DeleteMessageChoice.DeleteForMe)
         {
-            ImClearChatHistoryService.ClearLocal(peerUid);
+            if (isGroup)
+                ImClearChatHistoryService.ClearLocalGroup(sessionId);
+            else
+                ImClearChatHistoryService.ClearLocal(sessionId);
         }
         else
         {
             return;
         }
 
-        _session.RemoveSessionCache(ChatSessionViewModel.ResolveMessageCacheKey(peerUid));
-        RefreshMessageConversationList(_session.ActiveDataId ?? string.Empty);
+        ReloadAfterClear(sessionId, isGroup);
     }
 
     private async Task ToggleMuteAsync(string peerUid)
