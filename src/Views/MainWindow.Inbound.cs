@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
 using PigeonChat.LocalDb;
@@ -27,10 +28,24 @@ public partial class MainWindow : IImInboundMessageHost
         var login = MobileTcpDebugLoginService.Instance;
         login.FriendMessageReceived += _inbound.OnFriendMessageReceived;
         login.GroupMessageReceived += _inbound.OnGroupMessageReceived;
+        // Alerts skip the chat the user is looking at; a click on a toast opens its chat here.
+        ImMessagePromptService.IsSessionActivelyViewed = sessionId => Dispatcher.Invoke(() =>
+            IsActive && WindowState != WindowState.Minimized && _shell.IsMessagesNav
+            && PeerSessionIdHelper.Equals(_session.ActiveDataId, sessionId));
+        MessageToastHost.OpenSessionRequested = sessionId => Dispatcher.BeginInvoke(() =>
+        {
+            if (WindowState == WindowState.Minimized)
+                WindowState = WindowState.Normal;
+            Activate();
+            _shell.SetNav(MainNavMode.Messages);
+            OpenConversation(sessionId, _conversations.GetByDataId(sessionId)?.IsSingleChat ?? true);
+        });
         _detachOnClose.Add(() =>
         {
             login.FriendMessageReceived -= _inbound.OnFriendMessageReceived;
             login.GroupMessageReceived -= _inbound.OnGroupMessageReceived;
+            ImMessagePromptService.IsSessionActivelyViewed = null;
+            MessageToastHost.OpenSessionRequested = null;
         });
     }
 
