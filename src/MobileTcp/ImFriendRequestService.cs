@@ -340,8 +340,7 @@ public static class ImFriendRequestService
         if (!session.IsLoggedIn || session.Client is not { IsConnected: true })
             throw new InvalidOperationException(L10n.S("TcpErr_ImOffline"));
 
-        // Blank nicknames fall back to the account uid, and that value is sent and stored with the
-        // status.
+        // Blank nicknames fall back to the account uid for the packet.
         var nick = string.IsNullOrWhiteSpace(localUserNickName)
             ? accountUid
             : localUserNickName.Trim();
@@ -381,7 +380,7 @@ public static class ImFriendRequestService
         if (DatabaseKeyManager.IsInitialized)
         {
             using var db = LocalDbContext.Open(accountUid);
-            FriendRequestRepository.UpdateStatus(db.Connection, accountUid, peerUid, localStatus, nick);
+            FriendRequestRepository.UpdateStatus(db.Connection, accountUid, peerUid, localStatus, null);
             SyncConfirmReminderAlarm(db.Connection, accountUid);
         }
         NotifyChanged();

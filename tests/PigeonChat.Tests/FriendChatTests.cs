@@ -158,22 +158,7 @@ public sealed class FriendChatTests : IDisposable
         Assert.Null(ImFriendChatService.ParseIncoming(Frame(text)));
     }
 
-    /// <summary>Connects, logs in and waits until the post-login sync has finished.</summary>
-    private async Task LogInAsync()
-    {
-        MobileTcpDebugLoginService.Instance.ResetForAuthenticatedSession();
-        await MobileTcpDebugLoginService.Instance.StartAsync();
-        // A new account runs the first bootstrap, whose last step marks the checkpoint completed.
-        for (var i = 0; i < 400; i++)
-        {
-            if (MobileTcpDebugLoginService.Instance.IsLoggedIn && LoginInitCheckpoint.HasCompletedInit(_uid))
-                return;
-
-            await Task.Delay(25);
-        }
-
-        throw new TimeoutException("login or post-login sync did not finish");
-    }
+    private Task LogInAsync() => LocalImServer.LogInAsync(_uid);
 
     private static (string Public, string Private) NewKeys()
     {

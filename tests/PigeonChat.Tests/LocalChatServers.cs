@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
+using PigeonChat.LocalDb;
 using PigeonChat.MobileTcp;
 
 namespace PigeonChat.Tests;
@@ -35,6 +36,23 @@ internal sealed class LocalImServer : IDisposable
         }
 
         throw new TimeoutException("the client sent no matching frame");
+    }
+
+    /// <summary>Connects, logs in and waits until the post-login sync has finished.</summary>
+    public static async Task LogInAsync(string uid)
+    {
+        MobileTcpDebugLoginService.Instance.ResetForAuthenticatedSession();
+        await MobileTcpDebugLoginService.Instance.StartAsync();
+        // A new account runs the first bootstrap, whose last step marks the checkpoint completed.
+        for (var i = 0; i < 400; i++)
+        {
+            if (MobileTcpDebugLoginService.Instance.IsLoggedIn && LoginInitCheckpoint.HasCompletedInit(uid))
+                return;
+
+            await Task.Delay(25);
+        }
+
+        throw new TimeoutException("login or post-login sync did not finish");
     }
 
     private async Task ServeAsync()
