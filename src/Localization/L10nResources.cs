@@ -107,6 +107,7 @@ namespace PigeonChat.Localization
         public const string ChatInfoSearchChatKey = "L10n.ChatInfoSearchChat";
         public const string ChatInfoDismissGroupKey = "L10n.ChatInfoDismissGroup";
         public const string ChatInfoLeaveGroupKey = "L10n.ChatInfoLeaveGroup";
+        public const string ChatInfoTransferGroupKey = "L10n.ChatInfoTransferGroup";
         public const string ProfileSourceStrangerKey = "L10n.ProfileSourceStranger";
 
         public const string MainPinTopKey = "L10n.MainPinTop";
@@ -308,6 +309,7 @@ namespace PigeonChat.Localization
             Set(app, ChatInfoSearchChatKey, L10n.S("ChatInfo_SearchChat"));
             Set(app, ChatInfoDismissGroupKey, L10n.S("ChatInfo_DismissGroup"));
             Set(app, ChatInfoLeaveGroupKey, L10n.S("ChatInfo_LeaveGroup"));
+            Set(app, ChatInfoTransferGroupKey, L10n.S("ChatInfo_TransferGroup"));
             Set(app, ProfileSourceStrangerKey, L10n.S("Profile_SourceStranger"));
             Set(app, MainPinTopKey, L10n.S("Main_PinTop"));
             Set(app, MainMinimizeKey, L10n.S("Main_Minimize"));

@@ -67,6 +67,7 @@ internal static partial class L10nTexts
         ["ChatInfo_RenameGroup"] = "Group name",
         ["ChatInfo_Search"] = "Search",
         ["ChatInfo_SearchChat"] = "Search chat history",
+        ["ChatInfo_TransferGroup"] = "Transfer ownership",
         ["ChatMessageDelete_Cancel"] = "Cancel",
         ["ChatMessageDelete_ForEveryone"] = "Delete for everyone",
         ["ChatMessageDelete_ForMe"] = "Delete for me",

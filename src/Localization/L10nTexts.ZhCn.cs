@@ -67,6 +67,7 @@ internal static partial class L10nTexts
         ["ChatInfo_RenameGroup"] = "群聊名称",
         ["ChatInfo_Search"] = "搜索",
         ["ChatInfo_SearchChat"] = "查找聊天记录",
+        ["ChatInfo_TransferGroup"] = "转让群主",
         ["ChatMessageDelete_Cancel"] = "取消",
         ["ChatMessageDelete_ForEveryone"] = "为所有人删除",
         ["ChatMessageDelete_ForMe"] = "仅为我删除",

@@ -32,6 +32,16 @@ public partial class AlertWindow : BaseWindow
         if (type == 1)
             CancelButton.Visibility = Visibility.Visible;
     }
+
+    /// <summary>Where the dialog opens; PrepareOwnerOverlay always centres it.</summary>
+    public enum AnchorPosition { Center }
+
+    /// <summary>The buttons shown; each value is the matching type of AlertWindow(int).</summary>
+    public enum DialogButtons { OK = 0 }
+
+    public AlertWindow(AnchorPosition anchor) : this(0) { }
+
+    public AlertWindow(DialogButtons buttons) : this((int)buttons) { }
     private void ApplyLocalizedChrome()
     {
         // Trailing ASCII and full-width colons are trimmed from the title text.

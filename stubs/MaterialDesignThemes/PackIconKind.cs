@@ -3,19 +3,25 @@ namespace MaterialDesignThemes.Wpf;
 
 public enum PackIconKind
 {
+    AlertCircleOutline,
     ArrowLeft,
+    Check,
+    CheckAll,
     ChevronRight,
+    ClockOutline,
     Close,
     DotsHorizontal,
     Download,
     GenderFemale,
     GenderMale,
     MessageTextOutline,
+    Minus,
     PauseCircle,
     PhoneOutline,
     Play,
     PlayCircle,
     PlayCircleOutline,
+    Plus,
     Upload,
     VideoOutline,
 }
