@@ -39,13 +39,13 @@ public partial class MainWindow
             new ChatHistorySearchWindow(ChatInfoSessionId, ChatInfoIsGroup, ChatTitleText.Text) { Owner = this }.ShowDialog();
         InfoSidebar.MuteChanged += async (_, muted) =>
         {
-            await ImChatMuteService.SetMutedAsync(ChatInfoSessionId, muted, ChatInfoIsGroup);
-            RefreshMessageConversationList(ChatInfoSessionId);
+            if (_conversations.GetByDataId(ChatInfoSessionId) is { } item)
+                await _conversations.SetMutedAsync(item, muted);
         };
         InfoSidebar.PinChanged += (_, pinned) =>
         {
-            ImConversationActionService.SetAlwaysTop(OpenAlarmType(), ChatInfoSessionId, pinned);
-            RefreshMessageConversationList(ChatInfoSessionId);
+            if (_conversations.GetByDataId(ChatInfoSessionId) is { } item)
+                _conversations.SetPinned(item, pinned);
         };
         InfoSidebar.GroupMemberClicked += (_, member) => OpenProfileFromContactCard(member.UserId, member.DisplayName, member.Avatar);
         InfoSidebar.InviteGroupMemberRequested += async (_, _) => await InviteMembersAsync();
@@ -86,9 +86,6 @@ public partial class MainWindow
         InfoSidebar.LeaveGroupRequested += (_, _) => AlertWindow.ShowConfirm("ChatInfo_LeaveGroup", async (_, _) =>
             await LeaveOpenGroupAsync(ImGroupLeaveService.LeaveAsync(ChatInfoSessionId, SelfDisplayName)));
     }
-
-    private int OpenAlarmType() =>
-        _session.ActiveAlarmType ?? (ChatInfoIsGroup ? MobileTcpConst.AlarmTypeGroupChat : MobileTcpConst.AlarmTypeFriendChat);
 
     /// <summary>Fills the sidebar for the open chat; a group's members load from the server.</summary>
     private async void BindChatInfo()
