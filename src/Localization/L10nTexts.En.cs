@@ -108,6 +108,8 @@ internal static partial class L10nTexts
         ["Composer_PendingImagesLimit"] = "You can send up to {0} images at a time.",
         ["Composer_SwitchToKeyboard"] = "Switch to keyboard",
         ["Composer_VoiceMessage"] = "Voice message",
+        ["Composer_VoiceRecordFailed"] = "Could not start recording: {0}",
+        ["Composer_VoiceTooShort"] = "The recording is too short to send.",
         ["ContactPick_GroupCardTitle"] = "Choose a group to share",
         ["ContactPick_Title"] = "Choose contact",
         ["ContactPick_UserCardTitle"] = "Choose a contact to share",

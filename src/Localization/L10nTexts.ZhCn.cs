@@ -108,6 +108,8 @@ internal static partial class L10nTexts
         ["Composer_PendingImagesLimit"] = "一次最多发送 {0} 张图片。",
         ["Composer_SwitchToKeyboard"] = "切换到键盘",
         ["Composer_VoiceMessage"] = "语音消息",
+        ["Composer_VoiceRecordFailed"] = "无法开始录音：{0}",
+        ["Composer_VoiceTooShort"] = "录音时间太短，未发送。",
         ["ContactPick_GroupCardTitle"] = "选择要分享的群聊",
         ["ContactPick_Title"] = "选择联系人",
         ["ContactPick_UserCardTitle"] = "选择要分享的联系人",

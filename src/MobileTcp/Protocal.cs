@@ -66,9 +66,9 @@ public sealed class Protocal
             ?? throw new JsonException("mobiletcp frame body is JSON null.");
     }
 
-    /// <summary>新指纹（不带连字符的 GUID，32 个十六进制字符）。</summary>
+    /// <summary>新指纹（带连字符的 GUID，36 个字符，与手机端 UUID 一致：媒体文件名按它切出指纹）。</summary>
     public static string GenFingerPrint()
     {
-        return Guid.NewGuid().ToString("N");
+        return Guid.NewGuid().ToString();
     }
 }

@@ -29,7 +29,7 @@ public static class SocketUtil
         }
         catch (Exception)
         {
-            var alertWindow = new AlertWindow(MessageType.Error);
+            var alertWindow = new AlertWindow(0);
             // Connection failure is fatal: confirming the alert shuts the application down.
             alertWindow.ConfirmationButtonClicked += (_, _) => { Application.Current.Shutdown(); };
             alertWindow.ShowDialog(L10n.S("Error_ChatServerConnection"));
@@ -100,7 +100,7 @@ public static class SocketUtil
             // without reconnecting.
             _stream!.Close();
             _client!.Close();
-            var alertWindow = new AlertWindow(MessageType.Error);
+            var alertWindow = new AlertWindow(0);
             alertWindow.ConfirmationButtonClicked += (_, _) => { Application.Current.Shutdown(); };
             alertWindow.ShowDialog(L10n.S("Error_ChatServerFault"));
         }
