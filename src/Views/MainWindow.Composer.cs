@@ -330,8 +330,7 @@ public partial class MainWindow
             return;
         }
 
-        conversation.ComposeDraft = null;
-        LocalDbService.TrySaveComposeDraft(conversation.AlarmType, conversation.DataId, null);
+        _conversations.SaveDraft(conversation.AlarmType, conversation.DataId, null, null);
     }
 
     /// <summary>
