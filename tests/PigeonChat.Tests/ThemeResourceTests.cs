@@ -22,9 +22,10 @@ public sealed class ThemeResourceTests
         var keys = typeof(ThemeBrushes).GetFields(BindingFlags.Public | BindingFlags.Static)
             .Where(f => f.IsLiteral)
             .Select(f => (string)f.GetRawConstantValue()!)
-            .Concat(Directory.EnumerateFiles(Src, "*.cs", SearchOption.AllDirectories)
+            .Concat(Directory.EnumerateFiles(Src, "*", SearchOption.AllDirectories)
+                .Where(f => f.EndsWith(".cs") || f.EndsWith(".xaml"))
                 .SelectMany(f => Regex.Matches(File.ReadAllText(f),
-                    @"(?:FindBrush|FindResource|ThemeBrushes\.Set)\([^;""]*""((?:WeChat|Moments)\.[^""]+)""")
+                    @"(?:(?:FindBrush|FindResource|ThemeBrushes\.Set)\([^;""]*""|(?:Dynamic|Static)Resource )((?:WeChat|Moments)\.[\w.]+)")
                 .Select(m => m.Groups[1].Value)))
             .ToHashSet();
         Assert.Contains("Moments.TitleOnList", keys);
