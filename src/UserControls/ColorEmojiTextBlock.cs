@@ -50,6 +50,15 @@ public class ColorEmojiTextBlock : ContentControl
         DependencyProperty.Register(nameof(EmojiMaxHeight), typeof(double), typeof(ColorEmojiTextBlock),
             new PropertyMetadata(double.PositiveInfinity, OnMaxHeightChanged));
 
+    /// <summary>
+    /// Whether text past EmojiMaxHeight scrolls inside the block. The block has no scroll of its
+    /// own: overflow is clipped and the wheel goes to the parent ScrollViewer, which is what
+    /// ExpandableChatText asks for by setting this False.
+    /// </summary>
+    public static readonly DependencyProperty EmojiScrollOnOverflowProperty =
+        DependencyProperty.Register(nameof(EmojiScrollOnOverflow), typeof(bool), typeof(ColorEmojiTextBlock),
+            new PropertyMetadata(false));
+
     public static readonly DependencyProperty IsTextSelectionEnabledProperty =
         DependencyProperty.Register(nameof(IsTextSelectionEnabled), typeof(bool), typeof(ColorEmojiTextBlock),
             new PropertyMetadata(false, OnIsTextSelectionEnabledChanged));
@@ -167,6 +176,12 @@ public class ColorEmojiTextBlock : ContentControl
     {
         get => (double)GetValue(EmojiMaxHeightProperty);
         set => SetValue(EmojiMaxHeightProperty, value);
+    }
+
+    public bool EmojiScrollOnOverflow
+    {
+        get => (bool)GetValue(EmojiScrollOnOverflowProperty);
+        set => SetValue(EmojiScrollOnOverflowProperty, value);
     }
 
     public bool IsTextSelectionEnabled
