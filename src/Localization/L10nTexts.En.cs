@@ -213,6 +213,8 @@ internal static partial class L10nTexts
         ["Main_Initializing"] = "Initializing",
         ["Main_InitializingDots"] = "Initializing…",
         ["Main_LeaveOwnerHint"] = "The group owner cannot leave. Transfer ownership or disband the group first.",
+        ["Main_MarkRead"] = "Mark as read",
+        ["Main_MarkUnread"] = "Mark as unread",
         ["Main_Maximize"] = "Maximize",
         ["Main_Me"] = "Me",
         ["Main_Minimize"] = "Minimize",

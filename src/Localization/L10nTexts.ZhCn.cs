@@ -213,6 +213,8 @@ internal static partial class L10nTexts
         ["Main_Initializing"] = "初始化中",
         ["Main_InitializingDots"] = "初始化中…",
         ["Main_LeaveOwnerHint"] = "群主不能退出群聊，请先转让群主或解散群聊。",
+        ["Main_MarkRead"] = "标为已读",
+        ["Main_MarkUnread"] = "标为未读",
         ["Main_Maximize"] = "最大化",
         ["Main_Me"] = "我",
         ["Main_Minimize"] = "最小化",
