@@ -58,10 +58,10 @@ public sealed class ConversationOpenLoadCoordinator
                 var page = await session.LoadLatestFriendPageAsync(dataId, preferReadOnly).ConfigureAwait(true);
                 if (page == null) return;
                 // An empty page from the ReadOnly copy may only be lagging behind the main
-                // database, so the load is retried once with force: false before it is trusted.
+                // database, so the load is retried once with preferReadOnly: false before it is trusted.
                 if (preferReadOnly && page.Items.Count == 0)
                 {
-                    page = await session.LoadLatestFriendPageAsync(dataId, force: false).ConfigureAwait(true);
+                    page = await session.LoadLatestFriendPageAsync(dataId, preferReadOnly: false).ConfigureAwait(true);
                     if (page == null) return;
                 }
 
@@ -99,22 +99,21 @@ public sealed class ConversationOpenLoadCoordinator
                     // Reset comes before the non-append apply so the pager holds only the new
                     // latest page and keeps no old messages.
                     pager.Reset();
-                    ChatMessagePageApplier.ApplyFriendPage(pager, dataId, page, _host.CreateMessageMapContext(), append: false);
+                    ChatMessagePageApplier.ApplyFriendPage(pager, dataId, page, _host.CreateMessageMapContext());
                     session.SetMessages(cacheKey, pager.Messages);
                     if (force)
                     {
                         MobileTcpDebugLoginService.LogStatic($"history reload reset session={dataId} single=True msgsBefore={msgsBefore} msgsAfter={pager.Messages.Count} pageItems={page.Items.Count} pageSize=20 hasMoreOlder={page.HasMoreOlder}.");
                     }
-                    // On force, preserveOlderMessages asks the host to keep older history around
-                    // the rebound list. The completed generation lets the host ignore stale
-                    // completions.
+                    // On force, forceBind makes the host rebind the pager even when it already shows
+                    // it. The completed generation lets the host ignore stale completions.
                     _host.BindConversationList(
                         pager,
                         cacheKey,
                         dataId,
                         conversationIsFriend: true,
                         scrollToEnd: true,
-                        preserveOlderMessages: force,
+                        forceBind: force,
                         completedLoadGeneration: generation);
                 }, DispatcherPriority.Background);
             }
@@ -126,7 +125,7 @@ public sealed class ConversationOpenLoadCoordinator
                 if (page == null) return;
                 if (preferReadOnly && page.Items.Count == 0)
                 {
-                    page = await session.LoadLatestGroupPageAsync(dataId, force: false).ConfigureAwait(true);
+                    page = await session.LoadLatestGroupPageAsync(dataId, preferReadOnly: false).ConfigureAwait(true);
                     if (page == null) return;
                 }
 
@@ -153,7 +152,7 @@ public sealed class ConversationOpenLoadCoordinator
                     }
 
                     pager.Reset();
-                    ChatMessagePageApplier.ApplyGroupPage(pager, dataId, page, _host.CreateMessageMapContext(), append: false);
+                    ChatMessagePageApplier.ApplyGroupPage(pager, dataId, page, _host.CreateMessageMapContext());
                     session.SetMessages(cacheKey, pager.Messages);
                     if (force)
                     {
@@ -165,7 +164,7 @@ public sealed class ConversationOpenLoadCoordinator
                         dataId,
                         conversationIsFriend: false,
                         scrollToEnd: true,
-                        preserveOlderMessages: force,
+                        forceBind: force,
                         completedLoadGeneration: generation);
                 }, DispatcherPriority.Background);
             }
@@ -188,18 +187,19 @@ public sealed class ConversationOpenLoadCoordinator
         ChatSessionViewModel session = _host.Session;
         ChatMessageMapContext mapContext = _host.CreateMessageMapContext();
         // A conversation with a last-message time is expected to have history. An empty
-        // latest-only page then triggers one full query instead of showing an empty chat.
+        // page from the ReadOnly copy then triggers one read of the main database instead of
+        // showing an empty chat.
         bool expectMessages = conversation.DateMs > 0;
         var sw = Stopwatch.StartNew();
 
         var (page, mapped) = await Task.Run(() =>
         {
             ChatMessagePageResult<FriendChatMessageRecord> pg = LocalDbService.LoadFriendMessagesPage(
-                accountUid, peerUid, pageSize: 20, latestOnly: true);
+                accountUid, peerUid, 20, preferReadOnly: true);
             if (expectMessages && pg.Items.Count == 0)
             {
                 pg = LocalDbService.LoadFriendMessagesPage(
-                    accountUid, peerUid, pageSize: 20, latestOnly: false);
+                    accountUid, peerUid, 20, preferReadOnly: false);
             }
             List<Message> msgs = ChatMessagePageApplier.ExtractFriendMessages(pg, peerUid, mapContext);
             return (pg, msgs);
@@ -231,7 +231,7 @@ public sealed class ConversationOpenLoadCoordinator
             // Binding is suspended before the pager changes, so the pane does not react to each
             // message as it is added.
             _host.SuspendConversationPaneBinding(cacheKey);
-            ChatMessagePageApplier.ApplyMappedFriendPage(pager, peerUid, mapped, page, mapContext, append: false);
+            ChatMessagePageApplier.ApplyMappedFriendPage(pager, peerUid, mapped, page, mapContext);
             session.SetMessages(cacheKey, pager.Messages);
             _host.CompleteFriendConversationSwitch(
                 conversation, pager, cacheKey, true, generation);
@@ -259,11 +259,11 @@ public sealed class ConversationOpenLoadCoordinator
         var (page, mapped) = await Task.Run(() =>
         {
             ChatMessagePageResult<GroupChatMessageRecord> pg = LocalDbService.LoadGroupMessagesPage(
-                accountUid, groupId, pageSize: 20, latestOnly: true);
+                accountUid, groupId, 20, preferReadOnly: true);
             if (expectMessages && pg.Items.Count == 0)
             {
                 pg = LocalDbService.LoadGroupMessagesPage(
-                    accountUid, groupId, pageSize: 20, latestOnly: false);
+                    accountUid, groupId, 20, preferReadOnly: false);
             }
             List<Message> msgs = ChatMessagePageApplier.ExtractGroupMessages(pg, groupId, mapContext);
             return (pg, msgs);
@@ -289,7 +289,7 @@ public sealed class ConversationOpenLoadCoordinator
             }
 
             _host.SuspendConversationPaneBinding(cacheKey);
-            ChatMessagePageApplier.ApplyMappedGroupPage(pager, groupId, mapped, page, mapContext, append: false);
+            ChatMessagePageApplier.ApplyMappedGroupPage(pager, groupId, mapped, page, mapContext);
             session.SetMessages(cacheKey, pager.Messages);
             _host.CompleteGroupConversationSwitch(
                 conversation, pager, cacheKey, true, generation);
@@ -324,8 +324,8 @@ public sealed class ConversationOpenLoadCoordinator
                     LocalDbService.LoadFriendMessagesPage(
                         accountUid,
                         conversation.DataId,
-                        pageSize: 20,
-                        latestOnly: false));
+                        20,
+                        preferReadOnly: false));
 
                 await _host.Dispatcher.InvokeAsync(() =>
                 {
@@ -343,15 +343,14 @@ public sealed class ConversationOpenLoadCoordinator
                         return;
                     }
 
-                    // There is no Reset here, unlike the forced reload. preserveOlderMessages
-                    // keeps the history the user has already scrolled in, and scrolling to the end
-                    // is done explicitly afterwards.
+                    // There is no Reset here, unlike the forced reload. forceBind rebinds the pager
+                    // the host already shows, and scrolling to the end is done explicitly
+                    // afterwards.
                     ChatMessagePageApplier.ApplyFriendPage(
                         pager,
                         conversation.DataId,
                         page,
-                        _host.CreateMessageMapContext(),
-                        append: false);
+                        _host.CreateMessageMapContext());
                     session.SetMessages(cacheKey, pager.Messages);
                     _host.BindConversationList(
                         pager,
@@ -359,9 +358,9 @@ public sealed class ConversationOpenLoadCoordinator
                         conversation.DataId,
                         conversationIsFriend: true,
                         scrollToEnd: false,
-                        preserveOlderMessages: true,
+                        forceBind: true,
                         completedLoadGeneration: generation);
-                    _host.ScrollConversationToEnd(preserveViewport: false);
+                    _host.ScrollConversationToEnd(hideUntilSettled: false);
                 }, DispatcherPriority.Background);
             }
             else
@@ -370,8 +369,8 @@ public sealed class ConversationOpenLoadCoordinator
                     LocalDbService.LoadGroupMessagesPage(
                         accountUid,
                         conversation.DataId,
-                        pageSize: 20,
-                        latestOnly: true));
+                        20,
+                        preferReadOnly: true));
 
                 await _host.Dispatcher.InvokeAsync(() =>
                 {
@@ -393,8 +392,7 @@ public sealed class ConversationOpenLoadCoordinator
                         pager,
                         conversation.DataId,
                         page,
-                        _host.CreateMessageMapContext(),
-                        append: false);
+                        _host.CreateMessageMapContext());
                     session.SetMessages(cacheKey, pager.Messages);
                     _host.BindConversationList(
                         pager,
@@ -402,9 +400,9 @@ public sealed class ConversationOpenLoadCoordinator
                         conversation.DataId,
                         conversationIsFriend: false,
                         scrollToEnd: false,
-                        preserveOlderMessages: true,
+                        forceBind: true,
                         completedLoadGeneration: generation);
-                    _host.ScrollConversationToEnd(preserveViewport: false);
+                    _host.ScrollConversationToEnd(hideUntilSettled: false);
                 }, DispatcherPriority.Background);
             }
         }
@@ -431,7 +429,7 @@ public sealed class ConversationOpenLoadCoordinator
             if (page == null) return;
             if (page.Items.Count == 0)
             {
-                page = await session.LoadLatestFriendPageAsync(peerId, force: false).ConfigureAwait(true);
+                page = await session.LoadLatestFriendPageAsync(peerId, preferReadOnly: false).ConfigureAwait(true);
                 if (page == null) return;
             }
 
@@ -449,7 +447,7 @@ public sealed class ConversationOpenLoadCoordinator
                     return;
                 }
 
-                ChatMessagePageApplier.ApplyFriendPage(pager, peerId, page, _host.CreateMessageMapContext(), append: false);
+                ChatMessagePageApplier.ApplyFriendPage(pager, peerId, page, _host.CreateMessageMapContext());
                 session.SetMessages(cacheKey, pager.Messages);
             }, DispatcherPriority.Background);
         }
@@ -470,7 +468,7 @@ public sealed class ConversationOpenLoadCoordinator
             if (page == null) return;
             if (page.Items.Count == 0)
             {
-                page = await session.LoadLatestGroupPageAsync(groupId, force: false).ConfigureAwait(true);
+                page = await session.LoadLatestGroupPageAsync(groupId, preferReadOnly: false).ConfigureAwait(true);
                 if (page == null) return;
             }
 
@@ -486,7 +484,7 @@ public sealed class ConversationOpenLoadCoordinator
                     return;
                 }
 
-                ChatMessagePageApplier.ApplyGroupPage(pager, groupId, page, _host.CreateMessageMapContext(), append: false);
+                ChatMessagePageApplier.ApplyGroupPage(pager, groupId, page, _host.CreateMessageMapContext());
                 session.SetMessages(cacheKey, pager.Messages);
             }, DispatcherPriority.Background);
         }
@@ -543,7 +541,7 @@ public sealed class ConversationOpenLoadCoordinator
                 if (page == null || shouldAbort?.Invoke() == true) return;
                 if (page.Items.Count == 0)
                 {
-                    page = await session.LoadLatestFriendPageAsync(dataId, force: false).ConfigureAwait(false);
+                    page = await session.LoadLatestFriendPageAsync(dataId, preferReadOnly: false).ConfigureAwait(false);
                     if (page == null || shouldAbort?.Invoke() == true) return;
                 }
 
@@ -567,7 +565,7 @@ public sealed class ConversationOpenLoadCoordinator
                         return;
                     }
 
-                    ChatMessagePageApplier.ApplyFriendPage(pager, dataId, page, _host.CreateMessageMapContext(), append: false);
+                    ChatMessagePageApplier.ApplyFriendPage(pager, dataId, page, _host.CreateMessageMapContext());
                     session.SetMessages(cacheKey, pager.Messages);
                     _host.EnsureWarmConversationPane(cacheKey);
                 }, DispatcherPriority.ContextIdle);
@@ -579,7 +577,7 @@ public sealed class ConversationOpenLoadCoordinator
                 if (page == null || shouldAbort?.Invoke() == true) return;
                 if (page.Items.Count == 0)
                 {
-                    page = await session.LoadLatestGroupPageAsync(dataId, force: false).ConfigureAwait(false);
+                    page = await session.LoadLatestGroupPageAsync(dataId, preferReadOnly: false).ConfigureAwait(false);
                     if (page == null || shouldAbort?.Invoke() == true) return;
                 }
 
@@ -601,7 +599,7 @@ public sealed class ConversationOpenLoadCoordinator
                         return;
                     }
 
-                    ChatMessagePageApplier.ApplyGroupPage(pager, dataId, page, _host.CreateMessageMapContext(), append: false);
+                    ChatMessagePageApplier.ApplyGroupPage(pager, dataId, page, _host.CreateMessageMapContext());
                     session.SetMessages(cacheKey, pager.Messages);
                     _host.EnsureWarmConversationPane(cacheKey);
                 }, DispatcherPriority.ContextIdle);

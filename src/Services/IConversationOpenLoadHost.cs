@@ -29,10 +29,10 @@ public interface IConversationOpenLoadHost
         ConversationMessagePager pager,
         int cacheKey,
         string dataId,
-        bool isSingleChat,
+        bool conversationIsFriend,
         bool scrollToEnd,
         bool forceBind,
-        int? bindGeneration);
+        int? completedLoadGeneration);
 
     /// <summary>
     /// cacheKey names the same pane slot used by SuspendConversationPaneBinding and

@@ -358,7 +358,7 @@ public sealed class ChatSessionViewModel : ViewModelBase
 
     public async Task<ChatMessagePageResult<FriendChatMessageRecord>> LoadLatestFriendPageAsync(
         string peerUid,
-        bool preferReadOnly,
+        bool preferReadOnly = true,
         int pageSize = 20)
     {
         var accountUid = MobileTcpDebugLoginSettings.LoginUserId;
@@ -371,7 +371,7 @@ public sealed class ChatSessionViewModel : ViewModelBase
 
     public async Task<ChatMessagePageResult<GroupChatMessageRecord>> LoadLatestGroupPageAsync(
         string groupId,
-        bool preferReadOnly,
+        bool preferReadOnly = true,
         int pageSize = 20)
     {
         var accountUid = MobileTcpDebugLoginSettings.LoginUserId;

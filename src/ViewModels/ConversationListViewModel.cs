@@ -45,8 +45,9 @@ public sealed class ConversationListViewModel : ViewModelBase
     /// 入站消息（实时或历史批次）：该会话行已在列表时原地更新标题、预览、时间、未读与「@我」，再移到按序位置。
     /// A dateMs older than the row's keeps the row's newer preview and time (a history batch may
     /// carry earlier messages than the one shown); the title and the stored unread count still
-    /// apply. isCurrentChat (the chat is open) clears unread and @-me. Returns false when no row of
-    /// this alarm type and id is in the list.
+    /// apply. isAtMe marks a new mention; an earlier one stays until the unread is cleared (for an
+    /// open chat the caller clears it with ClearUnreadInPlace). Returns false when no row of this
+    /// alarm type and id is in the list.
     /// </summary>
     public bool ApplyInboundBump(
         string dataId,
@@ -55,7 +56,6 @@ public sealed class ConversationListViewModel : ViewModelBase
         string previewContent,
         long dateMs,
         int unreadCount,
-        bool isCurrentChat,
         bool isAtMe = false)
     {
         var item = Find(alarmType, dataId);
@@ -65,7 +65,7 @@ public sealed class ConversationListViewModel : ViewModelBase
         }
 
         ApplyLatest(item, title, previewContent, dateMs);
-        item.MsgNum = isCurrentChat ? 0 : Math.Max(0, unreadCount);
+        item.MsgNum = Math.Max(0, unreadCount);
         // 「有人@我」在未读清零前保持：a later message that does not mention me keeps the flag.
         item.IsAtMe = item.MsgNum > 0 && (isAtMe || item.IsAtMe);
         PlaceInOrder(item);
