@@ -292,8 +292,8 @@ public partial class MainWindow : IConversationOpenLoadHost, IHistoryBatchUiHost
 
     /// <summary>
     /// Stores what the composer holds (text and attachments) as the open conversation's draft,
-    /// and shows it in its row. An edit in progress is not a draft. Also the target of the
-    /// composer's OnComposeDraftSourcesChanged.
+    /// and shows it in its row; done when the chat is left and when the window closes. An edit in
+    /// progress is not a draft.
     /// </summary>
     private void SaveOpenConversationDraft()
     {
