@@ -170,13 +170,6 @@ public sealed class ConversationListViewModel : ViewModelBase
         return result;
     }
 
-    /// <summary>Removes a row already deleted from the store (e.g. an incoming delete-conversation notice).</summary>
-    public bool Remove(int alarmType, string dataId)
-    {
-        var item = Find(alarmType, dataId);
-        return item != null && Items.Remove(item);
-    }
-
     /// <summary>
     /// 保存会话输入框草稿（文本 + 图片）并更新该行的草稿预览。A non-empty draft for a conversation not
     /// in the list makes a row in the store, so the list is reloaded to show it.
