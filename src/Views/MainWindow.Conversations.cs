@@ -434,16 +434,16 @@ public partial class MainWindow : IConversationOpenLoadHost, IHistoryBatchUiHost
         ConversationMessagePager pager,
         int cacheKey,
         string dataId,
-        bool isSingleChat,
+        bool conversationIsFriend,
         bool scrollToEnd,
         bool forceBind,
-        int? bindGeneration)
+        int? completedLoadGeneration)
     {
-        if (bindGeneration is int generation && !_session.IsLoadGenerationCurrent(generation))
+        if (completedLoadGeneration is int generation && !_session.IsLoadGenerationCurrent(generation))
             return;
 
         // A conversation no longer shown keeps its pane bound for when it is opened again.
-        if (_session.ActiveIsSingleChat != isSingleChat || !PeerSessionIdHelper.Equals(_session.ActiveDataId, dataId))
+        if (_session.ActiveIsSingleChat != conversationIsFriend || !PeerSessionIdHelper.Equals(_session.ActiveDataId, dataId))
         {
             _panes.ResumeMessageBinding(cacheKey, pager.Messages);
             return;
@@ -453,7 +453,7 @@ public partial class MainWindow : IConversationOpenLoadHost, IHistoryBatchUiHost
         var anchor = ConversationScrollAnchorHelper.Capture(host?.ListBox, host?.ScrollViewer);
         if (forceBind)
             _panes.SuspendMessageBinding(cacheKey);
-        _session.ActivateSession(dataId, isSingleChat, pager, cacheKey);
+        _session.ActivateSession(dataId, conversationIsFriend, pager, cacheKey);
         host = _panes.Activate(cacheKey, pager.Messages);
         if (scrollToEnd)
         {
