@@ -126,6 +126,13 @@ public static class ImFriendChatService
         CancellationToken cancellationToken = default) =>
         SendPayloadAsync(toUserId, faceReplyData.ToJson(), MobileTcpConst.MsgTypeFaceReply, "face_reply", null, null, null, cancellationToken);
 
+    /// <summary>The record of a finished call (ty=9), which the call window hands on.</summary>
+    public static Task<string> SendVoipRecordAsync(
+        string toUserId,
+        VoipRecordMeta voipMeta,
+        CancellationToken cancellationToken = default) =>
+        SendPayloadAsync(toUserId, voipMeta.ToJson(), MobileTcpConst.MsgTypeVoipRecord, "voip_record", null, null, null, cancellationToken);
+
     /// <summary>Typing (ty=97) goes out in plaintext and without QoS.</summary>
     public static Task<string> SendTypingAsync(string toUserId, CancellationToken cancellationToken = default) =>
         SendPayloadAsync(toUserId, ImTypingService.BuildWirePayload(), MobileTcpConst.MsgTypeTyping, "typing", null, null, null, cancellationToken);

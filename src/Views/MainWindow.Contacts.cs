@@ -270,14 +270,27 @@ public partial class MainWindow
             return;
         }
 
-        new TrtcCallWindow(
+        var call = new TrtcCallWindow(
             MobileTcpDebugLoginSettings.LoginUserId,
             peerUid,
             displayName,
             mediaType,
             ImChatMuteService.IsMuted(peerUid) ? 1 : 0,
             _user.Name)
-        { Owner = this }.Show();
+        { Owner = this };
+        // The finished call's record goes to the peer as a message, as the phone sends it.
+        call.VoipRecordRequested += async (meta, peer) =>
+        {
+            try
+            {
+                await ImFriendChatService.SendVoipRecordAsync(peer, meta);
+            }
+            catch (Exception ex)
+            {
+                MobileTcpDebugLoginService.LogStatic("voip record send failed: " + ex.Message);
+            }
+        };
+        call.Show();
     }
 
     private async Task AddFriendAsync(string peerUid)
