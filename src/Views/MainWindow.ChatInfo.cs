@@ -36,7 +36,14 @@ public partial class MainWindow
         InfoSidebar.AddMemberRequested += async (_, _) => await CreateGroupAsync(ChatInfoSessionId);
         InfoSidebar.ClearHistoryRequested += (_, _) => ClearOpenChatHistory();
         InfoSidebar.SearchHistoryRequested += (_, _) =>
-            new ChatHistorySearchWindow(ChatInfoSessionId, ChatInfoIsGroup, ChatTitleText.Text) { Owner = this }.ShowDialog();
+        {
+            var search = new ChatHistorySearchWindow(ChatInfoSessionId, ChatInfoIsGroup, ChatTitleText.Text) { Owner = this };
+            if (search.ShowDialog() == true && search.SelectedHit is { } hit
+                && _conversations.GetByDataId(ChatInfoSessionId) is { } conversation)
+            {
+                _ = JumpToMessageAsync(conversation, hit.FingerPrint);
+            }
+        };
         InfoSidebar.MuteChanged += async (_, muted) =>
         {
             if (_conversations.GetByDataId(ChatInfoSessionId) is { } item)
