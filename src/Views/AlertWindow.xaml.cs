@@ -42,6 +42,7 @@ public partial class AlertWindow : BaseWindow
     public AlertWindow(AnchorPosition anchor) : this(0) { }
 
     public AlertWindow(DialogButtons buttons) : this((int)buttons) { }
+
     private void ApplyLocalizedChrome()
     {
         // Trailing ASCII and full-width colons are trimmed from the title text.
