@@ -130,8 +130,9 @@ public static class ImFriendChatService
     public static Task<string> SendVoipRecordAsync(
         string toUserId,
         VoipRecordMeta voipMeta,
+        string? fingerPrint = null,
         CancellationToken cancellationToken = default) =>
-        SendPayloadAsync(toUserId, voipMeta.ToJson(), MobileTcpConst.MsgTypeVoipRecord, "voip_record", null, null, null, cancellationToken);
+        SendPayloadAsync(toUserId, voipMeta.ToJson(), MobileTcpConst.MsgTypeVoipRecord, "voip_record", null, null, fingerPrint, cancellationToken);
 
     /// <summary>Typing (ty=97) goes out in plaintext and without QoS.</summary>
     public static Task<string> SendTypingAsync(string toUserId, CancellationToken cancellationToken = default) =>

@@ -415,6 +415,38 @@ public sealed class ChatSendService : IChatSendService
         }
     }
 
+    /// <summary>
+    /// The record of a finished call, which only friends place. Like text it is saved before the
+    /// send under the caller's fingerprint, so the caller's own chat and list show it; a failed
+    /// send marks that row.
+    /// </summary>
+    public async Task<ChatSendResult> SendVoipRecordAsync(
+        ChatSendTarget target,
+        VoipRecordMeta voipMeta,
+        string senderDisplayName,
+        string fingerPrint,
+        long? dateMs = null)
+    {
+        if (!IsOnline)
+            return ChatSendResult.Fail(L10n.S("TcpErr_MobileTcpOffline"));
+
+        PersistOutgoing(target, voipMeta.ToJson(), fingerPrint, senderDisplayName, MobileTcpConst.MsgTypeVoipRecord,
+            dateMs: ResolveOutgoingDateMs(dateMs));
+        try
+        {
+            var outFp = await ImFriendChatService.SendVoipRecordAsync(target.SessionId, voipMeta, fingerPrint).ConfigureAwait(false);
+            return ChatSendResult.Ok(outFp);
+        }
+        catch (Exception ex)
+        {
+            LocalDbService.TryUpdateOutgoingSendStatus(
+                MobileTcpDebugLoginSettings.LoginUserId,
+                fingerPrint,
+                2);
+            return ChatSendResult.Fail(MapSendError(ex));
+        }
+    }
+
     public async Task<ChatSendResult> SendFileAsync(
         ChatSendTarget target,
         FileMeta fileMeta,

@@ -24,6 +24,8 @@ public partial class MainWindow
     private string _profilePeerName = string.Empty;
     private string? _profilePeerRemark;
     private string? _profilePeerNickname;
+    /// <summary>The hidden call window that waits for incoming calls, made after the chat server login.</summary>
+    private TrtcCallWindow? _incomingCallListener;
 
     partial void InitializeContacts()
     {
@@ -74,6 +76,31 @@ public partial class MainWindow
         });
         Loaded += (_, _) => ReloadRoster();
         InitializeChatInfo();
+        MobileTcpDebugLoginService.Instance.LoginSucceeded += OnLoginSucceededForCalls;
+        _detachOnClose.Add(() => MobileTcpDebugLoginService.Instance.LoginSucceeded -= OnLoginSucceededForCalls);
+        // Closing comes before this window closes the ones it owns, so the listener's hide-on-close
+        // guard is passed on purpose; logging out closes this window too.
+        Closing += (_, _) => _incomingCallListener?.ForceClose();
+    }
+
+    private void OnLoginSucceededForCalls() => Dispatcher.BeginInvoke(EnsureIncomingCallListener);
+
+    /// <summary>
+    /// The window that listens for calls, made once a login succeeds and shown as it expects (off
+    /// screen and transparent, so its page loads; an incoming call brings it forward). A later
+    /// reconnect keeps the one there is.
+    /// </summary>
+    private void EnsureIncomingCallListener()
+    {
+        if (_incomingCallListener != null || !IsLoaded)
+            return;
+
+        var listener = TrtcCallWindow.CreateIncomingListener(MobileTcpDebugLoginSettings.LoginUserId, _user.Name);
+        listener.Owner = this;
+        listener.InviteMembersRequested += (groupId, inCall) => PickCallInviteesAsync(listener, groupId, inCall);
+        listener.Closed += (_, _) => _incomingCallListener = null;
+        _incomingCallListener = listener;
+        listener.Show();
     }
 
     private void OnRosterChanged() => Dispatcher.BeginInvoke(ReloadRoster);
@@ -278,19 +305,60 @@ public partial class MainWindow
             ImChatMuteService.IsMuted(peerUid) ? 1 : 0,
             _user.Name)
         { Owner = this };
-        // The finished call's record goes to the peer as a message, as the phone sends it.
+        // The finished call's record goes to the peer as a message, as the phone sends it, and
+        // shows in this side's chat and list too.
         call.VoipRecordRequested += async (meta, peer) =>
         {
             try
             {
-                await ImFriendChatService.SendVoipRecordAsync(peer, meta);
+                await SendVoipRecordAsync(meta, peer, peer == peerUid ? displayName : peer);
             }
             catch (Exception ex)
             {
                 MobileTcpDebugLoginService.LogStatic("voip record send failed: " + ex.Message);
             }
         };
+        call.InviteMembersRequested += (groupId, inCall) => PickCallInviteesAsync(call, groupId, inCall);
         call.Show();
+    }
+
+    /// <summary>
+    /// This side's copy of a finished call's record: appended to the peer's chat when it is
+    /// loaded, then stored and sent under the same fingerprint, as the composer's sends are.
+    /// </summary>
+    private async Task SendVoipRecordAsync(VoipRecordMeta meta, string peerUid, string displayName)
+    {
+        var target = new ChatSendTarget { SessionId = peerUid, DisplayName = displayName, AlarmType = MobileTcpConst.AlarmTypeFriendChat };
+        var fingerPrint = Protocal.GenFingerPrint();
+        var dateMs = PrepareOutgoingDateMs(target);
+        var row = BuildOutgoingRow(target, MobileTcpConst.ChatMsgTypeVoip, meta.ToJson(), fingerPrint, dateMs);
+        AppendOutgoingRow(target, row);
+        var result = await _chatSendService.SendVoipRecordAsync(target, meta, SelfDisplayName, fingerPrint, dateMs);
+        if (!result.Success)
+        {
+            row.SendStatus = 2;
+            MobileTcpDebugLoginService.LogStatic("voip record send failed: " + result.ErrorMessage);
+        }
+
+        RefreshMessageConversationList(string.Empty);
+    }
+
+    /// <summary>
+    /// "+" in a call: the picker over the group's members when the call belongs to a group, else
+    /// over the friends, leaving out those already in the call. Returns the picked uids.
+    /// </summary>
+    private async Task<IReadOnlyList<string>> PickCallInviteesAsync(Window call, string? groupId, IReadOnlyList<string> inCall)
+    {
+        var excluded = inCall.ToHashSet(StringComparer.Ordinal);
+        var rows = string.IsNullOrWhiteSpace(groupId)
+            ? FriendPickRows(f => !excluded.Contains(f.UserUid))
+            : (await ImHttpApi.GetGroupMembersListAsync(groupId))
+                .Where(m => !excluded.Contains(m.UserId))
+                .Select(m => new GroupMemberPickRow(m.UserId, MemberName(m), m.AvatarFileName));
+        var picker = new GroupMemberPickerWindow(rows, title: L10n.S("Trtc_InviteMembers")) { Owner = call };
+        return picker.ShowDialog() == true
+            ? picker.SelectedMembers.Select(m => m.UserId).ToList()
+            : Array.Empty<string>();
     }
 
     private async Task AddFriendAsync(string peerUid)

@@ -105,6 +105,35 @@ public sealed class FriendChatTests : IDisposable
     }
 
     [Fact]
+    public async Task VoipRecord_IsStoredListedAndSentUnderOneFingerprint_OrMarkedFailed()
+    {
+        await LogInAsync();
+        var send = new ChatSendService();
+        var meta = new VoipRecordMeta { VoipType = 1, RecordType = 3, Duration = 65 };
+        var fp = Protocal.GenFingerPrint();
+
+        var result = await send.SendVoipRecordAsync(
+            new ChatSendTarget { SessionId = _friend, DisplayName = "Bob", AlarmType = MobileTcpConst.AlarmTypeFriendChat }, meta, "Me", fp);
+
+        Assert.True(result.Success, result.ErrorMessage);
+        var body = MsgBody4Friend.FromJson((await _im.WaitForAsync(p => p.FingerPrint == fp)).DataContent!)!;
+        Assert.Equal(MobileTcpConst.MsgTypeVoipRecord, body.MessageType);
+        Assert.Equal(meta.ToJson(), RsaEncryptionHelper.DecryptMessage(body.Message, FriendKeys.Private));
+        Assert.Contains(LocalDbService.LoadFriendMessages(_uid, _friend),
+            m => m.FingerPrint == fp && m.MsgType == MobileTcpConst.MsgTypeVoipRecord && m.Text == meta.ToJson());
+        var conversation = Assert.Single(LocalDbService.LoadConversations(_uid), c => c.DataId == _friend);
+        Assert.Equal((fp, VoipRecordMeta.FormatPreviewText(meta)), (conversation.FingerPrint, conversation.PreviewContent));
+
+        // No key to encrypt for: the stored row stays and is marked failed.
+        var noKeyPeer = Random.Shared.Next(10_000_000, 99_999_999).ToString();
+        var failedFp = Protocal.GenFingerPrint();
+        var failed = await send.SendVoipRecordAsync(
+            new ChatSendTarget { SessionId = noKeyPeer, DisplayName = "Eve", AlarmType = MobileTcpConst.AlarmTypeFriendChat }, meta, "Me", failedFp);
+        Assert.False(failed.Success);
+        Assert.Equal(2, Assert.Single(LocalDbService.LoadFriendMessages(_uid, noKeyPeer)).SendStatus);
+    }
+
+    [Fact]
     public async Task IncomingFriendMessage_IsParsedAndStored()
     {
         await LogInAsync();
