@@ -102,5 +102,19 @@ public partial class MomentsNotificationsWindow : Window
 
     private async void LoadMore_Click(object sender, RoutedEventArgs e) => await LoadPageAsync(firstPage: false);
 
+    /// <summary>
+    /// A click on a row opens the post it is about; a post that is gone shows a notice instead.
+    /// </summary>
+    private async void NotificationRow_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is not MomentNotificationItemViewModel row
+            || !long.TryParse(row.PostId, out var postId) || postId <= 0)
+        {
+            return;
+        }
+
+        await MomentsPostDetailWindow.ShowOwnedByPostIdAsync(this, postId);
+    }
+
     private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();
 }
