@@ -155,6 +155,40 @@ public class MomentsTests
     }
 
     [Fact]
+    public async Task PostDetail_LoadsById_ThenItsOwnCommentAndThePostAreDeleted()
+    {
+        using var server = new FakeMomentsServer((action, data) => action switch
+        {
+            ImMomentsConst.ActionPostDetail => data.GetLongOrNull("post_id") == 12
+                ? new JsonObject
+                {
+                    ["code"] = 0,
+                    ["post"] = Post(12, "hello", comments: new JsonArray(
+                        new JsonObject { ["comment_id"] = 7, ["from_uid"] = int.Parse(Uid), ["from_nickname"] = "Me", ["content"] = "mine" }))
+                }
+                : new JsonObject { ["code"] = 4, ["message"] = "gone" },
+            ImMomentsConst.ActionDeleteComment or ImMomentsConst.ActionDeletePost => new JsonObject { ["code"] = 0 },
+            _ => null
+        });
+
+        // A notification opens its post by id; a post that is gone loads as null.
+        var post = await ImMomentsService.LoadPostDetailAsync(Uid, 12, Token);
+        var gone = await ImMomentsService.LoadPostDetailAsync(Uid, 13, Token);
+        var comment = await ImMomentsService.DeleteCommentAsync(Uid, long.Parse(post!.Comments.Single().CommentId), Token);
+        var deleted = await ImMomentsService.DeletePostAsync(Uid, 12, Token);
+
+        Assert.Equal("hello", post.Content);
+        Assert.Equal(Uid, post.Comments.Single().FromUid);
+        Assert.Null(gone);
+        Assert.True(comment.Success);
+        Assert.Equal(ImMomentsConst.ActionDeleteComment, server.Requests[2].Envelope.GetIntOrNull("actionId"));
+        Assert.Equal(7, server.Requests[2].NewData.GetLongOrNull("comment_id"));
+        Assert.True(deleted.Success);
+        Assert.Equal(ImMomentsConst.ActionDeletePost, server.Requests[3].Envelope.GetIntOrNull("actionId"));
+        Assert.Equal(12, server.Requests[3].NewData.GetLongOrNull("post_id"));
+    }
+
+    [Fact]
     public async Task Notifications_LoadWithTheirUnreadCount_AndAreMarkedRead()
     {
         using var server = new FakeMomentsServer((action, data) => action switch
