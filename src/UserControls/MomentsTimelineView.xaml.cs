@@ -78,6 +78,9 @@ public partial class MomentsTimelineView : System.Windows.Controls.UserControl
             : myNickname;
         _vm.HeaderAvatarSeed = headerAvatar;
         _vm.MyAvatarFileName = avatarFileName;
+        // The bound title was read before these were set. The avatar loads on the first activation,
+        // so it is reloaded here only for a later change (a profile edit).
+        _vm.RefreshHeader(reloadAvatar: _initialized);
     }
 
     /// <summary>

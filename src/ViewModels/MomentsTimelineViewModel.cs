@@ -224,6 +224,16 @@ public sealed partial class MomentsTimelineViewModel : ObservableObject
         }
     }
 
+    /// <summary>Shows the set own nickname at once, and with reloadAvatar the set header avatar too.</summary>
+    public void RefreshHeader(bool reloadAvatar)
+    {
+        OnPropertyChanged(nameof(HeaderTitle));
+        if (reloadAvatar)
+        {
+            LoadHeaderAvatar();
+        }
+    }
+
     private void LoadHeaderAvatar()
     {
         if (HeaderAvatarSeed != null)

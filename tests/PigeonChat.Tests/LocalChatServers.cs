@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Collections.Specialized;
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -115,14 +116,14 @@ internal sealed class LocalImServer : IDisposable
 /// Plays the HTTP API on the root app-config.json names (http://127.0.0.1:19980/). rest_post
 /// envelopes are answered by the route registered for (processorId, jobDispatchId, actionId)
 /// with success=true and the route's returnValue; other paths (uploads) get 200. Every request is
-/// recorded.
+/// recorded with its headers.
 /// </summary>
 internal sealed class LocalHttpApi : IDisposable
 {
     private readonly HttpListener _listener = new();
     private readonly Dictionary<(int, int, int), Func<string, JsonNode?>> _routes = new();
 
-    public ConcurrentQueue<(string Path, string Body)> Requests { get; } = new();
+    public ConcurrentQueue<(string Path, string Body, NameValueCollection Headers)> Requests { get; } = new();
 
     public LocalHttpApi()
     {
@@ -157,7 +158,7 @@ internal sealed class LocalHttpApi : IDisposable
             using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
                 body = await reader.ReadToEndAsync();
             var path = context.Request.Url!.AbsolutePath;
-            Requests.Enqueue((path, body));
+            Requests.Enqueue((path, body, context.Request.Headers));
 
             var reply = "ok";
             if (path.EndsWith("/rest_post", StringComparison.Ordinal))
