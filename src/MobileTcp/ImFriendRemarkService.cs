@@ -43,6 +43,8 @@ public static class ImFriendRemarkService
         using (var ctx = LocalDbContext.Open(accountUid))
         {
             var displayName = FriendRepository.UpdateFriendRemark(ctx.Connection, accountUid, peer, normalized);
+            // The chat's stored title follows, so the list row shows the new name.
+            ConversationRepository.UpdateAlarmTitle(ctx.Connection, accountUid, ConversationKind.FriendChat, peer, displayName ?? peer);
             return (true, displayName);
         }
     }

@@ -94,6 +94,7 @@ public partial class ContactBubble : UserControl
             mainWindow.OpenJoinGroupFromContactCard(
                 message.ContactCardUid,
                 message.SenderId,
+                message.Username,
                 message.ContactCardNickName,
                 message.ContactCardAvatar,
                 AvatarImage.Source);

@@ -15,6 +15,7 @@ namespace PigeonChat.ViewModels;
 public sealed class FriendRequestViewModel : ViewModelBase
 {
     private readonly bool _useImFriendRequests;
+    private readonly string? _selfNickname;
 
     /// <summary>
     /// Raised once an accept or reject has gone out and the row shows its new status; not raised
@@ -27,9 +28,11 @@ public sealed class FriendRequestViewModel : ViewModelBase
 
     /// <param name="userId">The legacy account's numeric id; the IM requests are keyed by the login uid.</param>
     /// <param name="useImFriendRequests">True when the requests come from the IM server (TCP mode).</param>
-    public FriendRequestViewModel(int userId, bool useImFriendRequests)
+    /// <param name="selfNickname">Our display name, sent with an accept or reject.</param>
+    public FriendRequestViewModel(int userId, bool useImFriendRequests, string? selfNickname = null)
     {
         _useImFriendRequests = useImFriendRequests;
+        _selfNickname = selfNickname;
     }
 
     /// <summary>
@@ -68,11 +71,10 @@ public sealed class FriendRequestViewModel : ViewModelBase
         bool sent;
         try
         {
-            // No nickname of our own is kept on the PC, so the service sends the account uid in
-            // its place.
+            // Without a name of our own the service sends the account uid in its place.
             sent = accept
-                ? await ImFriendRequestService.AcceptAsync(item.UserUid)
-                : await ImFriendRequestService.RejectAsync(item.UserUid);
+                ? await ImFriendRequestService.AcceptAsync(item.UserUid, _selfNickname)
+                : await ImFriendRequestService.RejectAsync(item.UserUid, _selfNickname);
         }
         catch (Exception ex)
         {

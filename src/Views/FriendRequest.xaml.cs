@@ -26,11 +26,12 @@ namespace PigeonChat.Views
             remove => _viewModel.RequestActionCompleted -= value;
         }
 
-        public FriendRequest(int userId, bool useImFriendRequests)
+        /// <param name="selfNickname">Our display name, sent with an accept or reject.</param>
+        public FriendRequest(int userId, bool useImFriendRequests, string? selfNickname = null)
         {
             _userId              = userId;
             _useImFriendRequests = useImFriendRequests;
-            _viewModel           = new FriendRequestViewModel(userId, useImFriendRequests);
+            _viewModel           = new FriendRequestViewModel(userId, useImFriendRequests, selfNickname);
             InitializeComponent();
             DataContext = _viewModel;
 

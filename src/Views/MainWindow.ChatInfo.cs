@@ -70,8 +70,9 @@ public partial class MainWindow
         InfoSidebar.ChangeGroupTypeRequested += async (_, groupType) =>
         {
             var (ok, newType) = await ImGroupTypeService.UpdateAsync(ChatInfoSessionId, MobileTcpDebugLoginSettings.LoginUserId, groupType);
+            // A change raises GroupTypeChanged, whose handler builds the member tiles again.
             if (ok)
-                InfoSidebar.SetGroupTypeValue(ImGroupTypeService.FormatDisplay(newType), _chatInfoIsOwner);
+                InfoSidebar.SetGroupTypeValue(newType, _chatInfoIsOwner);
         };
         InfoSidebar.GroupNoticeRequested += (_, _) =>
         {
@@ -84,6 +85,13 @@ public partial class MainWindow
         };
         InfoSidebar.GroupAutoDeleteDaysRequested += async (_, days) =>
         {
+            // Below 0: the sidebar's "not editable" (a member who is not the owner).
+            if (days < 0)
+            {
+                AlertWindow.ShowLocalized("AutoClear_NoPermission");
+                return;
+            }
+
             if (await ImAutoClearService.SetGroupAutoClearDaysAsync(ChatInfoSessionId, days))
                 InfoSidebar.SetGroupAutoDeleteValue(days, _chatInfoIsOwner);
         };
@@ -117,7 +125,7 @@ public partial class MainWindow
             InfoSidebar.SetGroupNameValue(name);
         }
 
-        InfoSidebar.SetGroupTypeValue(ImGroupTypeService.FormatDisplay(groupType), _chatInfoIsOwner);
+        InfoSidebar.SetGroupTypeValue(groupType ?? ImGroupTypeService.PublicType, _chatInfoIsOwner);
         InfoSidebar.SetGroupNoticeValue(_chatInfoNotice ?? string.Empty);
         InfoSidebar.SetGroupAutoDeleteValue(ImAutoClearService.GetTimeRange(sessionId), _chatInfoIsOwner);
         InfoSidebar.SetGroupOwnerDangerActionsVisible(_chatInfoIsOwner);
@@ -217,12 +225,12 @@ public partial class MainWindow
         BindChatInfo();
     }
 
-    private IEnumerable<GroupMemberPickRow> OtherMemberRows() =>
-        _chatInfoMembers
+    private IEnumerable<GroupMemberPickRow> OtherMemberRows(IReadOnlyList<ImGroupMemberDto>? members = null) =>
+        (members ?? _chatInfoMembers)
             .Where(m => !PeerRelationHelper.IsLocalUser(m.UserId))
             .Select(m => new GroupMemberPickRow(m.UserId, MemberName(m), m.AvatarFileName));
 
-    /// <summary>After disbanding or leaving, the sidebar closes and the list drops the group.</summary>
+    /// <summary>After disbanding or leaving, the chat and its sidebar close and the list drops the group.</summary>
     private async Task LeaveOpenGroupAsync(Task<(bool Success, string? ErrorDetail)> request)
     {
         var (success, error) = await request;
@@ -232,7 +240,8 @@ public partial class MainWindow
             return;
         }
 
-        InfoSidebar.Visibility = Visibility.Collapsed;
+        _openedConversation = null;
+        CloseOpenConversation();
         ReloadRoster();
         RefreshMessageConversationList(string.Empty);
     }

@@ -1,12 +1,14 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using System.Windows.Media;
 using PigeonChat.LocalDb;
 using PigeonChat.Localization;
 using PigeonChat.MobileTcp;
 using PigeonChat.MobileTcp.Models;
 using PigeonChat.Models;
+using PigeonChat.Services;
 using PigeonChat.UserControls;
 using PigeonChat.Utils;
 using PigeonChat.ViewModels;
@@ -66,11 +68,30 @@ public partial class MainWindow
         MobileTcpDebugLoginService.Instance.LoginSucceeded += OnRosterChanged;
         ImFriendRequestService.RequestsChanged += OnRosterChanged;
         ImCreateGroupService.GroupCreated += OnGroupCreated;
+        ImFriendRequestService.SendErrorReceived += OnFriendRequestRefused;
+        Action<string, string> onGroup = (gid, _) => OnGroupChanged(gid), onName = (gid, name) => OnGroupChanged(gid, name);
+        Action<string> onMembers = gid => OnGroupChanged(gid);
+        ImGroupAvatarService.GroupAvatarChanged += onGroup;
+        ImGroupNameService.GroupNameChanged += onName;
+        ImGroupNoticeService.GroupNoticeChanged += onGroup;
+        ImGroupTypeService.GroupTypeChanged += onGroup;
+        ImGroupTransferService.OwnerChanged += onGroup;
+        ImGroupMemberManageService.GroupMembersChanged += onMembers;
+        ImGroupLeaveService.GroupMembersChanged += onMembers;
+        ComposeTextBox.PreviewTextInput += ComposeTextBox_PreviewTextInput;
         _detachOnClose.Add(() =>
         {
             MobileTcpDebugLoginService.Instance.LoginSucceeded -= OnRosterChanged;
             ImFriendRequestService.RequestsChanged -= OnRosterChanged;
             ImCreateGroupService.GroupCreated -= OnGroupCreated;
+            ImFriendRequestService.SendErrorReceived -= OnFriendRequestRefused;
+            ImGroupAvatarService.GroupAvatarChanged -= onGroup;
+            ImGroupNameService.GroupNameChanged -= onName;
+            ImGroupNoticeService.GroupNoticeChanged -= onGroup;
+            ImGroupTypeService.GroupTypeChanged -= onGroup;
+            ImGroupTransferService.OwnerChanged -= onGroup;
+            ImGroupMemberManageService.GroupMembersChanged -= onMembers;
+            ImGroupLeaveService.GroupMembersChanged -= onMembers;
         });
         Loaded += (_, _) => ReloadRoster();
         InitializeChatInfo();
@@ -79,6 +100,27 @@ public partial class MainWindow
     private void OnRosterChanged() => Dispatcher.BeginInvoke(ReloadRoster);
 
     private void OnGroupCreated(ImGroupInfo group) => OnRosterChanged();
+
+    /// <summary>The server refused a friend request (a send error over TCP): the user is told.</summary>
+    private void OnFriendRequestRefused(string message) =>
+        Dispatcher.BeginInvoke(() => new AlertWindow(0) { Owner = this }.ShowDialog(message));
+
+    /// <summary>
+    /// A group changed (from the server or here): the roster, the list row and, for the open
+    /// group, its header and chat-info sidebar are read again.
+    /// </summary>
+    private void OnGroupChanged(string groupId, string? newName = null) => Dispatcher.BeginInvoke(() =>
+    {
+        ReloadRoster();
+        RefreshMessageConversationList(string.Empty);
+        if (!ChatInfoIsGroup || !PeerSessionIdHelper.Equals(ChatInfoSessionId, groupId))
+            return;
+
+        if (newName != null)
+            ChatTitleText.Text = newName;
+        if (InfoSidebar.Visibility == Visibility.Visible)
+            BindChatInfo();
+    });
 
     /// <summary>
     /// Reads friends and groups from the local store into the shell's lists, sorted by pinyin
@@ -104,7 +146,7 @@ public partial class MainWindow
         _shell.FriendMap.Clear();
         foreach (var row in roster.Friends
                      .Where(f => f.IsFriend == 1 && !string.IsNullOrWhiteSpace(f.UserId))
-                     .OrderBy(f => ContactPinyinSortHelper.BuildSortKey(FriendDisplayName(f)), StringComparer.Ordinal))
+                     .OrderBy(f => ContactPinyinSortHelper.BuildSortKey(FriendDisplayName(f)), StringComparer.OrdinalIgnoreCase))
         {
             var name = FriendDisplayName(row);
             var friend = new Friend
@@ -150,7 +192,7 @@ public partial class MainWindow
 
         if (category.Kind == ContactCategoryKind.NewFriends)
         {
-            var requests = new FriendRequest(_user.Id, useImFriendRequests: true) { Owner = this };
+            var requests = new FriendRequest(_user.Id, useImFriendRequests: true, SelfDisplayName) { Owner = this };
             requests.RequestActionCompleted += (_, _) => ReloadRoster();
             requests.ShowDialog();
             return;
@@ -172,18 +214,33 @@ public partial class MainWindow
                 break;
             case Group group:
                 ContactProfile.Visibility = Visibility.Collapsed;
-                GroupProfile.Bind(GroupProfileLoader.TryLoadFromImDb(group.GroupUid)
-                                  ?? GroupProfileLoader.Load(group.GroupUid, group.Name, group.Avatar));
+                var groupProfile = GroupProfileLoader.TryLoadFromImDb(group.GroupUid)
+                                   ?? GroupProfileLoader.Load(group.GroupUid, group.Name, group.Avatar);
+                groupProfile.Avatar ??= group.Avatar;
+                GroupProfile.Bind(groupProfile);
                 GroupProfile.Visibility = Visibility.Visible;
                 break;
         }
     }
 
-    private void ShowContactProfile(string peerUid, string? displayName, ImageSource? avatar)
+    private void ShowContactProfile(string peerUid, string? displayName, ImageSource? avatar,
+        string? avatarFileName = null, string? sign = null)
     {
         var profile = ContactProfileLoader.TryLoadFriendFromImDb(peerUid)
                       ?? ContactProfileLoader.LoadByPeerUid(peerUid, displayName);
         profile.Avatar ??= avatar;
+        profile.Sign ??= sign;
+        // A profile not in the local store (a search hit) loads its picture from the file name.
+        if (profile.Avatar == null)
+        {
+            ImAvatarUiHelper.StartLoadUserAvatar(a =>
+            {
+                profile.Avatar = a;
+                if (ReferenceEquals(ContactProfile.BoundProfile, profile))
+                    ContactProfile.Bind(profile);
+            }, peerUid, avatarFileName ?? string.Empty, profile.DisplayName, Dispatcher);
+        }
+
         _profilePeerUid = peerUid;
         _profilePeerName = profile.DisplayName;
         _profilePeerRemark = profile.Remark;
@@ -194,16 +251,18 @@ public partial class MainWindow
     }
 
     /// <summary>A personal contact card in a chat: shows the profile in the contacts pane.</summary>
-    public void OpenProfileFromContactCard(string uid, string? nickname, ImageSource? avatar)
+    public void OpenProfileFromContactCard(string uid, string? nickname, ImageSource? avatar,
+        string? avatarFileName = null, string? sign = null)
     {
         _shell.SetNav(MainNavMode.Contacts);
-        ShowContactProfile(uid, nickname, avatar);
+        ShowContactProfile(uid, nickname, avatar, avatarFileName, sign);
     }
 
     /// <summary>A group card in a chat: the join page, then the group's chat if the user entered.</summary>
     public void OpenJoinGroupFromContactCard(
         string groupId,
         string? sharedByUid,
+        string? sharedByName,
         string? cardName,
         string? cardAvatarFileName,
         ImageSource? cardAvatar)
@@ -211,7 +270,7 @@ public partial class MainWindow
         var join = new JoinGroupWindow(
             groupId,
             sharedByUid ?? string.Empty,
-            string.Empty,
+            sharedByName ?? string.Empty,
             MobileTcpDebugLoginSettings.LoginUserId,
             _user.Name ?? string.Empty,
             cardName,
@@ -234,10 +293,17 @@ public partial class MainWindow
         PeerProfilePopup.IsOpen = true;
     }
 
-    /// <summary>Right click on a sender avatar: view the profile, or add a stranger as friend.</summary>
+    /// <summary>
+    /// Right click on a sender avatar: mention the sender in the composer, view the profile, or
+    /// add a stranger as friend.
+    /// </summary>
     public void ShowAvatarAtContextMenu(Message message, UIElement placementTarget)
     {
         var menu = new ContextMenu { PlacementTarget = placementTarget, Placement = PlacementMode.MousePoint };
+        var name = string.IsNullOrWhiteSpace(message.Username) ? message.SenderId ?? string.Empty : message.Username!;
+        var at = new MenuItem { Header = "@" + name };
+        at.Click += (_, _) => InsertAtMentionsAtCaret([(message.SenderId ?? string.Empty, name)], leadingAtAlreadyTyped: false);
+        menu.Items.Add(at);
         var view = new MenuItem { Header = L10n.S("Main_ViewFriendProfile") };
         view.Click += (_, _) => ShowPeerProfilePopup(message, placementTarget);
         menu.Items.Add(view);
@@ -249,6 +315,38 @@ public partial class MainWindow
         }
 
         menu.IsOpen = true;
+    }
+
+    /// <summary>"@" typed in a group chat: the group's members to mention, inserted after it.</summary>
+    private void ComposeTextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
+    {
+        var groupId = _session.ActiveDataId;
+        if (e.Text != "@" || _session.ActiveIsSingleChat || string.IsNullOrWhiteSpace(groupId))
+            return;
+
+        // Runs once the box holds the typed "@", so the caret stands right after it.
+        Dispatcher.BeginInvoke(async () =>
+        {
+            var caret = ComposeTextBox.CaretIndex;
+            var members = await ImHttpApi.GetGroupMembersListAsync(groupId);
+            if (groupId != _session.ActiveDataId)
+                return;
+
+            var picker = new GroupMemberPickerWindow(OtherMemberRows(members), title: L10n.S("GroupPicker_WindowTitle")) { Owner = this };
+            if (picker.ShowDialog() == true)
+            {
+                ComposeTextBox.CaretIndex = caret;
+                InsertAtMentionsAtCaret(picker.SelectedMembers.Select(m => (m.UserId, m.Nickname ?? m.UserId)).ToList(), leadingAtAlreadyTyped: true);
+            }
+        });
+    }
+
+    /// <summary>Puts "@name " for each member at the composer's caret; the ids go with the next group send.</summary>
+    private void InsertAtMentionsAtCaret(IReadOnlyList<(string UserId, string DisplayName)> mentions, bool leadingAtAlreadyTyped)
+    {
+        var caret = _composer.InsertAtMentions(mentions, ComposeTextBox.CaretIndex, leadingAtAlreadyTyped);
+        ComposeTextBox.Focus();
+        ComposeTextBox.CaretIndex = caret;
     }
 
     private void CallButton_Click(object sender, RoutedEventArgs e)
@@ -310,6 +408,12 @@ public partial class MainWindow
             return;
 
         ContactProfile.Visibility = Visibility.Collapsed;
+        if (_session.ActiveIsSingleChat && PeerSessionIdHelper.Equals(_session.ActiveDataId, peerUid))
+        {
+            _openedConversation = null;
+            CloseOpenConversation();
+        }
+
         ReloadRoster();
         RefreshMessageConversationList(_session.ActiveDataId ?? string.Empty);
     }
@@ -326,6 +430,10 @@ public partial class MainWindow
         ReloadRoster();
         if (ContactProfile.Visibility == Visibility.Visible && peerUid == _profilePeerUid)
             ShowContactProfile(peerUid, edit.SavedDisplayName, ContactProfile.BoundProfile?.Avatar);
+        if (peerUid == PeerProfileCard.BoundUserId && edit.SavedDisplayName != null)
+            PeerProfileCard.ApplyRemark(edit.SavedRemark, edit.SavedDisplayName);
+        if (_session.ActiveIsSingleChat && PeerSessionIdHelper.Equals(_session.ActiveDataId, peerUid) && edit.SavedDisplayName != null)
+            ChatTitleText.Text = edit.SavedDisplayName;
         RefreshMessageConversationList(_session.ActiveDataId ?? string.Empty);
     }
 
@@ -379,8 +487,15 @@ public partial class MainWindow
     private async Task ToggleBlockAsync(string peerUid)
     {
         var blocked = !BlockListHelper.IsBlocked(peerUid);
-        if (await ImBlockUserService.SetBlockedAsync(peerUid, blocked) && peerUid == _profilePeerUid)
+        if (!await ImBlockUserService.SetBlockedAsync(peerUid, blocked))
+            return;
+
+        if (peerUid == _profilePeerUid)
             ShowContactProfile(peerUid, _profilePeerName, ContactProfile.BoundProfile?.Avatar);
+        if (peerUid == PeerProfileCard.BoundUserId)
+            PeerProfileCard.ApplyBlockedState(blocked);
+        // Blocking deletes the stored chat row.
+        RefreshMessageConversationList(_session.ActiveDataId ?? string.Empty);
     }
 
     private async Task SetAutoDeleteDaysAsync(string peerUid, int days)
