@@ -329,7 +329,7 @@ public partial class MainWindow
         var menu = new ContextMenu { PlacementTarget = placementTarget, Placement = PlacementMode.MousePoint };
         var name = string.IsNullOrWhiteSpace(message.Username) ? message.SenderId ?? string.Empty : message.Username!;
         var at = new MenuItem { Header = "@" + name };
-        at.Click += (_, _) => InsertAtMentionsAtCaret([(message.SenderId ?? string.Empty, name)], leadingAtAlreadyTyped: false);
+        at.Click += (_, _) => PlaceComposerCaret(_composer.InsertAtMention(message.SenderId ?? string.Empty, name, ComposeTextBox.CaretIndex));
         menu.Items.Add(at);
         var view = new MenuItem { Header = L10n.S("Main_ViewFriendProfile") };
         view.Click += (_, _) => ShowPeerProfilePopup(message, placementTarget);
@@ -362,16 +362,15 @@ public partial class MainWindow
             var picker = new GroupMemberPickerWindow(OtherMemberRows(members), title: L10n.S("GroupPicker_WindowTitle")) { Owner = this };
             if (picker.ShowDialog() == true)
             {
-                ComposeTextBox.CaretIndex = caret;
-                InsertAtMentionsAtCaret(picker.SelectedMembers.Select(m => (m.UserId, m.Nickname ?? m.UserId)).ToList(), leadingAtAlreadyTyped: true);
+                PlaceComposerCaret(_composer.InsertAtMentions(
+                    picker.SelectedMembers.Select(m => (m.UserId, m.Nickname ?? m.UserId)).ToList(), caret, leadingAtAlreadyTyped: true));
             }
         });
     }
 
-    /// <summary>Puts "@name " for each member at the composer's caret; the ids go with the next group send.</summary>
-    private void InsertAtMentionsAtCaret(IReadOnlyList<(string UserId, string DisplayName)> mentions, bool leadingAtAlreadyTyped)
+    /// <summary>After an "@name " went in (its id goes with the next group send): the caret stands behind it.</summary>
+    private void PlaceComposerCaret(int caret)
     {
-        var caret = _composer.InsertAtMentions(mentions, ComposeTextBox.CaretIndex, leadingAtAlreadyTyped);
         ComposeTextBox.Focus();
         ComposeTextBox.CaretIndex = caret;
     }
