@@ -28,6 +28,11 @@ namespace PigeonChat.UserControls
       e.Handled = true;
     }
 
+    private void Quote_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+    {
+      e.Handled = ChatMessageQuoteNavigationService.TryNavigate(this.DataContext as Models.Message);
+    }
+
     private void SenderAvatar_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
       Models.Message dataContext = this.DataContext as Models.Message;

@@ -26,5 +26,10 @@ namespace PigeonChat.UserControls
       ChatMessageMultiSelectService.ToggleSelection?.Invoke(dataContext);
       e.Handled = true;
     }
+
+    private void Quote_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+    {
+      e.Handled = ChatMessageQuoteNavigationService.TryNavigate(this.DataContext as Models.Message);
+    }
   }
 }

@@ -1232,17 +1232,21 @@ public sealed partial class ChatComposerViewModel : ViewModelBase
         }
     }
 
-    public async Task SendImageAsync(
+    /// <summary>
+    /// Like the file, video and voice sends below: sends to the target taken when the send started
+    /// (not the chat open now) and returns whether it went out, so the caller can mark its row failed.
+    /// </summary>
+    public async Task<bool> SendImageAsync(
+        ChatSendTarget target,
         ImageMeta imageMeta,
         string localCachePath,
         string pathSegment,
         string fingerPrint,
         long? dateMs = null)
     {
-        var target = ChatSendContextResolver.ResolveCurrentTarget(_callbacks.GetSendContext());
-        if (target == null || !MobileTcpDebugLoginSettings.Enabled || !_sendService.IsOnline)
+        if (!MobileTcpDebugLoginSettings.Enabled || !_sendService.IsOnline)
         {
-            return;
+            return false;
         }
 
         var senderDisplayName = _callbacks.GetSenderDisplayName();
@@ -1260,18 +1264,21 @@ public sealed partial class ChatComposerViewModel : ViewModelBase
             if (!result.Success)
             {
                 ShowSendFailure(result.ErrorMessage);
-                return;
+                return false;
             }
 
             _callbacks.RefreshConversationList(sessionId);
+            return true;
         }
         catch (Exception ex)
         {
             ShowSendFailure(ex.Message);
+            return false;
         }
     }
 
-    public async Task SendFileAsync(
+    public async Task<bool> SendFileAsync(
+        ChatSendTarget target,
         FileMeta fileMeta,
         string localCachePath,
         string pathSegment,
@@ -1281,10 +1288,9 @@ public sealed partial class ChatComposerViewModel : ViewModelBase
         StreamPauseGate? uploadPauseGate = null,
         CancellationToken cancellationToken = default)
     {
-        var target = ChatSendContextResolver.ResolveCurrentTarget(_callbacks.GetSendContext());
-        if (target == null || !MobileTcpDebugLoginSettings.Enabled || !_sendService.IsOnline)
+        if (!MobileTcpDebugLoginSettings.Enabled || !_sendService.IsOnline)
         {
-            return;
+            return false;
         }
 
         var senderDisplayName = _callbacks.GetSenderDisplayName();
@@ -1305,18 +1311,21 @@ public sealed partial class ChatComposerViewModel : ViewModelBase
             if (!result.Success)
             {
                 ShowSendFailure(result.ErrorMessage);
-                return;
+                return false;
             }
 
             _callbacks.RefreshConversationList(sessionId);
+            return true;
         }
         catch (Exception ex)
         {
             ShowSendFailure(ex.Message);
+            return false;
         }
     }
 
-    public async Task SendShortVideoAsync(
+    public async Task<bool> SendShortVideoAsync(
+        ChatSendTarget target,
         FileMeta fileMeta,
         PreparedOutgoingShortVideo prepared,
         string pathSegment,
@@ -1326,10 +1335,9 @@ public sealed partial class ChatComposerViewModel : ViewModelBase
         StreamPauseGate? uploadPauseGate = null,
         CancellationToken cancellationToken = default)
     {
-        var target = ChatSendContextResolver.ResolveCurrentTarget(_callbacks.GetSendContext());
-        if (target == null || !MobileTcpDebugLoginSettings.Enabled || !_sendService.IsOnline)
+        if (!MobileTcpDebugLoginSettings.Enabled || !_sendService.IsOnline)
         {
-            return;
+            return false;
         }
 
         var senderDisplayName = _callbacks.GetSenderDisplayName();
@@ -1350,28 +1358,30 @@ public sealed partial class ChatComposerViewModel : ViewModelBase
             if (!result.Success)
             {
                 ShowSendFailure(result.ErrorMessage);
-                return;
+                return false;
             }
 
             _callbacks.RefreshConversationList(sessionId);
+            return true;
         }
         catch (Exception ex)
         {
             ShowSendFailure(ex.Message);
+            return false;
         }
     }
 
-    public async Task SendVoiceAsync(
+    public async Task<bool> SendVoiceAsync(
+        ChatSendTarget target,
         VoiceMeta voiceMeta,
         string localCachePath,
         string pathSegment,
         string fingerPrint,
         long? dateMs = null)
     {
-        var target = ChatSendContextResolver.ResolveCurrentTarget(_callbacks.GetSendContext());
-        if (target == null || !MobileTcpDebugLoginSettings.Enabled || !_sendService.IsOnline)
+        if (!MobileTcpDebugLoginSettings.Enabled || !_sendService.IsOnline)
         {
-            return;
+            return false;
         }
 
         var senderDisplayName = _callbacks.GetSenderDisplayName();
@@ -1389,14 +1399,16 @@ public sealed partial class ChatComposerViewModel : ViewModelBase
             if (!result.Success)
             {
                 ShowSendFailure(result.ErrorMessage);
-                return;
+                return false;
             }
 
             _callbacks.RefreshConversationList(sessionId);
+            return true;
         }
         catch (Exception ex)
         {
             ShowSendFailure(ex.Message);
+            return false;
         }
     }
 

@@ -57,6 +57,33 @@ public partial class MainWindow
         });
         _shell.AttachComposer(_composer);
         _detachOnClose.Add(() => _voiceRecorder?.Dispose());
+        ChatMessageQosDeliveryHelper.SendStatusChanged += OnSendStatusChanged;
+        _detachOnClose.Add(() =>
+        {
+            ChatMessageQosDeliveryHelper.SendStatusChanged -= OnSendStatusChanged;
+            ImVoicePlayer.Stop();
+        });
+    }
+
+    /// <summary>
+    /// A server receipt (1) or a lost or failed send (2), raised off the UI thread: every loaded
+    /// row with that fingerprint takes the state on the UI thread.
+    /// </summary>
+    private void OnSendStatusChanged(string fingerPrint, int sendStatus)
+    {
+        RunOnUi(() =>
+        {
+            foreach (var messages in _session.MessagesMap.Values)
+            {
+                foreach (var row in messages)
+                {
+                    if (string.Equals(row.FingerPrint, fingerPrint, StringComparison.Ordinal))
+                    {
+                        row.SendStatus = sendStatus;
+                    }
+                }
+            }
+        });
     }
 
     private ChatSendSelectionContext BuildSendContext()
@@ -378,7 +405,10 @@ public partial class MainWindow
         var row = BuildOutgoingRow(target, MobileTcpConst.ChatMsgTypeImage, meta.ToJson(), fingerPrint, dateMs);
         row.ImageLocalPath = prepared.LocalCachePath;
         AppendOutgoingRow(target, row);
-        await _composer.SendImageAsync(meta, prepared.LocalCachePath, pathSegment, fingerPrint, dateMs);
+        if (!await _composer.SendImageAsync(target, meta, prepared.LocalCachePath, pathSegment, fingerPrint, dateMs))
+        {
+            row.SendStatus = 2;
+        }
     }
 
     private async Task SendVideoFileAsync(ChatSendTarget target, string filePath)
@@ -411,7 +441,10 @@ public partial class MainWindow
         });
         try
         {
-            await _composer.SendShortVideoAsync(meta, prepared, pathSegment, fingerPrint, progress, dateMs, new StreamPauseGate());
+            if (!await _composer.SendShortVideoAsync(target, meta, prepared, pathSegment, fingerPrint, progress, dateMs, new StreamPauseGate()))
+            {
+                row.SendStatus = 2;
+            }
         }
         finally
         {
@@ -440,7 +473,10 @@ public partial class MainWindow
         });
         try
         {
-            await _composer.SendFileAsync(meta, filePath, pathSegment, fingerPrint, dateMs, progress, new StreamPauseGate());
+            if (!await _composer.SendFileAsync(target, meta, filePath, pathSegment, fingerPrint, dateMs, progress, new StreamPauseGate()))
+            {
+                row.SendStatus = 2;
+            }
         }
         finally
         {
@@ -525,7 +561,10 @@ public partial class MainWindow
             var row = BuildOutgoingRow(target, MobileTcpConst.ChatMsgTypeVoice, meta.ToJson(), fingerPrint, dateMs);
             row.VoiceLocalPath = localPath;
             AppendOutgoingRow(target, row);
-            await _composer.SendVoiceAsync(meta, localPath, pathSegment, fingerPrint, dateMs);
+            if (!await _composer.SendVoiceAsync(target, meta, localPath, pathSegment, fingerPrint, dateMs))
+            {
+                row.SendStatus = 2;
+            }
         }
         catch (Exception ex)
         {

@@ -315,6 +315,7 @@ public partial class MainWindow
         if (ChatMessageQuoteNavigationHelper.FindQuotedTarget(pager.Messages, quoteFp, ActiveIsGroup) is { } quoted)
         {
             _panes.ActiveListBox?.ScrollIntoView(quoted);
+            _ = ChatMessageQuoteHighlightHelper.FlashAsync(quoted);
             return;
         }
 
