@@ -151,9 +151,10 @@ public static class ImPostLoginSyncService
     }
 
     /// <summary>
-    /// Pages through the account's messages in ascending time order, from the last pull (or the
-    /// local retention window on a fresh start) up to now. Each page is stored before the next one
-    /// is asked for; paging stops when a page is not full or gives no cursor.
+    /// Pages through the account's messages in ascending time order, from the last pull (or, on a
+    /// fresh start, after the newest stored message, else from the local retention window) up to
+    /// now. Each page is stored before the next one is asked for; paging stops when a page is not
+    /// full or gives no cursor.
     /// </summary>
     private static async Task SyncHistoryAsync(
         string accountUid,
@@ -164,11 +165,27 @@ public static class ImPostLoginSyncService
     {
         var endMs = ServerClock.NowMs();
         var lastEnd = Interlocked.Read(ref _lastHistorySyncEndMs);
-        var startMs = isReconnect && lastEnd > 0
+        var resume = isReconnect && lastEnd > 0;
+        var startMs = resume
             ? lastEnd
             : endMs - MobileTcpConst.SqliteChatMessageStoreRangeDays * 24L * 60 * 60 * 1000;
 
+        // A new process goes on from the newest message stored before this login (its date and
+        // the fingerprint the server pages by), so rows an earlier run stored are not pulled and
+        // counted unread again; messages that came live since are pulled too, and their
+        // fingerprints are known already.
         string? startFingerprint = null;
+        if (!resume)
+        {
+            using var ctx = LocalDbContext.Open(accountUid);
+            var loginMs = MobileTcpDebugLoginService.Instance.ServerLoginTimeMs;
+            if (ChatMessageRepository.FindLatestCursor(ctx.Connection, accountUid, loginMs) is { } cursor && cursor.DateMs > startMs)
+            {
+                startMs = cursor.DateMs;
+                startFingerprint = cursor.FingerPrint;
+            }
+        }
+
         var requestIndex = 0;
         var totalRows = 0;
         while (true)
