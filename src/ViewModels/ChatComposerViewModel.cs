@@ -21,6 +21,8 @@ public sealed partial class ChatComposerViewModel : ViewModelBase
     private QuoteMeta? _pendingQuoteMeta;
     private bool _hasSentInitialTyping;
     private long _lastTypingSendTimeMs;
+    /// <summary>Set while RestoreDraftText puts a stored draft in the box, which is no typing.</summary>
+    private bool _restoringDraft;
     private System.Windows.Threading.DispatcherTimer? _stopTypingTimer;
     private const int MaxPendingImages = 20;
     private const long SealComposeDraftMaxBytes = 20L * 1024 * 1024;
@@ -132,7 +134,8 @@ public sealed partial class ChatComposerViewModel : ViewModelBase
             return;
         }
 
-        TryStartTyping();
+        if (!_restoringDraft)
+            TryStartTyping();
     }
 
     partial void OnEditQuotePreviewChanged(string? value)
@@ -739,6 +742,20 @@ public sealed partial class ChatComposerViewModel : ViewModelBase
         }
         catch
         {
+        }
+    }
+
+    /// <summary>Fills the box with a chat's stored draft; no typing notice goes out for it.</summary>
+    public void RestoreDraftText(string? text)
+    {
+        _restoringDraft = true;
+        try
+        {
+            ComposeText = text;
+        }
+        finally
+        {
+            _restoringDraft = false;
         }
     }
 

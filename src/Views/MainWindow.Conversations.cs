@@ -50,11 +50,13 @@ public partial class MainWindow : IConversationOpenLoadHost, IHistoryBatchUiHost
         Action<HistoryMessageBatchStats> onBatch = _historyBatchUi.OnBatchApplied;
         var login = MobileTcpDebugLoginService.Instance;
         HistoryMessageBatchProcessor.BatchProcessed += onBatch;
+        HistoryMessageBatchProcessor.SessionsClearedDuringBatch += OnHistorySessionsCleared;
         login.LoginSucceeded += OnConversationDataReady;
         ImLoginBootstrapNotifier.ProgressChanged += OnSyncProgressForConversations;
         _detachOnClose.Add(() =>
         {
             HistoryMessageBatchProcessor.BatchProcessed -= onBatch;
+            HistoryMessageBatchProcessor.SessionsClearedDuringBatch -= OnHistorySessionsCleared;
             login.LoginSucceeded -= OnConversationDataReady;
             ImLoginBootstrapNotifier.ProgressChanged -= OnSyncProgressForConversations;
         });
@@ -157,14 +159,41 @@ public partial class MainWindow : IConversationOpenLoadHost, IHistoryBatchUiHost
             TryOpenSelectedOrDefaultConversationNow();
         });
 
-    /// <summary>The sync overlay going away ends the first sync: merged batches apply at once.</summary>
+    /// <summary>
+    /// The sync overlay going away ends the first sync: merged batches apply at once, and the
+    /// roster it stored (after the login's own reload) is read for the search and the pickers.
+    /// </summary>
     private void OnSyncProgressForConversations(ImLoginBootstrapProgress progress)
     {
         if (!progress.IsVisible)
         {
-            Dispatcher.BeginInvoke(() => _historyBatchUi.FlushImmediately());
+            Dispatcher.BeginInvoke(() =>
+            {
+                _historyBatchUi.FlushImmediately();
+                ReloadRoster();
+            });
         }
     }
+
+    /// <summary>
+    /// Chats cleared on another device (a clear row in the history sync) lose their cached panes
+    /// and pages; the open one keeps its pane and is read again, as a clear over TCP is.
+    /// </summary>
+    private void OnHistorySessionsCleared(string accountUid, IReadOnlyList<HistoryClearedSession> sessions) =>
+        Dispatcher.BeginInvoke(() =>
+        {
+            foreach (var cleared in sessions)
+            {
+                if (cleared.IsGroup ? !IsCurrentGroupChat(cleared.SessionId) : !IsCurrentSingleChat(cleared.SessionId))
+                {
+                    _panes.Remove(cleared.IsGroup
+                        ? ChatSessionViewModel.ResolveGroupMessageCacheKey(cleared.SessionId)
+                        : ChatSessionViewModel.ResolveMessageCacheKey(cleared.SessionId));
+                }
+
+                ReloadAfterClear(cleared.SessionId, cleared.IsGroup);
+            }
+        });
 
     private ConversationItem? FindConversation(string dataId, bool isSingleChat) =>
         _conversations.Items.FirstOrDefault(c =>
@@ -207,6 +236,12 @@ public partial class MainWindow : IConversationOpenLoadHost, IHistoryBatchUiHost
     /// </summary>
     private void SwitchToConversation(ConversationItem conversation)
     {
+        if (!ImConversationActionService.IsChatAlarmType(conversation.AlarmType))
+        {
+            OpenFriendRequestsRow(conversation);
+            return;
+        }
+
         var isSingle = conversation.IsSingleChat;
         var dataId = conversation.DataId;
         if (_session.IsActiveConversation(conversation) && _session.ActivePager is { IsLoaded: true })
@@ -243,6 +278,25 @@ public partial class MainWindow : IConversationOpenLoadHost, IHistoryBatchUiHost
         _ = isSingle
             ? _openLoad.LoadAndOpenFriendConversationAsync(generation, conversation, pager, cacheKey)
             : _openLoad.LoadAndOpenGroupConversationAsync(generation, conversation, pager, cacheKey);
+    }
+
+    /// <summary>
+    /// A row that is no chat ("New friends") opens the friend requests, as the contacts category
+    /// does: its unread goes (stored here, as SetReadOrUnread takes chats only) and the chat that
+    /// was open stays selected, so a second click opens the window again. The window opens after
+    /// the selection change (a mouse press) is done.
+    /// </summary>
+    private void OpenFriendRequestsRow(ConversationItem row)
+    {
+        row.MsgNum = 0;
+        LocalDbService.MarkConversationRead(MobileTcpDebugLoginSettings.LoginUserId, row.AlarmType, row.DataId);
+        RestoreConversationSelectionSilent(_session.ActiveDataId ?? string.Empty);
+        Dispatcher.BeginInvoke(() =>
+        {
+            var requests = new FriendRequest(_user.Id, useImFriendRequests: true) { Owner = this };
+            requests.RequestActionCompleted += (_, _) => ReloadRoster();
+            requests.ShowDialog();
+        });
     }
 
     private void ActivateConversation(ConversationItem conversation, ConversationMessagePager pager, int cacheKey)
@@ -293,12 +347,23 @@ public partial class MainWindow : IConversationOpenLoadHost, IHistoryBatchUiHost
     /// <summary>
     /// Stores what the composer holds (text and attachments) as the open conversation's draft,
     /// and shows it in its row; done when the chat is left and when the window closes. An edit in
-    /// progress is not a draft.
+    /// progress is kept as the conversation's edit draft instead.
     /// </summary>
     private void SaveOpenConversationDraft()
     {
-        if (_openedConversation is not { } open || _composer.ChatEditMode)
+        if (_openedConversation is not { } open)
             return;
+
+        if (_composer.ChatEditMode)
+        {
+            LocalDbService.TrySaveEditDraft(open.AlarmType, open.DataId, new ChatEditDraftRecord
+            {
+                FingerPrint = _composer.ChatEditFingerPrint ?? string.Empty,
+                Content = _composer.ComposeText ?? string.Empty,
+                OriginContent = _composer.ChatEditOriginContent ?? string.Empty,
+            });
+            return;
+        }
 
         var text = _composer.ComposeText;
         var images = _composer.PendingImages.Select(p => p.FilePath).ToList();
@@ -307,8 +372,8 @@ public partial class MainWindow : IConversationOpenLoadHost, IHistoryBatchUiHost
 
     /// <summary>
     /// Leaves the old chat's edit, quote and selection and fills the composer with the stored
-    /// draft of the conversation being opened (while no conversation owns the composer, so the
-    /// composer's change callbacks save nothing).
+    /// edit of the conversation being opened, else its draft (while no conversation owns the
+    /// composer, so the composer's change callbacks save nothing; no typing notice goes out).
     /// </summary>
     private void RestoreComposeDraft(ConversationItem conversation)
     {
@@ -318,8 +383,19 @@ public partial class MainWindow : IConversationOpenLoadHost, IHistoryBatchUiHost
         _composer.ClearEdit();
         _composer.ClearQuote();
         _composer.ClearPendingImage();
+        var edit = LocalDbService.MayHaveEditDraft(conversation.AlarmType, conversation.DataId)
+            ? LocalDbService.TryLoadEditDraft(conversation.AlarmType, conversation.DataId)
+            : null;
+        if (edit != null)
+        {
+            _composer.BeginEdit(conversation.DataId, !conversation.IsSingleChat, conversation.AlarmType,
+                edit.FingerPrint, edit.OriginContent, edit.Content);
+            _openedConversation = conversation;
+            return;
+        }
+
         var draft = LocalDbService.TryLoadComposeDraft(conversation.AlarmType, conversation.DataId);
-        _composer.ComposeText = draft?.Content;
+        _composer.RestoreDraftText(draft?.Content);
         foreach (var path in draft?.ImagePaths ?? Array.Empty<string>())
             _composer.AddPendingImage(path);
         _openedConversation = conversation;
@@ -405,8 +481,10 @@ public partial class MainWindow : IConversationOpenLoadHost, IHistoryBatchUiHost
             return;
         }
 
-        // A chat open without a stored row (not messaged yet) stays open.
-        if (_openedConversation == null && _conversations.Items.FirstOrDefault() is { } first)
+        // A chat open without a stored row (not messaged yet) stays open; rows that are no chat
+        // ("New friends") are not opened by themselves.
+        if (_openedConversation == null
+            && _conversations.Items.FirstOrDefault(c => ImConversationActionService.IsChatAlarmType(c.AlarmType)) is { } first)
             ConversationList.SelectedItem = first;
     }
 
