@@ -24,6 +24,12 @@ public static class ImPostLoginSyncService
     private static long _lastHistorySyncEndMs;
 
     /// <summary>
+    /// Raised (off the UI thread) once a sync has written friends, groups and requests to the local
+    /// store, so the roster lists read them.
+    /// </summary>
+    public static event Action? RosterSynced;
+
+    /// <summary>
     /// A failure on the first bootstrap ends the session (an unaccepted token through
     /// EndSessionDueToInvalidHttpToken, anything else through EndSessionAfterInitFailure), since
     /// the app cannot work without roster and keys; later failures are only logged and the next
@@ -146,6 +152,7 @@ public static class ImPostLoginSyncService
             Groups = groups,
             PendingFriendRequestCount = pendingRequests
         });
+        RosterSynced?.Invoke();
         MobileTcpDebugLoginService.LogStatic(
             $"roster synced friends={friends.Count}, groups={groups.Count}, requests={pendingRequests}.");
     }

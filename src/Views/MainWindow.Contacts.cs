@@ -68,6 +68,7 @@ public partial class MainWindow
 
         _shell.ContactsNavActivated += ReloadRoster;
         MobileTcpDebugLoginService.Instance.LoginSucceeded += OnRosterChanged;
+        ImPostLoginSyncService.RosterSynced += OnRosterChanged;
         ImFriendRequestService.RequestsChanged += OnRosterChanged;
         ImCreateGroupService.GroupCreated += OnGroupCreated;
         ImFriendRequestService.SendErrorReceived += OnFriendRequestRefused;
@@ -84,6 +85,7 @@ public partial class MainWindow
         _detachOnClose.Add(() =>
         {
             MobileTcpDebugLoginService.Instance.LoginSucceeded -= OnRosterChanged;
+            ImPostLoginSyncService.RosterSynced -= OnRosterChanged;
             ImFriendRequestService.RequestsChanged -= OnRosterChanged;
             ImCreateGroupService.GroupCreated -= OnGroupCreated;
             ImFriendRequestService.SendErrorReceived -= OnFriendRequestRefused;
@@ -211,6 +213,14 @@ public partial class MainWindow
         : !string.IsNullOrWhiteSpace(row.Nickname) ? row.Nickname!
         : row.UserId;
 
+    /// <summary>The friend request list; an accept or decline reloads the roster.</summary>
+    private void OpenFriendRequests()
+    {
+        var requests = new FriendRequest(_user.Id, useImFriendRequests: true, SelfDisplayName) { Owner = this };
+        requests.RequestActionCompleted += (_, _) => ReloadRoster();
+        requests.ShowDialog();
+    }
+
     /// <summary>New friends opens the request list; groups and friends fill the list below.</summary>
     private void ContactCategory_Click(object sender, RoutedEventArgs e)
     {
@@ -219,9 +229,7 @@ public partial class MainWindow
 
         if (category.Kind == ContactCategoryKind.NewFriends)
         {
-            var requests = new FriendRequest(_user.Id, useImFriendRequests: true, SelfDisplayName) { Owner = this };
-            requests.RequestActionCompleted += (_, _) => ReloadRoster();
-            requests.ShowDialog();
+            OpenFriendRequests();
             return;
         }
 

@@ -159,19 +159,12 @@ public partial class MainWindow : IConversationOpenLoadHost, IHistoryBatchUiHost
             TryOpenSelectedOrDefaultConversationNow();
         });
 
-    /// <summary>
-    /// The sync overlay going away ends the first sync: merged batches apply at once, and the
-    /// roster it stored (after the login's own reload) is read for the search and the pickers.
-    /// </summary>
+    /// <summary>The sync overlay going away ends the first sync: merged batches apply at once.</summary>
     private void OnSyncProgressForConversations(ImLoginBootstrapProgress progress)
     {
         if (!progress.IsVisible)
         {
-            Dispatcher.BeginInvoke(() =>
-            {
-                _historyBatchUi.FlushImmediately();
-                ReloadRoster();
-            });
+            Dispatcher.BeginInvoke(() => _historyBatchUi.FlushImmediately());
         }
     }
 
@@ -291,12 +284,7 @@ public partial class MainWindow : IConversationOpenLoadHost, IHistoryBatchUiHost
         row.MsgNum = 0;
         LocalDbService.MarkConversationRead(MobileTcpDebugLoginSettings.LoginUserId, row.AlarmType, row.DataId);
         RestoreConversationSelectionSilent(_session.ActiveDataId ?? string.Empty);
-        Dispatcher.BeginInvoke(() =>
-        {
-            var requests = new FriendRequest(_user.Id, useImFriendRequests: true) { Owner = this };
-            requests.RequestActionCompleted += (_, _) => ReloadRoster();
-            requests.ShowDialog();
-        });
+        Dispatcher.BeginInvoke(OpenFriendRequests);
     }
 
     private void ActivateConversation(ConversationItem conversation, ConversationMessagePager pager, int cacheKey)
