@@ -30,6 +30,9 @@ namespace PigeonChat.UserControls
 
     private void Quote_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
+      // In multi-select mode the press already ticked the row; the release must not jump.
+      if ((this.DataContext as Models.Message)?.MultiSelectCheckVisible == true)
+        return;
       e.Handled = ChatMessageQuoteNavigationService.TryNavigate(this.DataContext as Models.Message);
     }
 

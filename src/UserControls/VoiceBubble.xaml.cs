@@ -40,7 +40,9 @@ public partial class VoiceBubble : UserControl
 
     private async void RootBorder_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
-        if (DataContext is not Message message || TokenOf(message) is not { } token || string.IsNullOrWhiteSpace(token))
+        // In multi-select mode the press already ticked the row; the release must not play.
+        if (DataContext is not Message message || message.MultiSelectCheckVisible
+            || TokenOf(message) is not { } token || string.IsNullOrWhiteSpace(token))
         {
             return;
         }

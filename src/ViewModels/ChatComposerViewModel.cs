@@ -1206,16 +1206,16 @@ public sealed partial class ChatComposerViewModel : ViewModelBase
         return true;
     }
 
-    public async Task SendLottieAsync(
+    /// <summary>Sends to the target taken when the send started and returns whether it went out.</summary>
+    public async Task<bool> SendLottieAsync(
+        ChatSendTarget target,
         PigeonChat.MobileTcp.Models.LottieMeta lottieMeta,
         string? fingerPrint = null,
         long? dateMs = null)
     {
-        var target = ChatSendContextResolver.ResolveCurrentTarget(_callbacks.GetSendContext());
-        // Media sends silently do nothing when there is no target or the connection is offline.
-        if (target == null || !MobileTcpDebugLoginSettings.Enabled || !_sendService.IsOnline)
+        if (!MobileTcpDebugLoginSettings.Enabled || !_sendService.IsOnline)
         {
-            return;
+            return false;
         }
 
         var senderDisplayName = _callbacks.GetSenderDisplayName();
@@ -1231,7 +1231,7 @@ public sealed partial class ChatComposerViewModel : ViewModelBase
             if (!result.Success)
             {
                 ShowSendFailure(result.ErrorMessage);
-                return;
+                return false;
             }
 
             // The FingerPrint is bound only when the caller passed none. A caller that supplied
@@ -1242,10 +1242,12 @@ public sealed partial class ChatComposerViewModel : ViewModelBase
             }
 
             _callbacks.RefreshConversationList(sessionId);
+            return true;
         }
         catch (Exception ex)
         {
             ShowSendFailure(ex.Message);
+            return false;
         }
     }
 

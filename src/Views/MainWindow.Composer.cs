@@ -528,6 +528,8 @@ public partial class MainWindow
             return;
         }
 
+        // Taken before the encode, so a chat switch meanwhile does not move the clip.
+        var target = ResolveSendTarget();
         try
         {
             var result = await Task.Run(() => recorder.StopAndEncode());
@@ -544,7 +546,6 @@ public partial class MainWindow
                 return;
             }
 
-            var target = ResolveSendTarget();
             if (target == null || !_chatSendService.IsOnline)
             {
                 AlertWindow.ShowLocalized("Msg_MobileTcpOffline");
@@ -693,8 +694,12 @@ public partial class MainWindow
         var meta = LottieMeta.FromEntry(entry.Name, entry.DisplayName);
         var fingerPrint = Protocal.GenFingerPrint();
         var dateMs = PrepareOutgoingDateMs(target);
-        AppendOutgoingRow(target, BuildOutgoingRow(target, MobileTcpConst.ChatMsgTypeLottie, meta.ToJson(), fingerPrint, dateMs));
-        await _composer.SendLottieAsync(meta, fingerPrint, dateMs);
+        var row = BuildOutgoingRow(target, MobileTcpConst.ChatMsgTypeLottie, meta.ToJson(), fingerPrint, dateMs);
+        AppendOutgoingRow(target, row);
+        if (!await _composer.SendLottieAsync(target, meta, fingerPrint, dateMs))
+        {
+            row.SendStatus = 2;
+        }
     }
 
     private void ContactCardButton_Click(object sender, RoutedEventArgs e)

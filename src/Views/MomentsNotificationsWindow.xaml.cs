@@ -12,7 +12,6 @@ namespace PigeonChat.Views;
 
 /// <summary>
 /// 朋友圈消息通知中心：点赞、评论、回复与提醒，按页加载；打开后把已加载的通知标记为已读。
-/// Derives from Window: the project's BaseWindow is not written yet.
 /// </summary>
 public partial class MomentsNotificationsWindow : Window
 {

@@ -32,6 +32,15 @@ public class ConversationRepositoryTests
     }
 
     [Fact]
+    public void ContactCardPreview_WearsOneBracketPair()
+    {
+        var json = new ContactMeta { Type = ContactMeta.TypeUser, Uid = "402", NickName = "Finn" }.ToJson();
+        var preview = ImMessagePreviewHelper.BuildPreview(json, MobileTcpConst.ChatMsgTypeContact);
+        Assert.Equal("[" + ContactMeta.ResolveTypeText(ContactMeta.TypeUser) + "]", preview);
+        Assert.DoesNotContain("[[", preview);
+    }
+
+    [Fact]
     public void GroupAtMe_StaysUntilRead_AndIdsMatchAsTheSameNumber()
     {
         var me = TestLocalDb.NewAccount();
