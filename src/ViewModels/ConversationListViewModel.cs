@@ -42,6 +42,18 @@ public sealed class ConversationListViewModel : ViewModelBase
         Items.FirstOrDefault(item => PeerSessionIdHelper.Equals(item.DataId, dataId));
 
     /// <summary>
+    /// Repaints the presence dot (ImPresenceService) of the rows of uid, or of every row when uid
+    /// is null, as after a roster seed, which raises no LiveStatusChanged.
+    /// </summary>
+    public void RefreshPresence(string? uid = null)
+    {
+        foreach (var item in Items.Where(item => uid == null || PeerSessionIdHelper.Equals(item.DataId, uid)))
+        {
+            item.StatusColor = ImPresenceService.GetStatusBrush(item.DataId, item.IsFriendChat);
+        }
+    }
+
+    /// <summary>
     /// 入站消息（实时或历史批次）：该会话行已在列表时原地更新标题、预览、时间、未读与「@我」，再移到按序位置。
     /// A dateMs older than the row's keeps the row's newer preview and time (a history batch may
     /// carry earlier messages than the one shown); the title and the stored unread count still
@@ -329,6 +341,7 @@ public sealed class ConversationListViewModel : ViewModelBase
         item.MsgNum = record.UnreadCount;
         item.IsPinned = record.IsAlwaysTop;
         item.IsAtMe = record.IsAtMe;
+        item.StatusColor = ImPresenceService.GetStatusBrush(item.DataId, item.IsFriendChat);
         item.ComposeDraft = ChatComposeDraftRecord.FormatListPreview(
             record.ComposeDraftContent,
             ChatComposeDraftRecord.CountImagePathsRaw(record.ComposeDraftImages));

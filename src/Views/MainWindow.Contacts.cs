@@ -26,6 +26,8 @@ public partial class MainWindow
     private string _profilePeerName = string.Empty;
     private string? _profilePeerRemark;
     private string? _profilePeerNickname;
+    /// <summary>The group shown in the group profile pane; kept because a roster reload clears the list's selection.</summary>
+    private string _profileGroupUid = string.Empty;
     /// <summary>The hidden call window that waits for incoming calls, made after the chat server login.</summary>
     private TrtcCallWindow? _incomingCallListener;
 
@@ -50,8 +52,8 @@ public partial class MainWindow
         };
         GroupProfile.SendMessageRequested += (_, _) =>
         {
-            if (ContactList.SelectedItem is Group group)
-                OpenConversation(group.GroupUid, false);
+            if (!string.IsNullOrWhiteSpace(_profileGroupUid))
+                OpenConversation(_profileGroupUid, false);
         };
 
         PeerProfileCard.ChatRequested += (_, _) => { PeerProfilePopup.IsOpen = false; OpenConversation(PeerProfileCard.BoundUserId, true); };
@@ -81,6 +83,10 @@ public partial class MainWindow
         ImGroupTransferService.OwnerChanged += onGroup;
         ImGroupMemberManageService.GroupMembersChanged += onMembers;
         ImGroupLeaveService.GroupMembersChanged += onMembers;
+        ImGroupLeaveService.GroupLeft += OnGroupRemoved;
+        ImGroupDismissService.GroupDismissed += OnGroupRemoved;
+        ImFriendRequestService.RealtimeRequestReceived += OnFriendRequestPushed;
+        ImPresenceService.LiveStatusChanged += OnLiveStatusChanged;
         ComposeTextBox.PreviewTextInput += ComposeTextBox_PreviewTextInput;
         _detachOnClose.Add(() =>
         {
@@ -96,6 +102,10 @@ public partial class MainWindow
             ImGroupTransferService.OwnerChanged -= onGroup;
             ImGroupMemberManageService.GroupMembersChanged -= onMembers;
             ImGroupLeaveService.GroupMembersChanged -= onMembers;
+            ImGroupLeaveService.GroupLeft -= OnGroupRemoved;
+            ImGroupDismissService.GroupDismissed -= OnGroupRemoved;
+            ImFriendRequestService.RealtimeRequestReceived -= OnFriendRequestPushed;
+            ImPresenceService.LiveStatusChanged -= OnLiveStatusChanged;
         });
         Loaded += (_, _) => ReloadRoster();
         InitializeChatInfo();
@@ -130,6 +140,33 @@ public partial class MainWindow
 
     private void OnGroupCreated(ImGroupInfo group) => OnRosterChanged();
 
+    /// <summary>A pushed friend request has written the New friends row: the list shows it.</summary>
+    private void OnFriendRequestPushed(string _) =>
+        Dispatcher.BeginInvoke(() => RefreshMessageConversationList(string.Empty));
+
+    /// <summary>A TYPE 1 / TYPE 2 notice: the rows of that uid repaint their presence dot.</summary>
+    private void OnLiveStatusChanged(string uid, int _) => Dispatcher.BeginInvoke(() => _conversations.RefreshPresence(uid));
+
+    /// <summary>
+    /// The server removed this account from a group or disbanded it (or this side left): the store
+    /// has dropped the chat, so its open chat closes, the roster and list are read again and the
+    /// hint, when there is one, is shown.
+    /// </summary>
+    private void OnGroupRemoved(string groupId, string? hint) => Dispatcher.BeginInvoke(() =>
+    {
+        if (!_session.ActiveIsSingleChat && PeerSessionIdHelper.Equals(_session.ActiveDataId, groupId))
+        {
+            _openedConversation = null;
+            CloseOpenConversation();
+        }
+
+        ReloadRoster();
+        RebindGroupProfile(groupId);
+        RefreshMessageConversationList(string.Empty);
+        if (hint != null)
+            new AlertWindow(0) { Owner = this }.ShowDialog(hint);
+    });
+
     /// <summary>The server refused a friend request (a send error over TCP): the user is told.</summary>
     private void OnFriendRequestRefused(string message) =>
         Dispatcher.BeginInvoke(() => new AlertWindow(0) { Owner = this }.ShowDialog(message));
@@ -141,6 +178,7 @@ public partial class MainWindow
     private void OnGroupChanged(string groupId, string? newName = null) => Dispatcher.BeginInvoke(() =>
     {
         ReloadRoster();
+        RebindGroupProfile(groupId);
         RefreshMessageConversationList(string.Empty);
         if (!ChatInfoIsGroup || !PeerSessionIdHelper.Equals(ChatInfoSessionId, groupId))
             return;
@@ -170,6 +208,10 @@ public partial class MainWindow
             MobileTcpDebugLoginService.LogStatic("main roster load failed: " + ex.Message);
             return;
         }
+
+        // The roster's liveStatus seeds the presence dots; seeding raises no event, so the rows repaint here.
+        ImPresenceService.SeedFromRoster(roster.Friends);
+        _conversations.RefreshPresence();
 
         _shell.Friends.Clear();
         _shell.FriendMap.Clear();
@@ -248,14 +290,35 @@ public partial class MainWindow
                 ShowContactProfile(friend.UserUid, friend.Name, friend.Avatar);
                 break;
             case Group group:
-                ContactProfile.Visibility = Visibility.Collapsed;
-                var groupProfile = GroupProfileLoader.TryLoadFromImDb(group.GroupUid)
-                                   ?? GroupProfileLoader.Load(group.GroupUid, group.Name, group.Avatar);
-                groupProfile.Avatar ??= group.Avatar;
-                GroupProfile.Bind(groupProfile);
-                GroupProfile.Visibility = Visibility.Visible;
+                ShowGroupProfile(group);
                 break;
         }
+    }
+
+    private void ShowGroupProfile(Group group)
+    {
+        ContactProfile.Visibility = Visibility.Collapsed;
+        var groupProfile = GroupProfileLoader.TryLoadFromImDb(group.GroupUid)
+                           ?? GroupProfileLoader.Load(group.GroupUid, group.Name, group.Avatar);
+        groupProfile.Avatar ??= group.Avatar;
+        _profileGroupUid = group.GroupUid;
+        GroupProfile.Bind(groupProfile);
+        GroupProfile.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>
+    /// After a roster reload: the group profile showing groupId is bound again from the new roster,
+    /// or hidden when the group has left it.
+    /// </summary>
+    private void RebindGroupProfile(string groupId)
+    {
+        if (GroupProfile.Visibility != Visibility.Visible || !PeerSessionIdHelper.Equals(_profileGroupUid, groupId))
+            return;
+
+        if (_shell.Groups.FirstOrDefault(g => PeerSessionIdHelper.Equals(g.GroupUid, groupId)) is { } group)
+            ShowGroupProfile(group);
+        else
+            GroupProfile.Visibility = Visibility.Collapsed;
     }
 
     private void ShowContactProfile(string peerUid, string? displayName, ImageSource? avatar,
@@ -569,7 +632,13 @@ public partial class MainWindow
             ShowContactProfile(peerUid, _profilePeerName, ContactProfile.BoundProfile?.Avatar);
         if (peerUid == PeerProfileCard.BoundUserId)
             PeerProfileCard.ApplyBlockedState(blocked);
-        // Blocking deletes the stored chat row.
+        // Blocking deletes the stored chat and its row, so the peer's open chat closes.
+        if (blocked && _session.ActiveIsSingleChat && PeerSessionIdHelper.Equals(_session.ActiveDataId, peerUid))
+        {
+            _openedConversation = null;
+            CloseOpenConversation();
+        }
+
         RefreshMessageConversationList(_session.ActiveDataId ?? string.Empty);
     }
 

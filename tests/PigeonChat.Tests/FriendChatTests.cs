@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
+using PigeonChat.Infrastructure;
 using PigeonChat.LocalDb;
 using PigeonChat.Models;
 using PigeonChat.MobileTcp;
@@ -162,6 +163,74 @@ public sealed class FriendChatTests : IDisposable
         {
             MobileTcpDebugLoginService.Instance.FriendMessageReceived -= OnFriendMessage;
         }
+    }
+
+    [Fact]
+    public async Task Presence_SeededFromTheRoster_FollowsOnlineAndOfflineNotices_AcrossRosterReloads()
+    {
+        await LogInAsync();
+        var changes = new System.Collections.Concurrent.BlockingCollection<(string Uid, int Status)>();
+        void OnChanged(string uid, int status) => changes.Add((uid, status));
+        // As the main window reads the roster and listens for notices.
+        void ReloadRoster() => ImPresenceService.SeedFromRoster(LocalDbService.LoadPostLoginSync(_uid).Friends);
+        ImPresenceService.LiveStatusChanged += OnChanged;
+        try
+        {
+            ReloadRoster();
+            Assert.False(ImPresenceService.IsOnline(_friend));
+
+            await _im.PushAsync(new Protocal { Type = 2, Typeu = 1, From = "0", To = _uid, DataContent = "{\"onlineUid\":\"" + _friend + "\"}" });
+            Assert.True(changes.TryTake(out var online, TimeSpan.FromSeconds(5)));
+            Assert.Equal((_friend, ImPresenceService.LiveStatusOnline), online);
+            // A roster reload keeps a confirmed online state even where the store still reads 0.
+            ReloadRoster();
+            Assert.True(ImPresenceService.IsOnline(_friend));
+
+            await _im.PushAsync(new Protocal { Type = 2, Typeu = 2, From = "0", To = _uid, DataContent = "{\"offlineUid\":\"" + _friend + "\"}" });
+            Assert.True(changes.TryTake(out var offline, TimeSpan.FromSeconds(5)));
+            Assert.Equal((_friend, ImPresenceService.LiveStatusOffline), offline);
+            Assert.False(ImPresenceService.IsOnline(_friend));
+        }
+        finally
+        {
+            ImPresenceService.LiveStatusChanged -= OnChanged;
+        }
+    }
+
+    [Fact]
+    public async Task RemovedFromAGroupByTheServer_DropsTheStoredGroup_AndHandsOnTheHint()
+    {
+        await LogInAsync();
+        var left = new TaskCompletionSource<(string, string?)>(TaskCreationOptions.RunContinuationsAsynchronously);
+        void OnLeft(string gid, string? hint) => left.TrySetResult((gid, hint));
+        ImGroupLeaveService.GroupLeft += OnLeft;
+        try
+        {
+            var notice = new GroupSystemMessage { Sort = 3, RemovedUid = "777", RemovedNickName = "Owner", BeRemovedUid = _uid };
+            await _im.PushAsync(new Protocal
+            {
+                Type = 2, Typeu = 66, From = "0", To = _uid, FingerPrint = Protocal.GenFingerPrint(),
+                DataContent = new MsgBody4Group { FromUserId = "777", ToGroupId = _group, Message = AppJson.Serialize(notice) }.ToJson()
+            });
+
+            Assert.Equal((_group, ImGroupLeaveService.FormatKickedHint("Team")), await left.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+            Assert.DoesNotContain(LocalDbService.LoadPostLoginSync(_uid).Groups, g => g.GroupId == _group);
+        }
+        finally
+        {
+            ImGroupLeaveService.GroupLeft -= OnLeft;
+        }
+    }
+
+    [Fact]
+    public async Task BlockingAFriend_DropsTheStoredChatAndItsRow()
+    {
+        await LogInAsync();
+        Assert.NotEmpty(LocalDbService.LoadFriendMessages(_uid, _friend));
+
+        Assert.True(await ImBlockUserService.SetBlockedAsync(_friend, true));
+        Assert.Empty(LocalDbService.LoadFriendMessages(_uid, _friend));
+        Assert.DoesNotContain(LocalDbService.LoadConversations(_uid), c => c.DataId == _friend);
     }
 
     [Fact]

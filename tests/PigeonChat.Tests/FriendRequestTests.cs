@@ -49,6 +49,31 @@ public sealed class FriendRequestTests : IDisposable
             MobileTcpConst.AlarmTypeAddFriendRequest, MobileTcpConst.AddFriendRequestAlarmDataId));
     }
 
+    [Fact]
+    public async Task PushedRequest_WritesTheNewFriendsRow_AndTellsTheListener()
+    {
+        var uid = TestLocalDb.NewAccount();
+        await LocalImServer.LogInAsync(uid);
+        var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        void OnReceived(string name) => received.TrySetResult(name);
+        ImFriendRequestService.RealtimeRequestReceived += OnReceived;
+        try
+        {
+            await _im.PushAsync(new Protocal
+            {
+                Type = 2, Typeu = 7, From = "0", To = uid,
+                DataContent = new JsonObject { ["user_uid"] = "5553", ["nickname"] = "Cara", ["ex10"] = "1700000009000" }.ToJsonString()
+            });
+
+            Assert.Equal("Cara", await received.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+            Assert.Equal(1, ReminderUnread(uid));
+        }
+        finally
+        {
+            ImFriendRequestService.RealtimeRequestReceived -= OnReceived;
+        }
+    }
+
     private static int ReminderUnread(string uid)
     {
         using var ctx = LocalDbContext.Open(uid);
