@@ -96,7 +96,7 @@ namespace PigeonChat.LocalDb
 
                 // Example: dbMax 1000 and candidate 990 gives 1001, while candidate 1005 keeps
                 // 1005; equal timestamps also get bumped by 1.
-                var assigned = candidate < dbMax ? dbMax + 1 : candidate;
+                var assigned = candidate <= dbMax ? dbMax + 1 : candidate;
                 SessionHighWater[key] = Math.Max(dbMax, assigned);
                 return assigned;
             }
