@@ -24,6 +24,7 @@ namespace PigeonChat.LocalDb
 
         private static char[] _passphraseCache;
         private static readonly object InitGate = new object();
+        private static readonly object KeyFileGate = new object();
         private static Task _initializeTask;
 
         public static void Initialize(string userId, string publicKey)
@@ -51,13 +52,16 @@ namespace PigeonChat.LocalDb
             char[] loaded;
             // A stored key file takes priority. A new passphrase, along with any migration of the
             // database, is only made when no readable key file exists.
-            if (TryLoadProtectedPassphrase(accountUid, out loaded) && loaded != null)
+            lock (KeyFileGate)
             {
-                generated = loaded;
-            }
-            else
-            {
-                generated = CreateAndPersistPassphrase(accountUid, publicKey);
+                if (TryLoadProtectedPassphrase(accountUid, out loaded) && loaded != null)
+                {
+                    generated = loaded;
+                }
+                else
+                {
+                    generated = CreateAndPersistPassphrase(accountUid, publicKey);
+                }
             }
 
             // The gate is released while the key is loaded or created, because that work does file
@@ -267,8 +271,21 @@ namespace PigeonChat.LocalDb
                 {
                     if (TryRekeyDatabase(dbPath, legacy, random))
                     {
+                        try
+                        {
+                            SaveProtectedPassphrase(accountUid, random);
+                        }
+                        catch
+                        {
+                            // The database goes back to the legacy key, so it still matches the key
+                            // that the next login derives.
+                            TryRekeyDatabase(dbPath, random, legacy);
+                            throw;
+                        }
+
                         MobileTcpDebugLoginService.LogStatic(
                             "sqlcipher rekey migrated account=" + AndroidDbPaths.ShortHash(accountUid) + ".");
+                        return random;
                     }
                     else
                     {
@@ -316,7 +333,7 @@ namespace PigeonChat.LocalDb
                 if (string.Equals(prefix, KeyFileMagicDpk, StringComparison.Ordinal))
                 {
                     // A DPK-protected file needs the app lock unlocked. Otherwise BorrowDpkOrThrow
-                    // throws, and the catch below deletes the key file.
+                    // throws, and the error reaches the caller with the key file kept.
                     using (var dpk = BorrowDpkOrThrow())
                     {
                         if (!AppLockCrypto.TryOpenWithMagic(KeyFileMagicDpk, dpk.Value, fileBytes, out var plain))
@@ -357,9 +374,13 @@ namespace PigeonChat.LocalDb
 
                 return false;
             }
+            catch (InvalidOperationException)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
-                // Any load failure deletes the key file, so Initialize then creates a new key. For
+                // Any other load failure deletes the key file, so Initialize then creates a new key. For
                 // an existing database that goes through the rekey path with the legacy key.
                 MobileTcpDebugLoginService.LogStatic("db key file load failed: " + ex.Message);
                 try
