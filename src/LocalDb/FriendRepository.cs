@@ -203,8 +203,8 @@ WHERE _acount_uid = $accountUid
 
         // With no row to update, a stranger row is created first; its nickname starts as the peer
         // uid because no better name is known here.
-        UpsertStranger(connection, accountUid, peerUid, peerUid, null, null, null, normalized);
-        // The second UPDATE reapplies the flag whether the row was inserted above or
+        UpsertStranger(connection, accountUid, peerUid, peerUid, null, null, null, null);
+        // The second UPDATE applies the flag whether the row was inserted above or
         // UpsertStranger found a friend row through a digit-form match and left the exact uid
         // without a row.
         using var second = connection.CreateCommand();
