@@ -27,8 +27,8 @@ namespace PigeonChat.LocalDb
         private const string KeyMagicDpk = "PCMK02";
 
         /// <summary>
-        /// KeyGate guards every read and write of _keyMaterial. The cached array is handed out by
-        /// reference, so ClearCachedKeyMaterial zeroes the same bytes that callers are holding.
+        /// KeyGate guards every read and write of _keyMaterial. Callers receive a copy of the cached
+        /// array, so ClearCachedKeyMaterial never zeroes bytes that callers are holding.
         /// </summary>
         private static readonly object KeyGate = new();
         private static byte[] _keyMaterial;
@@ -538,9 +538,11 @@ namespace PigeonChat.LocalDb
                 baseName = baseName.Substring(0, 120);
             }
 
-            // The name comes from the source name alone, so any two sources with the same base
-            // name and extension map to the same copy.
-            var dest = Path.Combine(GetPlainTempDirectory(), "vplay_" + baseName + ext);
+            // The name combines a hash of the full source path with the source name, so sources in
+            // different folders map to different copies.
+            var pathTag = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(
+                Path.GetFullPath(encryptedOrPlainPath).ToUpperInvariant()))).Substring(0, 16);
+            var dest = Path.Combine(GetPlainTempDirectory(), "vplay_" + pathTag + "_" + baseName + ext);
             if (File.Exists(dest))
             {
                 var destInfo = new FileInfo(dest);
@@ -1042,7 +1044,7 @@ namespace PigeonChat.LocalDb
             {
                 if (_keyMaterial != null)
                 {
-                    return _keyMaterial;
+                    return (byte[])_keyMaterial.Clone();
                 }
 
                 // A null result means no key could be loaded. That happens when the file is
@@ -1051,14 +1053,21 @@ namespace PigeonChat.LocalDb
                 if (loaded != null)
                 {
                     _keyMaterial = loaded;
-                    return _keyMaterial;
+                    return (byte[])_keyMaterial.Clone();
                 }
 
-                // A new random 64-byte key is generated and saved. Files sealed under any earlier
-                // key will then fail the MAC check.
-                _keyMaterial = RandomNumberGenerator.GetBytes(64);
-                SaveKeyFile(GetKeyFilePath(), _keyMaterial);
-                return _keyMaterial;
+                // An existing key file that could not be opened is kept as it is, so media sealed
+                // under it stays readable once the key can be opened again.
+                if (File.Exists(GetKeyFilePath()))
+                {
+                    throw new CryptographicException("media key file could not be opened");
+                }
+
+                // A new random 64-byte key is generated and saved when no key file exists.
+                var created = RandomNumberGenerator.GetBytes(64);
+                SaveKeyFile(GetKeyFilePath(), created);
+                _keyMaterial = created;
+                return (byte[])_keyMaterial.Clone();
             }
         }
 
@@ -1099,7 +1108,7 @@ namespace PigeonChat.LocalDb
                     {
                         if (!AppLockCrypto.TryOpenWithMagic(KeyMagicDpk, dpk, blob, out var plainDpk))
                         {
-                            // Cannot be opened with the current DPK: the caller generates a new key.
+                            // Cannot be opened with the current DPK: the caller keeps the key file and reports an error.
                             return null;
                         }
 
