@@ -83,8 +83,7 @@ namespace PigeonChat.MobileTcp
                 return null;
             }
 
-            // The key is the local cache path, so two remote paths ending in the same file name
-            // collide on one entry.
+            // The key is the local cache path, which keeps the remote folder in the file name.
             string cachePath = GetCachePath(avatarFileName);
             lock (SyncRoot)
             {
@@ -113,8 +112,8 @@ namespace PigeonChat.MobileTcp
                 return memory;
             }
 
-            // Only the last path segment is kept, so a file name like "u1/a.png" reads the cache
-            // file "a.png".
+            // The folder is kept in escaped form, so a file name like "u1/a.png" reads the cache
+            // file "u1%2Fa.png".
             string path = GetCachePath(avatarFileName);
             if (!File.Exists(path))
             {
@@ -321,7 +320,7 @@ namespace PigeonChat.MobileTcp
 
         private static string GetCachePath(string avatarFileName)
         {
-            string fileName = Path.GetFileName(NormalizeS3Path(avatarFileName));
+            string fileName = Uri.EscapeDataString(NormalizeS3Path(avatarFileName));
             return Path.Combine(AvatarCacheDirectory, fileName);
         }
 
