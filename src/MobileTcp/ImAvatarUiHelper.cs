@@ -48,12 +48,16 @@ namespace PigeonChat.MobileTcp
             {
                 BitmapImage bitmap = new BitmapImage();
                 bitmap.BeginInit();
-                // OnLoad together with Freeze makes the bitmap usable across threads; any failure
-                // to create it falls back to the default.
+                // OnLoad together with Freeze makes the bitmap usable across threads once it can be
+                // frozen (a remote image still downloading stays unfrozen); any failure to create it
+                // falls back to the default.
                 bitmap.CacheOption = BitmapCacheOption.OnLoad;
                 bitmap.UriSource = new Uri(url, UriKind.RelativeOrAbsolute);
                 bitmap.EndInit();
-                bitmap.Freeze();
+                if (bitmap.CanFreeze)
+                {
+                    bitmap.Freeze();
+                }
                 return bitmap;
             }
             catch
