@@ -712,9 +712,9 @@ public static class ImImageService
 
             // Tag 274 is the EXIF Orientation tag; values other than 2 to 8, or a missing tag,
             // leave the image as it is.
-            if (metadata.ContainsQuery("/app1/exif/{ushort=274}"))
+            if (metadata.ContainsQuery("/app1/ifd/{ushort=274}"))
             {
-                var value = metadata.GetQuery("/app1/exif/{ushort=274}");
+                var value = metadata.GetQuery("/app1/ifd/{ushort=274}");
                 if (value is ushort orientation)
                 {
                     return orientation;
