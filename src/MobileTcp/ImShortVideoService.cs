@@ -758,8 +758,17 @@ public static class ImShortVideoService
             // S3 public URL is tried first without auth. On failure the partial is deleted before
             // the legacy endpoint, so bytes from one source are never appended to a Range from the
             // other.
-            var success = await TryResumableDownloadToPlainTmpAsync(videoUrl, plainTmp, expectedTotalBytes, progress,
-                cancellationToken, pauseGate, addAuthHeader: false).ConfigureAwait(false);
+            bool success;
+            try
+            {
+                success = await TryResumableDownloadToPlainTmpAsync(videoUrl, plainTmp, expectedTotalBytes, progress,
+                    cancellationToken, pauseGate, addAuthHeader: false).ConfigureAwait(false);
+            }
+            catch (HttpRequestException ex)
+            {
+                MobileTcpDebugLoginService.LogStatic("video s3 download error: " + ex.Message);
+                success = false;
+            }
             if (!success)
             {
                 TryDeleteFile(plainTmp);
