@@ -394,6 +394,10 @@ namespace PigeonChat.MobileTcp
                     await client.SendLoginAsync(loginInfo, cancellationToken);
                     Log("login packet sent.");
                 }
+                catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+                {
+                    Log("connect/login cancelled.");
+                }
                 catch (Exception ex)
                 {
                     Log(isReconnect ? ("reconnect failed: " + ex.Message) : ("debug login failed: " + ex));
