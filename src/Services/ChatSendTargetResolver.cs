@@ -128,10 +128,10 @@ public static class ChatSendContextResolver
                     return true;
                 }
 
-                // In IM mode this checks the index only against ConversationCount, so it can
-                // return true while ResolveFriendTarget still returns null for a selected group
-                // conversation.
-                if (context.FriendListSelectedIndex >= 0 && context.FriendListSelectedIndex < context.ConversationCount)
+                // In IM mode the index must fall within ConversationCount and the selected
+                // conversation must be a single chat, as ResolveFriendTarget requires.
+                if (context.FriendListSelectedIndex >= 0 && context.FriendListSelectedIndex < context.ConversationCount
+                    && context.SelectedConversation?.IsSingleChat == true)
                 {
                     return true;
                 }
