@@ -87,17 +87,23 @@ public static class ScreenshotService
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(source));
         var plainPath = path + ".plain_tmp";
-        using (var stream = System.IO.File.Create(plainPath))
-            encoder.Save(stream);
-        LocalDb.LocalMediaCrypto.EncryptFile(plainPath, path);
         try
         {
-            // If deleting the plain copy fails, it stays in the temp folder; the error is ignored.
-            System.IO.File.Delete(plainPath);
+            using (var stream = System.IO.File.Create(plainPath))
+                encoder.Save(stream);
+            LocalDb.LocalMediaCrypto.EncryptFile(plainPath, path);
         }
-        catch
+        finally
         {
-            // ignored
+            try
+            {
+                // If deleting the plain copy fails, it stays in the temp folder; the error is ignored.
+                System.IO.File.Delete(plainPath);
+            }
+            catch
+            {
+                // ignored
+            }
         }
 
         return path;
