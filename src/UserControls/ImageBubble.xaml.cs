@@ -209,7 +209,13 @@ namespace PigeonChat.UserControls
                 message.ImageLocalPath = null;
             }
 
+            var generation = _loadGeneration;
             var path = await ImImageService.DownloadToCacheAsync(message.ImagePhotoName).ConfigureAwait(true);
+            if (generation != _loadGeneration || DataContext != message)
+            {
+                return false;
+            }
+
             if (path is not null && File.Exists(path) && ShowImage(path))
             {
                 message.ImageLocalPath = path;
