@@ -20,6 +20,7 @@ namespace PigeonChat.UserControls
     public partial class LocationBubble : UserControl
     {
         private bool _loading;
+        private int _loadVersion;
 
         public LocationBubble()
         {
@@ -35,6 +36,7 @@ namespace PigeonChat.UserControls
         /// </summary>
         private void LocationBubble_DataContextChanged(object? sender, DependencyPropertyChangedEventArgs e)
         {
+            _loadVersion++;
             _loading = false;
             PreviewImage.Source = null;
             PreviewImage.Visibility = Visibility.Collapsed;
@@ -73,6 +75,7 @@ namespace PigeonChat.UserControls
             }
 
             _loading = true;
+            var version = _loadVersion;
             try
             {
                 if (!string.IsNullOrWhiteSpace(message.LocationPreviewLocalPath)
@@ -87,6 +90,10 @@ namespace PigeonChat.UserControls
                 PlaceholderPanel.Visibility = Visibility.Collapsed;
                 PreviewImage.Visibility = Visibility.Collapsed;
                 var path = await ImLocationService.DownloadToCacheAsync(message.LocationPreviewFileName).ConfigureAwait(true);
+                if (version != _loadVersion)
+                {
+                    return;
+                }
 
                 if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))
                 {
@@ -108,6 +115,11 @@ namespace PigeonChat.UserControls
             catch (Exception ex)
             {
                 MobileTcp.MobileTcpDebugLoginService.LogStatic("location preview load failed: " + ex.Message);
+                if (version != _loadVersion)
+                {
+                    return;
+                }
+
                 await Dispatcher.InvokeAsync(() =>
                 {
                     LoadingText.Visibility = Visibility.Collapsed;
@@ -116,7 +128,10 @@ namespace PigeonChat.UserControls
             }
             finally
             {
-                _loading = false;
+                if (version == _loadVersion)
+                {
+                    _loading = false;
+                }
             }
         }
 
