@@ -59,6 +59,10 @@ namespace PigeonChat.UserControls
                 VideoTransferPauseHub.SessionChanged += OnTransferSessionChanged;
                 NetworkAvailabilityMonitor.NetworkBecameUnavailable += OnNetworkBecameUnavailable;
                 NetworkAvailabilityMonitor.NetworkBecameAvailable += OnNetworkBecameAvailable;
+                if (_boundMessage == null && DataContext is Message loadedMessage)
+                {
+                    AttachMessage(loadedMessage);
+                }
                 ReconcileAndRefreshLocalState();
             };
             Unloaded += (_, _) =>
@@ -730,9 +734,14 @@ namespace PigeonChat.UserControls
                 return false;
             }
 
+            var generation = _thumbLoadGeneration;
             var path = await ImShortVideoService.DownloadThumbToCacheAsync(
                 message.VideoFileName,
                 message.VideoFileMd5);
+            if (generation != _thumbLoadGeneration || !ReferenceEquals(DataContext, message))
+            {
+                return false;
+            }
 
             // The path is stored on the message only after the bitmap decodes, so a broken
             // download never becomes the cached path.
