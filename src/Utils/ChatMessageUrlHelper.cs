@@ -63,10 +63,11 @@ public static class ChatMessageUrlHelper
                 continue;
 
             raw = raw[..trimLen];
-            // Something containing "@" but no scheme counts as an e-mail, so a URL with "@" in its
-            // path stays a link.
+            // Something containing "@" but no scheme and no leading "www." counts as an e-mail, so a
+            // URL with "@" in its path stays a link.
             var isEmail = raw.Contains('@', StringComparison.Ordinal)
-                && !raw.Contains("://", StringComparison.OrdinalIgnoreCase);
+                && !raw.Contains("://", StringComparison.OrdinalIgnoreCase)
+                && !raw.StartsWith("www.", StringComparison.OrdinalIgnoreCase);
             list.Add(new Match(start, trimLen, raw, isEmail));
         }
 
@@ -102,7 +103,8 @@ public static class ChatMessageUrlHelper
         // The same e-mail test as FindMatches is repeated so callers passing isEmail false still
         // get mailto for bare addresses.
         if (isEmail || (trimmed.Contains('@', StringComparison.Ordinal)
-            && !trimmed.Contains("://", StringComparison.OrdinalIgnoreCase)))
+            && !trimmed.Contains("://", StringComparison.OrdinalIgnoreCase)
+            && !trimmed.StartsWith("www.", StringComparison.OrdinalIgnoreCase)))
         {
             if (trimmed.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase))
             {
