@@ -204,14 +204,18 @@ public static class ClipboardImageHelper
         var dibHeaderSize = BitConverter.ToInt32(dib, 0);
         var bitCount = dib.Length >= 16 ? BitConverter.ToInt16(dib, 14) : (short)0;
         var clrUsed = dib.Length >= 36 ? BitConverter.ToInt32(dib, 32) : 0;
+        var compression = dib.Length >= 20 ? BitConverter.ToInt32(dib, 16) : 0;
         var colorTable = 0;
-        // Only formats of 8 bits or fewer carry a palette; color masks for BI_BITFIELDS are not
-        // added here.
+        // Only formats of 8 bits or fewer carry a palette; the three color masks for BI_BITFIELDS
+        // follow a 40-byte header and are added here.
         if (bitCount is > 0 and <= 8)
         {
             var entries = clrUsed > 0 ? clrUsed : (1 << bitCount);
             colorTable = entries * 4;
         }
+
+        if (compression == 3 && dibHeaderSize == 40)
+            colorTable += 12;
 
         const int fileHeaderSize = 14;
         var dataOffset = fileHeaderSize + dibHeaderSize + colorTable;
