@@ -148,9 +148,9 @@ public static class ContactProfileLoader
         if (!reader.Read())
             return null;
 
-        var id = reader["id"]?.ToString() ?? friendId.ToString();
+        var id = reader["id"] is System.DBNull ? friendId.ToString() : reader["id"].ToString()!;
         var remark = reader["remark"]?.ToString();
-        var username = reader["username"]?.ToString();
+        var username = reader["username"] is System.DBNull ? null : reader["username"].ToString();
         // A non-blank remark is used first, then the username, then the id.
         var name = string.IsNullOrWhiteSpace(remark) ? username ?? id : remark!;
         var avatar = ImAvatarUiHelper.CreateLegacyUrlAvatar(reader["avatar"]?.ToString(), name, id);
