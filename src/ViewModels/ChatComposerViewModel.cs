@@ -994,25 +994,32 @@ public sealed partial class ChatComposerViewModel : ViewModelBase
             var optimisticDateMs = _callbacks.PrepareOutgoingTextDateMs();
 
             // The send runs on a thread-pool thread, so ShowSendFailure and
-            // BindOutgoingFingerPrint are called from that thread. Unlike the quote path, an
-            // exception thrown here is not caught.
+            // BindOutgoingFingerPrint are called from that thread. As in the quote path, an
+            // exception thrown here is reported through ShowSendFailure.
             _ = Task.Run(async () =>
             {
-                var result = await _sendService.SendTextAsync(
-                    target,
-                    message,
-                    senderDisplayName,
-                    dateMs: optimisticDateMs,
-                    atUserIds: atUserIds);
-                if (!result.Success)
+                try
                 {
-                    ShowSendFailure(result.ErrorMessage);
-                    return;
-                }
+                    var result = await _sendService.SendTextAsync(
+                        target,
+                        message,
+                        senderDisplayName,
+                        dateMs: optimisticDateMs,
+                        atUserIds: atUserIds);
+                    if (!result.Success)
+                    {
+                        ShowSendFailure(result.ErrorMessage);
+                        return;
+                    }
 
-                if (!string.IsNullOrWhiteSpace(result.FingerPrint))
+                    if (!string.IsNullOrWhiteSpace(result.FingerPrint))
+                    {
+                        _callbacks.BindOutgoingFingerPrint(result.FingerPrint);
+                    }
+                }
+                catch (Exception ex)
                 {
-                    _callbacks.BindOutgoingFingerPrint(result.FingerPrint);
+                    ShowSendFailure(ex.Message);
                 }
             });
 
