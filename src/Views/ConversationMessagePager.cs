@@ -216,6 +216,11 @@ public sealed class ConversationMessagePager
             }
         }
 
+        // While newer messages are still unloaded, a message past the window end is left for
+        // paging down, so the messages between stay reachable.
+        if (HasMoreNewer && Messages.Count > 0 && message.DateMs >= Messages[^1].DateMs)
+            return;
+
         var insertAt = Messages.Count;
         // The common case is a message newer than or equal to the last one, which appends without
         // scanning.
@@ -236,9 +241,7 @@ public sealed class ConversationMessagePager
         else
             Messages.Insert(insertAt, message);
 
-        // A live insert means the window reaches the latest message. Any trim that follows removes
-        // only older items.
-        HasMoreNewer = false;
+        // Any trim that follows removes only older items.
         TrimFromStart();
         InvalidateBubbleGrouping();
         InvalidateReadStatusNormalization();
