@@ -71,6 +71,7 @@ public sealed class ConversationPanePool
         // The host is shown before hooking, since it may be collapsed and have no ScrollViewer
         // yet.
         SetActiveHost(host);
+        host.ListBox.ApplyTemplate();
         host.EnsureScrollHooked();
         if (contentSettle)
             host.BeginContentSettle();
