@@ -123,7 +123,7 @@ internal static class ConversationScrollAnchorHelper
             var drift = currentTop - anchor.DistanceFromViewportTop;
             // Second pass: moving the viewer by the anchor's drift puts it back at its captured
             // distance from the top, e.g. captured 40, now 100, scroll down by 60.
-            if (Math.Abs(drift) > 0.5)
+            if (Math.Abs(drift) > 0.5 || contentDelta > 0.5)
             {
                 scrollViewer.ScrollToVerticalOffset(Math.Max(0, scrollViewer.VerticalOffset + drift));
             }
