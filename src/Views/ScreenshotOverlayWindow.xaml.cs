@@ -414,6 +414,10 @@ namespace PigeonChat.Views
             // Deltas are applied to the rect captured when the drag began, not to the current
             // rect, so rounding and clamping do not build up over mouse moves.
             var r = _selectionAtDragStart;
+            if (_activeHandle is ResizeHandle.Nw or ResizeHandle.Sw or ResizeHandle.W)
+                deltaX = Math.Min(deltaX, _selectionAtDragStart.Width - 8);
+            if (_activeHandle is ResizeHandle.Nw or ResizeHandle.N or ResizeHandle.Ne)
+                deltaY = Math.Min(deltaY, _selectionAtDragStart.Height - 8);
 
             switch (_activeHandle)
             {
