@@ -50,8 +50,8 @@ internal static class WindowResizeSource
     {
         // The low word is the signed x, the high word the signed y, in screen pixels; the short
         // casts keep negative coordinates on monitors left of or above the primary one.
-        var screenX = (short)(lParam.ToInt32() & 0xFFFF);
-        var screenY = (short)((lParam.ToInt32() >> 16) & 0xFFFF);
+        var screenX = (short)(lParam.ToInt64() & 0xFFFF);
+        var screenY = (short)((lParam.ToInt64() >> 16) & 0xFFFF);
         var windowPoint = window.PointFromScreen(new Point(screenX, screenY));
         // Before layout ActualWidth is zero, so the requested size stands in.
         var width = window.ActualWidth > 0 ? window.ActualWidth : window.Width;
