@@ -364,12 +364,16 @@ public partial class ImagePreviewWindow : BaseWindow
         {
             var bitmap = new BitmapImage();
             bitmap.BeginInit();
-            // OnLoad decodes the image fully during EndInit. Freeze then makes the bitmap
-            // immutable and usable across threads.
+            // OnLoad caches the decoded image once it is available. Freeze makes the bitmap
+            // immutable and usable across threads, but only when no download is still pending.
             bitmap.CacheOption = BitmapCacheOption.OnLoad;
             bitmap.UriSource = new Uri(pathOrUrl, UriKind.Absolute);
             bitmap.EndInit();
-            bitmap.Freeze();
+            if (!bitmap.IsDownloading)
+            {
+                bitmap.Freeze();
+            }
+
             return bitmap;
         }
 
