@@ -115,7 +115,8 @@ public partial class JoinGroupWindow : BaseWindow
             }
 
             _groupInfo = info;
-            ApplyGroupUi(info, alreadyInGroup: false);
+            _alreadyInGroup = string.Equals(info.IsInGroup?.Trim(), "1", StringComparison.Ordinal);
+            ApplyGroupUi(info, alreadyInGroup: _alreadyInGroup);
         }
         catch (Exception ex)
         {
