@@ -227,6 +227,8 @@ public sealed class FriendChatTests : IDisposable
     {
         await LogInAsync();
         Assert.NotEmpty(LocalDbService.LoadFriendMessages(_uid, _friend));
+        // The id with a leading zero finds the friend row by its digits only.
+        Assert.True(await ImBlockUserService.SetBlockedAsync("0" + _friend, true));
 
         Assert.True(await ImBlockUserService.SetBlockedAsync(_friend, true));
         Assert.Empty(LocalDbService.LoadFriendMessages(_uid, _friend));

@@ -1,7 +1,9 @@
 using Microsoft.Data.Sqlite;
 using PigeonChat.LocalDb;
+using PigeonChat.Models;
 using PigeonChat.MobileTcp;
 using PigeonChat.MobileTcp.Models;
+using PigeonChat.Views;
 using Xunit;
 
 namespace PigeonChat.Tests;
@@ -58,6 +60,21 @@ public class LocalDbStoreTests
         using var probe = plain.CreateCommand();
         probe.CommandText = "SELECT count(*) FROM sqlite_master";
         Assert.Throws<SqliteException>(() => probe.ExecuteScalar());
+    }
+
+    [Fact]
+    public void MessageOrder_SameStampStillFollows_AndALiveMessageWaitsWhileNewerPagesAreUnloaded()
+    {
+        var me = TestLocalDb.NewAccount();
+        var first = ChatMessageDateOrder.EnsureMonotonicForPeer(me, "202", 5_000);
+        Assert.Equal(first + 1, ChatMessageDateOrder.EnsureMonotonicForPeer(me, "202", 5_000));
+
+        // Paged up with newer messages trimmed: the live one is read again when paging down.
+        var pager = new ConversationMessagePager();
+        pager.ApplyLatestPage(new[] { new Message { DateMs = 1_000, FingerPrint = "old" } }, hasMoreOlder: false, hasMoreNewer: true);
+        pager.AppendLatestMessage(new Message { DateMs = 9_000, FingerPrint = "live" }, ensureExpireTime: false);
+        Assert.True(pager.HasMoreNewer);
+        Assert.Equal("old", Assert.Single(pager.Messages).FingerPrint);
     }
 
     [Fact]
