@@ -98,8 +98,8 @@ public static class AppLockVault
 
         // The vault stores the challenge. Unlock signs the same challenge again, so the Hello
         // signature and the key derived from it must come out the same both times.
-        var challenge = RandomNumberGenerator.GetBytes(32);
-        var dpk = RandomNumberGenerator.GetBytes(32);
+        var challenge = RandomNumberGenerator.GetBytes(AppLockCrypto.ChallengeLength);
+        var dpk = RandomNumberGenerator.GetBytes(AppLockCrypto.DpkLength);
         try
         {
             var signature = await SignAsync(result.Credential, challenge).ConfigureAwait(true);
@@ -219,7 +219,7 @@ public static class AppLockVault
 
             // The vault was created with a 32-byte key. Any other length after decryption is
             // treated as corruption and the bytes are zeroed.
-            if (dpk.Length != 32)
+            if (dpk.Length != AppLockCrypto.DpkLength)
             {
                 CryptographicOperations.ZeroMemory(dpk);
                 throw new CryptographicException("invalid dpk length");
@@ -292,7 +292,7 @@ public static class AppLockVault
 
     private static void WriteVaultFile(byte[] challenge, byte[] sealedDpk)
     {
-        if (challenge.Length != 32)
+        if (challenge.Length != AppLockCrypto.ChallengeLength)
             throw new ArgumentException("challenge length", nameof(challenge));
 
         Directory.CreateDirectory(Path.GetDirectoryName(VaultPath)!);
@@ -315,7 +315,7 @@ public static class AppLockVault
         var magicLen = VaultMagic.Length;
         // Smallest accepted file is 6 + 32 + 12 + 16 + 1 = 67 bytes: magic, challenge, then at
         // least 29 sealed bytes.
-        var minLen = magicLen + 32 + 12 + 16 + 1;
+        var minLen = magicLen + AppLockCrypto.ChallengeLength + AppLockCrypto.NonceLength + AppLockCrypto.TagLength + 1;
         if (file.Length < minLen)
             throw new CryptographicException("vault too short");
 
@@ -323,7 +323,7 @@ public static class AppLockVault
         if (!string.Equals(magic, VaultMagic, StringComparison.Ordinal))
             throw new CryptographicException("vault magic mismatch");
 
-        var challenge = new byte[32];
+        var challenge = new byte[AppLockCrypto.ChallengeLength];
         Buffer.BlockCopy(file, magicLen, challenge, 0, challenge.Length);
 
         var offset = magicLen + challenge.Length;
