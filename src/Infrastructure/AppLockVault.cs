@@ -113,10 +113,10 @@ public static class AppLockVault
                 CryptographicOperations.ZeroMemory(signature);
             }
 
-            byte[] sealed32;
+            byte[] sealedDpk;
             try
             {
-                sealed32 = AppLockCrypto.Encrypt(wrapKey, dpk);
+                sealedDpk = AppLockCrypto.Encrypt(wrapKey, dpk);
             }
             finally
             {
@@ -125,8 +125,8 @@ public static class AppLockVault
 
             // The vault is written before the key goes into memory and before the setting is
             // turned on. If the write fails, the lock stays off and nothing has been migrated.
-            WriteVaultFile(challenge, sealed32);
-            CryptographicOperations.ZeroMemory(sealed32);
+            WriteVaultFile(challenge, sealedDpk);
+            CryptographicOperations.ZeroMemory(sealedDpk);
 
             lock (Gate)
             {
@@ -189,7 +189,7 @@ public static class AppLockVault
             throw new InvalidOperationException("Windows Hello is not available on this device.");
 
         // Throws CryptographicException if the file is too short or has the wrong header.
-        var (challenge, sealed32) = ReadVaultFile();
+        var (challenge, sealedDpk) = ReadVaultFile();
         try
         {
             var open = await KeyCredentialManager.OpenAsync(CredentialName);
@@ -210,7 +210,7 @@ public static class AppLockVault
             byte[] dpk;
             try
             {
-                dpk = AppLockCrypto.Decrypt(wrapKey, sealed32);
+                dpk = AppLockCrypto.Decrypt(wrapKey, sealedDpk);
             }
             finally
             {
@@ -239,7 +239,7 @@ public static class AppLockVault
         finally
         {
             CryptographicOperations.ZeroMemory(challenge);
-            CryptographicOperations.ZeroMemory(sealed32);
+            CryptographicOperations.ZeroMemory(sealedDpk);
         }
     }
 
