@@ -156,7 +156,7 @@ WHERE _id = (
         cmd.Parameters.AddWithValue("$accountUid", accountUid);
         cmd.Parameters.AddWithValue("$peerUid", peerUid);
         // 86,400,000 ms is 24 hours. The sum could overflow long only near long.MaxValue.
-        cmd.Parameters.AddWithValue("$readUpperBound", readTimestampMs + 86400000L);
+        cmd.Parameters.AddWithValue("$readUpperBound", readTimestampMs + PigeonChat.MobileTcp.ChatReadReceiptService.OutgoingTimestampSlackMs);
         cmd.Parameters.AddWithValue("$readStatus", (int)BelneRixMessageReadStatus.READ);
         cmd.Parameters.AddWithValue("$notRead", (int)BelneRixMessageReadStatus.NOT_READ);
         cmd.Parameters.AddWithValue("$readType", ((int)BelneRixMessageType.MsgReadReceipt).ToString());
@@ -270,7 +270,7 @@ WHERE _id = (
 """;
         cmd.Parameters.AddWithValue("$accountUid", accountUid);
         cmd.Parameters.AddWithValue("$groupId", groupId);
-        cmd.Parameters.AddWithValue("$readUpperBound", readTimestampMs + 86400000L);
+        cmd.Parameters.AddWithValue("$readUpperBound", readTimestampMs + PigeonChat.MobileTcp.ChatReadReceiptService.OutgoingTimestampSlackMs);
         cmd.Parameters.AddWithValue("$readStatus", (int)BelneRixMessageReadStatus.READ);
         cmd.Parameters.AddWithValue("$notRead", (int)BelneRixMessageReadStatus.NOT_READ);
         cmd.Parameters.AddWithValue("$readType", ((int)BelneRixMessageType.MsgReadReceipt).ToString());
