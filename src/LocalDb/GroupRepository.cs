@@ -1,4 +1,5 @@
 using Microsoft.Data.Sqlite;
+using PigeonChat.MobileTcp;
 using PigeonChat.MobileTcp.Models;
 using PigeonChat.Services;
 
@@ -69,7 +70,7 @@ public static class GroupRepository
             command.Parameters.AddWithValue("$privateKey", group.PrivateKey ?? string.Empty);
             // A blank type is stored as "0", the same default TryGetGroupType and UpdateGroupType
             // use. Readers never see an empty type from these writes.
-            command.Parameters.AddWithValue("$gType", string.IsNullOrWhiteSpace(group.GroupType) ? "0" : group.GroupType);
+            command.Parameters.AddWithValue("$gType", string.IsNullOrWhiteSpace(group.GroupType) ? ImGroupTypeService.PublicType : group.GroupType);
             command.Parameters.AddWithValue("$avatar", group.AvatarFileName ?? string.Empty);
             command.ExecuteNonQuery();
         }
@@ -128,7 +129,7 @@ public static class GroupRepository
         insert.Parameters.AddWithValue("$privateKey", group.PrivateKey ?? string.Empty);
         insert.Parameters.AddWithValue(
             "$gType",
-            string.IsNullOrWhiteSpace(group.GroupType) ? "0" : group.GroupType);
+            string.IsNullOrWhiteSpace(group.GroupType) ? ImGroupTypeService.PublicType : group.GroupType);
         insert.Parameters.AddWithValue("$avatar", group.AvatarFileName ?? string.Empty);
         insert.ExecuteNonQuery();
     }
@@ -217,7 +218,7 @@ public static class GroupRepository
         var groupType = TryGetGroupType(connection, accountUid, groupId);
         // The stored type is trimmed before comparison. An unknown group returns null, which
         // compares unequal, so it yields false.
-        return string.Equals(groupType?.Trim(), "10", StringComparison.OrdinalIgnoreCase);
+        return string.Equals(groupType?.Trim(), ImGroupInfo.LiveLocationTempGroupType, StringComparison.OrdinalIgnoreCase);
     }
 
     public static List<ImGroupInfo> LoadAll(SqliteConnection connection, string accountUid)
@@ -584,8 +585,8 @@ public static class GroupRepository
         var ownerUid = reader.IsDBNull(0) ? string.Empty : reader.GetString(0);
         isOwner = string.Equals(ownerUid, accountUid, StringComparison.OrdinalIgnoreCase);
         // A NULL type counts as "0", and only the exact value "1" marks a private group.
-        var groupType = reader.IsDBNull(1) ? "0" : reader.GetString(1);
-        isPrivateGroup = string.Equals(groupType, "1", StringComparison.OrdinalIgnoreCase);
+        var groupType = reader.IsDBNull(1) ? ImGroupTypeService.PublicType : reader.GetString(1);
+        isPrivateGroup = string.Equals(groupType, ImGroupTypeService.PrivateType, StringComparison.OrdinalIgnoreCase);
         // A non-numeric, zero or negative stored count leaves memberCount at 0. For example, "abc"
         // gives 0 and "12" gives 12.
         if (!reader.IsDBNull(2)
@@ -821,7 +822,7 @@ public static class GroupRepository
 
         var text = Convert.ToString(value);
         // A row with a blank type reads as "0". Only a missing row or a NULL column gives null.
-        return string.IsNullOrWhiteSpace(text) ? "0" : text.Trim();
+        return string.IsNullOrWhiteSpace(text) ? ImGroupTypeService.PublicType : text.Trim();
     }
 
     public static void UpdateGroupType(SqliteConnection connection, string accountUid, string groupId, string? groupType)
@@ -832,7 +833,7 @@ public static class GroupRepository
         }
 
         // A null or blank type is written as "0", consistent with how inserts store a blank type.
-        var nextType = string.IsNullOrWhiteSpace(groupType) ? "0" : groupType.Trim();
+        var nextType = string.IsNullOrWhiteSpace(groupType) ? ImGroupTypeService.PublicType : groupType.Trim();
         using var command = connection.CreateCommand();
         command.CommandText = """
             UPDATE user_group
