@@ -114,7 +114,7 @@ public static class HistoryMessageBatchProcessor
             // Group ids are mapped to the id already stored for that group, with the trimmed raw
             // id as the fallback. Peer ids are canonicalized instead, so rows and buckets for one
             // conversation share a single dictionary key.
-            if (chatType == 2)
+            if (chatType == (int)MobileTcpConst.HistoryChatType.Group)
             {
                 var rawGid = sessionId?.Trim() ?? string.Empty;
                 resolvedSessionId = GroupRepository.ResolveStoredGroupId(
@@ -137,7 +137,7 @@ public static class HistoryMessageBatchProcessor
             // Types 93 and 95 are handled as history clears and are never stored as messages. A
             // clear with a non-positive date is dropped without counting as skipped, and neither
             // case reaches the command handler.
-            if (msgType == 93 || msgType == 95)
+            if (msgType == MobileTcpConst.MsgTypeClearMessage || msgType == MobileTcpConst.MsgTypeDeleteConversation)
             {
                 var dateMs = ImHistoryMessageRowParser.GetMessageDate(row);
                 if (dateMs > 0)
@@ -288,7 +288,7 @@ public static class HistoryMessageBatchProcessor
             // conversation entry of alarm type 4. That result chooses the alarm type resolved
             // below.
             var isFriend = FriendRepository.IsFriend(ctx.Connection, accountUid, summary.SessionId)
-                || ConversationRepository.HasAlarm(ctx.Connection, accountUid, 4, summary.SessionId);
+                || ConversationRepository.HasAlarm(ctx.Connection, accountUid, BusinessType.ChatMsg, summary.SessionId);
             // Stored friend info takes precedence over the names carried in the history rows. The
             // avatar is replaced only when the stored one is non-blank, and the session id is the
             // last-resort title.
@@ -406,7 +406,7 @@ public static class HistoryMessageBatchProcessor
                 summary.AvatarFileName = groupAvatar;
             }
 
-            var alarmType = 9;
+            var alarmType = BusinessType.Group;
             var groupUnread = HistorySyncUnreadTracker.GetTotalForApply(
                 ctx.Connection,
                 accountUid,
@@ -693,7 +693,7 @@ public static class HistoryMessageBatchProcessor
             DateMs = dateMs,
             Text = plainText,
             FingerPrint = fingerPrint,
-            SendStatus = 1,
+            SendStatus = ChatMessageSendStatus.BeReceived,
             MsgType = msgType,
             ExpireTime = validTime,
             QuoteFp = quote?.QuoteFp,
@@ -841,7 +841,7 @@ public static class HistoryMessageBatchProcessor
             Text = plainText,
             FingerPrint = fingerPrint,
             ProtocolFingerPrint = persistedFingerPrint,
-            SendStatus = 1,
+            SendStatus = ChatMessageSendStatus.BeReceived,
             MsgType = msgType,
             ExpireTime = validTime,
             QuoteFp = quote?.QuoteFp,
@@ -971,9 +971,9 @@ public static class HistoryMessageBatchProcessor
             return;
         }
 
-        var isReadReceipt = msgType == 94;
-        var isMultiMessagesDel = msgType == 100 || msgType == 99 || msgType == 91;
-        var isFaceReply = msgType == 12;
+        var isReadReceipt = msgType == MobileTcpConst.MsgTypeRead;
+        var isMultiMessagesDel = msgType == MobileTcpConst.MsgTypeMultiDeletions || msgType == MobileTcpConst.MsgTypeMultiDeletion || msgType == MobileTcpConst.MsgTypeRevoke;
+        var isFaceReply = msgType == MobileTcpConst.MsgTypeFaceReply;
         if (!isReadReceipt && !isMultiMessagesDel && !isFaceReply)
         {
             return;
