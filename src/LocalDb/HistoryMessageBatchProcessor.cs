@@ -97,8 +97,8 @@ public static class HistoryMessageBatchProcessor
             // duplicate if it arrives again in a later batch.
             HistoryMessageQoSReceiveGuard.MarkReceived(fingerPrint);
 
-            if (!ImHistoryMessageRowParser.TryGetString(row, 0, out var uid0)
-                || !ImHistoryMessageRowParser.TryGetString(row, 3, out var uid3))
+            if (!ImHistoryMessageRowParser.TryGetString(row, 0, out var senderId)
+                || !ImHistoryMessageRowParser.TryGetString(row, 3, out var receiverId))
             {
                 stats.Skipped++;
                 continue;
@@ -107,8 +107,8 @@ public static class HistoryMessageBatchProcessor
             var sessionId = ImHistoryMessageRowParser.GetSessionId(
                 chatType,
                 accountUid,
-                uid0,
-                uid3);
+                senderId,
+                receiverId);
 
             string resolvedSessionId;
             // Group ids are mapped to the id already stored for that group, with the trimmed raw
@@ -165,7 +165,7 @@ public static class HistoryMessageBatchProcessor
                     accountUid,
                     chatType,
                     resolvedSessionId,
-                    uid0,
+                    senderId,
                     row,
                     msgType,
                     stats,
@@ -175,7 +175,6 @@ public static class HistoryMessageBatchProcessor
                 continue;
             }
 
-            var senderId = uid0;
             ImHistoryMessageRowParser.TryGetString(row, 1, out var senderName);
             ImHistoryMessageRowParser.TryGetString(row, 2, out var senderAvatar);
             ImHistoryMessageRowParser.TryGetString(row, 4, out var receiverName);
