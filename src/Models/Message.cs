@@ -176,7 +176,7 @@ public class Message : INotifyPropertyChanged
     /// <summary>
     /// New messages start at status 1 rather than the default 0.
     /// </summary>
-    private int _sendStatus = 1;
+    private int _sendStatus = ChatMessageSendStatus.BeReceived;
     /// <summary>发送状态，驱动 UI 显示 sending/success/failed/retrying。</summary>
     public int SendStatus
     {
@@ -666,7 +666,7 @@ public class Message : INotifyPropertyChanged
     /// <summary>通话时长（秒）。</summary>
     public int VoipDurationSec { get; set; }
     /// <summary>是否视频通话。</summary>
-    public bool IsVoipVideo => VoipType == 1;
+    public bool IsVoipVideo => VoipType == VoipRecordMeta.VoipTypeVideo;
 
     /// <summary>
     /// 领域事件的本地时间戳（毫秒）。
