@@ -310,13 +310,13 @@ public class ConversationItem : INotifyPropertyChanged
     /// Types 4 and 8 are single chats. Type 8 is shown as a guest row unless the peer is a system
     /// account; type 4 and system accounts get the presence dot.
     /// </summary>
-    public bool IsSingleChat => AlarmType is 4 or 8;
+    public bool IsSingleChat => AlarmType is MobileTcpConst.AlarmTypeFriendChat or MobileTcpConst.AlarmTypeGuestChat;
 
     /// <summary>访问限制：单聊会话行灰底（AT8）。</summary>
-    public bool IsGuestChat => AlarmType == 8 && !PeerRelationHelper.IsSystemAccount(DataId);
+    public bool IsGuestChat => AlarmType == MobileTcpConst.AlarmTypeGuestChat && !PeerRelationHelper.IsSystemAccount(DataId);
 
     /// <summary>好友单聊（含系统账号）：绿色在线圆点。</summary>
-    public bool IsFriendChat => AlarmType == 4 || PeerRelationHelper.IsSystemAccount(DataId);
+    public bool IsFriendChat => AlarmType == MobileTcpConst.AlarmTypeFriendChat || PeerRelationHelper.IsSystemAccount(DataId);
 
     public bool ShowGuestFlag => IsGuestChat;
 
@@ -348,7 +348,7 @@ public class ConversationItem : INotifyPropertyChanged
     /// </summary>
     public void RefreshMuteState()
     {
-        var muted = (AlarmType is 4 or 8 or 9)
+        var muted = (AlarmType is MobileTcpConst.AlarmTypeFriendChat or MobileTcpConst.AlarmTypeGuestChat or MobileTcpConst.AlarmTypeGroupChat)
             && ChatMutePreferences.IsMuted(DataId);
         IsMuted = muted;
     }
@@ -357,7 +357,7 @@ public class ConversationItem : INotifyPropertyChanged
     {
         // Only types 4 and 9 show an auto-clear label; type 8 and all other types get null, which
         // hides it.
-        if (AlarmType != 4 && AlarmType != 9)
+        if (AlarmType != MobileTcpConst.AlarmTypeFriendChat && AlarmType != MobileTcpConst.AlarmTypeGroupChat)
         {
             AutoClearLabel = null;
             return;
