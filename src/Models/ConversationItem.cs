@@ -348,9 +348,8 @@ public class ConversationItem : INotifyPropertyChanged
     /// </summary>
     public void RefreshMuteState()
     {
-        var muted = (AlarmType is MobileTcpConst.AlarmTypeFriendChat or MobileTcpConst.AlarmTypeGuestChat or MobileTcpConst.AlarmTypeGroupChat)
+        IsMuted = (AlarmType is MobileTcpConst.AlarmTypeFriendChat or MobileTcpConst.AlarmTypeGuestChat or MobileTcpConst.AlarmTypeGroupChat)
             && ChatMutePreferences.IsMuted(DataId);
-        IsMuted = muted;
     }
 
     public void RefreshAutoClearLabel()
