@@ -5,7 +5,7 @@ using System.Windows.Media;
 
 namespace PigeonChat.Models
 {
-    /// <summary>按表情聚合的回复（1.3 D7）。</summary>
+    /// <summary>按表情聚合的回复。</summary>
     public sealed class MessageFaceReplyGroup
     {
         /// <summary>
