@@ -617,7 +617,7 @@ public static class LocalDbService
             return BusinessType.ChatMsg;
         }
 
-        if (chatType == 1)
+        if (chatType == BusinessType.ChatLineStranger)
         {
             return BusinessType.ChatStranger;
         }
