@@ -370,7 +370,6 @@ public static class LocalDbService
                 accountUid,
                 peerForPersist,
                 ChatMessageDateOrder.ResolveIncomingCandidate(incoming.ServerTimestamp));
-        var alarmDateMs = resolvedDate;
         var incomingExpire = ImAutoClearService.ResolveExpireTime(
             incoming.ValidTime,
             peerForPersist,
@@ -440,7 +439,7 @@ public static class LocalDbService
                 DataId = peerForPersist,
                 Title = title,
                 PreviewContent = preview,
-                DateMs = alarmDateMs,
+                DateMs = resolvedDate,
                 UnreadCount = unread,
                 FingerPrint = incoming.FingerPrint,
             });
@@ -455,7 +454,7 @@ public static class LocalDbService
                 DataId = peerForPersist,
                 Title = title,
                 PreviewContent = preview,
-                AlarmDateMs = alarmDateMs,
+                AlarmDateMs = resolvedDate,
                 UnreadCount = unread,
                 ReplayedFaceReplyFingerPrints = replayFaceFps,
             };
@@ -489,7 +488,6 @@ public static class LocalDbService
                 accountUid,
                 groupId,
                 ChatMessageDateOrder.ResolveIncomingCandidate(incoming.ServerTimestamp));
-        var alarmDateMs = resolvedDate;
 
         try
         {
@@ -576,7 +574,7 @@ public static class LocalDbService
                 DataId = groupId,
                 Title = groupTitle!,
                 PreviewContent = preview,
-                DateMs = alarmDateMs,
+                DateMs = resolvedDate,
                 UnreadCount = unread,
                 FingerPrint = incoming.FingerPrint,
                 IsAtMe = atMe,
@@ -592,7 +590,7 @@ public static class LocalDbService
                 DataId = groupId,
                 Title = groupTitle!,
                 PreviewContent = preview,
-                AlarmDateMs = alarmDateMs,
+                AlarmDateMs = resolvedDate,
                 UnreadCount = unread,
                 IsAtMe = updated,
                 ReplayedFaceReplyFingerPrints = replayFaceFps,
