@@ -760,7 +760,7 @@ public static class LocalDbService
                     Text = payload,
                     FingerPrint = fingerPrint,
                     SendStatus = 1,
-                    MsgType = 94,
+                    MsgType = MobileTcpConst.ChatMsgTypeReadReceipt,
                 });
             }
             else
@@ -775,7 +775,7 @@ public static class LocalDbService
                     Text = payload,
                     FingerPrint = fingerPrint,
                     SendStatus = 1,
-                    MsgType = 94,
+                    MsgType = MobileTcpConst.ChatMsgTypeReadReceipt,
                 });
             }
         }
