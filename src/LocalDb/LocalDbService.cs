@@ -295,7 +295,7 @@ public static class LocalDbService
             DateMs = outboundDate,
             Text = plainText,
             FingerPrint = fingerPrint,
-            SendStatus = 0,
+            SendStatus = ChatMessageSendStatus.Sending,
             MsgType = msgType,
             ExpireTime = outboundExpire,
         }, quoteMeta, forwardMeta));
@@ -334,7 +334,7 @@ public static class LocalDbService
             DateMs = resolvedDate,
             Text = incoming.PlainText,
             FingerPrint = incoming.FingerPrint,
-            SendStatus = 1,
+            SendStatus = ChatMessageSendStatus.BeReceived,
             MsgType = incoming.MessageType,
             ExpireTime = incomingExpire,
         }, incoming.QuoteMeta, incoming.ForwardMeta));
@@ -398,7 +398,7 @@ public static class LocalDbService
                 DateMs = resolvedDate,
                 Text = incoming.PlainText,
                 FingerPrint = incoming.FingerPrint,
-                SendStatus = 1,
+                SendStatus = ChatMessageSendStatus.BeReceived,
                 MsgType = incoming.MessageType,
                 ExpireTime = incomingExpire,
             }, incoming.QuoteMeta, incoming.ForwardMeta);
@@ -508,7 +508,7 @@ public static class LocalDbService
                 Text = incoming.PlainText,
                 FingerPrint = incoming.ParentFingerPrint,
                 ProtocolFingerPrint = incoming.ProtocolFingerPrint,
-                SendStatus = 1,
+                SendStatus = ChatMessageSendStatus.BeReceived,
                 MsgType = incoming.MessageType,
                 ExpireTime = incomingExpire,
             }, incoming.QuoteMeta, incoming.ForwardMeta);
@@ -656,7 +656,7 @@ public static class LocalDbService
             Text = plainText,
             FingerPrint = fingerPrint,
             ProtocolFingerPrint = fingerPrint,
-            SendStatus = 0,
+            SendStatus = ChatMessageSendStatus.Sending,
             MsgType = msgType,
             ExpireTime = outboundExpire,
         }, quoteMeta, forwardMeta));
@@ -759,7 +759,7 @@ public static class LocalDbService
                     DateMs = nowMs,
                     Text = payload,
                     FingerPrint = fingerPrint,
-                    SendStatus = 1,
+                    SendStatus = ChatMessageSendStatus.BeReceived,
                     MsgType = MobileTcpConst.ChatMsgTypeReadReceipt,
                 });
             }
@@ -774,7 +774,7 @@ public static class LocalDbService
                     DateMs = nowMs,
                     Text = payload,
                     FingerPrint = fingerPrint,
-                    SendStatus = 1,
+                    SendStatus = ChatMessageSendStatus.BeReceived,
                     MsgType = MobileTcpConst.ChatMsgTypeReadReceipt,
                 });
             }
@@ -815,7 +815,7 @@ public static class LocalDbService
             Text = incoming.PlainText,
             FingerPrint = incoming.ParentFingerPrint,
             ProtocolFingerPrint = incoming.ProtocolFingerPrint,
-            SendStatus = 1,
+            SendStatus = ChatMessageSendStatus.BeReceived,
             MsgType = incoming.MessageType,
             ExpireTime = incomingExpire,
         }, incoming.QuoteMeta, incoming.ForwardMeta));
