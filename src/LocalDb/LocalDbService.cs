@@ -1076,9 +1076,9 @@ public static class LocalDbService
                     $"auto-clear marked friend expired={expired} peer={peerUid}");
             }
         }
-        using var ctx2 = LocalDbContext.Open(accountUid);
+        using var ctx = LocalDbContext.Open(accountUid);
         return ChatMessageRepository.LoadFriendMessagesPage(
-            ctx2.Connection, accountUid, peerUid, limit, beforeDateMs, beforeRowId);
+            ctx.Connection, accountUid, peerUid, limit, beforeDateMs, beforeRowId);
     }
 
     /// <summary>群聊 keyset 分页（可选优先 readonly 连接）</summary>
@@ -1119,9 +1119,9 @@ public static class LocalDbService
                     $"auto-clear marked group expired={expired} group={groupId}");
             }
         }
-        using var ctx2 = LocalDbContext.Open(accountUid);
+        using var ctx = LocalDbContext.Open(accountUid);
         return ChatMessageRepository.LoadGroupMessagesPage(
-            ctx2.Connection, accountUid, groupId, limit, beforeDateMs, beforeRowId);
+            ctx.Connection, accountUid, groupId, limit, beforeDateMs, beforeRowId);
     }
 
     /// <summary>按指纹深链加载单聊消息窗口（对齐聊天记录搜索深链）</summary>
