@@ -17,12 +17,12 @@ public static class FriendRepository
                 list.Add(f);
         }
 
-        var deduped = new List<ImRosterFriend>();
+        var friendEntries = new List<ImRosterFriend>();
         var strangers = new List<ImRosterFriend>();
         foreach (var f in list)
         {
             if (f.IsFriend == 1)
-                deduped.Add(f);
+                friendEntries.Add(f);
             else
                 strangers.Add(f);
         }
@@ -41,9 +41,8 @@ WHERE _acount_uid = $accountUid AND is_friend = 1";
             deleteAll.ExecuteNonQuery();
         }
 
-        // A peer listed twice in the input is inserted twice, because no dedupe happens despite
-        // the list's name.
-        foreach (var f in deduped)
+        // A peer listed twice in the input is inserted twice, because no dedupe happens.
+        foreach (var f in friendEntries)
         {
             // A stranger row for this uid is removed first so a peer never has both a stranger and
             // a friend row.
