@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Data.Sqlite;
+using PigeonChat.MobileTcp;
 using PigeonChat.MobileTcp.Models;
 using PigeonChat.Services;
 
@@ -76,7 +77,7 @@ WHERE _acount_uid = $accountUid
             insert.Parameters.AddWithValue("$remark", f.FriendRemark ?? string.Empty);
             insert.Parameters.AddWithValue("$block", f.Block);
             // Any live status other than 1 is stored as 0; for example 2 becomes 0.
-            insert.Parameters.AddWithValue("$liveStatus", f.LiveStatus == 1 ? 1 : 0);
+            insert.Parameters.AddWithValue("$liveStatus", f.LiveStatus == ImPresenceService.LiveStatusOnline ? ImPresenceService.LiveStatusOnline : ImPresenceService.LiveStatusOffline);
             insert.Parameters.AddWithValue("$publicKey", f.PublicKey ?? string.Empty);
             insert.ExecuteNonQuery();
         }
@@ -166,7 +167,7 @@ LIMIT 1";
         if (string.IsNullOrWhiteSpace(peerUid))
             return;
 
-        var normalized = liveStatus == 1 ? 1 : 0;
+        var normalized = liveStatus == ImPresenceService.LiveStatusOnline ? ImPresenceService.LiveStatusOnline : ImPresenceService.LiveStatusOffline;
         using var cmd = connection.CreateCommand();
         cmd.CommandText = @"UPDATE user_friend
 SET live_status = $liveStatus,
@@ -565,7 +566,7 @@ WHERE _acount_uid = $accountUid
                 upd.Parameters.AddWithValue("$userSex", friend.UserSex ?? string.Empty);
                 upd.Parameters.AddWithValue("$publicKey", friend.PublicKey ?? string.Empty);
                 upd.Parameters.AddWithValue("$block", friend.Block);
-                upd.Parameters.AddWithValue("$liveStatus", friend.LiveStatus == 1 ? 1 : 0);
+                upd.Parameters.AddWithValue("$liveStatus", friend.LiveStatus == ImPresenceService.LiveStatusOnline ? ImPresenceService.LiveStatusOnline : ImPresenceService.LiveStatusOffline);
                 upd.ExecuteNonQuery();
                 return;
             }
@@ -587,7 +588,7 @@ WHERE _acount_uid = $accountUid
         insert.Parameters.AddWithValue("$userSex", friend.UserSex ?? string.Empty);
         insert.Parameters.AddWithValue("$remark", friend.FriendRemark ?? string.Empty);
         insert.Parameters.AddWithValue("$block", friend.Block);
-        insert.Parameters.AddWithValue("$liveStatus", friend.LiveStatus == 1 ? 1 : 0);
+        insert.Parameters.AddWithValue("$liveStatus", friend.LiveStatus == ImPresenceService.LiveStatusOnline ? ImPresenceService.LiveStatusOnline : ImPresenceService.LiveStatusOffline);
         insert.Parameters.AddWithValue("$publicKey", friend.PublicKey ?? string.Empty);
         insert.ExecuteNonQuery();
     }
