@@ -20,8 +20,6 @@ public static class ConversationBootstrapService
 
     private const int AlarmTypeGroupChat = 9;
 
-    private const int ChatMsgTypeRevoke = 90;
-
     /// <summary>
     /// Adds a conversation row for each peer whose latest private message has none yet; existing
     /// rows are never touched. Returns how many rows were inserted.
@@ -121,9 +119,9 @@ public static class ConversationBootstrapService
                 continue;
             }
 
-            // A latest message of the revoke type counts as no presence, so a group whose last
-            // event is a revoke may stay hidden.
-            var presence = !(row.MsgType == ChatMsgTypeRevoke);
+            // A latest system-info message counts as no presence, so a group whose last
+            // event is a system notice may stay hidden.
+            var presence = !(row.MsgType == MobileTcpConst.MsgTypeSystemInfo);
             if (!ConversationRepository.ShouldShowGroupConversation(connection, accountUid, row.GroupId, presence, true))
             {
                 continue;
