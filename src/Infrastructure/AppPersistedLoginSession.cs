@@ -325,10 +325,10 @@ public static class AppPersistedLoginSession
     }
 
     /// <summary>从磁盘内容解析出 JSON，兼容 v1（PCSESS1 / 裸 JSON 迁移）与 v2（PCSESS2）。</summary>
-    private static bool TryReadPayloadJson(string stored, out string json, out bool migratedFromPlaintext)
+    private static bool TryReadPayloadJson(string stored, out string json, out bool needsRewrap)
     {
         json = string.Empty;
-        migratedFromPlaintext = false;
+        needsRewrap = false;
         if (string.IsNullOrWhiteSpace(stored))
         {
             return false;
@@ -384,7 +384,7 @@ public static class AppPersistedLoginSession
                 try
                 {
                     plainBytes = ProtectedData.Unprotect(protectedBytes, null, DataProtectionScope.CurrentUser);
-                    migratedFromPlaintext = true;
+                    needsRewrap = true;
                 }
                 catch (CryptographicException)
                 {
@@ -402,7 +402,7 @@ public static class AppPersistedLoginSession
         {
             // 旧版未加密
             json = trimmed;
-            migratedFromPlaintext = true;
+            needsRewrap = true;
             return true;
         }
 
