@@ -275,8 +275,7 @@ public static class AppPersistedLoginSession
                     return;
                 }
 
-                var neuFormat = ProtectToStorage(plainJson);
-                File.WriteAllText(StorePath, neuFormat);
+                File.WriteAllText(StorePath, ProtectToStorage(plainJson));
             }
             catch (Exception ex)
             {
