@@ -2,7 +2,7 @@ using PigeonChat.Models;
 
 namespace PigeonChat.MobileTcp;
 
-/// <summary>根据载荷设置 <see cref="Message.ContentKind"/>（1.3 功能 C / B6）。</summary>
+/// <summary>根据载荷设置 <see cref="Message.ContentKind"/>。</summary>
 public static class ChatMessageContentKindHelper
 {
     /// <summary>

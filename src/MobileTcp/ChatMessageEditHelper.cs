@@ -5,7 +5,7 @@ using PigeonChat.Models;
 
 namespace PigeonChat.MobileTcp;
 
-/// <summary>消息编辑本地应用：覆盖原行（1.3 G5）。</summary>
+/// <summary>消息编辑本地应用：覆盖原行。</summary>
 public static class ChatMessageEditHelper
 {
     public static Message? FindByFingerPrint(IList<Message> messages, string fingerPrint)

@@ -402,7 +402,7 @@ public static class ChatMessageFaceReplyHelper
     }
 }
 
-/// <summary>表情回复详情弹窗：头像异步加载上下文（1.3 B1）。</summary>
+/// <summary>表情回复详情弹窗：头像异步加载上下文。</summary>
 public sealed class FaceReplyAvatarLoadContext
 {
     public Dispatcher? Dispatcher { get; init; }

@@ -5,7 +5,7 @@ using System.Windows.Threading;
 namespace PigeonChat.MobileTcp
 {
     /// <summary>
-    /// 头像兼容入口：旧文件名保留，具体逻辑转第二阶段 ImAvatarService。
+    /// 头像兼容入口：旧文件名保留，具体逻辑在 ImAvatarService。
     /// </summary>
     public static class ImAvatarHelper
     {
