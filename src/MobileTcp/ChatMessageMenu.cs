@@ -143,7 +143,7 @@ public static class ChatMessageMenuBuilder
     {
         return new ChatMessageMenuItem
         {
-            ActionId = 3,
+            ActionId = ChatMessageActionId.Delete,
             Title = L10n.S("ChatMessageMenu_Delete"),
             IsDelete = true
         };
@@ -170,19 +170,19 @@ public static class ChatMessageMenuRules
             return message.MsgType;
 
         if (!string.IsNullOrEmpty(message.VoiceFileName))
-            return 2;
+            return MobileTcpConst.ChatMsgTypeVoice;
         if (!string.IsNullOrEmpty(message.ImagePhotoName))
-            return 1;
+            return MobileTcpConst.ChatMsgTypeImage;
         if (!string.IsNullOrEmpty(message.VideoFileName))
-            return 6;
+            return MobileTcpConst.ChatMsgTypeVideo;
         if (!string.IsNullOrEmpty(message.AttachFileName))
-            return 5;
+            return MobileTcpConst.ChatMsgTypeFile;
         if (!string.IsNullOrEmpty(message.ContactCardPayload))
-            return 7;
+            return MobileTcpConst.ChatMsgTypeContact;
         if (!string.IsNullOrEmpty(message.LottieName))
-            return 11;
+            return MobileTcpConst.ChatMsgTypeLottie;
 
-        return 0;
+        return MobileTcpConst.ChatMsgTypeText;
     }
 
     public static bool IsOutgoing(Message message) => message.Type == 0;
@@ -190,11 +190,11 @@ public static class ChatMessageMenuRules
     public static bool IsControl(Message message)
     {
         var ty = ResolveMsgType(message);
-        return ty == 90
-               || ty == 91
-               || ty == 99
-               || ty == 100
-               || ty == 101;
+        return ty == MobileTcpConst.MsgTypeSystemInfo
+               || ty == MobileTcpConst.MsgTypeRevoke
+               || ty == MobileTcpConst.MsgTypeMultiDeletion
+               || ty == MobileTcpConst.MsgTypeMultiDeletions
+               || ty == MobileTcpConst.MsgTypeGroupVoipRecord;
     }
 
     /// <summary>
@@ -206,11 +206,11 @@ public static class ChatMessageMenuRules
             return false;
 
         var ty = ResolveMsgType(message);
-        if (ty == 2 || ty == 9 || ty == 10
-            || ty == 20 || ty == 30)
+        if (ty == MobileTcpConst.ChatMsgTypeVoice || ty == MobileTcpConst.ChatMsgTypeVoip || ty == MobileTcpConst.ChatMsgTypeRichText
+            || ty == MobileTcpConst.ChatMsgTypeSend || ty == MobileTcpConst.ChatMsgTypeRedEnvelope)
             return false;
         // An outgoing message can be forwarded only once its send status is 1.
-        if (IsOutgoing(message) && message.SendStatus != 1)
+        if (IsOutgoing(message) && message.SendStatus != ChatMessageSendStatus.BeReceived)
             return false;
         return true;
     }
@@ -224,7 +224,7 @@ public static class ChatMessageMenuRules
             return true;
 
         var ty = ResolveMsgType(message);
-        return ty == 2;
+        return ty == MobileTcpConst.ChatMsgTypeVoice;
     }
 
     public static bool ShouldShowQuote(Message message)
@@ -234,7 +234,7 @@ public static class ChatMessageMenuRules
 
         var ty = ResolveMsgType(message);
         // Quoting is hidden for outgoing voice messages whose send status is 2.
-        if (ty == 2 && IsOutgoing(message) && message.SendStatus == 2)
+        if (ty == MobileTcpConst.ChatMsgTypeVoice && IsOutgoing(message) && message.SendStatus == ChatMessageSendStatus.SendFailed)
             return false;
 
         return true;
@@ -243,7 +243,7 @@ public static class ChatMessageMenuRules
     public static bool ShouldShowEdit(Message message, string localUserId)
     {
         var ty = ResolveMsgType(message);
-        if (ty != 0)
+        if (ty != MobileTcpConst.ChatMsgTypeText)
             return false;
         if (!IsOutgoing(message))
             return false;
@@ -251,7 +251,7 @@ public static class ChatMessageMenuRules
         if (!string.IsNullOrEmpty(message.SenderId)
             && !string.Equals(message.SenderId, localUserId, StringComparison.Ordinal))
             return false;
-        if (message.SendStatus == 2)
+        if (message.SendStatus == ChatMessageSendStatus.SendFailed)
             return false;
         // A missing timestamp (DateMs of 0 or less) allows editing with no time limit.
         if (message.DateMs <= 0)
@@ -266,7 +266,7 @@ public static class ChatMessageMenuRules
     public static bool ShouldShowCopy(Message message)
     {
         var ty = ResolveMsgType(message);
-        return ty == 0;
+        return ty == MobileTcpConst.ChatMsgTypeText;
     }
 
     /// <summary>
@@ -277,9 +277,9 @@ public static class ChatMessageMenuRules
         var ty = ResolveMsgType(message);
         return ty switch
         {
-            5 => !string.IsNullOrWhiteSpace(message.AttachFileName),
-            1 => !string.IsNullOrWhiteSpace(message.ImagePhotoName),
-            6 => !string.IsNullOrWhiteSpace(message.VideoFileName),
+            MobileTcpConst.ChatMsgTypeFile => !string.IsNullOrWhiteSpace(message.AttachFileName),
+            MobileTcpConst.ChatMsgTypeImage => !string.IsNullOrWhiteSpace(message.ImagePhotoName),
+            MobileTcpConst.ChatMsgTypeVideo => !string.IsNullOrWhiteSpace(message.VideoFileName),
             _ => false
         };
     }
@@ -296,9 +296,9 @@ public static class ChatMessageMenuRules
     {
         return ResolveMsgType(message) switch
         {
-            5 => ImFileService.GetFileCacheDirectory(),
-            1 => ImImageService.GetSendCacheDirectory(),
-            6 => ImShortVideoService.GetVideoCacheDirectory(),
+            MobileTcpConst.ChatMsgTypeFile => ImFileService.GetFileCacheDirectory(),
+            MobileTcpConst.ChatMsgTypeImage => ImImageService.GetSendCacheDirectory(),
+            MobileTcpConst.ChatMsgTypeVideo => ImShortVideoService.GetVideoCacheDirectory(),
             _ => null
         };
     }
@@ -310,9 +310,9 @@ public static class ChatMessageMenuRules
     {
         return ResolveMsgType(message) switch
         {
-            5 => ImFileService.ReconcileLocalFilePath(message),
-            1 => ReconcileLocalImagePath(message),
-            6 => ImShortVideoService.ReconcileLocalVideoPath(message),
+            MobileTcpConst.ChatMsgTypeFile => ImFileService.ReconcileLocalFilePath(message),
+            MobileTcpConst.ChatMsgTypeImage => ReconcileLocalImagePath(message),
+            MobileTcpConst.ChatMsgTypeVideo => ImShortVideoService.ReconcileLocalVideoPath(message),
             _ => null
         };
     }
@@ -321,9 +321,9 @@ public static class ChatMessageMenuRules
     {
         var displayName = ResolveMsgType(message) switch
         {
-            5 => message.AttachFileDisplayName,
-            1 => ImImageService.GetLocalFileNameFromPathSegment(message.ImagePhotoName),
-            6 => ImShortVideoService.GetLocalFileNameFromPathSegment(message.VideoFileName),
+            MobileTcpConst.ChatMsgTypeFile => message.AttachFileDisplayName,
+            MobileTcpConst.ChatMsgTypeImage => ImImageService.GetLocalFileNameFromPathSegment(message.ImagePhotoName),
+            MobileTcpConst.ChatMsgTypeVideo => ImShortVideoService.GetLocalFileNameFromPathSegment(message.VideoFileName),
             _ => null
         };
 
@@ -339,8 +339,8 @@ public static class ChatMessageMenuRules
         {
             displayName = ResolveMsgType(message) switch
             {
-                1 => "image.jpg",
-                6 => "video.mp4",
+                MobileTcpConst.ChatMsgTypeImage => "image.jpg",
+                MobileTcpConst.ChatMsgTypeVideo => "video.mp4",
                 _ => "file.bin"
             };
         }
