@@ -100,7 +100,7 @@ public static class ChatMessageForwardHelper
         int ty = ChatMessageMenuRules.ResolveMsgType(message);
         switch (ty)
         {
-            case 0:
+            case MobileTcpConst.ChatMsgTypeText:
                 return sendService.SendTextAsync(
                     target,
                     message.Content ?? string.Empty,
@@ -109,15 +109,15 @@ public static class ChatMessageForwardHelper
                     forwardMeta,
                     dateMs,
                     null);
-            case 11:
+            case MobileTcpConst.ChatMsgTypeLottie:
                 return ForwardLottieAsync(sendService, target, message, senderDisplayName, dateMs, forwardMeta);
-            case 1:
+            case MobileTcpConst.ChatMsgTypeImage:
                 return ForwardImageAsync(sendService, target, message, senderDisplayName, dateMs, forwardMeta);
-            case 5:
+            case MobileTcpConst.ChatMsgTypeFile:
                 return ForwardFileAsync(sendService, target, message, senderDisplayName, dateMs, forwardMeta);
-            case 6:
+            case MobileTcpConst.ChatMsgTypeVideo:
                 return ForwardShortVideoAsync(sendService, target, message, senderDisplayName, dateMs, forwardMeta);
-            case 7:
+            case MobileTcpConst.ChatMsgTypeContact:
                 return ForwardContactAsync(sendService, target, message, senderDisplayName, dateMs, forwardMeta);
             default:
                 return Task.FromResult(ChatSendResult.Fail($"unsupported_ty_{ty}"));
