@@ -17,8 +17,8 @@ public static class ChatMessageMetadataHelper
         int msgType,
         string fingerPrint = null,
         string senderId = null,
-        int sendStatus = 1,
-        int readStatus = 0)
+        int sendStatus = ChatMessageSendStatus.BeReceived,
+        int readStatus = ChatMessageReadStatus.NotRead)
     {
         message.MsgType = msgType;
         if (!string.IsNullOrWhiteSpace(fingerPrint))

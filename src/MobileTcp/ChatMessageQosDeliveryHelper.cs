@@ -19,7 +19,7 @@ public static class ChatMessageQosDeliveryHelper
         // A non-positive server time falls back to the server clock.
         long ackServerTime = sm > 0 ? sm : ServerClock.NowMs();
         UpdateLocalBeReceived(fingerPrint, ackServerTime);
-        Raise(fingerPrint, 1);
+        Raise(fingerPrint, ChatMessageSendStatus.BeReceived);
     }
 
     public static void ApplySendFailed(string fingerPrint)
@@ -27,8 +27,8 @@ public static class ChatMessageQosDeliveryHelper
         if (string.IsNullOrWhiteSpace(fingerPrint))
             return;
 
-        UpdateLocal(fingerPrint, 2);
-        Raise(fingerPrint, 2);
+        UpdateLocal(fingerPrint, ChatMessageSendStatus.SendFailed);
+        Raise(fingerPrint, ChatMessageSendStatus.SendFailed);
     }
 
     public static void ApplyLost(IReadOnlyList<Protocal> lostMessages)
@@ -51,8 +51,8 @@ public static class ChatMessageQosDeliveryHelper
                 continue;
             }
 
-            UpdateLocal(fingerPrint, 2);
-            Raise(fingerPrint, 2);
+            UpdateLocal(fingerPrint, ChatMessageSendStatus.SendFailed);
+            Raise(fingerPrint, ChatMessageSendStatus.SendFailed);
             MobileTcpDebugLoginService.LogStatic(
                 $"qos delivery failed fp={fingerPrint}, typeu={message.Typeu}.");
         }
@@ -70,7 +70,7 @@ public static class ChatMessageQosDeliveryHelper
             LocalDbService.TryUpdateOutgoingSendStatusAndDate(
                 MobileTcpDebugLoginSettings.LoginUserId,
                 fingerPrint,
-                1,
+                ChatMessageSendStatus.BeReceived,
                 ackServerTime);
         }
         catch (Exception ex)
@@ -116,8 +116,8 @@ public static class ChatMessageQosDeliveryHelper
 
     private static bool IsControlTypeu(int typeu)
     {
-        return typeu == 5
-            || typeu == 8
-            || typeu == 9;
+        return typeu == UserProtocalsType.Mt05OfAddFriendRequestAToServer
+            || typeu == UserProtocalsType.Mt08OfProcessAddFriendReqBToServerAgree
+            || typeu == UserProtocalsType.Mt09OfProcessAddFriendReqBToServerReject;
     }
 }
