@@ -28,11 +28,11 @@ public static class ChatMessageDeleteHelper
 
         // 只有「失败」的消息灰掉「删除」菜单项。
         // SendStatus: 0=未发送(发送中/等待回执) 1=已发送 2=发送失败。
-        if (message.SendStatus == 2)
+        if (message.SendStatus == ChatMessageSendStatus.SendFailed)
             return false;
 
         // Outside chat type 2, any message that has not failed may be deleted.
-        if (context.ChatType != 2)
+        if (context.ChatType != MobileTcpConst.NormalChatTypeRoom)
             return true;
 
         if (context.IsGroupOwner)
@@ -118,7 +118,7 @@ public static class ChatMessageDeleteHelper
 
                 // Status 1 marks the quoted source as unavailable; the notify call makes the bound
                 // view redraw.
-                m.QuoteStatus = 1;
+                m.QuoteStatus = ChatQuoteStatus.Unavailable;
                 m.NotifyQuoteFieldsChanged();
                 break;
             }

@@ -12,12 +12,12 @@ public static class ChatMessageQuoteDisplayHelper
     {
         // Status 1 counts as a quote even when there is no quote content.
         return !string.IsNullOrWhiteSpace(message.QuoteContent)
-               || message.QuoteStatus == 1;
+               || message.QuoteStatus == ChatQuoteStatus.Unavailable;
     }
 
     public static bool IsQuoteUnavailable(Message message)
     {
-        return message.QuoteStatus == 1;
+        return message.QuoteStatus == ChatQuoteStatus.Unavailable;
     }
 
     public static bool IsQuoteNavigationEnabled(Message message)

@@ -39,7 +39,7 @@ public static class ChatMessageQuoteHelper
             QuoteFp = quoteFp,
             QuoteSenderUid = ResolveQuoteSenderUid(message, context.LocalUserId),
             QuoteSenderNick = ResolveQuoteSenderNick(message, context),
-            QuoteStatus = 0,
+            QuoteStatus = ChatQuoteStatus.Normal,
             QuoteContent = quoteContent,
             QuoteType = quoteType
         };

@@ -70,7 +70,7 @@ public static class ChatMessageQuoteUiHelper
         message.QuoteSenderUid = null;
         message.QuoteSenderNick = null;
         // Status and type reset to 0, the values used when no quote is present.
-        message.QuoteStatus = 0;
+        message.QuoteStatus = ChatQuoteStatus.Normal;
         message.QuoteContent = null;
         message.QuoteType = 0;
         message.NotifyQuoteFieldsChanged();
