@@ -118,7 +118,7 @@ public static class ChatReadReceiptService
             return false;
         }
 
-        if (message.ReadStatus == 1)
+        if (message.ReadStatus == ChatMessageReadStatus.ReadByPeer)
         {
             return false;
         }
@@ -171,7 +171,7 @@ public static class ChatReadReceiptService
         {
             if (ShouldMarkOutgoingRead(message, readTimestampMs, lastOutgoing))
             {
-                message.ReadStatus = 1;
+                message.ReadStatus = ChatMessageReadStatus.ReadByPeer;
             }
         }
 
@@ -188,7 +188,7 @@ public static class ChatReadReceiptService
         long maxReadDate = 0;
         foreach (var message in messages)
         {
-            if (!IsOutgoingReadable(message) || message.ReadStatus != 1)
+            if (!IsOutgoingReadable(message) || message.ReadStatus != ChatMessageReadStatus.ReadByPeer)
             {
                 continue;
             }
@@ -207,7 +207,7 @@ public static class ChatReadReceiptService
 
         foreach (var message in messages)
         {
-            if (!IsOutgoingReadable(message) || message.ReadStatus == 1)
+            if (!IsOutgoingReadable(message) || message.ReadStatus == ChatMessageReadStatus.ReadByPeer)
             {
                 continue;
             }
@@ -215,7 +215,7 @@ public static class ChatReadReceiptService
             // Messages without a timestamp are left untouched during normalizing.
             if (message.DateMs > 0 && message.DateMs <= maxReadDate)
             {
-                message.ReadStatus = 1;
+                message.ReadStatus = ChatMessageReadStatus.ReadByPeer;
             }
         }
     }
