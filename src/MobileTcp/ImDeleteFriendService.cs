@@ -84,7 +84,7 @@ public static class ImDeleteFriendService
         out string? removedPeerUid)
     {
         removedPeerUid = null;
-        if (incoming.MessageType != 96)
+        if (incoming.MessageType != MobileTcpConst.MsgTypeDeleteFriend)
         {
             return false;
         }
@@ -135,11 +135,11 @@ public static class ImDeleteFriendService
             using var ctx = LocalDb.LocalDbContext.Open(accountUid);
             // Both friend (4) and guest (8) conversations and drafts for this peer are removed,
             // since either may exist.
-            LocalDb.ConversationRepository.DeleteAlarm(ctx.Connection, accountUid, 4, peerUid);
-            LocalDb.ConversationRepository.DeleteAlarm(ctx.Connection, accountUid, 8, peerUid);
+            LocalDb.ConversationRepository.DeleteAlarm(ctx.Connection, accountUid, LocalDb.ConversationKind.FriendChat, peerUid);
+            LocalDb.ConversationRepository.DeleteAlarm(ctx.Connection, accountUid, LocalDb.ConversationKind.Service, peerUid);
             LocalDb.ChatMessageRepository.DeleteFriendMessages(ctx.Connection, accountUid, peerUid);
-            LocalDb.ConversationRepository.ClearEditDraft(ctx.Connection, accountUid, 4, peerUid);
-            LocalDb.ConversationRepository.ClearEditDraft(ctx.Connection, accountUid, 8, peerUid);
+            LocalDb.ConversationRepository.ClearEditDraft(ctx.Connection, accountUid, LocalDb.ConversationKind.FriendChat, peerUid);
+            LocalDb.ConversationRepository.ClearEditDraft(ctx.Connection, accountUid, LocalDb.ConversationKind.Service, peerUid);
             LocalDb.FriendRepository.RemoveFriend(ctx.Connection, accountUid, peerUid, keepAsStranger: true);
         }
         catch (Exception ex)
@@ -149,10 +149,10 @@ public static class ImDeleteFriendService
 
         // Unread tracking is reset for slots 0 and 1 even if the database cleanup failed.
         LocalDb.HistorySyncUnreadTracker.ClearSession(
-            0,
+            LocalDb.HistorySyncSessionKind.Friend,
             peerUid);
         LocalDb.HistorySyncUnreadTracker.ClearSession(
-            1,
+            LocalDb.HistorySyncSessionKind.Service,
             peerUid);
     }
 }
