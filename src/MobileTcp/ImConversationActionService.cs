@@ -36,10 +36,9 @@ public static class ImConversationActionService
         }
 
         var accountUid = MobileTcpDebugLoginSettings.LoginUserId;
-        var hasReadChat = hasRead ? 1 : 0;
         // The stored flag is the inverse of hasRead: read stores 0 (no unread mark), unread stores
         // 1.
-        LocalDbService.SetConversationUnreadFlag(accountUid, alarmType, id, hasReadChat == 1 ? 0 : 1);
+        LocalDbService.SetConversationUnreadFlag(accountUid, alarmType, id, hasRead ? 0 : 1);
         MobileTcpDebugLoginService.LogStatic(
             $"conversation {(hasRead ? "read" : "unread")} type={alarmType} id={id}");
         return true;
@@ -66,7 +65,7 @@ public static class ImConversationActionService
 
         // Only alarm types 4 and 8 may ask the other side to delete; for any other type the flag
         // is forced to 0 before it is put in the payload.
-        if (includeOtherSide == 1 && alarmType is not (4 or 8))
+        if (includeOtherSide == 1 && alarmType is not (MobileTcpConst.AlarmTypeFriendChat or MobileTcpConst.AlarmTypeGuestChat))
         {
             includeOtherSide = 0;
         }
@@ -127,18 +126,18 @@ public static class ImConversationActionService
 
         // Incoming type 10 is applied as the local group type 9.
         var type = del.AlarmType == 10
-            ? 9
+            ? MobileTcpConst.AlarmTypeGroupChat
             : del.AlarmType;
 
         switch (type)
         {
-            case 4:
+            case MobileTcpConst.AlarmTypeFriendChat:
                 ApplyLocalDelete(accountUid, type, resolved);
                 break;
-            case 8:
+            case MobileTcpConst.AlarmTypeGuestChat:
                 ApplyLocalDelete(accountUid, type, resolved);
                 break;
-            case 9:
+            case MobileTcpConst.AlarmTypeGroupChat:
                 ApplyLocalDelete(accountUid, type, resolved);
                 break;
             // Unknown types are consumed but leave sessionId null and alarmType 0.
@@ -163,11 +162,11 @@ public static class ImConversationActionService
         var json = payload.ToJson();
         switch (alarmType)
         {
-            case 4:
+            case MobileTcpConst.AlarmTypeFriendChat:
                 await ImFriendChatService.SendDelConversationAsync(dataId, json, cancellationToken)
                     .ConfigureAwait(false);
                 break;
-            case 8:
+            case MobileTcpConst.AlarmTypeGuestChat:
                 await ImGuestChatService.SendDelConversationAsync(
                         dataId,
                         json,
@@ -177,7 +176,7 @@ public static class ImConversationActionService
                 break;
             // For type 9 the notice is addressed to the logged-in user's own uid rather than the
             // group id.
-            case 9:
+            case MobileTcpConst.AlarmTypeGroupChat:
                 await ImGuestChatService.SendDelConversationAsync(
                         MobileTcpDebugLoginSettings.LoginUserId,
                         json,
@@ -194,35 +193,35 @@ public static class ImConversationActionService
 
         // Each chat type clears its own unread-tracker slot: 9 uses 2, 8 uses 1, 4 uses 0; guest
         // chats also drop their session tracking.
-        if (alarmType == 9)
+        if (alarmType == MobileTcpConst.AlarmTypeGroupChat)
         {
             HistorySyncUnreadTracker.ClearSession(
-                2,
+                ImTalkType.Group,
                 dataId);
             return;
         }
 
-        if (alarmType == 8)
+        if (alarmType == MobileTcpConst.AlarmTypeGuestChat)
         {
             HistorySyncUnreadTracker.ClearSession(
-                1,
+                HistorySyncSessionKind.Service,
                 dataId);
             GuestChatSessionTracker.Clear(dataId);
             return;
         }
 
-        if (alarmType == 4)
+        if (alarmType == MobileTcpConst.AlarmTypeFriendChat)
         {
             HistorySyncUnreadTracker.ClearSession(
-                0,
+                HistorySyncSessionKind.Friend,
                 dataId);
         }
     }
 
     public static bool IsChatAlarmType(int alarmType)
-        => alarmType == 4
-           || alarmType == 8
-           || alarmType == 9;
+        => alarmType == MobileTcpConst.AlarmTypeFriendChat
+           || alarmType == MobileTcpConst.AlarmTypeGuestChat
+           || alarmType == MobileTcpConst.AlarmTypeGroupChat;
 
     /// <summary>
     /// No alarm type is currently treated as a system conversation, so the check in
