@@ -26,7 +26,7 @@ namespace PigeonChat.MobileTcp
         /// party is not the account, e.g. account A, sender A, receiver B gives B.
         /// </summary>
         public static string GetSessionId(int chatType, string accountUid, string senderId, string receiverId)
-            => chatType == 2 ? receiverId : PeerSessionIdHelper.Equals(accountUid, senderId) ? receiverId : senderId;
+            => chatType == MobileTcpConst.ChatTypeGroupInt ? receiverId : PeerSessionIdHelper.Equals(accountUid, senderId) ? receiverId : senderId;
 
         /// <summary>不应以普通聊天气泡展示的协议/同步命令消息。</summary>
         public static bool IsSyncCommandMessageType(int msgType)
@@ -37,7 +37,7 @@ namespace PigeonChat.MobileTcp
             || msgType == (int)MobileMessageType.EditRosterReq
             || msgType == (int)MobileMessageType.ClearMessage
             || msgType == (int)MobileMessageType.DelConversation
-            || msgType == 96
+            || msgType == MobileTcpConst.MsgTypeDeleteFriend
             || msgType == (int)MobileMessageType.InputStatus
             || msgType == (int)MobileMessageType.FaceReply;
 
@@ -45,15 +45,15 @@ namespace PigeonChat.MobileTcp
         /// The alarm type is 9 for groups, 4 for roster contacts and 8 otherwise.
         /// </summary>
         public static int ResolveAlarmType(int chatType, bool isInRoster)
-            => chatType == 2 ? 9 : isInRoster ? 4 : 8;
+            => chatType == MobileTcpConst.ChatTypeGroupInt ? MobileTcpConst.AlarmTypeGroupChat : isInRoster ? MobileTcpConst.AlarmTypeFriendChat : MobileTcpConst.AlarmTypeGuestChat;
 
         /// <summary>
         /// One-to-one chats with a system account are treated like roster contacts (4) even when
         /// they are not in the roster.
         /// </summary>
         public static int ResolveAlarmType(int chatType, bool isInRoster, string? peerUid)
-            => chatType != 2 && PeerRelationHelper.IsSystemAccount(peerUid)
-                ? 4
+            => chatType != MobileTcpConst.ChatTypeGroupInt && PeerRelationHelper.IsSystemAccount(peerUid)
+                ? MobileTcpConst.AlarmTypeFriendChat
                 : ResolveAlarmType(chatType, isInRoster);
 
         public static bool TryGetChatType(IReadOnlyList<string> row, out int chatType)
@@ -186,7 +186,7 @@ namespace PigeonChat.MobileTcp
 
         /// <summary>判断是否需要继续全表分页：当前页读满 10000 行时继续。</summary>
         public static bool ShouldContinueBatch(int rowCount, int requestedRowCount = 0)
-            => rowCount >= 10000;
+            => rowCount >= MobileTcpConst.HistoryServerBatchLimit;
 
         private static string? NullIfEmpty(string? value)
             => string.IsNullOrWhiteSpace(value) ? null : value;

@@ -52,7 +52,7 @@ public sealed class ImHistoryMessageQuery
     public int IncludeStartTimestamp { get; init; }
 
     /// <summary>每页最大原始返回行数，默认 10000。</summary>
-    public int RowCount { get; init; } = 10000;
+    public int RowCount { get; init; } = MobileTcpConst.HistoryRequestBatchSize;
 }
 
 /// <summary>
