@@ -478,7 +478,7 @@ public static class ImAutoClearService
         systemMessage = null;
         // Returns false only when this is not a type 2 / typeu 66 packet with content. From here
         // on, true means the packet is consumed, even if it fails to parse or is ignored.
-        if (protocal.Type != 2 || protocal.Typeu != 66 || string.IsNullOrWhiteSpace(protocal.DataContent))
+        if (protocal.Type != 2 || protocal.Typeu != UserProtocalsType.Mt66OfGroupSyscmdCommonInfoFromServer || string.IsNullOrWhiteSpace(protocal.DataContent))
             return false;
 
         var body = MsgBody4Group.FromJson(protocal.DataContent);
@@ -498,31 +498,31 @@ public static class ImAutoClearService
 
         // Each sort value is handed to its own service. Only SortAutoClearMessageTimeChanged (7)
         // is handled in this class.
-        if (systemMsg.Sort == 1)
+        if (systemMsg.Sort == GroupSystemMessage.SortCreateGroup)
             return ImCreateGroupService.TryApplyMt66CreateGroup(protocal, body, systemMsg, out systemMessage);
 
-        if (systemMsg.Sort == 2)
+        if (systemMsg.Sort == GroupSystemMessage.SortInviteMembers)
             return ImGroupMemberManageService.TryApplyMt66InviteMembers(protocal, body, systemMsg, out systemMessage);
 
-        if (systemMsg.Sort == 4)
+        if (systemMsg.Sort == GroupSystemMessage.SortGroupNameChanged)
             return ImGroupNameService.TryApplyMt66GroupNameChanged(protocal, body, systemMsg, out systemMessage);
 
-        if (systemMsg.Sort == 5)
+        if (systemMsg.Sort == GroupSystemMessage.SortGroupNoticeChanged)
             return ImGroupNoticeService.TryApplyMt66GroupNoticeChanged(protocal, body, systemMsg, out systemMessage);
 
-        if (systemMsg.Sort == 6)
+        if (systemMsg.Sort == GroupSystemMessage.SortGroupAvatarChanged)
             return ImGroupAvatarService.TryApplyMt66GroupAvatarChanged(protocal, body, systemMsg, out systemMessage);
 
-        if (systemMsg.Sort == 8)
+        if (systemMsg.Sort == GroupSystemMessage.SortGroupTypeChanged)
             return ImGroupTypeService.TryApplyMt66GroupTypeChanged(protocal, body, systemMsg, out systemMessage);
 
-        if (systemMsg.Sort == 9)
+        if (systemMsg.Sort == GroupSystemMessage.SortGroupOwnerChanged)
             return ImGroupTransferService.TryApplyMt66OwnerChanged(protocal, body, systemMsg, out systemMessage);
 
-        if (systemMsg.Sort == 3)
+        if (systemMsg.Sort == GroupSystemMessage.SortRemoveMembers)
             return ImGroupLeaveService.TryApplyMt66RemoveMembers(protocal, body, systemMsg, out systemMessage);
 
-        if (systemMsg.Sort == 10)
+        if (systemMsg.Sort == GroupSystemMessage.SortGroupDismissed)
             return ImGroupDismissService.TryApplyMt66Dismissed(protocal, body, systemMsg, out systemMessage);
 
         if (systemMsg.Sort != SortAutoClearMessageTimeChanged)
@@ -554,7 +554,7 @@ public static class ImAutoClearService
             GroupId = groupId,
             SenderDisplayName = systemMsg.ChangedByNickName?.Trim() ?? from,
             PlainText = hint,
-            MessageType = 90,
+            MessageType = MobileTcpConst.MsgTypeSystemInfo,
             ServerTimestamp = protocal.Sm > 0 ? protocal.Sm : ServerNowMs(),
             IsSelfMultiDeviceSync = string.Equals(from, account, StringComparison.Ordinal),
         };
@@ -578,25 +578,25 @@ public static class ImAutoClearService
         if (systemMsg == null)
             return plainText;
 
-        if (systemMsg.Sort == 1)
+        if (systemMsg.Sort == GroupSystemMessage.SortCreateGroup)
             return ImCreateGroupService.FormatCreatedHint(systemMsg.OwnerNickName);
 
-        if (systemMsg.Sort == 2)
+        if (systemMsg.Sort == GroupSystemMessage.SortInviteMembers)
             return ImGroupMemberManageService.FormatInviteHint(systemMsg.Invited, systemMsg.BeInvited);
 
-        if (systemMsg.Sort == 4)
+        if (systemMsg.Sort == GroupSystemMessage.SortGroupNameChanged)
             return ImGroupNameService.FormatNameChangedHint(systemMsg.ChangedByNickName, systemMsg.NewGroupName);
 
-        if (systemMsg.Sort == 5)
+        if (systemMsg.Sort == GroupSystemMessage.SortGroupNoticeChanged)
             return ImGroupNoticeService.FormatNoticeChangedHint(systemMsg.ChangedByNickName, systemMsg.GroupNotice);
 
-        if (systemMsg.Sort == 6)
+        if (systemMsg.Sort == GroupSystemMessage.SortGroupAvatarChanged)
             return ImGroupAvatarService.FormatAvatarChangedHint(systemMsg.ChangedByNickName);
 
-        if (systemMsg.Sort == 8)
+        if (systemMsg.Sort == GroupSystemMessage.SortGroupTypeChanged)
             return ImGroupTypeService.FormatTypeChangedHint(systemMsg.ChangedByNickName, systemMsg.GroupType);
 
-        if (systemMsg.Sort == 10)
+        if (systemMsg.Sort == GroupSystemMessage.SortGroupDismissed)
             return ImGroupDismissService.FormatDismissedHint(systemMsg.DismissedByNickName);
 
         // Sorts with no formatter here, such as 3 and 9, keep the stored text.
@@ -651,7 +651,7 @@ public static class ImAutoClearService
     public static bool TryHandleMt67(Protocal protocal, out ImIncomingFriendMessage? systemMessage)
     {
         systemMessage = null;
-        if (protocal.Type != 2 || protocal.Typeu != 67 || string.IsNullOrWhiteSpace(protocal.DataContent))
+        if (protocal.Type != 2 || protocal.Typeu != UserProtocalsType.Mt67OfUserSyscmdCommonInfoFromServer || string.IsNullOrWhiteSpace(protocal.DataContent))
             return false;
 
         var body = MsgBody4Friend.FromJson(protocal.DataContent);
@@ -695,10 +695,10 @@ public static class ImAutoClearService
             FromUserId = peer,
             ToUserId = account,
             PlainText = hint,
-            MessageType = 90,
+            MessageType = MobileTcpConst.MsgTypeSystemInfo,
             ServerTimestamp = serverTime,
             IsSelfMultiDeviceSync = false,
-            ChatType = 0,
+            ChatType = MobileTcpConst.ChatTypeFriendInt,
             SenderNickName = systemMsg.ChangedByNickName,
         };
 
@@ -736,7 +736,7 @@ public static class ImAutoClearService
             FromUserId = incoming.FromUserId,
             ToUserId = incoming.ToUserId,
             PlainText = hint,
-            MessageType = 90,
+            MessageType = MobileTcpConst.MsgTypeSystemInfo,
             ServerTimestamp = incoming.ServerTimestamp,
             IsSelfMultiDeviceSync = incoming.IsSelfMultiDeviceSync,
             ChatType = incoming.ChatType,
