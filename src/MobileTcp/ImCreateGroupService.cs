@@ -119,7 +119,7 @@ public static class ImCreateGroupService
             GroupRepository.UpsertOne(ctx.Connection, accountUid, group);
             ConversationRepository.UpsertGroupChatAlarm(ctx.Connection, accountUid, new ConversationAlarmRecord
             {
-                AlarmType = 9,
+                AlarmType = MobileTcpConst.AlarmTypeGroupChat,
                 DataId = group.GroupId,
                 Title = string.IsNullOrWhiteSpace(group.GroupName) ? group.GroupId : group.GroupName,
                 PreviewContent = string.Empty,
@@ -229,7 +229,7 @@ public static class ImCreateGroupService
 
             if (string.IsNullOrWhiteSpace(parsed.GroupType))
             {
-                parsed.GroupType = "0";
+                parsed.GroupType = ImGroupTypeService.PublicType;
             }
 
             return parsed;
@@ -242,7 +242,7 @@ public static class ImCreateGroupService
             GroupName = name,
             OwnerUserId = systemMsg.OwnerUid,
             OwnerName = systemMsg.OwnerNickName,
-            GroupType = "0",
+            GroupType = ImGroupTypeService.PublicType,
             IsInGroup = "1"
         };
     }

@@ -41,7 +41,7 @@ public static class ImGroupAvatarService
             ConversationRepository.UpdateAlarmAvatar(
                 db.Connection,
                 accountUid,
-                9,
+                MobileTcpConst.AlarmTypeGroupChat,
                 groupId,
                 avatarFileName);
         }
@@ -103,7 +103,7 @@ public static class ImGroupAvatarService
             GroupId = gid,
             SenderDisplayName = systemMsg.ChangedByNickName?.Trim() ?? L10n.S("Tcp_GroupOwner"),
             PlainText = text,
-            MessageType = 90,
+            MessageType = MobileTcpConst.MsgTypeSystemInfo,
             ServerTimestamp = protocal.Sm > 0 ? protocal.Sm : DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             IsSelfMultiDeviceSync = string.Equals(from, accountUid, StringComparison.OrdinalIgnoreCase)
         };

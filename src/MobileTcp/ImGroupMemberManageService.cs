@@ -262,7 +262,7 @@ public static class ImGroupMemberManageService
             using var ctx = LocalDbContext.Open(accountUid);
             var type = GroupRepository.TryGetGroupType(ctx.Connection, accountUid, groupId);
             // Type "10" is the stored group type treated as a live-location temp group.
-            return string.Equals(type, "10", StringComparison.Ordinal);
+            return string.Equals(type, ImGroupInfo.LiveLocationTempGroupType, StringComparison.Ordinal);
         }
         catch
         {

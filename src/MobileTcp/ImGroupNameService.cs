@@ -86,7 +86,7 @@ public static class ImGroupNameService
             LocalDb.GroupRepository.UpdateGroupName(db.Connection, accountUid, groupId, groupName);
             // The conversation title is kept in step with the group name; 9 is passed as the
             // conversation kind for group chats.
-            LocalDb.ConversationRepository.UpdateAlarmTitle(db.Connection, accountUid, 9, groupId, groupName);
+            LocalDb.ConversationRepository.UpdateAlarmTitle(db.Connection, accountUid, MobileTcpConst.AlarmTypeGroupChat, groupId, groupName);
         }
         catch (Exception ex)
         {

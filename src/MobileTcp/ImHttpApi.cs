@@ -344,8 +344,8 @@ public static class ImHttpApi
         {
             ["owner_uid"] = ownerUid,
             ["owner_nickname"] = ownerNickname ?? string.Empty,
-            ["g_type"] = "0",
-            ["autoClearMessageTime"] = 36500,
+            ["g_type"] = ImGroupTypeService.PublicType,
+            ["autoClearMessageTime"] = ImAutoClearService.NeverDaysForServer,
             ["members"] = AppJson.Serialize(members)
         }.ToJsonString();
 
@@ -600,7 +600,7 @@ public static class ImHttpApi
         {
             ["g_id"] = groupId,
             ["owner_uid"] = ownerUid,
-            ["g_type"] = groupType ?? "0"
+            ["g_type"] = groupType ?? ImGroupTypeService.PublicType
         }.ToJsonString();
 
         var server = await PostDataServerRawAsync(
