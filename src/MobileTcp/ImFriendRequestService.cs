@@ -55,10 +55,10 @@ public static class ImFriendRequestService
         var protocal = ProtocalFactory.CreateCommonData(
             bodyJson,
             accountUid,
-            "0",
+            MobileTcpConst.ServerUserId,
             needResponse: true,
             fingerPrint: fingerPrint,
-            typeu: 5);
+            typeu: UserProtocalsType.Mt05OfAddFriendRequestAToServer);
         // The fingerprint is registered before sending so the reply can be matched. It is removed
         // if the send throws, so a failed send leaves no dangling entry.
         session.RegisterOutgoingFingerprint(fingerPrint);
@@ -83,7 +83,7 @@ public static class ImFriendRequestService
     {
         // Type 2 with typeu 6 is the add-friend failure reply. Returning false lets other handlers
         // try the packet.
-        if (protocal.Type != 2 || protocal.Typeu != 6
+        if (protocal.Type != 2 || protocal.Typeu != UserProtocalsType.Mt06OfAddFriendRequestResponseForErrorServerToA
             || string.IsNullOrWhiteSpace(protocal.DataContent))
             return false;
 
@@ -153,7 +153,7 @@ public static class ImFriendRequestService
     /// <summary>服务端推送的实时好友申请。</summary>
     public static bool TryHandleRealtimeRequest(Protocal protocal)
     {
-        if (protocal.Type != 2 || protocal.Typeu != 7
+        if (protocal.Type != 2 || protocal.Typeu != UserProtocalsType.Mt07OfAddFriendRequestInfoServerToB
             || string.IsNullOrWhiteSpace(protocal.DataContent))
             return false;
 
@@ -210,7 +210,7 @@ public static class ImFriendRequestService
     /// <summary>MT10 好友关系生效通知（对端同意好友申请）。</summary>
     public static bool IsFriendAddedNotification(Protocal protocal)
         => protocal.Type == 2
-           && protocal.Typeu == 10;
+           && protocal.Typeu == UserProtocalsType.Mt10OfProcessAddFriendReqFriendInfoServerToClient;
 
     /// <summary>解析 MT10，写入好友表并产出「现在你们可以聊天啦」系统消息（类型 90）。</summary>
     public static bool TryHandleFriendAdded(Protocal protocal, out ImIncomingFriendMessage? systemMessage)
@@ -270,7 +270,7 @@ public static class ImFriendRequestService
                 FriendRequestRepository.UpdateStatus(db.Connection, accountUid, peerUid, 1, null);
                 ConversationRepository.PromoteGuestChatToFriend(db.Connection, accountUid, new ConversationAlarmRecord
                 {
-                    AlarmType = 4,
+                    AlarmType = MobileTcpConst.AlarmTypeFriendChat,
                     DataId = peerUid,
                     Title = peerName,
                     PreviewContent = FriendAddedSystemText,
@@ -293,10 +293,10 @@ public static class ImFriendRequestService
             FromUserId = peerUid,
             ToUserId = accountUid,
             PlainText = FriendAddedSystemText,
-            MessageType = 90,
+            MessageType = MobileTcpConst.MsgTypeSystemInfo,
             ServerTimestamp = nowMs,
             IsSelfMultiDeviceSync = false,
-            ChatType = 0,
+            ChatType = MobileTcpConst.ChatTypeFriendInt,
             SenderNickName = friend.Nickname
         };
 
@@ -311,14 +311,14 @@ public static class ImFriendRequestService
         string requesterUid,
         string? localUserNickName = null,
         CancellationToken cancellationToken = default)
-        => ProcessViaTcpAsync(requesterUid, 8, localUserNickName, localStatus: 1, cancellationToken);
+        => ProcessViaTcpAsync(requesterUid, UserProtocalsType.Mt08OfProcessAddFriendReqBToServerAgree, localUserNickName, localStatus: 1, cancellationToken);
 
     /// <summary>拒绝好友申请（TYPEU=9）。</summary>
     public static Task<bool> RejectAsync(
         string requesterUid,
         string? localUserNickName = null,
         CancellationToken cancellationToken = default)
-        => ProcessViaTcpAsync(requesterUid, 9, localUserNickName, localStatus: 2, cancellationToken);
+        => ProcessViaTcpAsync(requesterUid, UserProtocalsType.Mt09OfProcessAddFriendReqBToServerReject, localUserNickName, localStatus: 2, cancellationToken);
 
     /// <summary>
     /// Shared by accept (typeu 8, status 1) and reject (typeu 9, status 2). Preconditions and
@@ -355,7 +355,7 @@ public static class ImFriendRequestService
         var protocal = ProtocalFactory.CreateCommonData(
             bodyJson,
             accountUid,
-            "0",
+            MobileTcpConst.ServerUserId,
             needResponse: true,
             fingerPrint: fingerPrint,
             typeu: typeu);
