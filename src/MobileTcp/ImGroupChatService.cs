@@ -66,34 +66,31 @@ namespace PigeonChat.MobileTcp
         {
             var self = MobileTcpDebugLoginSettings.LoginUserId;
             var fp = Protocal.GenFingerPrint();
-            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, ImTypingService.BuildWirePayload(), 97);
+            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, ImTypingService.BuildWirePayload(), MobileTcpConst.MsgTypeTyping);
             return SendBodyAsync(body, groupId, fp, "typing", cancellationToken, assignParentFingerPrint: false);
         }
 
         public static async Task<string> SendEditAsync(string groupId, EditMessageData editData, string senderDisplayName, CancellationToken cancellationToken = default)
         {
             var self = MobileTcpDebugLoginSettings.LoginUserId;
-            const int ty = 92;
             var fp = Protocal.GenFingerPrint();
-            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, editData.ToJson(), ty);
+            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, editData.ToJson(), MobileTcpConst.MsgTypeEdit);
             return await SendBodyAsync(body, groupId, fp, "edit", cancellationToken, assignParentFingerPrint: false);
         }
 
         public static async Task<string> SendMultiDeletionsAsync(string groupId, MultiMessagesDelMeta deleteMeta, string senderDisplayName, CancellationToken cancellationToken = default)
         {
             var self = MobileTcpDebugLoginSettings.LoginUserId;
-            const int ty = 100;
             var fp = Protocal.GenFingerPrint();
-            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, deleteMeta.ToJson(), ty);
+            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, deleteMeta.ToJson(), MobileTcpConst.MsgTypeMultiDeletions);
             return await SendBodyAsync(body, groupId, fp, "multi_deletions", cancellationToken, assignParentFingerPrint: false);
         }
 
         public static async Task<string> SendFaceReplyAsync(string groupId, ReplayFaceData faceReplyData, string senderDisplayName, CancellationToken cancellationToken = default)
         {
             var self = MobileTcpDebugLoginSettings.LoginUserId;
-            const int ty = 12;
             var fp = Protocal.GenFingerPrint();
-            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, faceReplyData.ToJson(), ty);
+            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, faceReplyData.ToJson(), MobileTcpConst.MsgTypeFaceReply);
             return await SendBodyAsync(body, groupId, fp, "face_reply", cancellationToken, assignParentFingerPrint: false);
         }
 
@@ -108,7 +105,7 @@ namespace PigeonChat.MobileTcp
         {
             var self = MobileTcpDebugLoginSettings.LoginUserId;
             fingerPrint = string.IsNullOrWhiteSpace(fingerPrint) ? Protocal.GenFingerPrint() : fingerPrint;
-            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, lottieMeta.ToJson(), 11);
+            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, lottieMeta.ToJson(), MobileTcpConst.MsgTypeLottie);
             body.Apply(quoteMeta, forwardMeta);
             return await SendBodyAsync(body, groupId, fingerPrint, "lottie", cancellationToken);
         }
@@ -123,8 +120,7 @@ namespace PigeonChat.MobileTcp
             CancellationToken cancellationToken = default)
         {
             var self = MobileTcpDebugLoginSettings.LoginUserId;
-            const int ty = 1;
-            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, imageMeta.ToJson(), ty);
+            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, imageMeta.ToJson(), MobileTcpConst.MsgTypeImage);
             body.Apply(quoteMeta, forwardMeta);
             return await SendBodyAsync(body, groupId, fingerPrint, "image", cancellationToken);
         }
@@ -137,8 +133,7 @@ namespace PigeonChat.MobileTcp
             CancellationToken cancellationToken = default)
         {
             var self = MobileTcpDebugLoginSettings.LoginUserId;
-            const int ty = 2;
-            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, voiceMeta.ToJson(), ty);
+            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, voiceMeta.ToJson(), MobileTcpConst.MsgTypeVoice);
             return await SendBodyAsync(body, groupId, fingerPrint, "voice", cancellationToken);
         }
 
@@ -152,8 +147,7 @@ namespace PigeonChat.MobileTcp
             CancellationToken cancellationToken = default)
         {
             var self = MobileTcpDebugLoginSettings.LoginUserId;
-            const int ty = 6;
-            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, fileMeta.ToJson(), ty);
+            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, fileMeta.ToJson(), MobileTcpConst.MsgTypeShortVideo);
             body.Apply(quoteMeta, forwardMeta);
             return await SendBodyAsync(body, groupId, fingerPrint, "shortvideo", cancellationToken);
         }
@@ -168,8 +162,7 @@ namespace PigeonChat.MobileTcp
             CancellationToken cancellationToken = default)
         {
             var self = MobileTcpDebugLoginSettings.LoginUserId;
-            const int ty = 5;
-            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, fileMeta.ToJson(), ty);
+            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, fileMeta.ToJson(), MobileTcpConst.MsgTypeFile);
             body.Apply(quoteMeta, forwardMeta);
             return await SendBodyAsync(body, groupId, fingerPrint, "file", cancellationToken);
         }
@@ -184,8 +177,7 @@ namespace PigeonChat.MobileTcp
             CancellationToken cancellationToken = default)
         {
             var self = MobileTcpDebugLoginSettings.LoginUserId;
-            const int ty = 7;
-            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, contactMeta.ToJson(), ty);
+            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, contactMeta.ToJson(), MobileTcpConst.MsgTypeContact);
             body.Apply(quoteMeta, forwardMeta);
             return await SendBodyAsync(body, groupId, fingerPrint, "contact", cancellationToken);
         }
@@ -201,9 +193,8 @@ namespace PigeonChat.MobileTcp
             CancellationToken cancellationToken = default)
         {
             var self = MobileTcpDebugLoginSettings.LoginUserId;
-            const int ty = 101;
             fingerPrint = string.IsNullOrWhiteSpace(fingerPrint) ? Protocal.GenFingerPrint() : fingerPrint;
-            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, voipMeta.ToJson(), ty);
+            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, voipMeta.ToJson(), MobileTcpConst.MsgTypeGroupVoipRecord);
             return await SendBodyAsync(body, groupId, fingerPrint, "group_voip_record", cancellationToken);
         }
 
@@ -217,12 +208,11 @@ namespace PigeonChat.MobileTcp
             CancellationToken cancellationToken = default)
         {
             var self = MobileTcpDebugLoginSettings.LoginUserId;
-            const int ty = 94;
             var payload = ChatReadReceiptService.BuildReadReceiptPayload(
                 readTimestampMs,
                 groupId,
-                2);
-            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, payload, ty);
+                MobileTcpConst.ChatTypeGroupInt);
+            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, payload, MobileTcpConst.MsgTypeRead);
             var fp = Protocal.GenFingerPrint();
             return SendBodyAsync(body, groupId, fp, "read", cancellationToken, assignParentFingerPrint: false);
         }
@@ -237,8 +227,7 @@ namespace PigeonChat.MobileTcp
             CancellationToken cancellationToken = default)
         {
             var self = MobileTcpDebugLoginSettings.LoginUserId;
-            const int ty = 93;
-            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, contentJson, ty);
+            var body = MsgBody4Group.CreatePayload(self, senderDisplayName, groupId, contentJson, MobileTcpConst.MsgTypeClearMessage);
             var fp = Protocal.GenFingerPrint();
             return SendBodyAsync(body, groupId, fp, "clear_msg", cancellationToken);
         }
@@ -251,7 +240,7 @@ namespace PigeonChat.MobileTcp
             CancellationToken cancellationToken,
             bool assignParentFingerPrint = true)
         {
-            const string defaultReceiver = "0";
+            const string defaultReceiver = MobileTcpConst.ServerUserId;
             var session = MobileTcpDebugLoginService.Instance;
             if (!session.IsLoggedIn || session.Client == null || !session.Client.IsConnected)
             {
@@ -277,8 +266,8 @@ namespace PigeonChat.MobileTcp
             // and a lost one is not retried. ApplyEncryptionAsync also leaves them unencrypted,
             // which ParseIncoming and DecryptBodyMessage mirror by passing their text through
             // untouched.
-            var useQos = body.MessageType != 97;
-            var protocal = ProtocalFactory.CreateCommonData(dataContent, fromUid, defaultReceiver, useQos, fingerPrint, 44);
+            var useQos = body.MessageType != MobileTcpConst.MsgTypeTyping;
+            var protocal = ProtocalFactory.CreateCommonData(dataContent, fromUid, defaultReceiver, useQos, fingerPrint, UserProtocalsType.Mt44OfGroupChatMsgAToServer);
             // The fingerprint is registered before the send and removed again if SendAsync throws.
             // A failed send therefore leaves no registration behind, and the exception still
             // reaches the caller.
@@ -315,15 +304,15 @@ namespace PigeonChat.MobileTcp
             // Early drops (bad JSON, wrong chat type) are logged only for Typeu 44 or 45. A Typeu
             // of -1 is accepted but dropped silently at those steps. Once the chat type is 2,
             // every later drop is logged.
-            var releaseGroupDiag = protocal.Typeu == 44 ||
-                                   protocal.Typeu == 45;
+            var releaseGroupDiag = protocal.Typeu == UserProtocalsType.Mt44OfGroupChatMsgAToServer ||
+                                   protocal.Typeu == UserProtocalsType.Mt45OfGroupChatMsgServerToB;
             if (protocal.Type != 2 || string.IsNullOrWhiteSpace(protocal.DataContent))
             {
                 return null;
             }
 
-            if (protocal.Typeu != 44 &&
-                protocal.Typeu != 45 &&
+            if (protocal.Typeu != UserProtocalsType.Mt44OfGroupChatMsgAToServer &&
+                protocal.Typeu != UserProtocalsType.Mt45OfGroupChatMsgServerToB &&
                 protocal.Typeu != -1)
             {
                 return null;
@@ -340,7 +329,7 @@ namespace PigeonChat.MobileTcp
                 return null;
             }
 
-            if (body.ChatType != 2)
+            if (body.ChatType != MobileTcpConst.ChatTypeGroupInt)
             {
                 if (diagDecided)
                 {
@@ -376,26 +365,26 @@ namespace PigeonChat.MobileTcp
             // This is an allow-list, and any other ty is dropped as unsupported. A new message
             // type has to be added here, and also to the empty-text exemptions below if its
             // payload may be empty.
-            if (body.MessageType != 0 &&
-                body.MessageType != 92 &&
-                body.MessageType != 94 &&
-                body.MessageType != 100 &&
-                body.MessageType != 99 &&
-                body.MessageType != 91 &&
-                body.MessageType != 12 &&
-                body.MessageType != 11 &&
-                body.MessageType != 1 &&
-                body.MessageType != 2 &&
-                body.MessageType != 5 &&
-                body.MessageType != 7 &&
-                body.MessageType != 8 &&
-                body.MessageType != 6 &&
-                body.MessageType != 10 &&
-                body.MessageType != 20 &&
-                body.MessageType != 30 &&
-                body.MessageType != 101 &&
-                body.MessageType != 93 &&
-                body.MessageType != 97)
+            if (body.MessageType != MobileTcpConst.MsgTypeText &&
+                body.MessageType != MobileTcpConst.MsgTypeEdit &&
+                body.MessageType != MobileTcpConst.MsgTypeRead &&
+                body.MessageType != MobileTcpConst.MsgTypeMultiDeletions &&
+                body.MessageType != MobileTcpConst.MsgTypeMultiDeletion &&
+                body.MessageType != MobileTcpConst.MsgTypeRevoke &&
+                body.MessageType != MobileTcpConst.MsgTypeFaceReply &&
+                body.MessageType != MobileTcpConst.MsgTypeLottie &&
+                body.MessageType != MobileTcpConst.MsgTypeImage &&
+                body.MessageType != MobileTcpConst.MsgTypeVoice &&
+                body.MessageType != MobileTcpConst.MsgTypeFile &&
+                body.MessageType != MobileTcpConst.MsgTypeContact &&
+                body.MessageType != MobileTcpConst.MsgTypeLocation &&
+                body.MessageType != MobileTcpConst.MsgTypeShortVideo &&
+                body.MessageType != MobileTcpConst.MsgTypeRichText &&
+                body.MessageType != MobileTcpConst.MsgTypeSend &&
+                body.MessageType != MobileTcpConst.MsgTypeRedEnvelope &&
+                body.MessageType != MobileTcpConst.MsgTypeGroupVoipRecord &&
+                body.MessageType != MobileTcpConst.MsgTypeClearMessage &&
+                body.MessageType != MobileTcpConst.MsgTypeTyping)
             {
                 ImParseIncomingDiagnostics.LogGroupDrop(
                     protocal,
@@ -426,9 +415,9 @@ namespace PigeonChat.MobileTcp
             var plainText = DecryptBodyMessage(body, gid, isSelfMultiDevice);
             // Read receipts (94), clear notices (93) and typing (97) may arrive with empty text
             // and still pass. Every other type is dropped when decryption yields nothing.
-            if (string.IsNullOrEmpty(plainText) && body.MessageType != 94 &&
-                body.MessageType != 93 &&
-                body.MessageType != 97)
+            if (string.IsNullOrEmpty(plainText) && body.MessageType != MobileTcpConst.MsgTypeRead &&
+                body.MessageType != MobileTcpConst.MsgTypeClearMessage &&
+                body.MessageType != MobileTcpConst.MsgTypeTyping)
             {
                 ImParseIncomingDiagnostics.LogGroupDrop(
                     protocal,
@@ -442,7 +431,7 @@ namespace PigeonChat.MobileTcp
             // still returned, with the ciphertext as PlainText. Messages sent by this account from
             // another device skip the log.
             if (!isSelfMultiDevice && RsaEncryptionHelper.LooksLikeEncryptedPayload(plainText) &&
-                body.MessageType != 97)
+                body.MessageType != MobileTcpConst.MsgTypeTyping)
             {
                 var hasGroupKey = !string.IsNullOrWhiteSpace(TryResolveGroupPrivateKey(gid));
                 ImParseIncomingDiagnostics.LogGroupDrop(
@@ -478,7 +467,7 @@ namespace PigeonChat.MobileTcp
             // Typing notices and forced-plaintext sends return early. SyncMessage is cleared on
             // both paths, so it never carries a copy of the message.
             if (MobileTcpDebugLoginSettings.ForcePlaintextMessages ||
-                body.MessageType == 97)
+                body.MessageType == MobileTcpConst.MsgTypeTyping)
             {
                 body.SyncMessage = string.Empty;
                 return;
@@ -516,7 +505,7 @@ namespace PigeonChat.MobileTcp
         /// </summary>
         private static string DecryptBodyMessage(MsgBody4Group body, string groupId, bool isSelfMultiDevice)
         {
-            if (body.MessageType == 97)
+            if (body.MessageType == MobileTcpConst.MsgTypeTyping)
             {
                 return body.Message;
             }
@@ -641,7 +630,7 @@ namespace PigeonChat.MobileTcp
             // method never throws. Text that is not encrypted, has no key, decrypts to empty, or
             // makes decryption throw is returned as stored.
             if (string.IsNullOrWhiteSpace(storedText) ||
-                msgType == 97)
+                msgType == MobileTcpConst.MsgTypeTyping)
             {
                 return storedText ?? string.Empty;
             }
