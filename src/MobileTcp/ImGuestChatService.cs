@@ -156,7 +156,7 @@ namespace PigeonChat.MobileTcp
             var nick = string.IsNullOrWhiteSpace(senderNickName) ? senderId : senderNickName;
             // The trailing 1 is the chat type passed to the receipt builder; it matches the
             // ChatType of 1 that ParseIncoming assigns to guest messages.
-            var payload = ChatReadReceiptService.BuildReadReceiptPayload(readTimestampMs, toUserId, 1);
+            var payload = ChatReadReceiptService.BuildReadReceiptPayload(readTimestampMs, toUserId, MobileTcpConst.ChatTypeGuestInt);
             var body = MsgBody4Guest.CreatePayload(senderId, nick, toUserId, payload, (int)MobileMessageType.ReadSync);
             return await SendBodyAsync(body, toUserId, "read", cancellationToken);
         }
@@ -262,7 +262,7 @@ namespace PigeonChat.MobileTcp
             var useQos = body.MessageType != (int)MobileMessageType.InputStatus; // 输入状态不走 QoS
             // The target "0" and typeu 42 are fixed for guest sends; ParseIncoming expects typeu
             // 43 on the receiving side.
-            var protocal = ProtocalFactory.CreateCommonData(dataContent, MobileTcpDebugLoginSettings.LoginUserId, "0", useQos, fingerPrint, 42);
+            var protocal = ProtocalFactory.CreateCommonData(dataContent, MobileTcpDebugLoginSettings.LoginUserId, MobileTcpConst.ServerUserId, useQos, fingerPrint, UserProtocalsType.Mt42OfTempChatMsgAToServer);
             // The fingerprint is registered before sending so an echo arriving during SendAsync is
             // already recognised as our own; on failure it is removed again and the exception is
             // rethrown, leaving no stale entry.
@@ -297,7 +297,7 @@ namespace PigeonChat.MobileTcp
         {
             // Anything that is not type 2 with typeu 43 and a non-blank payload returns null
             // without a log entry, so other handlers can try the same frame.
-            if (protocal.Type != 2 || protocal.Typeu != 43 ||
+            if (protocal.Type != 2 || protocal.Typeu != UserProtocalsType.Mt43OfTempChatMsgServerToB ||
                 string.IsNullOrWhiteSpace(protocal.DataContent))
             {
                 return null;
@@ -346,12 +346,12 @@ namespace PigeonChat.MobileTcp
                 body.MessageType != (int)MobileMessageType.Contact &&
                 body.MessageType != (int)MobileMessageType.VideoCall &&
                 body.MessageType != (int)MobileMessageType.ShortVideo &&
-                body.MessageType != 10 &&
-                body.MessageType != 20 &&
-                body.MessageType != 30 &&
+                body.MessageType != MobileTcpConst.MsgTypeRichText &&
+                body.MessageType != MobileTcpConst.MsgTypeSend &&
+                body.MessageType != MobileTcpConst.MsgTypeRedEnvelope &&
                 body.MessageType != (int)MobileMessageType.VoipRecord &&
-                body.MessageType != 90 &&
-                body.MessageType != 98)
+                body.MessageType != MobileTcpConst.MsgTypeSystemInfo &&
+                body.MessageType != MobileTcpConst.MsgTypeAutoClearMessage)
             {
                 ImParseIncomingDiagnostics.LogFriendDrop(protocal, "guest_unsupported_ty", body.MessageType, "from=" + body.FromUserId + ", to=" + body.ToUserId);
                 return null;
@@ -379,7 +379,7 @@ namespace PigeonChat.MobileTcp
                 ToUserId = body.ToUserId ?? string.Empty,
                 PlainText = plain ?? string.Empty,
                 MessageType = body.MessageType,
-                ChatType = 1,
+                ChatType = MobileTcpConst.ChatTypeGuestInt,
                 SenderNickName = body.NickName,
                 ServerTimestamp = protocal.Sm,
                 IsSelfMultiDeviceSync = isSelfMultiDeviceSync,
