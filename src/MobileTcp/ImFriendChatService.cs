@@ -150,7 +150,7 @@ public static class ImFriendChatService
         long readTimestampMs,
         CancellationToken cancellationToken = default)
     {
-        var payload = ChatReadReceiptService.BuildReadReceiptPayload(readTimestampMs, toUserId, 0);
+        var payload = ChatReadReceiptService.BuildReadReceiptPayload(readTimestampMs, toUserId, MobileTcpConst.ChatTypeFriendInt);
         return SendPayloadAsync(toUserId, payload, MobileTcpConst.MsgTypeRead, "read", null, null, null, cancellationToken);
     }
 
