@@ -39,7 +39,7 @@ public static class ImPresenceService
     /// </summary>
     public static bool TryHandle(Protocal protocal)
     {
-        if (protocal.Typeu == 1)
+        if (protocal.Typeu == UserProtocalsType.Mt01OfOnlineNotification)
         {
             string? uid = ParseUid(protocal.DataContent, "onlineUid");
             if (!string.IsNullOrWhiteSpace(uid))
@@ -55,7 +55,7 @@ public static class ImPresenceService
             return true;
         }
 
-        if (protocal.Typeu == 2)
+        if (protocal.Typeu == UserProtocalsType.Mt02OfOfflineNotification)
         {
             string? uid = ParseUid(protocal.DataContent, "offlineUid");
             if (!string.IsNullOrWhiteSpace(uid))
@@ -110,8 +110,8 @@ public static class ImPresenceService
                 if (string.IsNullOrEmpty(key)) continue;
                 //只跟踪好友条目
                 if (f.IsFriend != 1) continue;
-                bool directOnline = f.LiveStatus == 1;
-                int status = directOnline ? 1 : 0;
+                bool directOnline = f.LiveStatus == LiveStatusOnline;
+                int status = directOnline ? LiveStatusOnline : LiveStatusOffline;
                 //服务端返回 0 时，如果之前已经确认该用户在线，则保留在线态。
                 if (!directOnline
                     && previousStatusByUid.TryGetValue(key, out int previous)
@@ -125,7 +125,7 @@ public static class ImPresenceService
                 // calling this; only SetLiveStatus and OfflineAll notify subscribers.
                 _statusByUid[key] = status;
                 total++;
-                if (status == 1) online++;
+                if (status == LiveStatusOnline) online++;
             }
         }
         MobileTcpDebugLoginService.LogStatic($"presence seeded friends={total}, online={online}, preservedOnline={preserved}.");
@@ -158,14 +158,14 @@ public static class ImPresenceService
         if (string.IsNullOrEmpty(key)) return false;
         lock (_sync)
         {
-            return _statusByUid.TryGetValue(key, out int s) && s == 1;
+            return _statusByUid.TryGetValue(key, out int s) && s == LiveStatusOnline;
         }
     }
 
     /// <summary>获取实时状态（未跟踪返回 0 → 灰色）。</summary>
     public static int GetLiveStatus(string userUid)
     {
-        return IsOnline(userUid) ? 1 : 0;
+        return IsOnline(userUid) ? LiveStatusOnline : LiveStatusOffline;
     }
 
     /// <summary>
@@ -185,7 +185,7 @@ public static class ImPresenceService
     {
         string key = NormalizeUid(userUid);
         if (string.IsNullOrEmpty(key)) return;
-        int normalized = liveStatus == 1 ? 1 : 0;
+        int normalized = liveStatus == LiveStatusOnline ? LiveStatusOnline : LiveStatusOffline;
         lock (_sync)
         {
             // Unchanged status returns early so duplicate notices raise no event; any value other
