@@ -134,7 +134,7 @@ public static class ImMomentsHttpApi
         {
             ["doInput"] = true,
             ["processorId"] = ImMomentsConst.ProcessorMoments,
-            ["jobDispatchId"] = 28,
+            ["jobDispatchId"] = ImJobDispatchConst.LogicMoments,
             ["actionId"] = actionId,
             ["newData"] = newData ?? string.Empty,
             ["token"] = token ?? string.Empty,
