@@ -25,7 +25,7 @@ namespace PigeonChat.MobileTcp
             string uid,
             long? cursorPostId,
             string token,
-            int limit = 20,
+            int limit = ImMomentsConst.DefaultTimelineLimit,
             CancellationToken cancellationToken = default)
         {
             MomentsTimelinePage page = new() { };
@@ -40,7 +40,7 @@ namespace PigeonChat.MobileTcp
             JsonObject payload = new()
             {
                 ["uid"] = myUid,
-                ["limit"] = limit > 0 ? limit : 20
+                ["limit"] = limit > 0 ? limit : ImMomentsConst.DefaultTimelineLimit
             };
             // A null or non-positive cursor is left out of the payload, so the server returns the
             // first page.
@@ -50,7 +50,7 @@ namespace PigeonChat.MobileTcp
             }
 
             string json = payload.ToJsonString();
-            JsonObject? response = await ImMomentsHttpApi.PostReadAsync(7, json, token, cancellationToken);
+            JsonObject? response = await ImMomentsHttpApi.PostReadAsync(ImMomentsConst.ActionTimeline, json, token, cancellationToken);
             JsonObject? biz = ImMomentsHttpApi.ParseBizJson(response);
             if (!ImMomentsHttpApi.IsBizSuccess(biz))
             {
@@ -95,7 +95,7 @@ namespace PigeonChat.MobileTcp
             string authorUid,
             long? cursorPostId,
             string token,
-            int limit = 20,
+            int limit = ImMomentsConst.DefaultTimelineLimit,
             CancellationToken cancellationToken = default)
         {
             MomentsTimelinePage page = new() { };
@@ -113,7 +113,7 @@ namespace PigeonChat.MobileTcp
             {
                 ["uid"] = myUid,
                 ["author_uid"] = targetUid,
-                ["limit"] = limit > 0 ? limit : 20
+                ["limit"] = limit > 0 ? limit : ImMomentsConst.DefaultTimelineLimit
             };
             if (cursorPostId is > 0L)
             {
@@ -121,7 +121,7 @@ namespace PigeonChat.MobileTcp
             }
 
             string json = payload.ToJsonString();
-            JsonObject? response = await ImMomentsHttpApi.PostReadAsync(8, json, token, cancellationToken);
+            JsonObject? response = await ImMomentsHttpApi.PostReadAsync(ImMomentsConst.ActionUserWall, json, token, cancellationToken);
             JsonObject? biz = ImMomentsHttpApi.ParseBizJson(response);
             if (!ImMomentsHttpApi.IsBizSuccess(biz))
             {
@@ -156,7 +156,7 @@ namespace PigeonChat.MobileTcp
             string uid,
             long? cursorNotificationId,
             string token,
-            int limit = 30,
+            int limit = ImMomentsConst.DefaultNotificationLimit,
             CancellationToken cancellationToken = default)
         {
             MomentsNotificationPage page = new() { };
@@ -169,14 +169,14 @@ namespace PigeonChat.MobileTcp
             JsonObject payload = new()
             {
                 ["uid"] = myUid,
-                ["limit"] = Math.Clamp(limit <= 0 ? 30 : limit, 1, 100)
+                ["limit"] = Math.Clamp(limit <= 0 ? ImMomentsConst.DefaultNotificationLimit : limit, 1, 100)
             };
             if (cursorNotificationId is > 0L)
             {
                 payload["cursor_notification_id"] = cursorNotificationId.Value;
             }
 
-            JsonObject? response = await ImMomentsHttpApi.PostReadAsync(26, payload.ToJsonString(), token, cancellationToken);
+            JsonObject? response = await ImMomentsHttpApi.PostReadAsync(ImMomentsConst.ActionInteractionNotifications, payload.ToJsonString(), token, cancellationToken);
             JsonObject? biz = ImMomentsHttpApi.ParseBizJson(response);
             if (!ImMomentsHttpApi.IsBizSuccess(biz))
             {
@@ -231,7 +231,7 @@ namespace PigeonChat.MobileTcp
                 payload["max_notification_id"] = maxNotificationId.Value;
             }
 
-            JsonObject? response = await ImMomentsHttpApi.PostWriteAsync(27, payload.ToJsonString(), token, cancellationToken);
+            JsonObject? response = await ImMomentsHttpApi.PostWriteAsync(ImMomentsConst.ActionMarkNotificationsRead, payload.ToJsonString(), token, cancellationToken);
             JsonObject? biz = ImMomentsHttpApi.ParseBizJson(response);
             if (!ImMomentsHttpApi.IsBizSuccess(biz))
             {
@@ -253,7 +253,7 @@ namespace PigeonChat.MobileTcp
         {
             // Write endpoint 2 is shared with like and unlike through PostActionAsync. Only the
             // action id differs.
-            return await PostActionAsync(2, uid, postId, token, cancellationToken);
+            return await PostActionAsync(ImMomentsConst.ActionDeletePost, uid, postId, token, cancellationToken);
         }
 
         public static async Task<MomentsWriteResult> DeleteCommentAsync(
@@ -276,7 +276,7 @@ namespace PigeonChat.MobileTcp
                 ["uid"] = myUid,
                 ["comment_id"] = commentId
             };
-            JsonObject? response = await ImMomentsHttpApi.PostWriteAsync(24, payload.ToJsonString(), token, cancellationToken);
+            JsonObject? response = await ImMomentsHttpApi.PostWriteAsync(ImMomentsConst.ActionDeleteComment, payload.ToJsonString(), token, cancellationToken);
             JsonObject? biz = ImMomentsHttpApi.ParseBizJson(response);
             if (!ImMomentsHttpApi.IsBizSuccess(biz))
             {
@@ -310,7 +310,7 @@ namespace PigeonChat.MobileTcp
                 ["uid"] = myUid,
                 ["post_id"] = postId
             };
-            JsonObject? response = await ImMomentsHttpApi.PostReadAsync(5, payload.ToJsonString(), token, cancellationToken);
+            JsonObject? response = await ImMomentsHttpApi.PostReadAsync(ImMomentsConst.ActionPostDetail, payload.ToJsonString(), token, cancellationToken);
             JsonObject? biz = ImMomentsHttpApi.ParseBizJson(response);
             if (!ImMomentsHttpApi.IsBizSuccess(biz))
             {
@@ -333,7 +333,7 @@ namespace PigeonChat.MobileTcp
             string momentId,
             string content,
             IReadOnlyList<MomentsPublishMediaItem>? mediaItems,
-            int visibilityType = 1,
+            int visibilityType = ImMomentsConst.VisibilityPublic,
             IReadOnlyList<int>? visibleUids = null,
             IReadOnlyList<int>? deniedUids = null,
             IReadOnlyList<int>? mentionUids = null,
@@ -368,7 +368,7 @@ namespace PigeonChat.MobileTcp
                 ["visibility_type"] = visibilityType,
                 ["comment_permission"] = 1,
                 ["client_request_id"] = clientRequestId,
-                ["source_device"] = "Windows"
+                ["source_device"] = ImMomentsConst.SourceDevicePc
             };
 
             if (mentionUids is { Count: > 0 })
@@ -378,11 +378,11 @@ namespace PigeonChat.MobileTcp
 
             // Visible uids are only sent for visibility type 4, and denied uids only for type 5. A
             // list given with any other type is dropped without notice.
-            if (visibilityType == 4 && visibleUids is { Count: > 0 })
+            if (visibilityType == ImMomentsConst.VisibilityPartial && visibleUids is { Count: > 0 })
             {
                 payload["visible_uids"] = BuildUidJsonArray(visibleUids);
             }
-            else if (visibilityType == 5 && deniedUids is { Count: > 0 })
+            else if (visibilityType == ImMomentsConst.VisibilityExclude && deniedUids is { Count: > 0 })
             {
                 payload["denied_uids"] = BuildUidJsonArray(deniedUids);
             }
@@ -418,7 +418,7 @@ namespace PigeonChat.MobileTcp
                 return result;
             }
 
-            JsonObject? response = await ImMomentsHttpApi.PostWriteAsync(0, payload.ToJsonString(), token, cancellationToken);
+            JsonObject? response = await ImMomentsHttpApi.PostWriteAsync(ImMomentsConst.ActionPublish, payload.ToJsonString(), token, cancellationToken);
             JsonObject? biz = ImMomentsHttpApi.ParseBizJson(response);
             if (!ImMomentsHttpApi.IsBizSuccess(biz))
             {
@@ -455,7 +455,7 @@ namespace PigeonChat.MobileTcp
             string token,
             CancellationToken cancellationToken = default)
         {
-            return await PostActionAsync(9, uid, postId, token, cancellationToken);
+            return await PostActionAsync(ImMomentsConst.ActionLike, uid, postId, token, cancellationToken);
         }
 
         public static async Task<MomentsWriteResult> UnlikeAsync(
@@ -464,7 +464,7 @@ namespace PigeonChat.MobileTcp
             string token,
             CancellationToken cancellationToken = default)
         {
-            return await PostActionAsync(22, uid, postId, token, cancellationToken);
+            return await PostActionAsync(ImMomentsConst.ActionUnlike, uid, postId, token, cancellationToken);
         }
 
         public static async Task<MomentsWriteResult> CommentAsync(
@@ -490,9 +490,9 @@ namespace PigeonChat.MobileTcp
                 return result;
             }
 
-            if (body.Length > 2000)
+            if (body.Length > ImMomentsConst.MaxCommentLength)
             {
-                result.Message = L10n.F("Moments_CommentTooLong", 2000);
+                result.Message = L10n.F("Moments_CommentTooLong", ImMomentsConst.MaxCommentLength);
                 return result;
             }
 
@@ -514,7 +514,7 @@ namespace PigeonChat.MobileTcp
                 payload["to_uid"] = targetUid;
             }
 
-            JsonObject? response = await ImMomentsHttpApi.PostWriteAsync(23, payload.ToJsonString(), token, cancellationToken);
+            JsonObject? response = await ImMomentsHttpApi.PostWriteAsync(ImMomentsConst.ActionComment, payload.ToJsonString(), token, cancellationToken);
             JsonObject? biz = ImMomentsHttpApi.ParseBizJson(response);
             if (!ImMomentsHttpApi.IsBizSuccess(biz))
             {
@@ -670,7 +670,7 @@ namespace PigeonChat.MobileTcp
                     ["sort_no"] = media.SortNo,
                     ["object_key"] = media.ObjectKey
                 };
-                if (media.MediaType == 1)
+                if (media.MediaType == ImMomentsConst.MediaTypeImage)
                 {
                     if (media.Width > 0)
                     {
@@ -682,7 +682,7 @@ namespace PigeonChat.MobileTcp
                         obj["height"] = media.Height;
                     }
                 }
-                else if (media.MediaType == 2)
+                else if (media.MediaType == ImMomentsConst.MediaTypeVideo)
                 {
                     if (!string.IsNullOrWhiteSpace(media.CoverUrl))
                     {
