@@ -22,7 +22,7 @@ public static class ImMomentsParser
             Nickname = FirstNonEmpty(post.GetString("author_nickname"), post.GetString("nickname")) ?? string.Empty,
             AvatarFileName = FirstNonEmpty(post.GetString("author_avatar_file_name"), post.GetString("avatar_file_name")),
             Content = post.GetString("content") ?? string.Empty,
-            VisibilityType = post.GetIntOrNull("visibility_type") ?? 1,
+            VisibilityType = post.GetIntOrNull("visibility_type") ?? ImMomentsConst.VisibilityPublic,
             CreateTimeMs = ParseTimeMillis(FirstNonEmpty(
                 post.GetString("published_at"),
                 post.GetString("created_at"),
@@ -120,7 +120,7 @@ public static class ImMomentsParser
 
         // Media type 2 is video; every other value, including 0 for a missing type, is filed under
         // the picture folder.
-        return (mediaType == 2 ? "MomentsVideo" : "MomentsPicture") + "/" + objectKey;
+        return (mediaType == ImMomentsConst.MediaTypeVideo ? ImMomentsConst.S3PrefixVideo : ImMomentsConst.S3PrefixPicture) + "/" + objectKey;
     }
 
     private static void ParseMedia(JsonArray? media, MomentItem item)
@@ -142,7 +142,7 @@ public static class ImMomentsParser
             // keeps the second pass a no-op.
             var objectKey = NormalizeTimelineObjectKey(m.GetString("object_key") ?? string.Empty, mediaType);
 
-            if (mediaType == 2)
+            if (mediaType == ImMomentsConst.MediaTypeVideo)
             {
                 // An explicit origin_url takes priority; the stored key is only a fallback. An
                 // empty key makes BuildMediaUrl return an empty string, which then causes this
@@ -158,7 +158,7 @@ public static class ImMomentsParser
                 if (!string.IsNullOrWhiteSpace(cover))
                     item.VideoCoverUrl = cover.StartsWith("http", StringComparison.OrdinalIgnoreCase)
                         ? cover
-                        : BuildMediaUrl(cover, 2);
+                        : BuildMediaUrl(cover, ImMomentsConst.MediaTypeVideo);
                 item.VideoWidth = m.GetIntOrNull("width") ?? 0;
                 item.VideoHeight = m.GetIntOrNull("height") ?? 0;
                 // A post shows at most one video: the first video entry with a usable address wins
@@ -170,7 +170,7 @@ public static class ImMomentsParser
             var url = FirstNonEmpty(
                 m.GetString("origin_url"),
                 m.GetString("thumb_url"),
-                BuildMediaUrl(objectKey, 1));
+                BuildMediaUrl(objectKey, ImMomentsConst.MediaTypeImage));
             if (string.IsNullOrWhiteSpace(url))
                 continue;
 
@@ -387,7 +387,7 @@ public static class ImMomentsParser
             item.HasPostMedia = true;
             item.PostPreviewMediaType = mt;
 
-            if (mt == 2)
+            if (mt == ImMomentsConst.MediaTypeVideo)
             {
                 item.PostVideoPath = FirstNonEmpty(
                     m0.GetString("origin_url"),
@@ -397,7 +397,7 @@ public static class ImMomentsParser
                     ? null
                     : cover.StartsWith("http", StringComparison.OrdinalIgnoreCase)
                         ? cover
-                        : BuildMediaUrl(cover, 2);
+                        : BuildMediaUrl(cover, ImMomentsConst.MediaTypeVideo);
                 // The thumbnail prefers the video cover and falls back to the video address
                 // itself.
                 item.PostThumbUrl = item.PostVideoCoverUrl ?? item.PostVideoPath;
@@ -409,7 +409,7 @@ public static class ImMomentsParser
                 item.PostThumbUrl = FirstNonEmpty(
                     m0.GetString("thumb_url"),
                     m0.GetString("origin_url"),
-                    BuildMediaUrl(m0.GetString("object_key") ?? string.Empty, 1));
+                    BuildMediaUrl(m0.GetString("object_key") ?? string.Empty, ImMomentsConst.MediaTypeImage));
             }
         }
 
