@@ -91,7 +91,7 @@ public static class ImShortVideoService
             var fileLength = new FileInfo(workPath).Length;
 
             // Accepts 1 byte up to exactly 2 GiB (2147483648 bytes); an empty file is rejected.
-            if (fileLength <= 0 || fileLength > 2L * 1024 * 1024 * 1024)
+            if (fileLength <= 0 || fileLength > MobileTcpConst.SendShortVideoDataMaxLength)
                 throw new InvalidOperationException(L10n.F("TcpErr_VideoSizeInvalid", 2L));
 
             cancellationToken.ThrowIfCancellationRequested();
@@ -304,11 +304,10 @@ public static class ImShortVideoService
             throw new InvalidOperationException(L10n.S("TcpErr_VideoPresignFailed"));
 
         var contentType = GuessVideoContentType(localVideoPath);
-        var sessionKey = uploadSessionKey;
         // The pause gate is registered only when both the key and the gate are given, and always
         // unregistered in finally, even on failure.
-        if (!string.IsNullOrWhiteSpace(sessionKey) && pauseGate != null)
-            VideoTransferPauseHub.Register(sessionKey, pauseGate);
+        if (!string.IsNullOrWhiteSpace(uploadSessionKey) && pauseGate != null)
+            VideoTransferPauseHub.Register(uploadSessionKey, pauseGate);
 
         try
         {
@@ -317,8 +316,8 @@ public static class ImShortVideoService
         }
         finally
         {
-            if (!string.IsNullOrWhiteSpace(sessionKey))
-                VideoTransferPauseHub.Unregister(sessionKey);
+            if (!string.IsNullOrWhiteSpace(uploadSessionKey))
+                VideoTransferPauseHub.Unregister(uploadSessionKey);
         }
 
         // Size is read again after upload only for the completion report; if reading fails the
@@ -749,9 +748,8 @@ public static class ImShortVideoService
         Directory.CreateDirectory(Path.GetDirectoryName(cachePath)!);
         // 封印前先下到明文缓冲（路径 = 目标 + ".plain_tmp"），完成后 EncryptFile 封印，下载全程可 Range 续传
         var plainTmp = cachePath + ".plain_tmp";
-        var sessionKey = pauseSessionKey;
-        if (!string.IsNullOrWhiteSpace(sessionKey) && pauseGate != null)
-            VideoTransferPauseHub.Register(sessionKey, pauseGate);
+        if (!string.IsNullOrWhiteSpace(pauseSessionKey) && pauseGate != null)
+            VideoTransferPauseHub.Register(pauseSessionKey, pauseGate);
 
         try
         {
@@ -799,8 +797,8 @@ public static class ImShortVideoService
         }
         finally
         {
-            if (!string.IsNullOrWhiteSpace(sessionKey))
-                VideoTransferPauseHub.Unregister(sessionKey);
+            if (!string.IsNullOrWhiteSpace(pauseSessionKey))
+                VideoTransferPauseHub.Unregister(pauseSessionKey);
         }
     }
 
