@@ -215,7 +215,7 @@ public static class ImImageService
         var isScreenshotOrLosslessSource = !isGif && IsLikelyScreenshotOrLosslessSource(sourceFilePath);
         // GIFs and lossless sources get a 12 MiB ceiling, everything else 8 MiB; e.g. 12 * 1024 *
         // 1024 = 12,582,912 bytes. The error message reports the limit in whole MiB.
-        var maxBytes = (isGif || isScreenshotOrLosslessSource) ? (long)12 * 1024 * 1024 : (long)8 * 1024 * 1024;
+        var maxBytes = (isGif || isScreenshotOrLosslessSource) ? MobileTcpConst.LocalScreenshotImageFileDataMaxLength : MobileTcpConst.LocalImageFileDataMaxLength;
 
         var plainTempDir = LocalMediaCrypto.GetPlainTempDirectory();
         string tempPath;
