@@ -99,18 +99,18 @@ internal static class ImVideoProbeHelper
         // stage can throw to the caller.
         try
         {
-            var gpv = await TryProbeViaWinRtAsync(filePath).ConfigureAwait(false);
-            if (gpv != null && IsUsable(gpv))
+            var winRtProbe = await TryProbeViaWinRtAsync(filePath).ConfigureAwait(false);
+            if (winRtProbe != null && IsUsable(winRtProbe))
             {
                 MobileTcpDebugLoginService.LogStatic(
-                    $"video probe winrt ok w={gpv.Width} h={gpv.Height} durationMs={gpv.DurationMs}");
-                return gpv;
+                    $"video probe winrt ok w={winRtProbe.Width} h={winRtProbe.Height} durationMs={winRtProbe.DurationMs}");
+                return winRtProbe;
             }
 
-            if (gpv != null)
+            if (winRtProbe != null)
             {
                 MobileTcpDebugLoginService.LogStatic(
-                    $"video probe winrt incomplete w={gpv.Width} h={gpv.Height} durationMs={gpv.DurationMs}, try mediaplayer");
+                    $"video probe winrt incomplete w={winRtProbe.Width} h={winRtProbe.Height} durationMs={winRtProbe.DurationMs}, try mediaplayer");
             }
         }
         catch (Exception ex)
