@@ -56,14 +56,14 @@ public static class ImGroupTransferService
         CancellationToken cancellationToken = default)
     {
         var gid = groupId?.Trim();
-        var neuUid = newOwnerUid?.Trim();
-        var neuName = (newOwnerNickname ?? string.Empty).Trim();
-        if (string.IsNullOrEmpty(gid) || string.IsNullOrEmpty(neuUid))
+        var targetUid = newOwnerUid?.Trim();
+        var targetName = (newOwnerNickname ?? string.Empty).Trim();
+        if (string.IsNullOrEmpty(gid) || string.IsNullOrEmpty(targetUid))
             return (false, Localization.L10n.S("TcpErr_InvalidTransferTarget"), null, null);
 
         var accountUid = MobileTcpDebugLoginSettings.LoginUserId;
         // Ordinal comparison: ids that differ only in case are not treated as self.
-        if (string.Equals(neuUid, accountUid, StringComparison.Ordinal))
+        if (string.Equals(targetUid, accountUid, StringComparison.Ordinal))
             return (false, Localization.L10n.S("TcpErr_CannotTransferSelf"), null, null);
 
         if (LocalDb.DatabaseKeyManager.IsInitialized)
@@ -75,18 +75,18 @@ public static class ImGroupTransferService
 
         var ok = await ImHttpApi.TransferGroupAsync(
                 accountUid,
-                neuUid,
-                string.IsNullOrEmpty(neuName) ? neuUid : neuName,
+                targetUid,
+                string.IsNullOrEmpty(targetName) ? targetUid : targetName,
                 gid,
                 cancellationToken);
         if (!ok)
             return (false, Localization.L10n.S("TcpErr_TransferFailed"), null, null);
 
-        SaveLocalOwner(accountUid, gid, neuUid, string.IsNullOrEmpty(neuName) ? neuUid : neuName);
-        OwnerChanged?.Invoke(gid, neuUid);
-        MobileTcpDebugLoginService.LogStatic($"group transfer ok gid={gid}, newOwner={neuUid}, name={neuName}");
+        SaveLocalOwner(accountUid, gid, targetUid, string.IsNullOrEmpty(targetName) ? targetUid : targetName);
+        OwnerChanged?.Invoke(gid, targetUid);
+        MobileTcpDebugLoginService.LogStatic($"group transfer ok gid={gid}, newOwner={targetUid}, name={targetName}");
         // The returned nickname may be empty even though the uid was stored as the name.
-        return (true, null, neuUid, neuName);
+        return (true, null, targetUid, targetName);
     }
 
     public static void SaveLocalOwner(string accountUid, string groupId, string ownerUid, string ownerName)
