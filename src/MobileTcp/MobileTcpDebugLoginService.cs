@@ -472,24 +472,24 @@ namespace PigeonChat.MobileTcp
 
             switch (protocal.Type)
             {
-                case 50:
+                case ProtocalType.Server.LoginResponse:
                     HandleLoginResponse(protocal);
                     return;
-                case 51:
+                case ProtocalType.Server.KeepAliveResponse:
                     _lastKeepAliveResponseMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                     ServerClock.Note(protocal.Sm);
                     Log($"heartbeat response received sm={protocal.Sm}.");
                     return;
-                case 52:
+                case ProtocalType.Server.ErrorResponse:
                     HandleServerErrorResponse(protocal);
                     return;
-                case 54:
+                case ProtocalType.Server.Kickout:
                     HandleKickout(protocal);
                     return;
-                case 4:
+                case ProtocalType.Client.Received:
                     HandleQoSAck(protocal);
                     return;
-                case 2:
+                case ProtocalType.Client.CommonData:
                     HandleCommonData(protocal);
                     return;
             }
