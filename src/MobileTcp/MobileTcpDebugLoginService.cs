@@ -926,14 +926,14 @@ namespace PigeonChat.MobileTcp
 
         private static bool IsSelfEchoControlMessage(int messageType)
         {
-            return messageType == 92
-                || messageType == 12
-                || messageType == 94
-                || messageType == 100
-                || messageType == 99
-                || messageType == 91
-                || messageType == 93
-                || messageType == 95;
+            return messageType == MobileTcpConst.MsgTypeEdit
+                || messageType == MobileTcpConst.MsgTypeFaceReply
+                || messageType == MobileTcpConst.MsgTypeRead
+                || messageType == MobileTcpConst.MsgTypeMultiDeletions
+                || messageType == MobileTcpConst.MsgTypeMultiDeletion
+                || messageType == MobileTcpConst.MsgTypeRevoke
+                || messageType == MobileTcpConst.MsgTypeClearMessage
+                || messageType == MobileTcpConst.MsgTypeDeleteConversation;
         }
 
         private bool ConsumeOutgoingFingerprint(string? fingerPrint)
