@@ -1063,7 +1063,7 @@ namespace PigeonChat.MobileTcp
             _reconnectCts = new CancellationTokenSource();
             var token = _reconnectCts.Token;
 
-            var delay = immediate ? TimeSpan.FromMilliseconds(200) : TimeSpan.FromSeconds(5);
+            var delay = immediate ? TimeSpan.FromMilliseconds(MobileTcpDebugLoginSettings.ReconnectImmediateDelayMs) : TimeSpan.FromSeconds(MobileTcpDebugLoginSettings.ReconnectDelaySeconds);
 
             _ = Task.Run(async () =>
             {
@@ -1245,7 +1245,7 @@ namespace PigeonChat.MobileTcp
         {
             var timeoutMs = MobileTcpDebugLoginSettings.HeartbeatTimeoutMs;
             // 每隔 2 秒检查一次心跳响应是否超时
-            var checkDelayMs = 2000;
+            var checkDelayMs = MobileTcpDebugLoginSettings.HeartbeatTimeoutCheckIntervalMs;
             try
             {
                 await Task.Delay(TimeSpan.FromMilliseconds(checkDelayMs), cancellationToken);
@@ -1383,7 +1383,7 @@ namespace PigeonChat.MobileTcp
             {
                 try
                 {
-                    await Task.Delay(TimeSpan.FromSeconds(5), cancellationToken);
+                    await Task.Delay(TimeSpan.FromSeconds(MobileTcpDebugLoginSettings.HeartbeatSeconds), cancellationToken);
                     await SendHeartbeatOnceAsync(epoch, cancellationToken);
                 }
                 catch (OperationCanceledException)
