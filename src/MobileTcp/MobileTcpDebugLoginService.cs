@@ -1136,8 +1136,7 @@ namespace PigeonChat.MobileTcp
             try
             {
                 var json = AppJson.ParseObject(dataContent);
-                var code = json.GetIntOrNull("code");
-                return code;
+                return json.GetIntOrNull("code");
             }
             catch
             {
