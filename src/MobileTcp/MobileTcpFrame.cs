@@ -8,7 +8,7 @@ namespace PigeonChat.MobileTcp;
 /// Wire format: a 4-byte big-endian body length followed by the body; the same limit applies to
 /// sending and receiving.
 /// </summary>
-public sealed class MobileTcpFrameCodec(int maxBodyLength = 128 * 1024)
+public sealed class MobileTcpFrameCodec(int maxBodyLength = MobileTcpConst.TcpFrameMaxBodyLength)
 {
     public byte[] Encode(byte[] body)
     {
@@ -17,9 +17,9 @@ public sealed class MobileTcpFrameCodec(int maxBodyLength = 128 * 1024)
             throw new MobileTcpFrameTooLargeException(body.Length, maxBodyLength);
         }
 
-        var frame = new byte[4 + body.Length];
-        BinaryPrimitives.WriteInt32BigEndian(frame.AsSpan(0, 4), body.Length);
-        Buffer.BlockCopy(body, 0, frame, 4, body.Length);
+        var frame = new byte[MobileTcpConst.TcpFrameHeaderLength + body.Length];
+        BinaryPrimitives.WriteInt32BigEndian(frame.AsSpan(0, MobileTcpConst.TcpFrameHeaderLength), body.Length);
+        Buffer.BlockCopy(body, 0, frame, MobileTcpConst.TcpFrameHeaderLength, body.Length);
         return frame;
     }
 
@@ -37,12 +37,12 @@ public sealed class MobileTcpFrameCodec(int maxBodyLength = 128 * 1024)
         body = [];
         consumed = 0;
 
-        if (buffer.Length < 4)
+        if (buffer.Length < MobileTcpConst.TcpFrameHeaderLength)
         {
             return false;
         }
 
-        var bodyLength = BinaryPrimitives.ReadInt32BigEndian(buffer[..4]);
+        var bodyLength = BinaryPrimitives.ReadInt32BigEndian(buffer[..MobileTcpConst.TcpFrameHeaderLength]);
         // A negative or oversized length means the stream cannot be resynchronised, so this throws
         // instead of waiting for more bytes.
         if (bodyLength < 0 || bodyLength > maxBodyLength)
@@ -50,14 +50,14 @@ public sealed class MobileTcpFrameCodec(int maxBodyLength = 128 * 1024)
             throw new InvalidDataException($"Invalid mobiletcp frame body length: {bodyLength}.");
         }
 
-        var frameLength = 4 + bodyLength;
+        var frameLength = MobileTcpConst.TcpFrameHeaderLength + bodyLength;
         if (buffer.Length < frameLength)
         {
             return false;
         }
 
         // Copies the body so it stays valid after the caller reuses its buffer.
-        body = buffer.Slice(4, bodyLength).ToArray();
+        body = buffer.Slice(MobileTcpConst.TcpFrameHeaderLength, bodyLength).ToArray();
         consumed = frameLength;
         return true;
     }

@@ -12,6 +12,6 @@ public sealed class MobileTcpOptions
     /// Should match the limit the codec is built with; 128 * 1024 = 131072 bytes of body, not
     /// counting the 4-byte header.
     /// </summary>
-    public int MaxFrameBodyLength { get; set; } = 128 * 1024;
+    public int MaxFrameBodyLength { get; set; } = MobileTcpConst.TcpFrameMaxBodyLength;
     public TimeSpan ConnectTimeout { get; set; } = TimeSpan.FromSeconds(15);
 }
