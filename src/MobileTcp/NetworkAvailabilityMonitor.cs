@@ -48,7 +48,7 @@ public static class NetworkAvailabilityMonitor
         lock (SyncRoot)
         {
             // Sets the initial state without raising any event.
-            _availabilityState = ProbeNetworkAvailable() ? 1 : 2;
+            _availabilityState = ProbeNetworkAvailable() ? StateUp : StateDown;
             NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
             NetworkChange.NetworkAddressChanged += OnNetworkAddressChanged;
             _pollCts = new CancellationTokenSource();
