@@ -64,10 +64,10 @@ public sealed class DelConversationData
     public string? ResolveLocalSessionId(string? senderUid, string? localUid)
     {
         // Alarm type 10 is handled the same as 9.
-        switch (AlarmType is 10 ? 9 : AlarmType)
+        switch (AlarmType is 10 ? MobileTcpConst.AlarmTypeGroupChat : AlarmType)
         {
-            case 4:
-            case 8:
+            case MobileTcpConst.AlarmTypeFriendChat:
+            case MobileTcpConst.AlarmTypeGuestChat:
                 // When both sides are deleted and the sender is the other user, the local session
                 // is the sender's uid, because AlarmId names the local user's side.
                 if (IncludeOtherSide == 1)
