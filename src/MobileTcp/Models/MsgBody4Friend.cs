@@ -23,7 +23,7 @@ public sealed class MsgBody4Friend : MsgBodyRoot
     public string? SyncMessage { get; set; }
 
     [JsonPropertyName("cy")]
-    public int ChatType { get; set; } = 0;
+    public int ChatType { get; set; } = MobileTcpConst.ChatTypeFriendInt;
 
     [JsonPropertyName("ty")]
     public int MessageType { get; set; } = 0;
@@ -36,7 +36,7 @@ public sealed class MsgBody4Friend : MsgBodyRoot
     /// Plain text is message type 0 in a private chat (cy=0).
     /// </summary>
     public static MsgBody4Friend CreateText(string fromUserId, string toUserId, string plainText) =>
-        CreatePayload(fromUserId, toUserId, plainText, 0);
+        CreatePayload(fromUserId, toUserId, plainText, MobileTcpConst.MsgTypeText);
 
     public static MsgBody4Friend CreatePayload(
         string fromUserId,
@@ -52,7 +52,7 @@ public sealed class MsgBody4Friend : MsgBodyRoot
             FromUserId = fromUserId,
             ToUserId = toUserId,
             Message = message,
-            ChatType = 0,
+            ChatType = MobileTcpConst.ChatTypeFriendInt,
             MessageType = messageType,
             ValidTime = nowMs + (24L * 60 * 60 * 1000 * 365 * 100)
         };

@@ -23,7 +23,7 @@ public sealed class MsgBody4Group : MsgBodyRoot
     /// The group id travels in "t", the same key the private body uses for the peer user id.
     /// </summary>
     [JsonPropertyName("cy")]
-    public int ChatType { get; set; } = 2; // 固定内容为2（群聊）
+    public int ChatType { get; set; } = MobileTcpConst.ChatTypeGroupInt; // 固定内容为2（群聊）
 
     [JsonPropertyName("nickName")]
     [JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
@@ -50,7 +50,7 @@ public sealed class MsgBody4Group : MsgBodyRoot
         string groupId,
         string plainText,
         string[]? atUserIds = null) =>
-        CreatePayload(fromUserId, nickName, groupId, plainText, 0, atUserIds);
+        CreatePayload(fromUserId, nickName, groupId, plainText, MobileTcpConst.MsgTypeText, atUserIds);
 
     /// <summary>
     /// Unlike the private and temporary bodies, group payloads leave ValidTime null, so "vt" is
@@ -69,7 +69,7 @@ public sealed class MsgBody4Group : MsgBodyRoot
             NickName = nickName,
             ToGroupId = groupId,
             Message = message,
-            ChatType = 2,
+            ChatType = MobileTcpConst.ChatTypeGroupInt,
             MessageType = messageType,
             At = atUserIds is { Length: > 0 } ? atUserIds : null
         };

@@ -20,7 +20,7 @@ public sealed class MsgBody4Guest : MsgBodyRoot
     public string? SyncMessage { get; set; }
 
     [JsonPropertyName("cy")]
-    public int ChatType { get; set; } = 1;
+    public int ChatType { get; set; } = MobileTcpConst.ChatTypeGuestInt;
 
     [JsonPropertyName("nickName")]
     [JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
@@ -51,7 +51,7 @@ public sealed class MsgBody4Guest : MsgBodyRoot
             NickName = nickName,
             ToUserId = toUserId,
             Message = message,
-            ChatType = 1,
+            ChatType = MobileTcpConst.ChatTypeGuestInt,
             MessageType = messageType,
             ValidTime = nowMs + (24L * 60 * 60 * 1000 * 365 * 100)
         };
