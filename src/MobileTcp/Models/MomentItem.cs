@@ -49,7 +49,7 @@ public sealed class MomentItem
     /// <summary>
     /// Server visibility (ImMomentsConst.Visibility*), 1 = public.
     /// </summary>
-    public int VisibilityType { get; set; } = 1;
+    public int VisibilityType { get; set; } = ImMomentsConst.VisibilityPublic;
 
     public List<string> MentionUserIds { get; set; } = new();
 
