@@ -33,7 +33,7 @@ public static class MomentsDisplayNameHelper
         // the server values are used.
         if (!DatabaseKeyManager.IsInitialized || string.IsNullOrWhiteSpace(accountUid))
         {
-            return ResolveByNicknameLookup(accountUid, peerUid, fallback);
+            return ResolveFromFallbackOrUid(accountUid, peerUid, fallback);
         }
 
         try
@@ -155,7 +155,7 @@ public static class MomentsDisplayNameHelper
     /// accountUid is not used; with no database the nickname is preferred and the uid is the last
     /// resort.
     /// </summary>
-    private static string ResolveByNicknameLookup(string accountUid, string? peerUid, string fallback)
+    private static string ResolveFromFallbackOrUid(string accountUid, string? peerUid, string fallback)
     {
         if (!string.IsNullOrWhiteSpace(fallback))
         {
