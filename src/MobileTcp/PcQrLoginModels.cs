@@ -14,7 +14,7 @@ public sealed class PcQrLoginTicket
     public string QrContent { get; init; }
     public string QrCodeBase64 { get; init; }
     public string ExpireAt { get; init; }
-    public string Status { get; init; } = "WAITING";
+    public string Status { get; init; } = PcQrLoginStatuses.Waiting;
 
     /// <summary>扫码确认响应里带回的客户端最新版本，主线程展示 update 弹窗。</summary>
     public ClientUpdateInfo? UpdateInfo { get; init; }
@@ -26,7 +26,7 @@ public sealed class PcQrLoginTicket
 /// </summary>
 public sealed class PcQrLoginPollResult
 {
-    public string Status { get; init; } = "WAITING";
+    public string Status { get; init; } = PcQrLoginStatuses.Waiting;
     public string? Scene { get; init; }
     public string? GrantedToken { get; init; }
     public JsonObject? AuthedInfo { get; init; }
