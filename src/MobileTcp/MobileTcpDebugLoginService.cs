@@ -472,24 +472,24 @@ namespace PigeonChat.MobileTcp
 
             switch (protocal.Type)
             {
-                case 50:
+                case ProtocalType.Server.LoginResponse:
                     HandleLoginResponse(protocal);
                     return;
-                case 51:
+                case ProtocalType.Server.KeepAliveResponse:
                     _lastKeepAliveResponseMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                     ServerClock.Note(protocal.Sm);
                     Log($"heartbeat response received sm={protocal.Sm}.");
                     return;
-                case 52:
+                case ProtocalType.Server.ErrorResponse:
                     HandleServerErrorResponse(protocal);
                     return;
-                case 54:
+                case ProtocalType.Server.Kickout:
                     HandleKickout(protocal);
                     return;
-                case 4:
+                case ProtocalType.Client.Received:
                     HandleQoSAck(protocal);
                     return;
-                case 2:
+                case ProtocalType.Client.CommonData:
                     HandleCommonData(protocal);
                     return;
             }
@@ -926,14 +926,14 @@ namespace PigeonChat.MobileTcp
 
         private static bool IsSelfEchoControlMessage(int messageType)
         {
-            return messageType == 92
-                || messageType == 12
-                || messageType == 94
-                || messageType == 100
-                || messageType == 99
-                || messageType == 91
-                || messageType == 93
-                || messageType == 95;
+            return messageType == MobileTcpConst.MsgTypeEdit
+                || messageType == MobileTcpConst.MsgTypeFaceReply
+                || messageType == MobileTcpConst.MsgTypeRead
+                || messageType == MobileTcpConst.MsgTypeMultiDeletions
+                || messageType == MobileTcpConst.MsgTypeMultiDeletion
+                || messageType == MobileTcpConst.MsgTypeRevoke
+                || messageType == MobileTcpConst.MsgTypeClearMessage
+                || messageType == MobileTcpConst.MsgTypeDeleteConversation;
         }
 
         private bool ConsumeOutgoingFingerprint(string? fingerPrint)
@@ -1063,7 +1063,7 @@ namespace PigeonChat.MobileTcp
             _reconnectCts = new CancellationTokenSource();
             var token = _reconnectCts.Token;
 
-            var delay = immediate ? TimeSpan.FromMilliseconds(200) : TimeSpan.FromSeconds(5);
+            var delay = immediate ? TimeSpan.FromMilliseconds(MobileTcpDebugLoginSettings.ReconnectImmediateDelayMs) : TimeSpan.FromSeconds(MobileTcpDebugLoginSettings.ReconnectDelaySeconds);
 
             _ = Task.Run(async () =>
             {
@@ -1136,8 +1136,7 @@ namespace PigeonChat.MobileTcp
             try
             {
                 var json = AppJson.ParseObject(dataContent);
-                var code = json.GetIntOrNull("code");
-                return code;
+                return json.GetIntOrNull("code");
             }
             catch
             {
@@ -1245,7 +1244,7 @@ namespace PigeonChat.MobileTcp
         {
             var timeoutMs = MobileTcpDebugLoginSettings.HeartbeatTimeoutMs;
             // 每隔 2 秒检查一次心跳响应是否超时
-            var checkDelayMs = 2000;
+            var checkDelayMs = MobileTcpDebugLoginSettings.HeartbeatTimeoutCheckIntervalMs;
             try
             {
                 await Task.Delay(TimeSpan.FromMilliseconds(checkDelayMs), cancellationToken);
@@ -1383,7 +1382,7 @@ namespace PigeonChat.MobileTcp
             {
                 try
                 {
-                    await Task.Delay(TimeSpan.FromSeconds(5), cancellationToken);
+                    await Task.Delay(TimeSpan.FromSeconds(MobileTcpDebugLoginSettings.HeartbeatSeconds), cancellationToken);
                     await SendHeartbeatOnceAsync(epoch, cancellationToken);
                 }
                 catch (OperationCanceledException)
