@@ -288,29 +288,29 @@ public sealed class ConversationMessagePager
     /// </summary>
     private void TrimFromEnd()
     {
-        var cutOlder = false;
+        var cutNewer = false;
         while (Messages.Count > MaxInMemoryMessages)
         {
             Messages.RemoveAt(Messages.Count - 1);
-            cutOlder = true;
+            cutNewer = true;
         }
 
-        if (cutOlder)
+        if (cutNewer)
             HasMoreNewer = true;
     }
 
     private void TrimFromStart()
     {
-        var cutNewer = false;
+        var cutOlder = false;
         while (Messages.Count > MaxInMemoryMessages)
         {
             // Removing the oldest items keeps the newest window; for example, 260 messages become
             // 250 and older paging is enabled again.
             Messages.RemoveAt(0);
-            cutNewer = true;
+            cutOlder = true;
         }
 
-        if (cutNewer)
+        if (cutOlder)
             HasMoreOlder = true;
     }
 
