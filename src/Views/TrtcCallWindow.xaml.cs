@@ -232,7 +232,7 @@ namespace PigeonChat.Views
 
             if (UseRemoteTrtcWeb)
             {
-                var uri0 = BuildTrtcUrl(
+                var remoteUri = BuildTrtcUrl(
                     TrtcWebEntryUrl,
                     _myUserId,
                     _peerUserId,
@@ -245,9 +245,9 @@ namespace PigeonChat.Views
                     _peerMute,
                     _callerNick,
                     _callerAvatar);
-                LogTrtcLang($"remote load uri={uri0}");
+                LogTrtcLang($"remote load uri={remoteUri}");
                 // Remote mode returns here. The local asset mapping below is skipped entirely.
-                CallWebView.Source = uri0;
+                CallWebView.Source = remoteUri;
                 return;
             }
 
@@ -718,12 +718,12 @@ namespace PigeonChat.Views
             var lang = Uri.EscapeDataString(ResolveTrtcLanguage());
             // The separator depends on whether entryUrl already has a query, such as ?v= or
             // ?localv=, so the first parameter is never joined with a second "?".
-            var localVersionParam = entryUrl.Contains('?', StringComparison.Ordinal) ? '&' : '?';
+            var querySeparator = entryUrl.Contains('?', StringComparison.Ordinal) ? '&' : '?';
             var callerNickParam = string.IsNullOrWhiteSpace(callerNick) ? string.Empty : "&callerNick=" + Uri.EscapeDataString(callerNick.Trim());
             var callerAvatarParam = string.IsNullOrWhiteSpace(callerAvatar) ? string.Empty : "&callerAvatar=" + Uri.EscapeDataString(callerAvatar.Trim());
 
             if (listenOnly)
-                return new Uri($"{entryUrl}{localVersionParam}caller={caller}&lang={lang}{callerNickParam}{callerAvatarParam}");
+                return new Uri($"{entryUrl}{querySeparator}caller={caller}&lang={lang}{callerNickParam}{callerAvatarParam}");
 
             var media = Uri.EscapeDataString(mediaType);
             if (isGroupCall)
@@ -737,10 +737,10 @@ namespace PigeonChat.Views
                 // Invitees are joined with commas before escaping, so an id that contains a comma
                 // would split into two on the page.
                 var inv = Uri.EscapeDataString(string.Join(",", list));
-                var r = string.IsNullOrWhiteSpace(strRoomId)
+                var roomIdParam = string.IsNullOrWhiteSpace(strRoomId)
                     ? string.Empty
                     : "&roomId=" + Uri.EscapeDataString(strRoomId.Trim());
-                return new Uri($"{entryUrl}{localVersionParam}mode=group&caller={caller}&groupId={gid}&invitees={inv}&media={media}&autostart=1&lang={lang}{callerNickParam}{callerAvatarParam}{r}");
+                return new Uri($"{entryUrl}{querySeparator}mode=group&caller={caller}&groupId={gid}&invitees={inv}&media={media}&autostart=1&lang={lang}{callerNickParam}{callerAvatarParam}{roomIdParam}");
             }
 
             if (string.IsNullOrWhiteSpace(peerUserId))
@@ -748,7 +748,7 @@ namespace PigeonChat.Views
 
             var callee = Uri.EscapeDataString(peerUserId.Trim());
             var peerMuteInt = peerMute == 1 ? 1 : 0;
-            return new Uri($"{entryUrl}{localVersionParam}caller={caller}&callee={callee}&media={media}&autostart=1&lang={lang}&mute={peerMuteInt}{callerNickParam}{callerAvatarParam}");
+            return new Uri($"{entryUrl}{querySeparator}caller={caller}&callee={callee}&media={media}&autostart=1&lang={lang}&mute={peerMuteInt}{callerNickParam}{callerAvatarParam}");
         }
 
         /// <summary>传给 trtc-web 的 lang 参数。</summary>
