@@ -575,8 +575,8 @@ namespace PigeonChat.Views
             // non-integer field makes GetInt32 throw, and the caller's catch drops the message.
             var meta = new VoipRecordMeta
             {
-                VoipType = root.TryGetProperty("voipType", out var t) ? t.GetInt32() : 1,
-                RecordType = root.TryGetProperty("recordType", out var r) ? r.GetInt32() : 3,
+                VoipType = root.TryGetProperty("voipType", out var t) ? t.GetInt32() : VoipRecordMeta.VoipTypeVideo,
+                RecordType = root.TryGetProperty("recordType", out var r) ? r.GetInt32() : VoipRecordMeta.RecordTypeChattingDuration,
                 Duration = root.TryGetProperty("duration", out var d) ? d.GetInt32() : 0
             };
 
@@ -604,14 +604,14 @@ namespace PigeonChat.Views
 
             // A missing recordType counts as 10. Types 0 and 10 are each raised once, while any
             // other type passes through on every message.
-            var rt = root.TryGetProperty("recordType", out var r) ? r.GetInt32() : 10;
-            if (rt == 0)
+            var rt = root.TryGetProperty("recordType", out var r) ? r.GetInt32() : GroupVoipRecordMeta.RecordTypeEnded;
+            if (rt == GroupVoipRecordMeta.RecordTypeStarted)
             {
                 if (_groupStartedRaised)
                     return;
                 _groupStartedRaised = true;
             }
-            else if (rt == 10)
+            else if (rt == GroupVoipRecordMeta.RecordTypeEnded)
             {
                 if (_groupEndedRaised)
                     return;
