@@ -1252,12 +1252,12 @@ namespace PigeonChat.Views
             int renderH = Math.Max(1, (int)Math.Ceiling(_selectionDip.Height));
             // The annotation layer is rendered at 96 DPI, so one DIP becomes one pixel here. It is
             // scaled up to the physical crop size when composited below.
-            var annotatePng = new RenderTargetBitmap(renderW, renderH, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+            var annotationBitmap = new RenderTargetBitmap(renderW, renderH, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
             // Measure and Arrange force the canvas to lay out at the selection size before Render.
             // Without them, a canvas whose layout has not run yet would render at a stale size.
             AnnotateCanvas.Measure(new Size(_selectionDip.Width, _selectionDip.Height));
             AnnotateCanvas.Arrange(new Rect(0, 0, _selectionDip.Width, _selectionDip.Height));
-            annotatePng.Render(AnnotateCanvas);
+            annotationBitmap.Render(AnnotateCanvas);
 
             var drawing = new DrawingVisual();
             using (var dc = drawing.RenderOpen())
@@ -1267,7 +1267,7 @@ namespace PigeonChat.Views
                 // pixel size, so the two layers line up at any DPI scale. Example: a 200-DIP-wide
                 // selection at 1.5 scale is 300 px wide, and the 200-px overlay is stretched to
                 // 300.
-                dc.DrawImage(annotatePng, new Rect(0, 0, width, height));
+                dc.DrawImage(annotationBitmap, new Rect(0, 0, width, height));
             }
 
             var final = new RenderTargetBitmap(width, height, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
