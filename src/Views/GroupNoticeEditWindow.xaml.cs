@@ -30,7 +30,7 @@ public partial class GroupNoticeEditWindow : BaseWindow
         NoticeBox.IsEnabled = true;
         SaveButton.Visibility = canEdit ? Visibility.Visible : Visibility.Collapsed;
         HintText.Text = canEdit
-            ? L10n.F("TcpErr_NoticeTooLong", 500)
+            ? L10n.F("TcpErr_NoticeTooLong", ImGroupNoticeService.MaxLength)
             : L10n.S("GroupEdit_NoticeOwnerOnly");
 
         UpdateLengthAndSaveEnabled();
@@ -51,16 +51,16 @@ public partial class GroupNoticeEditWindow : BaseWindow
         var text = NoticeBox.Text ?? string.Empty;
         // Unlike the name box there is no MaxLength here, so pasted text over 500 characters is
         // cut here. Setting Text raises TextChanged again, which then finds 500 and stops.
-        if (text.Length > 500)
+        if (text.Length > ImGroupNoticeService.MaxLength)
         {
             var caret = NoticeBox.CaretIndex;
-            NoticeBox.Text = text[..500];
+            NoticeBox.Text = text[..ImGroupNoticeService.MaxLength];
             // The caret is clamped because it may sit beyond the truncated end.
             NoticeBox.CaretIndex = Math.Min(caret, NoticeBox.Text.Length);
             text = NoticeBox.Text;
         }
 
-        LengthText.Text = $"{text.Length}/{500}";
+        LengthText.Text = $"{text.Length}/{ImGroupNoticeService.MaxLength}";
         SaveButton.IsEnabled = _canEdit
             && !_saving
             && !string.Equals(text, _originalNotice, StringComparison.Ordinal);
@@ -72,9 +72,9 @@ public partial class GroupNoticeEditWindow : BaseWindow
             return;
 
         var text = NoticeBox.Text ?? string.Empty;
-        if (text.Length > 500)
+        if (text.Length > ImGroupNoticeService.MaxLength)
         {
-            new AlertWindow().ShowDialog(L10n.F("TcpErr_NoticeTooLong", 500));
+            new AlertWindow().ShowDialog(L10n.F("TcpErr_NoticeTooLong", ImGroupNoticeService.MaxLength));
             return;
         }
 
