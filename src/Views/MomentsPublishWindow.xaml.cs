@@ -13,6 +13,7 @@ using MenuItem = System.Windows.Controls.MenuItem;
 using MessageBox = System.Windows.MessageBox;
 using Microsoft.Win32;
 using PigeonChat.Localization;
+using PigeonChat.MobileTcp;
 using PigeonChat.MobileTcp.Models;
 using PigeonChat.Themes;
 using PigeonChat.ViewModels;
@@ -98,12 +99,12 @@ public partial class MomentsPublishWindow : BaseWindow
     private void PickImages_Click(object sender, RoutedEventArgs e)
     {
         // Nine is the image cap used throughout; with 9 images held, remaining is 0.
-        var remaining = 9 - _imagePaths.Count;
+        var remaining = ImMomentsConst.MaxImageCount - _imagePaths.Count;
         // The limit message only appears when there is no video; with a video, picking images goes
         // on and replaces it.
         if (remaining <= 0 && string.IsNullOrWhiteSpace(_videoPath))
         {
-            MessageBox.Show(this, L10n.F("Moments_ImageLimit", 9), L10n.S("Moments_Title"),
+            MessageBox.Show(this, L10n.F("Moments_ImageLimit", ImMomentsConst.MaxImageCount), L10n.S("Moments_Title"),
                 MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
@@ -124,7 +125,7 @@ public partial class MomentsPublishWindow : BaseWindow
         {
             // The first pick keeps at most the first 9 names in dialog order, with no duplicate
             // check.
-            _imagePaths.AddRange(dialog.FileNames.Take(9));
+            _imagePaths.AddRange(dialog.FileNames.Take(ImMomentsConst.MaxImageCount));
         }
         else
         {
@@ -132,7 +133,7 @@ public partial class MomentsPublishWindow : BaseWindow
             // ignore the rest silently.
             foreach (var path in dialog.FileNames)
             {
-                if (_imagePaths.Count >= 9)
+                if (_imagePaths.Count >= ImMomentsConst.MaxImageCount)
                     break;
                 if (!_imagePaths.Contains(path, StringComparer.OrdinalIgnoreCase))
                     _imagePaths.Add(path);
@@ -210,7 +211,7 @@ public partial class MomentsPublishWindow : BaseWindow
             MediaWrap.Children.Insert(insertIndex++, CreateMediaChip(new MomentsPublishMediaChip(path, false)));
         }
         // At 9 images the "＋" button is hidden; removing one brings it back on the next rebuild.
-        AddMediaButton.Visibility = _imagePaths.Count >= 9 ? Visibility.Collapsed : Visibility.Visible;
+        AddMediaButton.Visibility = _imagePaths.Count >= ImMomentsConst.MaxImageCount ? Visibility.Collapsed : Visibility.Visible;
     }
 
     /// <summary>
@@ -293,10 +294,10 @@ public partial class MomentsPublishWindow : BaseWindow
     {
         // 菜单挂在 VisibilityButton 下，打开后不改变发布弹窗布局
         var menu = new ContextMenu();
-        AddVisibilityItem(menu, L10n.S("Moments_VisibilityPublic"), 0);
-        AddVisibilityItem(menu, L10n.S("Moments_VisibilityPrivate"), 1);
-        AddVisibilityItem(menu, L10n.S("Moments_VisibilityPartial"), 2);
-        AddVisibilityItem(menu, L10n.S("Moments_VisibilityExclude"), 3);
+        AddVisibilityItem(menu, L10n.S("Moments_VisibilityPublic"), ImMomentsConst.PublishVisibilityUiPublic);
+        AddVisibilityItem(menu, L10n.S("Moments_VisibilityPrivate"), ImMomentsConst.PublishVisibilityUiPrivate);
+        AddVisibilityItem(menu, L10n.S("Moments_VisibilityPartial"), ImMomentsConst.PublishVisibilityUiPartial);
+        AddVisibilityItem(menu, L10n.S("Moments_VisibilityExclude"), ImMomentsConst.PublishVisibilityUiExclude);
         menu.PlacementTarget = VisibilityButton;
         menu.IsOpen = true;
     }
@@ -310,7 +311,7 @@ public partial class MomentsPublishWindow : BaseWindow
         {
             // For 2 and 3 the friend pick runs before _visibilityUi changes, so cancelling or
             // picking nobody keeps the previous setting and selection.
-            if (uiType is 2 or 3)
+            if (uiType is ImMomentsConst.PublishVisibilityUiPartial or ImMomentsConst.PublishVisibilityUiExclude)
             {
                 if (!PickContacts(uiType))
                     return;
@@ -365,15 +366,15 @@ public partial class MomentsPublishWindow : BaseWindow
             _mentionUids.Add(uid);
             _mentionNames.Add(string.IsNullOrWhiteSpace(member.Nickname) ? member.UserId : member.Nickname);
             // At most 10 friends are kept; the rest of the selection is dropped.
-            if (_mentionUids.Count >= 10)
+            if (_mentionUids.Count >= ImMomentsConst.MaxRemindCount)
                 break;
         }
 
         // This compares the raw selection count, so the notice shows whenever more than 10 rows
         // were picked, even if skipped rows kept the stored list under 10.
-        if (picker.SelectedMembers.Count > 10)
+        if (picker.SelectedMembers.Count > ImMomentsConst.MaxRemindCount)
         {
-            MessageBox.Show(this, L10n.F("Moments_RemindLimit", 10), L10n.S("Moments_Title"),
+            MessageBox.Show(this, L10n.F("Moments_RemindLimit", ImMomentsConst.MaxRemindCount), L10n.S("Moments_Title"),
                 MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
@@ -383,7 +384,7 @@ public partial class MomentsPublishWindow : BaseWindow
     private bool PickContacts(int uiType)
     {
         var rows = MomentsFriendPickHelper.LoadFriendPickRows();
-        var title = uiType == 2 ? L10n.S("Moments_PickVisible") : L10n.S("Moments_PickInvisible");
+        var title = uiType == ImMomentsConst.PublishVisibilityUiPartial ? L10n.S("Moments_PickVisible") : L10n.S("Moments_PickInvisible");
         var picker = new GroupMemberPickerWindow(
             rows,
             null,
@@ -427,7 +428,7 @@ public partial class MomentsPublishWindow : BaseWindow
         }
 
         // A partial or exclude setting without friends is rejected here as well.
-        if ((_visibilityUi == 2 || _visibilityUi == 3) && _selectedUids.Count == 0)
+        if ((_visibilityUi == ImMomentsConst.PublishVisibilityUiPartial || _visibilityUi == ImMomentsConst.PublishVisibilityUiExclude) && _selectedUids.Count == 0)
         {
             MessageBox.Show(this, L10n.S("Moments_PublishNeedVisibilityFriends"), L10n.S("Moments_Title"),
                 MessageBoxButton.OK, MessageBoxImage.Information);
@@ -458,13 +459,13 @@ public partial class MomentsPublishWindow : BaseWindow
     {
         var baseText = _visibilityUi switch
         {
-            1 => L10n.S("Moments_VisibilityPrivate"),
-            2 => L10n.S("Moments_VisibilityPartial"),
-            3 => L10n.S("Moments_VisibilityExclude"),
+            ImMomentsConst.PublishVisibilityUiPrivate => L10n.S("Moments_VisibilityPrivate"),
+            ImMomentsConst.PublishVisibilityUiPartial => L10n.S("Moments_VisibilityPartial"),
+            ImMomentsConst.PublishVisibilityUiExclude => L10n.S("Moments_VisibilityExclude"),
             _ => L10n.S("Moments_VisibilityPublic")
         };
         // Friend names are appended only for types 2 and 3.
-        if (!string.IsNullOrWhiteSpace(_selectedNamesText) && _visibilityUi is 2 or 3)
+        if (!string.IsNullOrWhiteSpace(_selectedNamesText) && _visibilityUi is ImMomentsConst.PublishVisibilityUiPartial or ImMomentsConst.PublishVisibilityUiExclude)
             baseText += " " + _selectedNamesText;
         VisibilityLabel.Text = baseText;
     }
