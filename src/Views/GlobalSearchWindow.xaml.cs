@@ -192,7 +192,7 @@ public partial class GlobalSearchWindow : BaseWindow
                 Subtitle  = peerId,
                 Avatar    = f.Avatar,
                 PeerId    = peerId,
-                AlarmType = 4
+                AlarmType = MobileTcpConst.AlarmTypeFriendChat
             });
         }
     }
@@ -220,7 +220,7 @@ public partial class GlobalSearchWindow : BaseWindow
                 Subtitle  = peerId,
                 Avatar    = g.Avatar,
                 PeerId    = peerId,
-                AlarmType = 9
+                AlarmType = MobileTcpConst.AlarmTypeGroupChat
             });
         }
     }
@@ -250,7 +250,7 @@ public partial class GlobalSearchWindow : BaseWindow
                 Subtitle    = subtitle,
                 Avatar      = avatar,
                 PeerId      = hit.SessionId,
-                AlarmType   = hit.IsGroup ? 9 : 4,
+                AlarmType   = hit.IsGroup ? MobileTcpConst.AlarmTypeGroupChat : MobileTcpConst.AlarmTypeFriendChat,
                 Keyword     = keyword,
                 ResultCount = hit.ResultCount,
                 FingerPrint = hit.FingerPrint,
@@ -285,7 +285,7 @@ public partial class GlobalSearchWindow : BaseWindow
 
         var conv = _conversations.FirstOrDefault(c =>
             string.Equals(c.DataId, hit.SessionId, StringComparison.OrdinalIgnoreCase)
-            && (hit.IsGroup ? c.AlarmType == 9 : c.AlarmType != 9));
+            && (hit.IsGroup ? c.AlarmType == MobileTcpConst.AlarmTypeGroupChat : c.AlarmType != MobileTcpConst.AlarmTypeGroupChat));
         if (conv is not null && !string.IsNullOrWhiteSpace(conv.Name))
             return conv.Name;
 
