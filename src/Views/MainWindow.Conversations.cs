@@ -615,11 +615,11 @@ public partial class MainWindow : IConversationOpenLoadHost, IHistoryBatchUiHost
     }
 
     public bool IsSameLatestFriendPage(ConversationMessagePager pager, ChatMessagePageResult<FriendChatMessageRecord> page) =>
-        PagerEndsWith(pager, page.Items.Where(r => r.MsgType != 94).Select(r => r.FingerPrint).ToList());
+        PagerEndsWith(pager, page.Items.Where(r => r.MsgType != MobileTcpConst.ChatMsgTypeReadReceipt).Select(r => r.FingerPrint).ToList());
 
     public bool IsSameLatestGroupPage(ConversationMessagePager pager, ChatMessagePageResult<GroupChatMessageRecord> page) =>
         PagerEndsWith(pager, page.Items
-            .Where(r => r.MsgType != 94)
+            .Where(r => r.MsgType != MobileTcpConst.ChatMsgTypeReadReceipt)
             .Select(r => string.IsNullOrWhiteSpace(r.ProtocolFingerPrint) ? r.FingerPrint : r.ProtocolFingerPrint)
             .ToList());
 
