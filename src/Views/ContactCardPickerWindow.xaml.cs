@@ -6,6 +6,7 @@ using System.Windows.Media;
 using PigeonChat.Localization;
 using PigeonChat.Models;
 using PigeonChat.MobileTcp;
+using PigeonChat.MobileTcp.Models;
 using PigeonChat.UserControls;
 
 namespace PigeonChat.Views;
@@ -25,7 +26,7 @@ public partial class ContactCardPickerWindow : BaseWindow
         InitializeComponent();
         // A cardType of 1 means group cards, which load group avatars; any other value is treated
         // as user cards.
-        TitleText.Text = cardType == 1 ? L10n.S("ContactPick_GroupCardTitle") : L10n.S("ContactPick_UserCardTitle");
+        TitleText.Text = cardType == ContactMeta.TypeGroup ? L10n.S("ContactPick_GroupCardTitle") : L10n.S("ContactPick_UserCardTitle");
         Title = TitleText.Text;
 
         foreach (var item in items)
@@ -34,7 +35,7 @@ public partial class ContactCardPickerWindow : BaseWindow
             // bound row through PropertyChanged.
             var row = new ContactPickRow(item);
             _rows.Add(row);
-            if (cardType == 1)
+            if (cardType == ContactMeta.TypeGroup)
                 ImAvatarUiHelper.StartLoadGroupAvatar(
                     src => row.Avatar = src,
                     item.Id,
