@@ -51,7 +51,7 @@ namespace PigeonChat.Views
             _user = user;
             InitializeComponent();
             AccountAvatar.Source = avatar
-                ?? (ImageSource)new BitmapImage(new Uri("../Images/nohead.jpg", UriKind.Relative));
+                ?? new BitmapImage(new Uri("../Images/nohead.jpg", UriKind.Relative));
             _nickname = user.Name?.Trim() ?? string.Empty;
             _whatsUp = user.Sign?.Trim() ?? string.Empty;
             _sex = "1";
