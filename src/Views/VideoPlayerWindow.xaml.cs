@@ -12,7 +12,6 @@ namespace PigeonChat.Views;
 /// <summary>
 /// 视频播放窗口（聊天短视频与朋友圈视频共用）。A local file is played from a plain copy when it
 /// is stored sealed; an http(s) address is streamed as it is.
-/// Derives from Window: the project's BaseWindow is not written yet.
 /// </summary>
 public partial class VideoPlayerWindow : Window
 {
