@@ -5,6 +5,7 @@ using System.Windows.Media;
 using PigeonChat.Localization;
 using PigeonChat.Models;
 using PigeonChat.MobileTcp;
+using PigeonChat.MobileTcp.Models;
 using PigeonChat.Themes;
 using PigeonChat.Views;
 
@@ -55,7 +56,7 @@ public partial class ContactBubble : UserControl
         }
 
         // Card type 1 is a group card; every other value is treated as a user card.
-        if (message.ContactCardType == 1)
+        if (message.ContactCardType == ContactMeta.TypeGroup)
         {
             ImAvatarUiHelper.StartLoadGroupAvatar(Apply, uid, card, nick, Dispatcher);
             return;
@@ -81,7 +82,7 @@ public partial class ContactBubble : UserControl
         // enclosing message row.
         e.Handled = true;
 
-        if (message.ContactCardType == 1)
+        if (message.ContactCardType == ContactMeta.TypeGroup)
         {
             if (string.IsNullOrWhiteSpace(message.ContactCardUid))
             {
