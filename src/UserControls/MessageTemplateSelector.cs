@@ -1,3 +1,4 @@
+using PigeonChat.MobileTcp;
 using PigeonChat.Models;
 using System.Windows;
 using System.Windows.Controls;
@@ -20,11 +21,11 @@ namespace PigeonChat.UserControls
       Models.Message message = (Models.Message) item;
       // These three MsgType values use the system template only when one is set; otherwise they
       // fall through to received or sent.
-      if (message.MsgType == 90 && this.System != null)
+      if (message.MsgType == MobileTcpConst.MsgTypeSystemInfo && this.System != null)
         return this.System;
-      if (message.MsgType == 98 && this.System != null)
+      if (message.MsgType == MobileTcpConst.MsgTypeAutoClearMessage && this.System != null)
         return this.System;
-      if (message.MsgType == 101 && this.System != null)
+      if (message.MsgType == MobileTcpConst.MsgTypeGroupVoipRecord && this.System != null)
         return this.System;
       // Type 1 is received; every other value renders as sent.
       return message.Type == 1 ? this.Received : this.Send;
