@@ -341,7 +341,7 @@ public sealed partial class ChatComposerViewModel : ViewModelBase
         ChatQuoteMode = true;
         ReplyQuotePreview = preview;
         ReplyQuoteThumb = null;
-        ReplyQuoteThumbIsVideo = quoteMeta.QuoteType == 6;
+        ReplyQuoteThumbIsVideo = quoteMeta.QuoteType == MobileTcpConst.ChatMsgTypeVideo;
         // This is fire-and-forget; LoadReplyQuoteThumbAsync catches and logs its own exceptions,
         // so none go unobserved.
         _ = LoadReplyQuoteThumbAsync(quoteMeta, sourceHint);
@@ -388,7 +388,7 @@ public sealed partial class ChatComposerViewModel : ViewModelBase
                 && string.Equals(_pendingQuoteMeta.QuoteFp, quoteMeta.QuoteFp, StringComparison.Ordinal))
             {
                 ReplyQuoteThumb = bitmap;
-                ReplyQuoteThumbIsVideo = quoteMeta.QuoteType == 6;
+                ReplyQuoteThumbIsVideo = quoteMeta.QuoteType == MobileTcpConst.ChatMsgTypeVideo;
             }
         }
         catch (Exception ex)
