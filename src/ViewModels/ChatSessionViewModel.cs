@@ -532,7 +532,7 @@ public sealed class ChatSessionViewModel : ViewModelBase
                 sessionId);
             // Alarm type 8 in the local conversation record marks a stranger chat that still uses
             // the anonymous receipt.
-            return effectiveAlarmType == 8;
+            return effectiveAlarmType == BusinessType.ChatStranger;
         }
         catch
         {
