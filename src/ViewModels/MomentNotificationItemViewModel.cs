@@ -1,5 +1,6 @@
 using System;
 using PigeonChat.Localization;
+using PigeonChat.MobileTcp;
 using PigeonChat.MobileTcp.Models;
 
 namespace PigeonChat.ViewModels;
@@ -16,10 +17,10 @@ public sealed class MomentNotificationItemViewModel
         // Codes outside 1 to 4 show a generic interaction label.
         ActionText = source.NotificationType switch
         {
-            1 => L10n.S("Moments_ActionLiked"),
-            2 => L10n.S("Moments_ActionCommented"),
-            3 => L10n.S("Moments_ActionReplied"),
-            4 => L10n.S("Moments_ActionMentioned"),
+            ImMomentsConst.NotificationTypeLike => L10n.S("Moments_ActionLiked"),
+            ImMomentsConst.NotificationTypeComment => L10n.S("Moments_ActionCommented"),
+            ImMomentsConst.NotificationTypeReply => L10n.S("Moments_ActionReplied"),
+            ImMomentsConst.NotificationTypeMention => L10n.S("Moments_ActionMentioned"),
             _ => L10n.S("Moments_ActionInteracted"),
         };
         // The first non-null of payload, preview and full post is used; an empty string still wins
