@@ -113,7 +113,7 @@ public sealed partial class MomentFeedItemViewModel : ObservableObject
         OnPropertyChanged(nameof(CanInteract));
     }
 
-    public bool IsPublishing => Source.PublishState == 1;
+    public bool IsPublishing => Source.PublishState == ImMomentsConst.PublishStatePublishing;
 
     /// <summary>服务端 ID 已生效且非上传中，可点赞评论。</summary>
     public bool CanInteract =>
@@ -177,7 +177,7 @@ public sealed partial class MomentFeedItemViewModel : ObservableObject
                 File.Exists(raw))
                 return raw;
 
-            return ImMomentsParser.BuildMediaUrl(raw, 2);
+            return ImMomentsParser.BuildMediaUrl(raw, ImMomentsConst.MediaTypeVideo);
         }
     }
 
@@ -185,7 +185,7 @@ public sealed partial class MomentFeedItemViewModel : ObservableObject
         string.Equals(Source.UserId, _accountUid, StringComparison.Ordinal);
 
     public bool ShowVisibilityIcon =>
-        Source.VisibilityType is >= 3 and <= 5;
+        Source.VisibilityType is >= ImMomentsConst.VisibilityPrivate and <= ImMomentsConst.VisibilityExclude;
 
     public MomentComment? ReplyTarget { get; private set; }
 
