@@ -633,11 +633,11 @@ public sealed partial class MomentsTimelineViewModel : ObservableObject
             IReadOnlyList<int>? excludeUids = null;
             // The selected uids go to the private list only for server visibility 4, and to the
             // exclude list only for 5. For other values both lists stay null.
-            if (visibility == 4)
+            if (visibility == ImMomentsConst.VisibilityPartial)
             {
                 privateUids = request.SelectedUids;
             }
-            else if (visibility == 5)
+            else if (visibility == ImMomentsConst.VisibilityExclude)
             {
                 excludeUids = request.SelectedUids;
             }
@@ -718,7 +718,7 @@ public sealed partial class MomentsTimelineViewModel : ObservableObject
             LocationName = request.HideLocation ? null : request.LocationName,
             VisibilityType = ImMomentsConst.MapPublishVisibilityUiToServer(request.VisibilityUiType),
             IsLocal = true,
-            PublishState = 1,
+            PublishState = ImMomentsConst.PublishStatePublishing,
             PublishUploadPercent = 0,
             Liked = false
         };
@@ -783,7 +783,7 @@ public sealed partial class MomentsTimelineViewModel : ObservableObject
         }
 
         item.IsLocal = false;
-        item.PublishState = 0;
+        item.PublishState = ImMomentsConst.PublishStateNone;
         // A percent of -1 together with state 0 marks the item as no longer uploading.
         item.PublishUploadPercent = -1;
         if (media is null || media.Count == 0)
@@ -797,7 +797,7 @@ public sealed partial class MomentsTimelineViewModel : ObservableObject
             // A video entry (media type 2) makes the post a video post. The local video file is
             // kept if it still exists, images are cleared, and any later media entries are
             // ignored.
-            if (m.MediaType == 2)
+            if (m.MediaType == ImMomentsConst.MediaTypeVideo)
             {
                 if (string.IsNullOrWhiteSpace(item.VideoPath) || !File.Exists(item.VideoPath))
                 {
@@ -810,7 +810,7 @@ public sealed partial class MomentsTimelineViewModel : ObservableObject
                     // expanded.
                     item.VideoCoverUrl = m.CoverUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase)
                         ? m.CoverUrl
-                        : ImMomentsParser.BuildMediaUrl(m.CoverUrl, 2);
+                        : ImMomentsParser.BuildMediaUrl(m.CoverUrl, ImMomentsConst.MediaTypeVideo);
                 }
 
                 item.ImagePaths.Clear();
@@ -891,7 +891,7 @@ public sealed partial class MomentsTimelineViewModel : ObservableObject
         {
             var cursor = firstPage ? null : _nextCursor;
             var page = await ImMomentsService.LoadTimelineAsync(
-                AccountUid, cursor, Token, limit: 20, cancellationToken: ct);
+                AccountUid, cursor, Token, limit: ImMomentsConst.DefaultTimelineLimit, cancellationToken: ct);
 
             // Cancellation may not surface as an exception, so a superseded load still returns
             // here before it touches Items or the cursor.
@@ -946,7 +946,7 @@ public sealed partial class MomentsTimelineViewModel : ObservableObject
             _nextCursor = page.NextCursorPostId;
             // A page is treated as the last when it holds fewer than the requested 20 posts or
             // carries no positive cursor. Either condition alone stops further load-more calls.
-            _hasMore = page.Posts.Count >= 20 && page.NextCursorPostId is > 0;
+            _hasMore = page.Posts.Count >= ImMomentsConst.DefaultTimelineLimit && page.NextCursorPostId is > 0;
             StatusText = string.Empty;
             ShowEmptyHint = Items.Count == 0;
         }
