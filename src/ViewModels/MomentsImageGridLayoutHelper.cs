@@ -19,7 +19,7 @@ public static class MomentsImageGridLayoutHelper
     {
         if (imageCount <= 1) return 1;
         if (imageCount == 4) return 2;
-        return 3;
+        return GridColumnCount;
     }
 
     public static double GetMultiCellSize(double contentWidth)
