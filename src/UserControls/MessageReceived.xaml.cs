@@ -41,7 +41,7 @@ namespace PigeonChat.UserControls
       Models.Message dataContext = this.DataContext as Models.Message;
       // Left-click opens the profile in group layout or when the sender header shows; it is
       // ignored in multi-select mode so the outer grid's toggle gets the click.
-      if (dataContext == null || dataContext.MultiSelectCheckVisible || !dataContext.UsesGroupLayout && !dataContext.ShowSenderHeader || !(Window.GetWindow((DependencyObject) this) is MainWindow window))
+      if (dataContext == null || dataContext.MultiSelectCheckVisible || !dataContext.UsesGroupLayout && !dataContext.ShowSenderHeader || !(Window.GetWindow(this) is MainWindow window))
         return;
       e.Handled = true;
       UIElement placementTarget = sender as UIElement;
@@ -55,7 +55,7 @@ namespace PigeonChat.UserControls
     private void SenderAvatar_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
     {
       Models.Message dataContext = this.DataContext as Models.Message;
-      if (dataContext == null || dataContext.MultiSelectCheckVisible || !dataContext.UsesGroupLayout || !dataContext.ShowSenderHeader || !(Window.GetWindow((DependencyObject) this) is MainWindow window))
+      if (dataContext == null || dataContext.MultiSelectCheckVisible || !dataContext.UsesGroupLayout || !dataContext.ShowSenderHeader || !(Window.GetWindow(this) is MainWindow window))
         return;
       UIElement placementTarget = sender as UIElement;
       if (placementTarget == null)
