@@ -12,7 +12,7 @@ using PigeonChat.MobileTcp;
 namespace PigeonChat.ViewModels;
 
 /// <summary>
-/// 主窗口外壳：左侧导航 + 中间列 + 会话 Composer（M7.4）。
+/// 主窗口外壳：左侧导航 + 中间列 + 会话 Composer。
 /// </summary>
 public sealed partial class MainShellViewModel : ViewModelBase
 {
