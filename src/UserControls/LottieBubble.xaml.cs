@@ -50,17 +50,16 @@ namespace PigeonChat.UserControls
                 return;
             }
 
-            var msg = m;
             // Runs at ApplicationIdle so the animation starts after layout. It is skipped if the
             // bubble has been rebound to another message in the meantime.
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                if (DataContext != msg)
+                if (DataContext != m)
                 {
                     return;
                 }
 
-                PlayLottie(msg);
+                PlayLottie(m);
             }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
         }
 
