@@ -55,10 +55,9 @@ public partial class PeerProfilePopupCard : UserControl
     public void BindFromMessage(Message message)
     {
         var senderId = message.SenderId?.Trim() ?? string.Empty;
-        var nickname = string.IsNullOrWhiteSpace(message.Username) ? senderId : message.Username.Trim();
+        var nick = string.IsNullOrWhiteSpace(message.Username) ? senderId : message.Username.Trim();
         var isFriend = PeerRelationHelper.IsFriend(senderId);
         var isBlocked = BlockListHelper.IsBlocked(senderId);
-        var nick = nickname;
         string? remark = null;
 
         // Without an initialized key or a sender ID the card shows only the message snapshot; the
