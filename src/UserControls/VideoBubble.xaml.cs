@@ -1012,8 +1012,7 @@ namespace PigeonChat.UserControls
             }
             else
             {
-                var speedText = value.FormatSpeedText();
-                SpeedText.Text = speedText;
+                SpeedText.Text = value.FormatSpeedText();
                 SpeedBadge.Visibility = Visibility.Visible;
             }
 
