@@ -47,7 +47,7 @@ public sealed class ChatSendService : IChatSendService
         // PersistOutgoing.
         var fingerPrint = Protocal.GenFingerPrint();
         var stamp = ResolveOutgoingDateMs(dateMs);
-        PersistOutgoing(target, text, fingerPrint, senderDisplayName, 0, quoteMeta, forwardMeta, stamp);
+        PersistOutgoing(target, text, fingerPrint, senderDisplayName, MobileTcpConst.MsgTypeText, quoteMeta, forwardMeta, stamp);
 
         try
         {
@@ -79,7 +79,7 @@ public sealed class ChatSendService : IChatSendService
             LocalDbService.TryUpdateOutgoingSendStatus(
                 MobileTcpDebugLoginSettings.LoginUserId,
                 fingerPrint,
-                2);
+                ChatMessageSendStatus.SendFailed);
             return ChatSendResult.Fail(MapSendError(ex));
         }
     }
@@ -120,7 +120,7 @@ public sealed class ChatSendService : IChatSendService
 
             // The row is saved under the fingerprint returned by the service, which may differ
             // from the one passed in.
-            PersistOutgoing(target, payload, outFp, senderDisplayName, 2, dateMs: stamp);
+            PersistOutgoing(target, payload, outFp, senderDisplayName, MobileTcpConst.MsgTypeVoice, dateMs: stamp);
             return ChatSendResult.Ok(outFp);
         }
         catch (Exception ex)
@@ -158,7 +158,7 @@ public sealed class ChatSendService : IChatSendService
 
             // Saving comes after the upload. An upload failure therefore leaves no row, and the
             // persisted flag keeps the catch from marking a row that was never written.
-            PersistOutgoing(target, payload, fingerPrint, senderDisplayName, 1, quoteMeta, forwardMeta, stamp);
+            PersistOutgoing(target, payload, fingerPrint, senderDisplayName, MobileTcpConst.MsgTypeImage, quoteMeta, forwardMeta, stamp);
             persisted = true;
 
             string outFp;
@@ -182,7 +182,7 @@ public sealed class ChatSendService : IChatSendService
                 LocalDbService.TryUpdateOutgoingSendStatus(
                     MobileTcpDebugLoginSettings.LoginUserId,
                     fingerPrint,
-                    2);
+                    ChatMessageSendStatus.SendFailed);
             }
 
             return ChatSendResult.Fail(MapSendError(ex));
@@ -210,7 +210,7 @@ public sealed class ChatSendService : IChatSendService
         var persisted = false;
         try
         {
-            PersistOutgoing(target, payload, fingerPrint, senderDisplayName, 6, quoteMeta, forwardMeta, stamp);
+            PersistOutgoing(target, payload, fingerPrint, senderDisplayName, MobileTcpConst.MsgTypeShortVideo, quoteMeta, forwardMeta, stamp);
             persisted = true;
 
             string outFp;
@@ -232,7 +232,7 @@ public sealed class ChatSendService : IChatSendService
                 LocalDbService.TryUpdateOutgoingSendStatus(
                     MobileTcpDebugLoginSettings.LoginUserId,
                     fingerPrint,
-                    2);
+                    ChatMessageSendStatus.SendFailed);
             }
 
             return ChatSendResult.Fail(MapSendError(ex));
@@ -295,7 +295,7 @@ public sealed class ChatSendService : IChatSendService
             // dateMs is left null so the stamp is taken after the upload, placing the message at
             // the time it is actually sent. That stamp is returned so the caller can line up its
             // own item with the saved row.
-            var savedStamp = PersistOutgoing(target, payload, fingerPrint, senderDisplayName, 6, dateMs: null);
+            var savedStamp = PersistOutgoing(target, payload, fingerPrint, senderDisplayName, MobileTcpConst.MsgTypeShortVideo, dateMs: null);
             persisted = true;
 
             string outFp;
@@ -355,7 +355,7 @@ public sealed class ChatSendService : IChatSendService
                     target.SessionId, lottieMeta, fingerPrint, quoteMeta, forwardMeta).ConfigureAwait(false);
 
             // The row is keyed by outFp, so it matches the id the service actually used.
-            PersistOutgoing(target, payload, outFp, senderDisplayName, 11, quoteMeta, forwardMeta, stamp);
+            PersistOutgoing(target, payload, outFp, senderDisplayName, MobileTcpConst.MsgTypeLottie, quoteMeta, forwardMeta, stamp);
             return ChatSendResult.Ok(outFp);
         }
         catch (Exception ex)
@@ -385,7 +385,7 @@ public sealed class ChatSendService : IChatSendService
         var persisted = false;
         try
         {
-            PersistOutgoing(target, payload, fingerPrint, senderDisplayName, 7, quoteMeta, forwardMeta, stamp);
+            PersistOutgoing(target, payload, fingerPrint, senderDisplayName, MobileTcpConst.MsgTypeContact, quoteMeta, forwardMeta, stamp);
             persisted = true;
 
             string outFp;
@@ -408,7 +408,7 @@ public sealed class ChatSendService : IChatSendService
                 LocalDbService.TryUpdateOutgoingSendStatus(
                     MobileTcpDebugLoginSettings.LoginUserId,
                     fingerPrint,
-                    2);
+                    ChatMessageSendStatus.SendFailed);
             }
 
             return ChatSendResult.Fail(MapSendError(ex));
@@ -442,7 +442,7 @@ public sealed class ChatSendService : IChatSendService
             LocalDbService.TryUpdateOutgoingSendStatus(
                 MobileTcpDebugLoginSettings.LoginUserId,
                 fingerPrint,
-                2);
+                ChatMessageSendStatus.SendFailed);
             return ChatSendResult.Fail(MapSendError(ex));
         }
     }
@@ -499,7 +499,7 @@ public sealed class ChatSendService : IChatSendService
                 payload,
                 fingerPrint,
                 senderDisplayName,
-                5,
+                MobileTcpConst.MsgTypeFile,
                 quoteMeta,
                 forwardMeta,
                 stamp);
@@ -547,7 +547,7 @@ public sealed class ChatSendService : IChatSendService
                 LocalDbService.TryUpdateOutgoingSendStatus(
                     MobileTcpDebugLoginSettings.LoginUserId,
                     fingerPrint,
-                    2);
+                    ChatMessageSendStatus.SendFailed);
             }
 
             return ChatSendResult.Fail(MapSendError(ex));
@@ -775,7 +775,7 @@ public sealed class ChatSendService : IChatSendService
             // the message is your own.
             LocalDbService.TryUpsertConversationAlarm(new ConversationAlarmRecord
             {
-                AlarmType = 9,
+                AlarmType = MobileTcpConst.AlarmTypeGroupChat,
                 DataId = target.SessionId,
                 Title = target.DisplayName,
                 PreviewContent = me + ": " + ImMessagePreviewHelper.BuildPreview(payload, msgType),
@@ -797,7 +797,7 @@ public sealed class ChatSendService : IChatSendService
                 forwardMeta,
                 stamp);
             // 陌生会话 alarmType=8 须落库，否则会话列表不显示
-            var alarmType = IsGuestTarget(target) ? 8 : target.AlarmType;
+            var alarmType = IsGuestTarget(target) ? MobileTcpConst.AlarmTypeGuestChat : target.AlarmType;
             LocalDbService.TryUpsertConversationAlarm(new ConversationAlarmRecord
             {
                 AlarmType = alarmType,
@@ -865,7 +865,7 @@ public sealed class ChatSendService : IChatSendService
         if (PeerRelationHelper.IsFriend(target.SessionId))
             return false;
 
-        if (target.AlarmType == 8
+        if (target.AlarmType == MobileTcpConst.AlarmTypeGuestChat
             || GuestChatSessionTracker.Contains(target.SessionId))
             return true;
 
@@ -878,7 +878,7 @@ public sealed class ChatSendService : IChatSendService
         {
             var userId = MobileTcpDebugLoginSettings.LoginUserId;
             using var ctx = LocalDbContext.Open(userId);
-            return ConversationRepository.HasAlarm(ctx.Connection, userId, 8, target.SessionId);
+            return ConversationRepository.HasAlarm(ctx.Connection, userId, MobileTcpConst.AlarmTypeGuestChat, target.SessionId);
         }
         catch
         {
