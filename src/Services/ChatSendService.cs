@@ -834,12 +834,12 @@ public sealed class ChatSendService : IChatSendService
                         ctx.Connection,
                         MobileTcpDebugLoginSettings.LoginUserId,
                         peerId,
-                        out var nameRemake,
+                        out var remarkOrNickname,
                         out _)
-                    && !string.IsNullOrWhiteSpace(nameRemake)
-                    && !string.Equals(nameRemake.Trim(), peerId, StringComparison.Ordinal))
+                    && !string.IsNullOrWhiteSpace(remarkOrNickname)
+                    && !string.Equals(remarkOrNickname.Trim(), peerId, StringComparison.Ordinal))
                 {
-                    return nameRemake.Trim();
+                    return remarkOrNickname.Trim();
                 }
             }
             catch
