@@ -195,11 +195,11 @@ public sealed class ConversationOpenLoadCoordinator
         var (page, mapped) = await Task.Run(() =>
         {
             ChatMessagePageResult<FriendChatMessageRecord> pg = LocalDbService.LoadFriendMessagesPage(
-                accountUid, peerUid, 20, preferReadOnly: true);
+                accountUid, peerUid, ConversationMessagePager.InitialPageSize, preferReadOnly: true);
             if (expectMessages && pg.Items.Count == 0)
             {
                 pg = LocalDbService.LoadFriendMessagesPage(
-                    accountUid, peerUid, 20, preferReadOnly: false);
+                    accountUid, peerUid, ConversationMessagePager.InitialPageSize, preferReadOnly: false);
             }
             List<Message> msgs = ChatMessagePageApplier.ExtractFriendMessages(pg, peerUid, mapContext);
             return (pg, msgs);
@@ -259,11 +259,11 @@ public sealed class ConversationOpenLoadCoordinator
         var (page, mapped) = await Task.Run(() =>
         {
             ChatMessagePageResult<GroupChatMessageRecord> pg = LocalDbService.LoadGroupMessagesPage(
-                accountUid, groupId, 20, preferReadOnly: true);
+                accountUid, groupId, ConversationMessagePager.InitialPageSize, preferReadOnly: true);
             if (expectMessages && pg.Items.Count == 0)
             {
                 pg = LocalDbService.LoadGroupMessagesPage(
-                    accountUid, groupId, 20, preferReadOnly: false);
+                    accountUid, groupId, ConversationMessagePager.InitialPageSize, preferReadOnly: false);
             }
             List<Message> msgs = ChatMessagePageApplier.ExtractGroupMessages(pg, groupId, mapContext);
             return (pg, msgs);
@@ -324,7 +324,7 @@ public sealed class ConversationOpenLoadCoordinator
                     LocalDbService.LoadFriendMessagesPage(
                         accountUid,
                         conversation.DataId,
-                        20,
+                        ConversationMessagePager.InitialPageSize,
                         preferReadOnly: false));
 
                 await _host.Dispatcher.InvokeAsync(() =>
@@ -369,7 +369,7 @@ public sealed class ConversationOpenLoadCoordinator
                     LocalDbService.LoadGroupMessagesPage(
                         accountUid,
                         conversation.DataId,
-                        20,
+                        ConversationMessagePager.InitialPageSize,
                         preferReadOnly: true));
 
                 await _host.Dispatcher.InvokeAsync(() =>
@@ -626,7 +626,7 @@ public sealed class ConversationOpenLoadCoordinator
         int streamCount = 0;
         foreach (var item in pageItems)
         {
-            if (item.MsgType == 94) continue; // 94 分隔行
+            if (item.MsgType == MobileTcpConst.MsgTypeRead) continue; // 94 分隔行
             newestFp = item.FingerPrint; // 升序遍历结束后即页末一条
             streamCount++;
         }
