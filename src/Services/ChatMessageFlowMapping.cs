@@ -293,7 +293,7 @@ public static class ChatMessagePageApplier
         // Records with MsgType 94 and expired records are dropped, so the result can hold fewer
         // items than the page.
         return page.Items
-            .Where(record => record.MsgType != 94)
+            .Where(record => record.MsgType != MobileTcpConst.MsgTypeRead)
             .Where(record => !IsExpiredRecord(record.ExpireTime))
             .Select(record => MapFriendRecord(record, peerUid, context))
             .ToList();
@@ -305,7 +305,7 @@ public static class ChatMessagePageApplier
         ChatMessageMapContext context)
     {
         return page.Items
-            .Where(record => record.MsgType != 94)
+            .Where(record => record.MsgType != MobileTcpConst.MsgTypeRead)
             .Where(record => !IsExpiredRecord(record.ExpireTime))
             .Select(record => MapGroupRecord(record, groupId, context))
             .ToList();
