@@ -228,8 +228,6 @@ public static class ChatMessagePageApplier
             && !string.IsNullOrWhiteSpace(accountUid)
             && DatabaseKeyManager.IsInitialized)
         {
-            var fp = fingerPrint;
-            var plainToPersist = plain;
             // Fire-and-forget: the page shows the resolved text at once, and a failed repair is
             // ignored, so it is simply retried on a later load.
             _ = System.Threading.Tasks.Task.Run(() =>
@@ -243,8 +241,8 @@ public static class ChatMessagePageApplier
                         localDb.Connection,
                         accountUid,
                         groupId,
-                        fp,
-                        plainToPersist);
+                        fingerPrint,
+                        plain);
                 }
                 catch
                 {
