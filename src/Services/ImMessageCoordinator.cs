@@ -57,7 +57,7 @@ public sealed class ImMessageCoordinator
             return;
         }
 
-        if (incoming.MessageType == 92)
+        if (incoming.MessageType == MobileTcpConst.MsgTypeEdit)
         {
             if (!isSelfSync && BlockListHelper.IsBlocked(peerId))
             {
@@ -68,7 +68,7 @@ public sealed class ImMessageCoordinator
             return;
         }
 
-        if (incoming.MessageType == 12)
+        if (incoming.MessageType == MobileTcpConst.MsgTypeFaceReply)
         {
             if (!isSelfSync && BlockListHelper.IsBlocked(peerId))
             {
@@ -84,7 +84,7 @@ public sealed class ImMessageCoordinator
             return;
         }
 
-        if (incoming.MessageType is 100 or 99 or 91)
+        if (incoming.MessageType is MobileTcpConst.MsgTypeMultiDeletions or MobileTcpConst.MsgTypeMultiDeletion or MobileTcpConst.MsgTypeRevoke)
         {
             if (!isSelfSync && BlockListHelper.IsBlocked(peerId))
             {
@@ -96,13 +96,13 @@ public sealed class ImMessageCoordinator
         }
 
         // Read receipts are handed on without the block check applied to the other control types.
-        if (incoming.MessageType == 94)
+        if (incoming.MessageType == MobileTcpConst.MsgTypeRead)
         {
             _host.ProcessIncomingFriendReadReceipt(incoming);
             return;
         }
 
-        if (incoming.MessageType == 93)
+        if (incoming.MessageType == MobileTcpConst.MsgTypeClearMessage)
         {
             // Our own clear-conversation syncs are not block-checked either, and the fingerprint
             // is marked received so a later history pull skips it.
@@ -115,7 +115,7 @@ public sealed class ImMessageCoordinator
             return;
         }
 
-        if (incoming.MessageType == 95)
+        if (incoming.MessageType == MobileTcpConst.MsgTypeDeleteConversation)
         {
             if (ImConversationActionService.TryHandleIncoming(
                     incoming.PlainText,
@@ -130,7 +130,7 @@ public sealed class ImMessageCoordinator
             return;
         }
 
-        if (incoming.MessageType == 96)
+        if (incoming.MessageType == MobileTcpConst.MsgTypeDeleteFriend)
         {
             if (ImDeleteFriendService.TryHandleIncoming(incoming, out var removedPeerId)
                 && !string.IsNullOrWhiteSpace(removedPeerId))
@@ -141,17 +141,17 @@ public sealed class ImMessageCoordinator
             return;
         }
 
-        if (incoming.MessageType == 98)
+        if (incoming.MessageType == MobileTcpConst.MsgTypeAutoClearMessage)
         {
             // Type 98 is rewritten here and then falls through into normal display and persistence
             // rather than returning.
             incoming = ImAutoClearService.ApplyIncomingTy98(incoming);
         }
 
-        if (incoming.MessageType == 97)
+        if (incoming.MessageType == MobileTcpConst.MsgTypeTyping)
         {
             // Typing indicators are ignored for our own syncs and for chat type 1.
-            if (isSelfSync || incoming.ChatType == 1)
+            if (isSelfSync || incoming.ChatType == MobileTcpConst.ChatTypeGuestInt)
             {
                 return;
             }
@@ -190,7 +190,7 @@ public sealed class ImMessageCoordinator
             isSelfSync ? null : incoming.SenderNickName,
             friend?.Name);
 
-        if (incoming.ChatType == 1)
+        if (incoming.ChatType == MobileTcpConst.ChatTypeGuestInt)
         {
             GuestChatSessionTracker.Mark(peerId);
         }
@@ -232,8 +232,8 @@ public sealed class ImMessageCoordinator
             incoming.MessageType,
             incoming.FingerPrint,
             incoming.FromUserId,
-            1,
-            0);
+            ChatMessageSendStatus.BeReceived,
+            ChatMessageReadStatus.NotRead);
         ChatMessageQuoteUiHelper.Apply(msg, incoming.QuoteMeta);
         ChatMessageForwardUiHelper.Apply(msg, incoming.ForwardMeta);
         _host.AppendIncomingMessage(list, msg);
@@ -241,8 +241,8 @@ public sealed class ImMessageCoordinator
         // Types 94 and 97 return earlier, so this condition only excludes self syncs: any inbound
         // message marks our earlier outgoing messages as read up to its time.
         if (!isSelfSync
-            && incoming.MessageType != 94
-            && incoming.MessageType != 97)
+            && incoming.MessageType != MobileTcpConst.MsgTypeRead
+            && incoming.MessageType != MobileTcpConst.MsgTypeTyping)
         {
             // A zero timestamp falls back to the current UTC time so the read mark still advances.
             var friendReadMs = msgTimestampMs > 0 ? msgTimestampMs : DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -251,7 +251,7 @@ public sealed class ImMessageCoordinator
         }
 
         var isCurrentChat = _host.IsCurrentSingleChat(peerId);
-        var hasNickname = !isSelfSync && incoming.ChatType == 1 && !string.IsNullOrWhiteSpace(incoming.SenderNickName);
+        var hasNickname = !isSelfSync && incoming.ChatType == MobileTcpConst.ChatTypeGuestInt && !string.IsNullOrWhiteSpace(incoming.SenderNickName);
 
         // Unread is incremented only for a peer message outside the current chat.
         var persistResult = LocalDbService.TryPersistInboundFriendMessageBundle(
@@ -377,7 +377,7 @@ public sealed class ImMessageCoordinator
 
     private void ProcessGroupMessage(ImIncomingGroupMessage incoming)
     {
-        if (incoming.MessageType == 92)
+        if (incoming.MessageType == MobileTcpConst.MsgTypeEdit)
         {
             _host.ProcessIncomingEdit(
                 incoming.GroupId,
@@ -387,7 +387,7 @@ public sealed class ImMessageCoordinator
             return;
         }
 
-        if (incoming.MessageType == 12)
+        if (incoming.MessageType == MobileTcpConst.MsgTypeFaceReply)
         {
             _host.ProcessIncomingFaceReply(
                 incoming.GroupId,
@@ -398,19 +398,19 @@ public sealed class ImMessageCoordinator
             return;
         }
 
-        if (incoming.MessageType is 100 or 99 or 91)
+        if (incoming.MessageType is MobileTcpConst.MsgTypeMultiDeletions or MobileTcpConst.MsgTypeMultiDeletion or MobileTcpConst.MsgTypeRevoke)
         {
             _host.ProcessIncomingMultiDeletions(incoming.GroupId, true, incoming.PlainText);
             return;
         }
 
-        if (incoming.MessageType == 94)
+        if (incoming.MessageType == MobileTcpConst.MsgTypeRead)
         {
             _host.ProcessIncomingGroupReadReceipt(incoming);
             return;
         }
 
-        if (incoming.MessageType == 93)
+        if (incoming.MessageType == MobileTcpConst.MsgTypeClearMessage)
         {
             _host.ProcessIncomingClearGroupConversation(incoming.GroupId, incoming.ServerTimestamp);
             if (!string.IsNullOrWhiteSpace(incoming.FingerPrint))
@@ -421,7 +421,7 @@ public sealed class ImMessageCoordinator
             return;
         }
 
-        if (incoming.MessageType == 97)
+        if (incoming.MessageType == MobileTcpConst.MsgTypeTyping)
         {
             if (incoming.IsSelfMultiDeviceSync)
             {
@@ -486,8 +486,8 @@ public sealed class ImMessageCoordinator
             incoming.MessageType,
             incoming.ProtocolFingerPrint,
             incoming.FromUserId,
-            1,
-            0);
+            ChatMessageSendStatus.BeReceived,
+            ChatMessageReadStatus.NotRead);
         msg.ParentFingerPrint = incoming.ParentFingerPrint;
         ChatMessageQuoteUiHelper.Apply(msg, incoming.QuoteMeta);
         ChatMessageForwardUiHelper.Apply(msg, incoming.ForwardMeta);
