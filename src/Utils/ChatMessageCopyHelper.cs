@@ -20,7 +20,7 @@ public static class ChatMessageCopyHelper
             return true;
 
         // Only message type 0 is copied whole; any other type returns an error key instead.
-        if (ChatMessageMenuRules.ResolveMsgType(message) != 0)
+        if (ChatMessageMenuRules.ResolveMsgType(message) != MobileTcpConst.MsgTypeText)
         {
             errorResourceKey = "ChatMessageMenu_CopyUnsupported";
             return false;

@@ -74,7 +74,7 @@ public static class PeerRelationHelper
         return !IsFriend(peerUid);
     }
 
-    public static bool IsGuestChatAlarm(int alarmType) => alarmType == 8;
+    public static bool IsGuestChatAlarm(int alarmType) => alarmType == MobileTcpConst.AlarmTypeGuestChat;
 
     /// <summary>
     /// 弹窗「客」标识：仅服务端 alarm_type=8（陌生人临时聊天），系统账号不显示。
