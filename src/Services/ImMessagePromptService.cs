@@ -81,9 +81,9 @@ public static class ImMessagePromptService
         var body = string.IsNullOrWhiteSpace(preview) ? L10n.S("Notification_IncomingBody") : preview.Trim();
         // The body is capped at 80 chars plus an ellipsis, same as the preview limit but without
         // collapsing line breaks.
-        if (body.Length > 80)
+        if (body.Length > ConversationPreviewHelper.MaxPreviewLength)
         {
-            body = body[..80] + "…";
+            body = body[..ConversationPreviewHelper.MaxPreviewLength] + "…";
         }
 
         if (dispatcher.CheckAccess())
