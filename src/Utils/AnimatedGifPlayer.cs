@@ -90,9 +90,8 @@ public sealed class AnimatedGifPlayer : IDisposable
                 var delay = ReadFrameDelayMs(frame);
                 // Frames are frozen so the same BitmapSource can be reassigned on every tick
                 // without being tied to a mutable decoder state.
-                var freezable = frame as Freezable;
-                if (freezable is not null && !freezable.IsFrozen && freezable.CanFreeze)
-                    freezable.Freeze();
+                if (!frame.IsFrozen && frame.CanFreeze)
+                    frame.Freeze();
                 player._frames.Add((frame, delay));
             }
 
