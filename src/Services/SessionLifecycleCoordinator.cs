@@ -97,9 +97,9 @@ public sealed class SessionLifecycleCoordinator
             {
                 LocalDbWipeHelper.WipeOnLogout(userIdForWipe);
             }
-            catch (Exception loginWipeEx)
+            catch (Exception wipeEx)
             {
-                MobileTcpDebugLoginService.LogStatic("logout local wipe failed: " + loginWipeEx.Message);
+                MobileTcpDebugLoginService.LogStatic("logout local wipe failed: " + wipeEx.Message);
             }
             AppPersistedLoginSession.Clear();
             MobileTcpDebugLoginSettings.InvalidateAuthenticatedSession();
