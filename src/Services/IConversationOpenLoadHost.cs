@@ -7,7 +7,7 @@ using PigeonChat.Views;
 namespace PigeonChat.Services;
 
 /// <summary>
-/// MainChatWindow 暴露给会话打开/加载链路的最小契约（ConversationOpenLoadService 调用）。
+/// MainWindow 暴露给会话打开/加载链路的最小契约（ConversationOpenLoadCoordinator 调用）。
 /// </summary>
 public interface IConversationOpenLoadHost
 {

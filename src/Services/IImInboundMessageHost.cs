@@ -6,7 +6,7 @@ using PigeonChat.MobileTcp;
 namespace PigeonChat.Services;
 
 /// <summary>
-/// MainChatWindow 暴露给 <see cref="ImInboundMessageService"/> 用于消息分发的最小契约。
+/// MainWindow 暴露给 <see cref="ImMessageCoordinator"/> 用于消息分发的最小契约。
 /// </summary>
 public interface IImInboundMessageHost
 {

@@ -3,7 +3,7 @@ using System.Windows;
 namespace PigeonChat.Services;
 
 /// <summary>
-/// MainChatWindow 暴露给 SessionLifecycleService 的最小契约："退出登录 / 返回登录页 / 关闭主窗口" 三件事。
+/// MainWindow 暴露给 SessionLifecycleCoordinator 的最小契约："退出登录 / 返回登录页 / 关闭主窗口" 三件事。
 /// </summary>
 public interface ISessionLifecycleHost
 {
@@ -12,6 +12,6 @@ public interface ISessionLifecycleHost
     /// </summary>
     Window? OwnerWindow { get; }
 
-    /// <summary>显示 <see cref="Views.LoginWindow"/> 并关闭当前 Owner（MainChatWindow）；ShutdownMode 由调用方决定。</summary>
+    /// <summary>显示 <see cref="Views.Login"/> 并关闭当前 Owner（MainWindow）；ShutdownMode 由调用方决定。</summary>
     void ShowLoginAndClose();
 }
