@@ -228,8 +228,6 @@ public static class ChatMessagePageApplier
             && !string.IsNullOrWhiteSpace(accountUid)
             && DatabaseKeyManager.IsInitialized)
         {
-            var fp = fingerPrint;
-            var plainToPersist = plain;
             // Fire-and-forget: the page shows the resolved text at once, and a failed repair is
             // ignored, so it is simply retried on a later load.
             _ = System.Threading.Tasks.Task.Run(() =>
@@ -243,8 +241,8 @@ public static class ChatMessagePageApplier
                         localDb.Connection,
                         accountUid,
                         groupId,
-                        fp,
-                        plainToPersist);
+                        fingerPrint,
+                        plain);
                 }
                 catch
                 {
@@ -293,7 +291,7 @@ public static class ChatMessagePageApplier
         // Records with MsgType 94 and expired records are dropped, so the result can hold fewer
         // items than the page.
         return page.Items
-            .Where(record => record.MsgType != 94)
+            .Where(record => record.MsgType != MobileTcpConst.MsgTypeRead)
             .Where(record => !IsExpiredRecord(record.ExpireTime))
             .Select(record => MapFriendRecord(record, peerUid, context))
             .ToList();
@@ -305,7 +303,7 @@ public static class ChatMessagePageApplier
         ChatMessageMapContext context)
     {
         return page.Items
-            .Where(record => record.MsgType != 94)
+            .Where(record => record.MsgType != MobileTcpConst.MsgTypeRead)
             .Where(record => !IsExpiredRecord(record.ExpireTime))
             .Select(record => MapGroupRecord(record, groupId, context))
             .ToList();
