@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using PigeonChat.LocalDb;
@@ -80,19 +81,37 @@ public sealed class AnimatedGifPlayer : IDisposable
             if (decoder.Frames.Count == 0)
                 return null;
 
+            // Frames after the first may cover only part of the logical screen, so each one is
+            // drawn over the canvas left by the previous frame's disposal method.
+            var screen = decoder.Metadata as BitmapMetadata;
+            var screenWidth = ReadGifNumber(screen, "/logscrdesc/Width");
+            var screenHeight = ReadGifNumber(screen, "/logscrdesc/Height");
             var player = new AnimatedGifPlayer(target)
             {
-                PixelWidth = decoder.Frames[0].PixelWidth,
-                PixelHeight = decoder.Frames[0].PixelHeight,
+                PixelWidth = screenWidth > 0 ? screenWidth : decoder.Frames[0].PixelWidth,
+                PixelHeight = screenHeight > 0 ? screenHeight : decoder.Frames[0].PixelHeight,
             };
+            BitmapSource? canvas = null;
             foreach (var frame in decoder.Frames)
             {
                 var delay = ReadFrameDelayMs(frame);
-                // Frames are frozen so the same BitmapSource can be reassigned on every tick
-                // without being tied to a mutable decoder state.
-                if (!frame.IsFrozen && frame.CanFreeze)
-                    frame.Freeze();
-                player._frames.Add((frame, delay));
+                var meta = frame.Metadata as BitmapMetadata;
+                var area = new Rect(
+                    ReadGifNumber(meta, "/imgdesc/Left"),
+                    ReadGifNumber(meta, "/imgdesc/Top"),
+                    frame.PixelWidth,
+                    frame.PixelHeight);
+                // Composed frames are frozen so the same BitmapSource can be reassigned on every
+                // tick without being tied to a mutable decoder state.
+                var composed = Compose(canvas, frame, area, player.PixelWidth, player.PixelHeight);
+                player._frames.Add((composed, delay));
+                // Disposal 2 restores the frame's area to the (transparent) background, 3 restores
+                // the canvas as it was before this frame; anything else leaves the frame in place.
+                var disposal = ReadGifNumber(meta, "/grctlext/Disposal");
+                if (disposal == 2)
+                    canvas = Compose(canvas, null, area, player.PixelWidth, player.PixelHeight);
+                else if (disposal != 3)
+                    canvas = composed;
             }
 
             if (player._frames.Count == 0)
@@ -171,6 +190,66 @@ public sealed class AnimatedGifPlayer : IDisposable
         }
 
         return 100;
+    }
+
+    /// <summary>Draws <paramref name="frame"/> at <paramref name="area"/> over
+    /// <paramref name="canvas"/>; with no frame, returns the canvas with that area cleared.</summary>
+    private static BitmapSource Compose(
+        BitmapSource? canvas, BitmapSource? frame, Rect area, int width, int height)
+    {
+        var full = new Rect(0, 0, width, height);
+        var visual = new DrawingVisual();
+        using (var dc = visual.RenderOpen())
+        {
+            if (canvas is not null)
+            {
+                if (frame is null)
+                {
+                    dc.PushClip(new CombinedGeometry(
+                        GeometryCombineMode.Exclude,
+                        new RectangleGeometry(full),
+                        new RectangleGeometry(area)));
+                }
+
+                dc.DrawImage(canvas, full);
+                if (frame is null)
+                    dc.Pop();
+            }
+
+            if (frame is not null)
+                dc.DrawImage(frame, area);
+        }
+
+        var bitmap = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
+        bitmap.Render(visual);
+        bitmap.Freeze();
+        return bitmap;
+    }
+
+    /// <summary>Reads a GIF block field (logical screen size, image offset, disposal method) as an
+    /// int; a missing field or any read failure counts as 0.</summary>
+    private static int ReadGifNumber(BitmapMetadata? meta, string query)
+    {
+        try
+        {
+            if (meta is not null && meta.ContainsQuery(query))
+            {
+                return meta.GetQuery(query) switch
+                {
+                    byte b => b,
+                    ushort u => u,
+                    short s => s,
+                    int i => i,
+                    _ => 0,
+                };
+            }
+        }
+        catch
+        {
+            // ignore
+        }
+
+        return 0;
     }
 
     public void Dispose()
